@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace LorviTix;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,5 @@
+namespace LorviTix;
+
+public partial class NativeViewer
+{
+}
