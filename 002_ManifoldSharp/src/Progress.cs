@@ -63,7 +63,7 @@ public sealed class ProgressReporter
         // Stops further stride reports from Advance calls that are still running after the phase
         // has closed.
         Volatile.Write(ref next, ulong.MaxValue);
-        Phase? p = Phases.FromId(Volatile.Read(in phase));
+        Phase? p = Phases.FromId(Volatile.Read(in this.phase));
         if (p is not Phase phase) return;
         Emit(phase, total != 0 ? 1.0 : null, opensPhase: false);
     }
@@ -73,7 +73,7 @@ public sealed class ProgressReporter
     public void ReportUnits(double completedUnits)
     {
         ulong total = Volatile.Read(in this.total);
-        Phase? p = Phases.FromId(Volatile.Read(in phase));
+        Phase? p = Phases.FromId(Volatile.Read(in this.phase));
         if (total == 0 || p is not Phase phase) return;
         Emit(phase, Math.Clamp(completedUnits / total, 0.0, 1.0));
     }
@@ -97,7 +97,7 @@ public sealed class ProgressReporter
         // fraction that has fallen behind.
         Volatile.Write(ref next, after < completed ? ulong.MaxValue : after);
         ulong total = Volatile.Read(in this.total);
-        Phase? p = Phases.FromId(Volatile.Read(in phase));
+        Phase? p = Phases.FromId(Volatile.Read(in this.phase));
         if (p is not Phase phase) return;
         double? fraction = total != 0 ? Math.Clamp((double)completed / (double)total, 0.0, 1.0) : null;
         Emit(phase, fraction);
