@@ -16,7 +16,6 @@ using Xbim.ModelGeometry.Scene;
 using Xbim.Ifc;
 using Microsoft.Web.WebView2.Core;
 using OpenTK.Mathematics;
-using LorviTix.IfcLayerDocumentTypes;
 
 namespace LorviTix;
 

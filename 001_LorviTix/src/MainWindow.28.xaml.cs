@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
-using NativeViewer;
 using Xbim.Common;
 using Xbim.Geometry.Abstractions;
 using Xbim.Geometry.Engine.Interop;

@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using WinFormsFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 using WinFormsDialogResult = System.Windows.Forms.DialogResult;
-using FileEdit.IfcSgb;
 using Microsoft.Win32;
 using System.Globalization;
 using System.Net.Http;
@@ -25,8 +24,6 @@ using Xbim.Common.Configuration;
 using Xbim.Ifc;
 using Xbim.Ifc4;
 using Xbim.Ifc4.ProductExtension;
-using LorviTix.Bcf3;
-using LorviTix.WebShare;
 
 namespace LorviTix;
 

@@ -269,16 +269,4 @@ public partial class MainWindow : System.Windows.Window
         public bool IsPreview { get; init; }
     }
 
-    private sealed partial record PendingWorkstandRestore
-    {
-        /// <summary>
-        /// This explicit constructor lets the partial record be created from its two values in a
-        /// fixed order.
-        /// </summary>
-        public PendingWorkstandRestore(Guid SourceId, GalnetraWorkstand State)
-        {
-            this.SourceId = SourceId;
-            this.State = State;
-        }
-    }
 }

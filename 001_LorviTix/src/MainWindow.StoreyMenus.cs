@@ -482,14 +482,14 @@ public partial class MainWindow
         var paramOpen = parameterCheckPanel?.Visibility == System.Windows.Visibility.Visible;
         AddMenuEntry(menu, "Parametercontrole", string.Empty, _parameterCheckAvailable,
             paramOpen ? "Parametercontrole sluiten" : _parameterCheckAvailabilityTip,
-            () => ToggleParameterCheckPanel(),
+            () => ToggleParameterCheck(),
             tag: "parameters", isChecked: paramOpen);
         if (ViewerBuild.HasAnalysisTools)
         {
             var toolsOpen = viewerToolsPanel?.Visibility == System.Windows.Visibility.Visible;
             AddMenuEntry(menu, "Analysetools", string.Empty, enabled: true,
                 toolsOpen ? "Analysetools sluiten" : "Lokale analysetools (IfcOpenShell-modelcheck), los van de 3D-weergave",
-                () => ToggleViewerToolsPanel(),
+                () => ToggleViewerTools(),
                 tag: "tools", isChecked: toolsOpen);
         }
         return menu;
