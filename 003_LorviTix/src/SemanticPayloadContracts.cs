@@ -2,10 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using Xbim.Common;
-using Xbim.Ifc;
-using Xbim.Ifc4.Interfaces;
-using Xbim.ModelGeometry.Scene;
 namespace LorviTix;
 public sealed record ProductIdentityDiagnostics(
     int Products,
