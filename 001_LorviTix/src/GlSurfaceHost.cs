@@ -870,7 +870,7 @@ internal sealed class GlSurfaceHost : HwndHost
         }
     }
 
-    private static class Native
+    internal static class Native
     {
         public const uint CsOwnDc = 32;
         public const uint CsDblClks = 8;

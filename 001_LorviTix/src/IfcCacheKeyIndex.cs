@@ -36,6 +36,8 @@ internal static partial class IfcCacheKeyIndex
     /// </summary>
     private static readonly Slot[] Slots = { new(), new() };
 
+    private static Slot SlotFor(bool ownEngine) => Slots[ownEngine ? 1 : 0];
+
     internal static string IndexPathFor(bool ownEngine) =>
         Path.Combine(NativeIfcService.CacheDirectory, ownEngine ? "hash-index-own1.json" : "hash-index.json");
 

@@ -1,3 +1,7 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;

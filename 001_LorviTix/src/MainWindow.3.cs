@@ -36,10 +36,10 @@ public partial class MainWindow
             if (sample is null)
                 throw new InvalidDataException("Geen v3-element met een parameter gevonden.");
             var contractTests = ParameterValidationEngine.ContractSelfTest();
-            var contractOk = contractTests.All(test => test.Ok);
+            var contractOk = contractTests.All(test => test.Passed);
             var contractJson = new JsonArray();
             foreach (var test in contractTests)
-                contractJson.Add(new JsonObject { ["name"] = test.Name, ["ok"] = test.Ok });
+                contractJson.Add(new JsonObject { ["name"] = test.Name, ["ok"] = test.Passed });
             var csvTests = ParameterCheckCsvExporter.ContractSelfTest();
             var csvContractOk = csvTests.All(test => test.Ok);
             var csvContractJson = new JsonArray();

@@ -14,14 +14,7 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using Microsoft.Extensions.Logging;
 using Xbim.Common;
-using Xbim.IO.Memory;
 using Xbim.Ifc4.Interfaces;
-using Xbim.Ifc4.ProductExtension;
-using Xbim.Ifc4.PresentationOrganizationResource;
-using Xbim.Ifc4.PropertyResource;
-using Xbim.ModelGeometry.Scene;
-using Xbim.ModelGeometry.Scene.Exceptions;
-using LorviTix.Cmt;
 
 namespace LorviTix;
 

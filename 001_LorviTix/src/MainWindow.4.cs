@@ -47,21 +47,21 @@ public partial class MainWindow : Window
         string? degradedGeometryTestRoot = Environment.GetEnvironmentVariable("BRIVATO_DEGRADEDGEOMETRYTEST");
         if (!string.IsNullOrEmpty(degradedGeometryTestRoot))
         {
-            await RunDegradedGeometryTestAsync(degradedGeometryTestRoot);
+            await RunNativeDegradedGeometryTestAsync(degradedGeometryTestRoot);
             return;
         }
 
         string? convertMode = Environment.GetEnvironmentVariable("BRIVATO_CONVERTERTEST");
         if (!string.IsNullOrEmpty(convertMode))
         {
-            await RunConverterTestAsync(convertMode);
+            await RunConverterContractSelfTestAsync(convertMode);
             return;
         }
 
         string? batchConvertMode = Environment.GetEnvironmentVariable("BRIVATO_BATCHCONVERTERTEST");
         if (!string.IsNullOrEmpty(batchConvertMode))
         {
-            await RunBatchConverterTestAsync(batchConvertMode);
+            await SmokeTestAndExitAsync(batchConvertMode);
             return;
         }
 
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         string? bcfTestRoot = Environment.GetEnvironmentVariable("BRIVATO_BCFTEST");
         if (!string.IsNullOrEmpty(bcfTestRoot))
         {
-            await RunBcfTestAsync(bcfTestRoot);
+            RunBcfProductionSmokeAsync(bcfTestRoot);
             return;
         }
 
@@ -152,14 +152,14 @@ public partial class MainWindow : Window
         string? modelDropTestRoot = Environment.GetEnvironmentVariable("BRIVATO_MODEL_DROP_TEST");
         if (!string.IsNullOrEmpty(modelDropTestRoot))
         {
-            await RunModelDropTestAsync(modelDropTestRoot);
+            await RunNativeDropSequenceDiagnosticsAsync(modelDropTestRoot);
             return;
         }
 
         string? workstandTestRoot = Environment.GetEnvironmentVariable("BRIVATO_WORKSTANDTEST");
         if (!string.IsNullOrEmpty(workstandTestRoot))
         {
-            await RunWorkstandTestAsync(workstandTestRoot);
+            await SmokeTestAsync(workstandTestRoot);
             return;
         }
 
@@ -194,21 +194,21 @@ public partial class MainWindow : Window
         string? controlTestRoot = Environment.GetEnvironmentVariable("BRIVATO_CONTROLTEST");
         if (!string.IsNullOrEmpty(controlTestRoot))
         {
-            await RunDailyControlsTestAsync(controlTestRoot);
+            await ControlStateProbeAsync(controlTestRoot);
             return;
         }
 
         string? gate5UiRoot = Environment.GetEnvironmentVariable("BRIVATO_GATE5UI");
         if (!string.IsNullOrEmpty(gate5UiRoot))
         {
-            await RunGate5UiAsync(gate5UiRoot);
+            await CaptureNativeShellAsync(gate5UiRoot);
             return;
         }
 
         string? ruleLibTestRoot = Environment.GetEnvironmentVariable("BRIVATO_RULELIBTEST");
         if (!string.IsNullOrEmpty(ruleLibTestRoot))
         {
-            await RunRuleLibraryTestAsync(ruleLibTestRoot);
+            await RunParameterRuleLibrarySmokeAsync(ruleLibTestRoot);
             return;
         }
 

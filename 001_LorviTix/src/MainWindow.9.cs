@@ -86,6 +86,7 @@ namespace LorviTix
 
         private enum LoadRowState
         {
+            Waiting,
             Busy,
             Done,
             Failed,

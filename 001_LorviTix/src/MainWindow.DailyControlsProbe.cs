@@ -313,11 +313,11 @@ public partial class MainWindow : Window
 
             // The order matters: the last background set, GradientDark, is what the settings file
             // and the viewer must report below. Light is restored afterwards.
-            var lightSample = await SampleBackgroundAsync("Light");
-            var whiteSample = await SampleBackgroundAsync("White");
-            var darkSample = await SampleBackgroundAsync("Dark");
-            var skySample = await SampleBackgroundAsync("GradientSky");
-            var gradientDarkSample = await SampleBackgroundAsync("GradientDark");
+            var lightSample = await ShotBackgroundAsync(outDir, "Light");
+            var whiteSample = await ShotBackgroundAsync(outDir, "White");
+            var darkSample = await ShotBackgroundAsync(outDir, "Dark");
+            var skySample = await ShotBackgroundAsync(outDir, "GradientSky");
+            var gradientDarkSample = await ShotBackgroundAsync(outDir, "GradientDark");
             var backgroundSettings = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath)) ?? new AppSettings();
             // Each sample holds two colours, and luminance is compared on a 0–1 scale. Light must
             // be bright (above 0.7) and even, with its two samples within 0.04. White must be at
@@ -325,14 +325,14 @@ public partial class MainWindow : Window
             // least 0.06 brighter in the first sample than in the second. For GradientSky, the
             // first colour's third channel must exceed its first by more than 15, and in the
             // second colour the first channel must be at least the third.
-            var backgroundContract = Math.Abs(Luminance(lightSample.Item1) - Luminance(lightSample.Item2)) < 0.04
-                && Luminance(lightSample.Item1) > 0.7
-                && Luminance(whiteSample.Item1) > Luminance(lightSample.Item1) + 0.03
-                && Luminance(darkSample.Item1) < 0.3
-                && Luminance(darkSample.Item2) < 0.3
+            var backgroundContract = Math.Abs(RelativeLuminance(lightSample.Item1) - RelativeLuminance(lightSample.Item2)) < 0.04
+                && RelativeLuminance(lightSample.Item1) > 0.7
+                && RelativeLuminance(whiteSample.Item1) > RelativeLuminance(lightSample.Item1) + 0.03
+                && RelativeLuminance(darkSample.Item1) < 0.3
+                && RelativeLuminance(darkSample.Item2) < 0.3
                 && skySample.Item1.Item3 > skySample.Item1.Item1 + 15
                 && skySample.Item2.Item1 >= skySample.Item2.Item3
-                && Luminance(gradientDarkSample.Item1) > Luminance(gradientDarkSample.Item2) + 0.06
+                && RelativeLuminance(gradientDarkSample.Item1) > RelativeLuminance(gradientDarkSample.Item2) + 0.06
                 && backgroundSettings.ViewportBackground == "GradientDark"
                 && native.ViewportBackgroundStyle == NativeViewer.ViewportBackground.GradientDark;
             manifest["backgroundSamples"] = $"licht {lightSample.Item1}/{lightSample.Item2} · wit {whiteSample.Item1} · donker {darkSample.Item1} · lucht {skySample.Item1}/{skySample.Item2} · verloop donker {gradientDarkSample.Item1}/{gradientDarkSample.Item2}";
@@ -450,13 +450,13 @@ public partial class MainWindow : Window
             // C on the viewport must be handled, and it must not switch off an active section or
             // its placement. The same C in the search box and Space on the clash button must stay
             // unhandled and leave the section untouched.
-            var cameraRouted = RaiseAndMarkKeyDown(native, Key.C, ref presentation);
+            var cameraRouted = RaisePreviewKeyDown(native, Key.C, presentation);
             var sectionSurvivedCamera = native.SectionActive == sectionBeforeCamera
                 && native.SectionPlacementActive;
             var sectionBeforeSearch = native.SectionActive;
             var placementBeforeSearch = native.SectionPlacementActive;
-            var searchRouted = RaiseAndMarkKeyDown(modelSearch, Key.C, ref presentation);
-            var clashRouted = RaiseAndMarkKeyDown(btnTbClash, Key.Space, ref presentation);
+            var searchRouted = RaisePreviewKeyDown(modelSearch, Key.C, presentation);
+            var clashRouted = RaisePreviewKeyDown(btnTbClash, Key.Space, presentation);
             var routedKeyPath = sectionActivated
                 && cameraRouted
                 && sectionSurvivedCamera
@@ -620,16 +620,16 @@ public partial class MainWindow : Window
             // Pixel counts are compared with no selection each time, so the selection highlight is
             // not counted as tint. The colour is 214/255, 69/255, 65/255, about (0.84, 0.27,
             // 0.25).
-            var colorBefore = await CaptureModelPixelCountAsync(outDir, "kleur-voor.png");
+            var colorBefore = await CountRedPixelsAsync(outDir, "kleur-voor.png");
             native.SelectSimilar(contextKey, NativeViewer.SimilarScope.SameCategory);
             var tinted = native.SetSelectionUserColor(new Vector3(
                 214f / 255f, 69f / 255f, 65f / 255f)); // #D64541
             native.ReplaceSelection(Array.Empty<NativeViewer.ElementKey>());
-            var colorRed = await CaptureModelPixelCountAsync(outDir, "kleur-rood.png");
+            var colorRed = await CountRedPixelsAsync(outDir, "kleur-rood.png");
             native.SelectSimilar(contextKey, NativeViewer.SimilarScope.SameCategory);
             var untinted = native.SetSelectionUserColor(null);
             native.ReplaceSelection(Array.Empty<NativeViewer.ElementKey>());
-            var colorBack = await CaptureModelPixelCountAsync(outDir, "kleur-terug.png");
+            var colorBack = await CountRedPixelsAsync(outDir, "kleur-terug.png");
             // The tint must add more than 2000 counted pixels, and removing it must bring the
             // count back to within 500 of the start. Both the tint and its removal must apply to
             // the whole category selection.
@@ -643,7 +643,7 @@ public partial class MainWindow : Window
             manifest["userColorContract"] = userColorContract;
 
             native.ReplaceSelection(Array.Empty<NativeViewer.ElementKey>());
-            var transparentBefore = await CaptureFrontstageAsync(outDir, "transparant-voor.png");
+            var transparentBefore = await CaptureShotPixelsAsync(outDir, "transparant-voor.png");
             // Only the second value of the cap measurement is used. Making the category
             // transparent must lower it.
             var capBefore = native.MeasureSectionCapPixelsForTest().Item2;
@@ -651,12 +651,12 @@ public partial class MainWindow : Window
             var transparentMade = native.SetSelectionTransparent(true);
             // Making the selection transparent is expected to clear the selection.
             var selectionClearedAfterTransparent = native.SelectionCount == 0;
-            var transparentWalls = await CaptureFrontstageAsync(outDir, "transparant-wanden.png");
+            var transparentWalls = await CaptureShotPixelsAsync(outDir, "transparant-wanden.png");
             var capTransparent = native.MeasureSectionCapPixelsForTest().Item2;
             var transparentCleared = native.ClearUserTransparency();
-            var transparentBack = await CaptureFrontstageAsync(outDir, "transparant-terug.png");
-            var transparentDifference = MaterialPixelVerschil(transparentBefore, transparentWalls);
-            var restoredDifference = MaterialPixelVerschil(transparentBefore, transparentBack);
+            var transparentBack = await CaptureShotPixelsAsync(outDir, "transparant-terug.png");
+            var transparentDifference = CountChangedPixels(transparentBefore, transparentWalls);
+            var restoredDifference = CountChangedPixels(transparentBefore, transparentBack);
             // The transparent capture must differ by more than 20000 material pixels, and the
             // restored capture must come back under 800, which allows for small rendering noise.
             var transparencyContract = transparentMade == similarCategoryCount
@@ -757,7 +757,7 @@ public partial class MainWindow : Window
             await Task.Delay(50);
             // F1 inside an open context menu must reach the global help: the menu closes, no
             // active menu remains and the help panel is visible.
-            var f1Routed = RaiseAndMarkKeyDown(helpMenu, Key.F1, ref presentation);
+            var f1Routed = RaisePreviewKeyDown(helpMenu, Key.F1, presentation);
             await Task.Delay(50);
             var contextMenuGlobalF1 = f1Routed
                 && !helpMenu.IsOpen
@@ -768,7 +768,7 @@ public partial class MainWindow : Window
             OpenNativeReviewContextMenu(escapeMenu);
             await Task.Delay(50);
             // Escape in a menu must be handled and close it.
-            var contextMenuEscapeHandled = RaiseAndMarkKeyDown(escapeMenu, Key.Escape, ref presentation);
+            var contextMenuEscapeHandled = RaisePreviewKeyDown(escapeMenu, Key.Escape, presentation);
             var contextMenuKeepsKeyboard = contextMenuGlobalF1
                 && contextMenuEscapeHandled
                 && !escapeMenu.IsOpen
@@ -812,16 +812,16 @@ public partial class MainWindow : Window
             native.ClearMeasure();
             // Waits up to 3 s for measurement and selection to settle, so the measure menu starts
             // with zero points.
-            await WaitFor(MeasureAndSelectionSettled, 3000);
+            await WaitUntilAsync(MeasureAndSelectionSettled, 3000);
 
-            var measureItems = MenuItemsOf(BuildMeasureMenu());
+            var measureItems = GetContextMenuItems(BuildMeasureMenu());
             // The clear entry shows the point count in its header and is disabled at 0. After one
             // measurement is added it must read "(1)", be enabled and carry ClearMeasure.
             var measureClearDisabled = !measureItems[1].IsEnabled
                 && Equals(measureItems[1].Header, "Meetpunten wissen (0)");
             ClickMenuItem(measureItems[0]);
             var measureArmed = native.MeasureActive && Equals(btnTbMeasure.Tag, "on");
-            var measureItemsWhileActive = MenuItemsOf(BuildMeasureMenu());
+            var measureItemsWhileActive = GetContextMenuItems(BuildMeasureMenu());
             var measureChecked = measureItemsWhileActive[0].IsChecked;
             ClickMenuItem(measureItemsWhileActive[0]);
             var measureStopped = !native.MeasureActive && btnTbMeasure.Tag == null;
@@ -829,7 +829,7 @@ public partial class MainWindow : Window
             // mode.
             var measurementAdded = native.AddMeasurementForTest(
                 contextHit.Point, contextHit.Point + new Vector3(500f, 0f, 0f), false);
-            var clearMeasureItem = MenuItemsOf(BuildMeasureMenu())[1];
+            var clearMeasureItem = GetContextMenuItems(BuildMeasureMenu())[1];
             var clearMeasureItemContract = Equals(clearMeasureItem.Header, "Meetpunten wissen (1)")
                 && clearMeasureItem.IsEnabled
                 && clearMeasureItem.Tag is ReviewCommand.ClearMeasure;
@@ -839,7 +839,7 @@ public partial class MainWindow : Window
                 && measureStopped && measurementAdded && clearMeasureItemContract && measurementsCleared;
 
             native.SetStandardView(NativeViewer.StandardView.Top);
-            var viewItems = MenuItemsOf(BuildViewsMenu());
+            var viewItems = GetContextMenuItems(BuildViewsMenu());
             // The hint is emptied first, so the expected text can only come from the Fit click.
             if (modeHint != null)
                 modeHint.Text = "";
@@ -849,7 +849,7 @@ public partial class MainWindow : Window
             var orthographicBefore = native.Orthographic;
             // Entry 7 of the views menu is the projection toggle. The projection is restored right
             // after.
-            ClickMenuItem(MenuItemsOf(BuildViewsMenu())[7]);
+            ClickMenuItem(GetContextMenuItems(BuildViewsMenu())[7]);
             var projectionToggled = native.Orthographic != orthographicBefore;
             SetProjection(orthographicBefore, false);
             var viewsMenuContract = fitApplied && projectionToggled
@@ -857,19 +857,19 @@ public partial class MainWindow : Window
 
             // The menu is rebuilt before each click, because the entries reflect the current panel
             // state.
-            ClickMenuItem(MenuItemsOf(BuildLocationMenu())[0]);
+            ClickMenuItem(GetContextMenuItems(BuildLocationMenu())[0]);
             var sunOpened = sunPanel.Visibility == Visibility.Visible && Equals(btnTbLocation.Tag, "on");
-            ClickMenuItem(MenuItemsOf(BuildLocationMenu())[0]);
+            ClickMenuItem(GetContextMenuItems(BuildLocationMenu())[0]);
             var sunClosed = sunPanel.Visibility != Visibility.Visible && btnTbLocation.Tag == null;
-            ClickMenuItem(MenuItemsOf(BuildLocationMenu())[1]);
+            ClickMenuItem(GetContextMenuItems(BuildLocationMenu())[1]);
             var coordinatesOpened = coordinatesPanel.Visibility == Visibility.Visible
                 && Equals(btnTbLocation.Tag, "on")
                 && coordinatesList.Children.Count > 0;
-            ClickMenuItem(MenuItemsOf(BuildLocationMenu())[1]);
+            ClickMenuItem(GetContextMenuItems(BuildLocationMenu())[1]);
             var coordinatesClosed = coordinatesPanel.Visibility != Visibility.Visible && btnTbLocation.Tag == null;
             var locationMenuContract = sunOpened && sunClosed && coordinatesOpened && coordinatesClosed;
 
-            var colorModeItem = MenuItemsOf(BuildCheckMenu())[0];
+            var colorModeItem = GetContextMenuItems(BuildCheckMenu())[0];
             var colorModeAvailability = colorModeItem.IsEnabled == native.SemanticColorModesAvailable;
             // When the colour-mode entry is disabled, the panel checks count as passed. Its
             // enabled state must still equal the viewer's availability flag.
@@ -880,7 +880,7 @@ public partial class MainWindow : Window
                 ClickMenuItem(colorModeItem);
                 parameterCheckOpened = parameterCheckPanel.Visibility == Visibility.Visible
                     && Equals(btnTbCheck.Tag, "on");
-                ClickMenuItem(MenuItemsOf(BuildCheckMenu())[0]);
+                ClickMenuItem(GetContextMenuItems(BuildCheckMenu())[0]);
                 parameterCheckClosed = parameterCheckPanel.Visibility != Visibility.Visible
                     && btnTbCheck.Tag == null;
             }
@@ -889,10 +889,10 @@ public partial class MainWindow : Window
             var viewerToolsClosed = !ViewerBuild.HasAnalysisTools;
             if (ViewerBuild.HasAnalysisTools)
             {
-                ClickMenuItem(MenuItemsOf(BuildCheckMenu())[1]);
+                ClickMenuItem(GetContextMenuItems(BuildCheckMenu())[1]);
                 viewerToolsOpened = viewerToolsPanel.Visibility == Visibility.Visible
                     && Equals(btnTbCheck.Tag, "on");
-                ClickMenuItem(MenuItemsOf(BuildCheckMenu())[1]);
+                ClickMenuItem(GetContextMenuItems(BuildCheckMenu())[1]);
                 viewerToolsClosed = viewerToolsPanel.Visibility != Visibility.Visible
                     && btnTbCheck.Tag == null;
             }
@@ -903,37 +903,37 @@ public partial class MainWindow : Window
             native.ReplaceSelection(firstKey);
             ExecuteReviewCommand(ReviewCommand.HideSelection);
             // The notice updates asynchronously, so each state is awaited for up to 3 s.
-            var noticeOneHidden = await WaitFor(HiddenNoticeShowsOneElement, 3000);
+            var noticeOneHidden = await WaitUntilAsync(HiddenNoticeShowsOneElement, 3000);
             var noticeTextOne = hiddenNoticeText.Text;
             native.ReplaceSelection(secondKey);
             ExecuteReviewCommand(ReviewCommand.HideSelection);
-            var noticeTwoHidden = await WaitFor(HiddenNoticeShowsTwoElements, 3000);
+            var noticeTwoHidden = await WaitUntilAsync(HiddenNoticeTextIsTwoElements, 3000);
             var noticeTextTwo = hiddenNoticeText.Text;
             var noticeScreenshot = System.IO.Path.Combine(outDir, "melding-verborgen.png");
             await Task.Delay(150);
             CaptureElement(hiddenNotice, noticeScreenshot);
             ClickButton(btnHiddenShowAll);
-            var noticeGone = await WaitFor(HiddenNoticeGone, 3000);
+            var noticeGone = await WaitUntilAsync(HiddenNoticeCollapsed, 3000);
             var hiddenShowAllWorks = native.ElementsVisibleState(firstKey.ModelSlot, new[] { firstKey.LocalIndex }) == true
                 && native.ElementsVisibleState(secondKey.ModelSlot, new[] { secondKey.LocalIndex }) == true;
             native.IsolateElement(contextKey);
             var hiddenStateBeforeTopology = native.GetHiddenState();
             var activeBeforeTopology = native.IsolateActive;
             var barsBeforeTopology = _viewportBarsLayoutCount;
-            var isolationNoticeShown = await WaitFor(IsolationNoticeShown, 3000);
+            var isolationNoticeShown = await WaitUntilAsync(HiddenNoticeShowsIsolation, 3000);
             manifest["isolationNoticeDiagnostics"] = $"isolatie {activeBeforeTopology}, telling {hiddenStateBeforeTopology}, " +
                 $"daarna {native.GetHiddenState()}, melding {hiddenNotice.Visibility} '{hiddenNoticeText.Text}', " +
                 $"plaatsingen {barsBeforeTopology}->{_viewportBarsLayoutCount}";
             var isolationNoticeText = hiddenNoticeText.Text;
             ClickButton(btnHiddenShowAll);
-            var isolationNoticeCleared = await WaitFor(IsolationNoticeGone, 3000) && !native.IsolateActive;
+            var isolationNoticeCleared = await WaitUntilAsync(HiddenNoticeCollapsed, 3000) && !native.IsolateActive;
             // Hiding a whole model must show its own notice, and the notice's "show all" must make
             // the model visible again.
             native.SetModelVisible(firstKey.ModelSlot, false);
-            var modelNoticeShown = await WaitFor(ModelNoticeShown, 3000);
+            var modelNoticeShown = await WaitUntilAsync(HiddenNoticeShowsOneModel, 3000);
             var hiddenModelText = hiddenNoticeText.Text;
             ClickButton(btnHiddenShowAll);
-            var modelNoticeCleared = await WaitFor(ModelNoticeGone, 3000)
+            var modelNoticeCleared = await WaitUntilAsync(HiddenNoticeCollapsed, 3000)
                 && native.ElementsVisibleState(firstKey.ModelSlot, new[] { firstKey.LocalIndex }) == true;
 
             var noticeClearsSectionPanel = false;
@@ -945,7 +945,7 @@ public partial class MainWindow : Window
             {
                 native.ReplaceSelection(firstKey);
                 ExecuteReviewCommand(ReviewCommand.HideSelection);
-                await WaitFor(SectionNoticeShown, 3000);
+                await WaitUntilAsync(HiddenNoticeVisible, 3000);
                 // The 250 ms wait and the explicit layout pass make sure the panel bounds reflect
                 // the notice being shown.
                 await Task.Delay(250);
@@ -954,7 +954,7 @@ public partial class MainWindow : Window
                 noticeBounds = panelBounds.FirstOrDefault(
                     entry => ReferenceEquals(entry.Item1, hiddenNotice)).Item2;
                 sectionDockBounds = panelBounds.FirstOrDefault(
-                    entry => ReferenceEquals(entry.Item1, sectionDock)).Item2;
+                    entry => ReferenceEquals(entry.Item1, native.SectionHandleDock)).Item2;
                 var shrunkNotice = noticeBounds;
                 // The notice is shrunk by 10 DIP on each side to allow for touching edges. Inflate
                 // is skipped on an empty rect because it throws there. The notice must then lie
@@ -966,7 +966,7 @@ public partial class MainWindow : Window
                     && shrunkNotice.Top > sectionDockBounds.Bottom;
                 native.ClearAllSections();
                 native.ShowAll();
-                await WaitFor(SectionNoticeGone, 3000);
+                await WaitUntilAsync(HiddenNoticeCollapsed, 3000);
             }
             var hiddenNoticeContract = noticeOneHidden && noticeTwoHidden && noticeGone && hiddenShowAllWorks
                 && isolationNoticeShown && isolationNoticeCleared && modelNoticeShown && modelNoticeCleared
@@ -974,7 +974,7 @@ public partial class MainWindow : Window
                 && File.Exists(noticeScreenshot);
 
             native.ReplaceSelection(firstKey);
-            var barShown = await WaitFor(SelectionBarShown, 3000);
+            var barShown = await WaitUntilAsync(SelectionBarVisible, 3000);
             var barActionLabels = SelectionBarActions().Select(action => action.Item2).ToArray();
             // The bar's actions must match this list exactly, in this order, including the close
             // glyph.
@@ -1003,9 +1003,9 @@ public partial class MainWindow : Window
             // The bar must be hidden immediately after the click, and still be hidden after
             // waiting.
             var barHiddenAfterHide = selectionBar.Visibility != Visibility.Visible;
-            var barStaysHidden = await WaitFor(SelectionBarHidden, 3000);
+            var barStaysHidden = await WaitUntilAsync(SelectionBarHidden, 3000);
             native.ShowAll();
-            await WaitFor(ViewportSettled, 3000);
+            await WaitUntilAsync(ViewportSettled, 3000);
             native.ReplaceSelection(new[] { firstKey, secondKey });
             ClickButton(btnBarIsolate);
             var barIsolatesPair = native.IsolateActive && native.SelectionCount == 2;
@@ -1066,17 +1066,17 @@ public partial class MainWindow : Window
             var barCleared = native.SelectionCount == 0
                 && selectionBar.Visibility != Visibility.Visible;
             // Every toolbar menu opened above must be closed within 2 s.
-            var toolbarMenusClosed = await WaitFor(ToolbarMenusClosed, 2000);
+            var toolbarMenusClosed = await WaitUntilAsync(ToolbarMenuClosed, 2000);
 
             native.ReplaceSelection(firstKey);
             await Task.Delay(250);
             var barPanelBounds = native.GetViewportPanelBounds();
-            var barRect = SelectionBarRect(barPanelBounds);
-            var barPanelListed = barPanelBounds.Any(IsSelectionBarPanel);
+            var barRect = SelectionBarInnerRect(barPanelBounds);
+            var barPanelListed = barPanelBounds.Any(entry => IsLayoutEntryOf(entry, selectionBar));
             // The bar must not overlap the navigation map or the sun panel, both with the sun
             // panel closed and with it open. The counts and the trace are kept for diagnosis.
             var barClearOfMap = !barRect.IsEmpty
-                && !OverlapsAny(barRect, barPanelBounds, new FrameworkElement[] { native.NavigationMapPanel, sunPanel });
+                && !BarOverlapsPanels(barRect, barPanelBounds, new FrameworkElement[] { native.NavigationMapPanel, sunPanel });
             var barCompactWithoutSun = _selectionBarCompact;
             var barTraceWithoutSun = _selectionBarLayoutTrace;
             var barLayoutsWithoutSun = _viewportBarsLayoutCount;
@@ -1084,9 +1084,9 @@ public partial class MainWindow : Window
             native.ReplaceSelection(secondKey);
             await Task.Delay(300);
             var sunPanelBounds = native.GetViewportPanelBounds();
-            var barRectWithSun = SelectionBarRect(sunPanelBounds);
+            var barRectWithSun = SelectionBarInnerRect(sunPanelBounds);
             var barClearOfSun = !barRectWithSun.IsEmpty
-                && !OverlapsAny(barRectWithSun, sunPanelBounds, new FrameworkElement[] { native.NavigationMapPanel, sunPanel });
+                && !BarOverlapsPanels(barRectWithSun, sunPanelBounds, new FrameworkElement[] { native.NavigationMapPanel, sunPanel });
             var barCompactWithSun = _selectionBarCompact;
             var barRaisedWithSun = _selectionBarRaised;
             var barTraceWithSun = _selectionBarLayoutTrace;
@@ -1140,12 +1140,12 @@ public partial class MainWindow : Window
             // used, which fails the contract because no dropped marks can be shown.
             var otherModelPath = System.IO.Path.Combine(
                 System.IO.Path.GetDirectoryName(source) ?? "", "duplex-mep-v12.galnetra");
-            var sameFileMarks = await ReopenWithUserMarksAsync(source);
+            var sameFileMarks = await ReplaceAndAwaitCarriedMarksAsync(source);
             native.ReplaceSelection(contextKey);
             var colorKept = native.SelectionHasUserColor;
             var transparencyKept = native.IsUserTransparent(contextKey);
             var otherModelMarks = File.Exists(otherModelPath)
-                ? await ReopenWithUserMarksAsync(otherModelPath)
+                ? await ReplaceAndAwaitCarriedMarksAsync(otherModelPath)
                 : (-2, -2);
             var replaceHint = modeHint?.Text ?? "";
             // Reopening another model must find none of the marks, drop them all, and report "niet

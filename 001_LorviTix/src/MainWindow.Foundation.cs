@@ -1,3 +1,4 @@
+using System.IO;
 namespace LorviTix;
 
 public partial class MainWindow

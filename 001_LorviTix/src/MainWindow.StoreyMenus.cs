@@ -27,7 +27,7 @@ public partial class MainWindow
     /// </summary>
     private bool ExecuteReviewCommand(
         ReviewCommand command,
-        bool focusNative,
+        bool focusNative = true,
         NativeViewer.ReviewContextHit? contextHit = null)
     {
         // Returning false means no visible change, so the caller does not refresh the BCF

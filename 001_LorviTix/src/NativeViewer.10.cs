@@ -42,7 +42,7 @@ namespace LorviTix
             SetClipUniforms(false); // ook zij-/box-clip (identiek aan de zichtbare draw)
             // Unlike PurePick, this pass includes exact geometry so the edge and AO passes see the
             // same surfaces as the visible draw.
-            DrawModels(includeExact: true);
+            DrawModels(culled: false);
             GL.Uniform1(_uPick, 0.0f);
         }
 
@@ -211,7 +211,7 @@ namespace LorviTix
             BindElementState();
             DisableSemanticColors();
             SetClipUniforms(false); // ook zij-/box-clip (identiek aan de zichtbare draw)
-            DrawModels(includeExact: false);
+            DrawModels(culled: true);
             GL.Uniform1(_uPick, 0.0f);
 
             // id = ID-buffer (attachment 0); wereld-hit en normaal uit attachment 1.

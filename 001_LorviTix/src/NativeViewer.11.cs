@@ -1,4 +1,3 @@
-using BrivatoReview;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Win32;
 using OpenTK.Mathematics;
@@ -96,7 +95,7 @@ public partial class NativeViewer : UserControl
         // A plain left click, with no modifier and no placement or measure mode, may pick the
         // front section plane before normal selection.
         int floorGrip = !_sectionPlacementMode && !_measureMode && !_gShift && !_gAlt && !_gCtrl && SectionGripsInteractive
-            ? FrontSectionPlaneAt(_down, out _, queueSnap: true)
+            ? FrontSectionPlaneAt(_down, out _, exact: true)
             : -1;
         if (floorGrip >= 0)
         {
@@ -108,7 +107,7 @@ public partial class NativeViewer : UserControl
         if (_sectionPlacementMode)
         {
             AcquireGestureHit();
-            if (_gHitId >= 0 && !ActivateSectionOnSurface(_gHitPoint, _gHitAxis, _gHitNormal))
+            if (_gHitId >= 0 && !ActivateSectionOnSurface(_gHitPoint, _gHitAxis, _gHitNormal, resetBox: true))
             {
                 SectionStatus(
                     "Doorsnede niet geplaatst: dit punt ligt buiten de modelgrenzen. Klik op een vlak van het model.");
@@ -221,7 +220,7 @@ public partial class NativeViewer : UserControl
                 // for real grips.
                 if (gripAxis < 0 && (Keyboard.Modifiers & ModifierKeys.Shift) == 0)
                 {
-                    int floorAxis = FrontSectionPlaneAt(p, out _, queueSnap: false);
+                    int floorAxis = FrontSectionPlaneAt(p, out _, exact: false);
                     if (floorAxis >= 0)
                     {
                         gripAxis = floorAxis;
@@ -495,9 +494,9 @@ public partial class NativeViewer : UserControl
             // Standoff kept in front of the anchor; at least 30 and at most
             // NavigationMapStoreySwitchHysteresis.
             float minAlong = Math.Clamp(_radius * 0.006f, 30f, NavigationMapStoreySwitchHysteresis);
+            Vector3 target;
             if (inward)
             {
-                Vector3 target;
                 if (along > minAlong)
                     target = basePt + toAnchor * step;
                 else
@@ -793,7 +792,7 @@ public partial class NativeViewer : UserControl
             result = new NavigationMapBuildResult(
                 BuildNavigationMapRaster(
                     input.MinX, input.MinY, input.MaxX, input.MaxY,
-                    [], CancellationToken.None, modelExtentFallback: true),
+                    [], CancellationToken.None, useModelFallback: true),
                 []);
         }
 

@@ -13,10 +13,8 @@ using Xbim.IO;
 using OpenTK.Mathematics;
 using Xbim.Common;
 using Xbim.Common.Geometry;
-using Xbim.Common.XbimExtensions;
 using Xbim.Ifc;
 using Xbim.Ifc4.Interfaces;
-using Xbim.ModelGeometry.Scene;
 using IfcElement = Xbim.Ifc4.Interfaces.IIfcElement;
 using IfcProject = Xbim.Ifc4.Interfaces.IIfcProject;
 

@@ -15,11 +15,8 @@ using OpenTK.Graphics.OpenGL4;
 using OpenTK.Mathematics;
 using Xbim.Common;
 using Xbim.Common.Geometry;
-using Xbim.Common.Model;
 using Xbim.Ifc4.Interfaces;
 using Xbim.Ifc;
-using Xbim.IO.Memory;
-using Xbim.ModelGeometry.Scene;
 
 namespace LorviTix
 {
@@ -72,7 +69,7 @@ namespace LorviTix
                         _federationOrigin[1] + _sectionPoint.Y,
                         _federationOrigin[2] + _sectionPoint.Z,
                     } : null,
-                    PlaneNormal = _freeSectionPlane ? new[]
+                    PlaneNormal = _freeSectionPlane ? new double[]
                     {
                         _sectionNormal.X, _sectionNormal.Y, _sectionNormal.Z,
                     } : null,
@@ -87,7 +84,7 @@ namespace LorviTix
                                     _federationOrigin[1] + _sectionPlanePoints[slot].Y,
                                     _federationOrigin[2] + _sectionPlanePoints[slot].Z,
                                 },
-                                Normal = new[]
+                                Normal = new double[]
                                 {
                                     _sectionPlaneNormals[slot].X,
                                     _sectionPlaneNormals[slot].Y,

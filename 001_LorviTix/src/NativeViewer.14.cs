@@ -9,7 +9,6 @@ using System.Windows.Input;
 using OpenTK.Graphics.OpenGL;
 using OpenTK.Mathematics;
 using Xbim.Ifc4.Interfaces;
-using Xbim.ModelGeometry.Scene;
 
 namespace LorviTix;
 
@@ -622,7 +621,7 @@ public partial class NativeViewer : UserControl
         if (_selSurfaceGlobal != _selection.Primary || _selSurfaceGeneration != RuntimeGeneration || !IsInteractableGlobal(_selSurfaceGlobal))
             return false; // the remembered surface no longer belongs to the current selection
 
-        return ActivateSectionOnSurface(_selPoint, _selAxis, _selNormal, createBound: true, initialRatio: 1f);
+        return ActivateSectionOnSurface(_selPoint, _selAxis, _selNormal, resetBox: true, insetMm: 1f);
     }
 
     public bool ToggleSectionPlacement()
@@ -675,7 +674,7 @@ public partial class NativeViewer : UserControl
         int global = GlobalFromKey(hit.Element.Value);
         if (global < 0 || !IsInteractableGlobal(global))
             return false;
-        return ActivateSectionOnSurface(hit.Point, hit.Axis, hit.Normal, createBound: true, initialRatio: 1f);
+        return ActivateSectionOnSurface(hit.Point, hit.Axis, hit.Normal, resetBox: true, insetMm: 1f);
     }
 
     /// <summary>Non-mutating preflight for the visual context menu's Section command.</summary>

@@ -13,11 +13,8 @@ using System.Xml.Linq;
 using Microsoft.Web.WebView2.Wpf;
 using Xbim.Ifc;
 using Xbim.Common.Geometry;
-using Xbim.Geometry.Abstractions;
-using Xbim.Geometry.Engine.Interop;
 using Xbim.Ifc4;
 using Xbim.Ifc4.Interfaces;
-using Xbim.ModelGeometry.Scene;
 using OpenTK.Graphics.OpenGL4;
 using OpenTK.Mathematics;
 
@@ -68,33 +65,6 @@ public partial class NativeViewer : UserControl
     bool _gripDragActive;
     Vector3 _gripDragAnchor, _gripDragNormal;
     float _gripDragStartProjection;
-    internal GlSurfaceHost? GLView;
-    internal MeasureOverlayControl? MeasureOverlay;
-    internal Border? DiagPanel;
-    readonly List<GpuModel> _gpu = new();
-    float _gizmoYaw;
-    float _navigationMapYaw;
-    readonly float[] _world = new float[6];
-    readonly float[] _box = new float[6];
-    // Index 0..5: X-, X+, Y-, Y+, Z-, Z+.
-    int _activeFace;
-    readonly Vector3[] _sectionPlanePoints = new Vector3[6];
-    readonly Vector3[] _sectionPlaneNormals = new Vector3[6];
-    Vector3 _sectionNormal;
-    bool _qEdges, _qShadows, _shadowDirty;
-    Vector3 _sun;
-    string _groundShadowSource = "unavailable";
-    bool _groundCompassDirty;
-    readonly List<MeasureEntry> _measurements = new();
-    int _selectedMeasurement = -1;
-    readonly OrderedSelection _selection = new();
-    readonly HashSet<int> _isolation = new();
-    readonly HashSet<int> _clashIsolation = new();
-    float _selId = -1f;
-    int _selSurfaceGlobal = -1;
-    long _selSurfaceGeneration = -1;
-    bool _boxDirty;
-    int _hoverFace = -1, _dockHoverFace = -1, _selectedFace = -1, _dragFace = -1;
 
     public bool DeleteSelectedMeasurement()
     {

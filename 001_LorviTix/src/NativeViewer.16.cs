@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using OpenTK.Graphics.OpenGL4;
 using OpenTK.Wpf;
 using Xbim.Ifc;
-using Xbim.ModelGeometry.Scene;
 using GLBuf = OpenTK.Graphics.OpenGL4.BufferTarget;
 using V3 = OpenTK.Mathematics.Vector3;
 

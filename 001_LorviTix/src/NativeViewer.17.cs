@@ -310,14 +310,4 @@ public partial class NativeViewer : UserControl
         }
     }
 
-    private readonly partial struct RuntimeElementAnchor : IEquatable<RuntimeElementAnchor>
-    {
-        public RuntimeElementAnchor(int ModelSlot, int LocalIndex, string Guid, SubModel Source)
-        {
-            this.ModelSlot = ModelSlot;
-            this.LocalIndex = LocalIndex;
-            this.Guid = Guid;
-            this.Source = Source;
-        }
-    }
 }

@@ -15,21 +15,13 @@ using Microsoft.Web.WebView2.Core;
 using OpenTK.Mathematics;
 using Xbim.Common;
 using Xbim.Common.Geometry;
-using Xbim.Common.XbimExtensions;
-using Xbim.Geometry.Abstractions;
-using Xbim.Geometry.Engine.Interop;
 using Xbim.Ifc;
 using Xbim.Ifc4.Interfaces;
-using Xbim.IO.Memory;
-using Xbim.ModelGeometry.Scene;
 
 namespace LorviTix;
 
 public partial class NativeViewer : UserControl
 {
-    private sealed record NavigationMapStoreyLayer(
-        string Label, float Elevation, string[] Names,
-        System.Windows.Media.Imaging.BitmapSource Image, int OccupiedPixels);
 
     private readonly record struct MeasureSolution(
         MeasureKind Kind, float Value, Vector3 Foot,

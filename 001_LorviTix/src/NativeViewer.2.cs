@@ -48,7 +48,7 @@ using PrimitiveType = OpenTK.Graphics.OpenGL4.PrimitiveType;
 using RenderbufferStorage = OpenTK.Graphics.OpenGL4.RenderbufferStorage;
 using ShaderType = OpenTK.Graphics.OpenGL4.ShaderType;
 using SyncCondition = OpenTK.Graphics.OpenGL4.SyncCondition;
-using SyncObject = OpenTK.Graphics.OpenGL.SyncObject;
+using SyncObject = System.IntPtr;
 using SyncBehaviorFlags = OpenTK.Graphics.OpenGL4.SyncBehaviorFlags;
 using SyncStatus = OpenTK.Graphics.OpenGL4.SyncStatus;
 using TextureMagFilter = OpenTK.Graphics.OpenGL4.TextureMagFilter;
@@ -57,7 +57,7 @@ using TextureParameterName = OpenTK.Graphics.OpenGL4.TextureParameterName;
 using TextureSwizzle = OpenTK.Graphics.OpenGL4.TextureSwizzle;
 using TextureTarget = OpenTK.Graphics.OpenGL4.TextureTarget;
 using TextureWrapMode = OpenTK.Graphics.OpenGL4.TextureWrapMode;
-using TransparentArrayFormat = OpenTK.Graphics.OpenGL4.TransparentArrayFormat;
+using TransparentArrayFormat = OpenTK.Graphics.OpenGL4.PixelInternalFormat;
 
 namespace LorviTix
 {
@@ -212,7 +212,7 @@ namespace LorviTix
         // S6.17.9: user "show transparent" override (BCF-3 passthrough) — (model, global id) pairs
         readonly HashSet<(int model, int gid)> _userTransparent = new();
         // S6.17.10: user "isolate colour" — per-element colour override (persisted, same IDX scope)
-        readonly Dictionary<(int model, int gid), (byte r, byte g, byte b)> _userColors = new();
+        readonly Dictionary<(int Slot, int Local), (byte R, byte G, byte B)> _userColors = new();
 
         // Section state. Presets and custom slots share one indexable array so
         // flipping, disabling and editing use the same arithmetic for both.

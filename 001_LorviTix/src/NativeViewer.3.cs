@@ -262,9 +262,9 @@ namespace LorviTix
         {
             var rt = GetRuntimeSessionDiagnostics();
             return new GeometryNormalDiagnostics(
-                _gpu.Count(g => g.Src != null && g.Src.HasSourceVertexNormals),
-                _gpu.Count(g => g.Src != null && g.Src.IsConservativeNormalFallback),
-                _gpu.Where(g => g.Src != null && g.Src.IsConservativeNormalFallback).Sum(g => (long)g.Src!.Pos.Length),
+                _gpu.Count(g => g.Src != null && g.Src.HasAuthoredNormals),
+                _gpu.Count(g => g.Src != null && !g.Src.HasAuthoredNormals),
+                _gpu.Where(g => g.Src != null && !g.Src.HasAuthoredNormals).Sum(g => (long)g.Src!.Pos.Length),
                 _gpu.Sum(g => (long)g.InstCount),
                 _drawCalls,
                 rt.GpuResourceObjectCount);
@@ -311,8 +311,8 @@ namespace LorviTix
 
         /// <summary>Pure 3D-clash-diagnose wat direct uit bestaande coarse-bounds-shardprojectie volgt.</summary>
         public ClashSpatialDiagnostics GetClashSpatialDiagnostics() =>
-            new ClashSpatialDiagnostics(_gpu.Count, _gpu.Sum(g => (long)g.ClashShardCount),
-                _gpu.Sum(g => (long)g.ClashShardOffset), _clashPreviewVertexCount / 24,
+            new ClashSpatialDiagnostics(_gpu.Count, _gpu.Sum(g => (long)Math.Min(g.ClashElementIds.Length, g.ClashBoxes.Length / 6)),
+                _gpu.Sum(g => (g.ClashBoxes.Length + (long)g.ClashElementIds.Length) * 4), _clashPreviewVertexCount / 24,
                 _clashOverviewFramesShown, _clashOverviewFramesTotal, _drawCalls,
                 _clashFocusGlobalA, _clashFocusGlobalB, _clashZoneVertexCount / 3);
 
@@ -337,9 +337,9 @@ namespace LorviTix
         public MeasureSnapDiagnostics GetMeasureSnapDiagnostics() =>
             new MeasureSnapDiagnostics(_measureSnapMode, _measureSnapKind, _surfaceSnapValid,
                 _measureSnapTopologyPasses,
-                _gpu.Sum(g => (long)g.SnapEdgeIndexCount),
-                _gpu.Sum(g => (long)g.SnapEdgeDrawCount),
-                _gpu.Sum(g => (long)g.SnapVertexIndexCount),
-                _gpu.Sum(g => (long)g.SnapVertexDrawCount));
+                _gpu.Sum(g => (long)g.SnapEdgeIndices),
+                _gpu.Sum(g => (long)g.SnapEdgeCmds.Length),
+                _gpu.Sum(g => (long)g.SnapVertexIndices),
+                _gpu.Sum(g => (long)g.SnapVertexCmds.Length));
     }
 }

@@ -32,7 +32,7 @@ namespace LorviTix
 		{
 			var before = _measurePts;
 			var measurementsBefore = _measurements.Count;
-			GestureBegin(MouseButton.Left, point, force3D, 1, false, false, false);
+			GestureBegin((int)MouseButton.Left, point, force3D, 1, false, false, false);
 			var cached = _gMeasureSnapCached;
 			var kind = _gMeasureSnapKind;
 			var drag = _drag;

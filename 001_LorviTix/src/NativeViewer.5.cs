@@ -486,7 +486,7 @@ public partial class NativeViewer : UserControl
         // Legend lists labels by element count, most first, then alphabetically.
         _colorLegend = counts.OrderByDescending(entry => entry.Value)
             .ThenBy(entry => entry.Key, StringComparer.CurrentCultureIgnoreCase)
-            .Select(entry => new ColorLegendEntry(entry.Key, colors[entry.Key], entry.Value))
+            .Select(entry => new ColorLegendEntry(entry.Key, $"#{colors[entry.Key].Red:X2}{colors[entry.Key].Green:X2}{colors[entry.Key].Blue:X2}", entry.Value))
             .ToArray();
     }
 

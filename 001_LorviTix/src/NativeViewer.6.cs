@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using OpenTK.Graphics.OpenGL4;
 using OpenTK.Mathematics;
+using PixelFormat = OpenTK.Graphics.OpenGL4.PixelFormat;
 
 namespace LorviTix;
 

@@ -13,7 +13,6 @@ using OpenTK.Graphics.OpenGL4;
 using OpenTK.Mathematics;
 using Xbim.Common;
 using Xbim.Ifc;
-using Xbim.ModelGeometry.Scene;
 
 namespace LorviTix;
 

@@ -6,7 +6,7 @@ namespace LorviTix;
 
 public partial class NativeViewer
 {
-    public readonly partial struct ElementKey : System.IEquatable<ElementKey>
+    public readonly partial record struct ElementKey(int ModelSlot, int LocalIndex, string Guid = "")
     {
         /// <summary>
         /// Combines the model slot, local index and guid in a fixed order, so equal keys always
@@ -14,21 +14,18 @@ public partial class NativeViewer
         /// </summary>
         public override int GetHashCode()
         {
-            var hash = EqualityComparer<int>.Default.GetHashCode(fie) * -1521134295
-                + EqualityComparer<int>.Default.GetHashCode(fif);
-            return hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(fig);
+            var hash = EqualityComparer<int>.Default.GetHashCode(ModelSlot) * -1521134295
+                + EqualityComparer<int>.Default.GetHashCode(LocalIndex);
+            return hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Guid);
         }
-
-        public override bool Equals(object? obj) =>
-            obj is ElementKey other && Equals(other);
 
         /// <summary>
         /// The guid comparison is ordinal and case-sensitive, and two null guids count as equal.
         /// </summary>
         public bool Equals(ElementKey other) =>
-            fie == other.fie
-            && fif == other.fif
-            && string.Equals(fig, other.fig);
+            ModelSlot == other.ModelSlot
+            && LocalIndex == other.LocalIndex
+            && string.Equals(Guid, other.Guid);
 
         public void Deconstruct(out int ModelSlot, out int LocalIndex, out string Guid)
         {

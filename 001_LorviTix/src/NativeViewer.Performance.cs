@@ -469,13 +469,13 @@ public partial class NativeViewer
     }
 
     static IntPtr SurfaceWindowFromPoint(int x, int y)
-        => WindowFromPoint(new SurfacePoint { X = x, Y = y });
+        => GlSurfaceHost.Native.WindowFromPoint(new GlSurfaceHost.Native.PointInt { X = x, Y = y });
 
     void OnSurfacePointerDown(int button, Point position, int clickCount)
     {
         GestureBegin(button, position, (Keyboard.Modifiers & ModifierKeys.Shift) != 0, clickCount,
             (Keyboard.Modifiers & ModifierKeys.Alt) != 0, (Keyboard.Modifiers & ModifierKeys.Control) != 0,
-            keepActivePointerCapture: true);
+            captureMouse: true);
     }
 
     void OnSurfacePointerUp(int button, Point position)

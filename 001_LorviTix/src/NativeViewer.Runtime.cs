@@ -1,6 +1,5 @@
 #nullable enable
 
-using BrivatoViewer;
 using System.Text.Json;
 
 namespace LorviTix;

@@ -17,10 +17,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Xbim.Common;
-using Xbim.Geometry.Abstractions;
-using Xbim.Geometry.Engine.Interop;
 using Xbim.Ifc;
-using Xbim.ModelGeometry.Scene;
 
 namespace LorviTix;
 

@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Linq; using System.Windows; using System.Windows.Controls; using System.Windows.Input; using System.Windows.Media; using System.Windows.Media.Imaging; using Xbim.Common.Geometry; using Xbim.Ifc; using Xbim.Ifc4.Interfaces; using Xbim.IO.MemoryModel; using Xbim.ModelGeometry.Scene;
+using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Linq; using System.Windows; using System.Windows.Controls; using System.Windows.Input; using System.Windows.Media; using System.Windows.Media.Imaging; using Xbim.Common.Geometry; using Xbim.Ifc; using Xbim.Ifc4.Interfaces;
 using OpenTK.Graphics; using OpenTK.Mathematics; using M = OpenTK.Mathematics;
 using MGL = OpenTK.Graphics.OpenGL4.GL; using GLV = OpenTK.Graphics.OpenGL4.ShaderType; using BT = OpenTK.Graphics.OpenGL4.BufferTarget; using BU = OpenTK.Graphics.OpenGL4.BufferUsageHint; using PT = OpenTK.Graphics.OpenGL4.PrimitiveType; using DT = OpenTK.Graphics.OpenGL4.DrawElementsType;
 namespace LorviTix;

@@ -180,6 +180,28 @@ internal static partial class ParameterValidationEngine
     }
 
     /// <summary>
+    /// A plain number is an optional sign, digits and at most one decimal point or comma: "1,25"
+    /// and "2.5" parse, "15 mm", "1.000,5" and "1e3" do not.
+    /// </summary>
+    internal static bool TryParsePlainNumber(ReadOnlySpan<byte> utf8, out double value)
+    {
+        value = 0;
+        utf8 = TrimAscii(utf8);
+        Span<char> text = utf8.Length <= 256 ? stackalloc char[utf8.Length] : new char[utf8.Length];
+        bool digits = false, separator = false;
+        for (int i = 0; i < utf8.Length; i++)
+        {
+            byte b = utf8[i];
+            if (b is >= (byte)'0' and <= (byte)'9') digits = true;
+            else if (b is (byte)'.' or (byte)',' && !separator) { separator = true; b = (byte)'.'; }
+            else if (b is not ((byte)'-' or (byte)'+') || i != 0) return false;
+            text[i] = (char)b;
+        }
+        return digits && double.TryParse(text, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint,
+            System.Globalization.CultureInfo.InvariantCulture, out value);
+    }
+
+    /// <summary>
     /// Runs fixed one-element cases through Compile, TryEvaluateSlice and Evaluate. A case passes
     /// when readability, Passed, IsUnknown and, for failures, the reason all match what is
     /// expected.

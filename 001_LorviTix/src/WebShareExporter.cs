@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Buffers.Binary;
 using System.Globalization;
+using System.IO;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Text.Encodings.Web;

@@ -15,7 +15,6 @@ using Orientation = System.Windows.Controls.Orientation;
 using OpenTK.Graphics.OpenGL4;
 using OpenTK.Mathematics;
 using Xbim.Common;
-using Xbim.ModelGeometry.Scene;
 
 namespace LorviTix;
 

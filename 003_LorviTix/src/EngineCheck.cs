@@ -16,7 +16,7 @@ static class EngineCheck
     {
         var timer = System.Diagnostics.Stopwatch.StartNew();
         var baseline = NativeIfcService.ConvertToGalnetraWithDiagnostics(ifcPath);
-        var withEngine = NativeIfcService.ConvertToGalnetraWithDiagnostics(ifcPath, progress: null, viewerGrid: false, useEngine: true);
+        var withEngine = NativeIfcService.ConvertToGalnetraWithDiagnostics(ifcPath, progress: null, ownEngine: true);
         var report = withEngine.OwnEngine
             ?? throw new InvalidOperationException("De conversie met de engine leverde geen engine-rapport.");
 
@@ -291,7 +291,7 @@ static class EngineCheck
             $"engine-check {Path.GetFileName(ifcPath)}: {(ok ? "OK" : "NIET OK")}; producten {before.ElementCount}, verloren {lostCount}, " +
             $"andere veranderd {changedCount} (rekenruis {rounding}); eigen {report.Hosts.Count} ({kinds}{(rasterTurned ? $"; oordeel informatief, xBIM-raster {precisionSteps:0.###} mm" : "")}), xBIM {report.Fallbacks.Count}; " +
             $"plaatsing max {overallMaxDelta:0.###} mm (tolerantie {placementTolerance:0.#}, fout {wrongPlaced})" +
-            (report.RunFailure != null ? "; ENGINE-RUN MISLUKT: " + report.RunFailure : "") + "; " +
+            $"{(report.RunFailure != null ? "; ENGINE-RUN MISLUKT: " + report.RunFailure : "")}; " +
             $"kleur gelijk {sameColor}/{sameColor + differentColor}; tijd uit {baseline.Timings.TotalMilliseconds / 1000:F1} s, " +
             $"aan {withEngine.Timings.TotalMilliseconds / 1000:F1} s (engine {report.TotalMilliseconds / 1000:F1} s, {report.Threads} draden)"));
         // The exit code is 0 for OK and 1 otherwise.

@@ -16,10 +16,7 @@ using Xbim.Common.Configuration;
 using Xbim.Common.Geometry;
 using Xbim.Ifc;
 using Xbim.Ifc4.Interfaces;
-using Xbim.IO.Memory;
-using Xbim.ModelGeometry.Scene;
 using Xbim.Ifc4.GeometryResource;
-using Xbim.Ifc4.RepresentationResource;
 
 namespace LorviTix;
 

@@ -1260,7 +1260,7 @@ internal static class OwnGeometryEngine
         // The extrusion path always fills Outer and Voids for the solids it receives, and the brep
         // path leaves them null.
         var tess = NewTess(e.Outer!, e.Voids!);
-        tess.Tessellate(WindingRule.Positive, ElementType.Polygons, 3, null, Up);
+        tess.Tessellate(LibTessDotNet.WindingRule.Positive, ElementType.Polygons, 3, null, Up);
         // All cap vertices are numbered from this offset: n bottom vertices, then n top vertices
         // in the same order.
         int bottom = soup.VertexCount;
@@ -1368,7 +1368,7 @@ internal static class OwnGeometryEngine
                 }
                 tess.AddContour(contour, ContourOrientation.Original);
             }
-            tess.Tessellate(WindingRule.Positive, ElementType.Polygons, 3, null, Up);
+            tess.Tessellate(LibTessDotNet.WindingRule.Positive, ElementType.Polygons, 3, null, Up);
             // Every loop point is added, including those that no triangle uses. The indices in
             // Data stay valid because they start at bottom.
             foreach (var p in loops) soup.Add(p);
@@ -1443,7 +1443,7 @@ internal static class OwnGeometryEngine
         var tess = NewTess(outer, holes);
         // BoundaryContours returns the outline after the positive winding rule has merged
         // overlapping contours. Elements hold a start and a count per contour, two ints each.
-        tess.Tessellate(WindingRule.Positive, ElementType.BoundaryContours, 3, null, Up);
+        tess.Tessellate(LibTessDotNet.WindingRule.Positive, ElementType.BoundaryContours, 3, null, Up);
         var edges = new List<(P2, P2)>();
         var corners = new List<P2>();
         for (int c = 0; c < tess.ElementCount; c++)

@@ -74,7 +74,7 @@ internal class Program
                             ["eigen"] = e.Own,
                             ["xbim"] = e.Xbim,
                             ["redenen"] = new System.Text.Json.Nodes.JsonObject(e.Reasons.Select(reason =>
-                                new KeyValuePair<string, System.Text.Json.Nodes.JsonNode?>(reason.Reden, reason.Aantal))),
+                                new KeyValuePair<string, System.Text.Json.Nodes.JsonNode?>(reason.Reason, reason.Count))),
                             ["ms"] = e.Milliseconds,
                         };
                     }).ToArray());
@@ -175,7 +175,7 @@ internal class Program
                 EmitProgress(update.Phase, percent, $"{update.Detail} ({update.Percent}%)");
             }
 
-            var result = NativeIfcService.ConvertToGalnetraWithDiagnostics(input, EmitScaledProgress, previewWithoutOpeningCuts: previewFlag, ownEngine: ownEngineFlag, ownEngineRetryCode: retryCode);
+            var result = NativeIfcService.ConvertToGalnetraWithDiagnostics(input, EmitScaledProgress, skipOpeningSubtractions: previewFlag, ownEngine: ownEngineFlag, ownEngineSkipReason: retryCode);
             byte[] bytes = result.Bytes;
             long convertMs = result.Timings.TotalMilliseconds;
 
