@@ -379,10 +379,10 @@ public partial class MainWindow : Window
                 CancellationToken.None));
             _nativeSources.Clear();
             _nativeSources.AddRange(prepared);
-            ApplyNativeSession(applyView: true);
+            ApplyNativeSession(true);
             await WaitForRuntimeSessionAsync(
                 prepared.Sum(source => source.Models.Count),
-                native: true);
+                true);
 
             var payload = prepared.SelectMany(source => source.Models)
                 .FirstOrDefault(model => model.Model.HasProductDrawContract)
@@ -525,8 +525,8 @@ public partial class MainWindow : Window
             // The session is emptied and the wait for zero models is allowed to fail. Cleanup and
             // writing the report must still happen before shutdown.
             _nativeSources.Clear();
-            ApplyNativeSession(applyView: false);
-            try { await WaitForRuntimeSessionAsync(0, native: true); }
+            ApplyNativeSession(false);
+            try { await WaitForRuntimeSessionAsync(0, true); }
             catch { }
             CleanupOwnedArtifacts(prepared);
             Directory.CreateDirectory(Path.GetDirectoryName(output) ?? ".");

@@ -66,10 +66,10 @@ public partial class MainWindow : Window
                 prepared.Add(await PrepareNativeSourceAsync(paths[i], i, paths.Length, null, CancellationToken.None));
             _nativeSources.Clear();
             _nativeSources.AddRange(prepared);
-            ApplyNativeSession(activate: true, frame: false);
+            ApplyNativeSession(true, false);
             // The wait is for the total model count over all prepared sources, with GPU upload
             // included, so later diagnostics see the full scene.
-            var runtime = await WaitForRuntimeSessionAsync(prepared.Sum(source => source.Models.Count), waitForGpu: true);
+            var runtime = await WaitForRuntimeSessionAsync(prepared.Sum(source => source.Models.Count), true);
             await Task.Delay(100);
             UpdateLayout();
             // The viewport width, selection and property panel state are captured before the panel

@@ -113,8 +113,8 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         // closer than 1 pixel. For a 1200×900 shot that gives x = 40, top y = 30 and bottom y =
         // 869.
         var x = System.Math.Max(1, bgra.PixelWidth / 30);
-        var top = SamplePixel(bgra, x, System.Math.Max(1, bgra.PixelHeight / 30));
-        var bottom = SamplePixel(bgra, x, bgra.PixelHeight - 1 - System.Math.Max(1, bgra.PixelHeight / 30));
+        var top = SamplePixel(x, System.Math.Max(1, bgra.PixelHeight / 30), bgra);
+        var bottom = SamplePixel(x, bgra.PixelHeight - 1 - System.Math.Max(1, bgra.PixelHeight / 30), bgra);
         return (top, bottom);
     }
 

@@ -114,7 +114,7 @@ public partial class MainWindow : Window
             }
             result["forceCold"] = forceCold;
             result["evictedCacheEntries"] = evictedCacheEntries;
-            result["workersBefore"] = RunningWorkerProcessCount();
+            result["workersBefore"] = LiveOwnConverterProcessCount();
 
             StartNativeShell();
             // The sequence and the key counter are taken before the load starts; every later check
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
             var loadStopwatch = Stopwatch.StartNew();
             // The handler is attached before the load starts so the first GPU apply is not missed.
             native.LoadCompleted += applyHandler;
-            var loadTask = LoadNativeSourcesAsync([first, second]);
+            var loadTask = LoadNativeSourcesAsync([first, second], true);
             var peakWorkerProcesses = 0;
             var coldObservation = new LoadStatusObservation();
             var detailsScreenshotPath = Path.Combine(
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
             // during the load.
             while (!loadTask.IsCompleted)
             {
-                peakWorkerProcesses = Math.Max(peakWorkerProcesses, RunningWorkerProcessCount());
+                peakWorkerProcesses = Math.Max(peakWorkerProcesses, LiveOwnConverterProcessCount());
                 ObserveLoadStatus(coldObservation);
                 // The screenshot is taken only once, at the first moment any row shows a
                 // load-phase text, so the captured popup has per-model progress in it.
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
             // Gives worker processes time to exit before they are counted; without the pause, late
             // shutdowns would show up as leftover workers.
             await Task.Delay(350);
-            var workersLeft = RunningWorkerProcessCount();
+            var workersLeft = LiveOwnConverterProcessCount();
             var entries = LoadTimingLog.Since(batchSequence);
             var cancelled = entries.Any(entry => entry.Step == "batch-cancelled");
             var sessionStatusText =
@@ -220,9 +220,9 @@ public partial class MainWindow : Window
             var recentSelfHealedFromSession = cancelAfterMs > 0 ||
                 (_settings.Recent.Count == 2 &&
                  _settings.Recent.Any(item => string.Equals(item.Path, first, StringComparison.OrdinalIgnoreCase) &&
-                     File.Exists(item.EffectivePath)) &&
+                     File.Exists(item.Path)) &&
                  _settings.Recent.Any(item => string.Equals(item.Path, second, StringComparison.OrdinalIgnoreCase) &&
-                     File.Exists(item.EffectivePath)));
+                     File.Exists(item.Path)));
             var firstName = Path.GetFileName(first);
             var secondName = Path.GetFileName(second);
             var detail = entries.Where(entry => entry.Step == "cache-probe").ToArray();
@@ -327,8 +327,8 @@ public partial class MainWindow : Window
             var previewsArray = new System.Text.Json.Nodes.JsonArray();
             foreach (var file in expectedPreviewFiles)
             {
-                var previewVisible = visibleEntries.FirstOrDefault(entry => entry.File == file && VisibleMode(entry) == "voorvertoning");
-                var exactVisible = visibleEntries.FirstOrDefault(entry => entry.File == file && VisibleMode(entry) == "exact-na-voorvertoning");
+                var previewVisible = visibleEntries.FirstOrDefault(entry => entry.File == file && PreviewTimingMode(entry) == "voorvertoning");
+                var exactVisible = visibleEntries.FirstOrDefault(entry => entry.File == file && PreviewTimingMode(entry) == "exact-na-voorvertoning");
                 var previewConverted = entries.FirstOrDefault(entry => entry.Step == "preview" && entry.File == file);
                 var exactScheduled = schedule.FirstOrDefault(entry => entry.File == file && ScheduleRole(entry) == "exact");
                 var visibleBeforeExact = previewVisible != null && exactVisible != null && previewVisible.Sequence < exactVisible.Sequence;
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
                 });
             }
             var directFilesExact = expectedDirectExactFiles.All(file =>
-                !visibleEntries.Any(entry => entry.File == file && VisibleMode(entry) == "voorvertoning"));
+                !visibleEntries.Any(entry => entry.File == file && PreviewTimingMode(entry) == "voorvertoning"));
             (long Sequence, int ModelCount, NativeViewer.CameraInputState Camera)[] appliesSnapshot;
             lock (applies)
                 appliesSnapshot = applies.ToArray();
@@ -525,13 +525,13 @@ public partial class MainWindow : Window
                 var retriedSource = _nativeSources.FirstOrDefault(source =>
                     string.Equals(Path.GetFileName(source.OriginalPath), failExactName, StringComparison.Ordinal));
                 var retryReplacedInPlace = retryVisible.Length == 1 &&
-                                           VisibleMode(retryVisible[0]) == "exact-na-voorvertoning" &&
+                                           PreviewTimingMode(retryVisible[0]) == "exact-na-voorvertoning" &&
                                            retriedSource != null && !retriedSource.IsPreview &&
                                            retriedSource.Models.Select(model => model.Slot).SequenceEqual(failedSlots) &&
                                            _nativeSources.IndexOf(retriedSource) == failedIndex;
                 var retryWithoutSecondPreview = retryEntries.All(entry => entry.Step != "preview");
                 var retryCameraKept = cameraBeforeRetry.Equals(native.GetCameraInputState());
-                var workersAfterRetry = RunningWorkerProcessCount();
+                var workersAfterRetry = LiveOwnConverterProcessCount();
                 result["failExact"] = failExactName;
                 result["failPreviewKeptMarked"] = failPreviewKeptMarked;
                 result["failStatusNamesFile"] = failStatusNamesFile;
@@ -567,12 +567,12 @@ public partial class MainWindow : Window
                 var warmSequence = LoadTimingLog.CurrentSequence;
                 var warmKeysBefore = NativeIfcService.CacheKeyComputationCount;
                 var warmStopwatch = Stopwatch.StartNew();
-                var warmLoad = LoadNativeSourcesAsync([first, second]);
+                var warmLoad = LoadNativeSourcesAsync([first, second], true);
                 peakWorkerProcesses = 0;
                 var warmObservation = new LoadStatusObservation();
                 while (!warmLoad.IsCompleted)
                 {
-                    peakWorkerProcesses = Math.Max(peakWorkerProcesses, RunningWorkerProcessCount());
+                    peakWorkerProcesses = Math.Max(peakWorkerProcesses, LiveOwnConverterProcessCount());
                     ObserveLoadStatus(warmObservation);
                     await Task.Delay(20);
                 }

@@ -111,7 +111,7 @@ namespace LorviTix
                 modelSources.Add(await PrepareNativeSourceAsync(matchingGalnetra));
                 _nativeSources.Clear();
                 _nativeSources.AddRange(ownedSources);
-                ApplyNativeSession(rebuildWorld: true, selectFirst: false);
+                ApplyNativeSession(true, false);
                 RuntimeSessionDiagnostics diagnostics = await WaitForRuntimeSessionAsync(
                     ownedSources.Sum(source => source.Models.Count), requireConfirmation: true);
                 double[] workstandCamera = native.CaptureWorkstand().Camera.ReferenceWorld.Select(value => value / 1000.0).ToArray();

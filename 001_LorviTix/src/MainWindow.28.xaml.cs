@@ -115,7 +115,7 @@ public partial class MainWindow : Window
             // Waiting for the runtime to hold exactly the loaded models makes the camera state
             // read next a settled baseline.
             await WaitForRuntimeSessionAsync(_nativeSources.Sum(source => source.Models.Count),
-                exactRuntimeMembership: true);
+                true);
             NativeViewer.CameraInputState cameraBeforeLoad = native.GetCameraInputState();
             // Only log entries written after this sequence count, so the earlier load of the first
             // model cannot satisfy the check.
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
             int expectedRuntime = _nativeSources.Sum(source => source.Models.Count);
             RuntimeSessionDiagnostics diagnostics = await WaitForRuntimeSessionAsync(
                 expectedRuntime,
-                exactRuntimeMembership: true);
+                true);
             NativeViewer.CameraInputState cameraAfterLoad = native.GetCameraInputState();
             string finalStatus = ((modelSessionList.Children
                 .OfType<Border>()

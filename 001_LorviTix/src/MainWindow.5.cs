@@ -30,7 +30,7 @@ public partial class MainWindow
     /// </summary>
     private async Task ReplaceNativeSourceAsync(NativeSessionSource source, string path)
     {
-        if (!ConfirmInterruptRunningLoad(replaceSession: true))
+        if (!ConfirmInterruptRunningLoad(true))
         {
             return;
         }
@@ -151,7 +151,7 @@ public partial class MainWindow
 
             // The old artifact is only queued for cleanup after the new session has been applied,
             // so the renderer never refers to a deleted file.
-            ApplyNativeSession(restoreCamera: restoreWorkstand, forceFit: true);
+            ApplyNativeSession(restoreWorkstand, true);
             loadStatus.OverallPercent = 100;
             SetLoadEngineInfo(
                 loadStatus,
@@ -197,9 +197,9 @@ public partial class MainWindow
 
             SetSessionStatus(
                 message,
-                isWarning: false,
-                offlineRepairByPath: null,
-                announceCollisions: !string.IsNullOrWhiteSpace(replacement.GeometryWarning));
+                false,
+                null,
+                warning: !string.IsNullOrWhiteSpace(replacement.GeometryWarning));
             // Clear the local so the finally block does not delete the artifact that the session
             // now owns. Any path that leaves it set (cancel, failure) deletes the unused artifact.
             replacement = null;
@@ -209,16 +209,17 @@ public partial class MainWindow
             replaceCancelled = true;
             SetSessionStatus(
                 "Vervangen geannuleerd; het bestaande model is behouden.",
-                isWarning: false,
-                offlineRepairByPath: File.Exists(path) ? [path] : null);
+                false,
+                File.Exists(path) ? [path] : null);
         }
         catch (Exception exception)
         {
             MarkLoadFailed(loadStatus, 0, exception.Message);
             SetSessionStatus(
                 $"Vervangen mislukt; het bestaande model is behouden. {exception.Message}",
-                isWarning: true,
-                offlineRepairByPath: File.Exists(path) ? [path] : null);
+                false,
+                File.Exists(path) ? [path] : null,
+                warning: true);
         }
         finally
         {
@@ -325,6 +326,7 @@ public partial class MainWindow
         int visibleEvents = 0;
         bool restoreWorkstand = false;
         using SemaphoreSlim parseSlots = new(2, 2); // Zelfst. per batch: geen globale vastlegging
+        HashSet<Guid> visibleLogged = [];
         bool finishedNormally = false;
 
         void RecordBatchEvent(
@@ -589,6 +591,88 @@ public partial class MainWindow
                     }
                 }
             }, System.Windows.Threading.DispatcherPriority.Send);
+        }
+
+        // Parses one artifact (or, without one, the file in place) into a session source. At most
+        // two parses run at once per batch.
+        async Task<NativeSessionSource> PrepareBatchSourceAsync(
+            int index,
+            string sourcePath,
+            ConverterProcessService.GalnetraArtifact? artifact,
+            bool isPreview)
+        {
+            await parseSlots.WaitAsync(token);
+            try
+            {
+                return await PrepareNativeSourceAsync(
+                    sourcePath, index, paths.Count, null, token, artifact,
+                    openingPreview: isPreview,
+                    conversionProgress: update => ProjectBatchPhase(index, update, isPreview));
+            }
+            finally
+            {
+                parseSlots.Release();
+            }
+        }
+
+        async Task<NativeSessionSource> ResolvePreviewAsync(int index, string sourcePath) =>
+            await PrepareBatchSourceAsync(index, sourcePath, await previewArtifacts[index].Task, true);
+
+        async Task<NativeSessionSource> ResolveExactAsync(int index, string sourcePath) =>
+            await PrepareBatchSourceAsync(
+                index,
+                sourcePath,
+                coldArtifacts.TryGetValue(index, out var cold) ? await cold.Task : null,
+                false);
+
+        // A preview of this file that is still in the session and can stand in for it.
+        NativeSessionSource? FindReusablePreview(string fullPath) =>
+            _nativeSources.FirstOrDefault(source => source.IsPreview &&
+                string.Equals(source.OriginalPath, fullPath, StringComparison.OrdinalIgnoreCase));
+
+        // Previews this batch put in the session that are still waiting for their exact model.
+        NativeSessionSource[] CurrentBatchPreviews() => [.. _nativeSources
+            .Where(source => source.IsPreview && shownIds.Contains(source.Id) &&
+                             !previewOnly.ContainsKey(batchIndexById[source.Id]))];
+
+        int CurrentBatchLoadCount() => _nativeSources.Count(source => shownIds.Contains(source.Id));
+
+        bool IsCurrentBatch() => ReferenceEquals(_conversionCts, conversionCts);
+
+        // Binds the batch sources into the 3D view and logs each newly visible one.
+        void ApplyNativeSessionBatch(
+            NativeSessionSource[] sources,
+            bool restoreCamera,
+            bool carryUserMarks,
+            bool markLoaded)
+        {
+            ApplyNativeSession(restoreCamera, carryUserMarks);
+            foreach (NativeSessionSource source in sources)
+            {
+                int index = batchIndexById[source.Id];
+                if (!visibleLogged.Add(source.Id))
+                {
+                    continue;
+                }
+
+                RecordBatchEvent("model-visible", source.OriginalPath, new
+                {
+                    kind = source.IsPreview ? "voorvertoning" : "exact",
+                    mode = source.IsPreview
+                        ? "voorvertoning"
+                        : previewStages.ContainsKey(index) ? "exact-na-voorvertoning" : "exact",
+                    sessionIndex = _nativeSources.IndexOf(source),
+                    slots = source.Models.Select(model => model.Slot).ToArray(),
+                    cameraFit = restoreCamera,
+                    artifact = source.Artifact.DeleteWhenSessionEnds ? "sessie-tijdelijk" : "cache",
+                    artifactFile = Path.GetFileName(source.Artifact.GalnetraPath),
+                    sequence = Interlocked.Increment(ref visibleEvents)
+                });
+                if (markLoaded && !source.IsPreview)
+                {
+                    MarkLoadDone(loadStatus, index);
+                }
+            }
         }
 
         try
@@ -935,9 +1019,9 @@ public partial class MainWindow
 
                 SetSessionStatus(
                     summary,
-                    isWarning: true,
+                    false,
                     offlineRepairPaths,
-                    announceCollisions: false);
+                    warning: true);
                 if (_nativeSources.Count == 0 && statusText is not null)
                 {
                     statusText.Text = "Geen model geladen. Controleer de melding links en probeer opnieuw.";
@@ -966,16 +1050,17 @@ public partial class MainWindow
 
                 SetSessionStatus(
                     string.Join(" ", parts),
-                    isWarning: true,
-                    offlineRepairPaths);
+                    false,
+                    offlineRepairPaths,
+                    warning: true);
             }
             else
             {
                 SetSessionStatus(
                     completionMessage,
-                    isWarning: false,
-                    offlineRepairByPath: null,
-                    announceCollisions: geometryProblem);
+                    false,
+                    null,
+                    warning: geometryProblem);
             }
 
             RecordBatchEvent("batch-done", null, new
@@ -1042,8 +1127,9 @@ public partial class MainWindow
 
                 SetSessionStatus(
                     cancelMessage,
-                    isWarning: cancellationPreviews.Length > 0,
-                    offlineRepairPaths);
+                    false,
+                    offlineRepairPaths,
+                    warning: cancellationPreviews.Length > 0);
                 if (modeHint is not null)
                 {
                     modeHint.Text = "laden geannuleerd";
@@ -1096,7 +1182,7 @@ public partial class MainWindow
                 {
                     try
                     {
-                        ApplyNativeSession(restoreCamera: false, forceFit: false);
+                        ApplyNativeSession(false);
                     }
                     catch (Exception ex)
                     {

@@ -313,7 +313,7 @@ public partial class MainWindow : Window
     }
 
     void SetSessionStatus(
-        string message, bool error,
+        string? message, bool error = false,
         IReadOnlyList<string>? retryPaths = null, bool warning = false)
     {
         // Does nothing before the panel exists. Otherwise it replaces any previous note and its

@@ -52,11 +52,11 @@ public partial class MainWindow : Window
             _nativeSources.AddRange(smokeSources);
             // The first install does not preserve a workstand, so the test starts without any
             // earlier review state.
-            ApplyNativeSession(installScene: true, preserveWorkstand: false);
+            ApplyNativeSession(true, false);
             // Tijdens start/werkstandtest mag de achtergrondloop geen vorige
             // Install-opdracht herstarten. Productiepaden blijven onafhankelijk.
             RuntimeSessionDiagnostics runtime = await WaitForRuntimeSessionAsync(
-                smokeSources.Sum(source => source.Models.Count), suspendAutomaticResync: true);
+                smokeSources.Sum(source => source.Models.Count), true);
             if (!native.TryFindReviewContextHit(out NativeViewer.ReviewContextHit section))
                 throw new InvalidDataException("Werkstandtest kon geen zichtbaar doorsnedevlak vinden.");
             // At least four elements are required so that the hidden set and the selected set are
@@ -120,14 +120,14 @@ public partial class MainWindow : Window
             // The scene is emptied and confirmed empty before the session file is loaded. The
             // restore then starts from a bare viewer and not from the state that was just saved.
             _nativeSources.Clear();
-            ApplyNativeSession(installScene: false, preserveWorkstand: false);
-            await WaitForRuntimeSessionAsync(0, suspendAutomaticResync: true);
+            ApplyNativeSession(false, false);
+            await WaitForRuntimeSessionAsync(0, true);
             NativeSessionSource restoreSource = await PrepareNativeSourceAsync(sessionPath, 0, 1);
             smokeSources.Add(restoreSource);
             _nativeSources.Add(restoreSource);
-            ApplyNativeSession(installScene: true, preserveWorkstand: false);
+            ApplyNativeSession(true, false);
             await WaitForRuntimeSessionAsync(
-                restoreSource.Models.Count, suspendAutomaticResync: true);
+                restoreSource.Models.Count, true);
             GalnetraWorkstandRestoreResult restore = native.RestoreWorkstand(restoreSource.Workstand);
             GalnetraWorkstand actual = native.CaptureWorkstand();
             // Compares only the first expected.Models.Count models of the two captures.
@@ -155,19 +155,19 @@ public partial class MainWindow : Window
             NativeSessionSource existingSource = await PrepareNativeSourceAsync(sessionPath, 0, 1);
             smokeSources.Add(existingSource);
             _nativeSources.Add(existingSource);
-            ApplyNativeSession(installScene: false, preserveWorkstand: false);
+            ApplyNativeSession(false, false);
             await WaitForRuntimeSessionAsync(
                 restoreSource.Models.Count + existingSource.Models.Count,
-                suspendAutomaticResync: true);
+                true);
             GalnetraWorkstand afterAdd = native.CaptureWorkstand();
             bool existingStatePreserved = WorkstandsEquivalent(
                 beforeExisting, afterAdd, beforeExisting.Models.Count, mutationAllowed: true);
             // The extra source is removed again so that the following steps see only the restored
             // models.
             _nativeSources.Remove(existingSource);
-            ApplyNativeSession(installScene: false, preserveWorkstand: false);
+            ApplyNativeSession(false, false);
             await WaitForRuntimeSessionAsync(
-                restoreSource.Models.Count, suspendAutomaticResync: true);
+                restoreSource.Models.Count, true);
 
             // Negatieve artefacttests: corrupte copy naast dezelfde bron-GALNETRA;
             // odd visibility blijft FormatValid maar staat id-mapping niet toe.
@@ -286,10 +286,10 @@ public partial class MainWindow : Window
             // Cleanup runs in the same order as the reset in the main path: clear the sources,
             // apply the empty session, then wait for an empty runtime.
             _nativeSources.Clear();
-            ApplyNativeSession(installScene: false, preserveWorkstand: false);
+            ApplyNativeSession(false, false);
             // A failure while waiting here is ignored so that cleanup, the report and shutdown
             // still happen.
-            try { await WaitForRuntimeSessionAsync(0, suspendAutomaticResync: true); }
+            try { await WaitForRuntimeSessionAsync(0, true); }
             catch { }
             // The same session file is prepared more than once, so sources are deduplicated by Id
             // before their artifacts are cleaned up.

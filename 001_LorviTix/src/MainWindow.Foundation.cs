@@ -16,8 +16,8 @@ public partial class MainWindow
         {
             if (!File.Exists(source)) throw new FileNotFoundException("GALNETRA-testmodel ontbreekt.", source);
             StartNativeShell();
-            await LoadNativeSourcesAsync(new[] { source }, useCachedGeometry: true);
-            var session = await WaitForRuntimeSessionAsync(expectedModels: 1, gpu: true);
+            await LoadNativeSourcesAsync(new[] { source }, true);
+            var session = await WaitForRuntimeSessionAsync(expectedModels: 1, true);
             // Only the first Border in the session list is read as the banner; a model with no
             // Border leaves background, foreground and message empty, so the check fails instead
             // of throwing.
@@ -79,10 +79,10 @@ public partial class MainWindow
         native.Visibility = System.Windows.Visibility.Visible;
         try
         {
-            await LoadNativeSourcesAsync(new[] { source }, useCachedGeometry: true);
+            await LoadNativeSourcesAsync(new[] { source }, true);
             // Waits until the GPU session holds every model from all loaded sources, not just one
             // per source.
-            await WaitForRuntimeSessionAsync(_nativeSources.Sum(source => source.Models.Count), gpu: true);
+            await WaitForRuntimeSessionAsync(_nativeSources.Sum(source => source.Models.Count), true);
             var checkMenuProbe = BuildCheckMenu().Items.OfType<System.Windows.Controls.MenuItem>()
                 .FirstOrDefault(item => item.Tag?.ToString() == "checkBcf");
             bool parameterToolbarVisible = btnTbCheck.Visibility == System.Windows.Visibility.Visible && checkMenuProbe != null;

@@ -180,7 +180,7 @@ public partial class MainWindow
 
             // Files are merged into the session. A false result is reported as "still loading",
             // and the current session is kept.
-            if (!sameSession && !await LoadNativeSourcesAsync(existing, merge: true))
+            if (!sameSession && !await LoadNativeSourcesAsync(existing, true))
             {
                 SetProjectNotice($"Project ‘{project.Name}’ is niet geopend: er wordt nog geladen.", error: true);
                 return false;
@@ -216,7 +216,7 @@ public partial class MainWindow
                     .Distinct());
             if (displayNotes.Length > 0) displayNotes = " " + displayNotes;
             SetSessionStatus($"Project ‘{project.Name}’ geopend met {existing.Length} bron{(existing.Length == 1 ? "" : "nen")}.{missingNote}{identityWarnings}{geometryWarnings}{displayNotes}",
-                warning: missing.Length > 0, persist: missing.Length == 0 && geometryWarnings.Length > 0);
+                warning: missing.Length > 0);
             return true;
         }
         finally
@@ -233,7 +233,7 @@ public partial class MainWindow
         project.Updated = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         if (!TrySaveSettings(out var saveError))
             SetSessionStatus($"Project geopend, maar de lokale projectstatus kon niet worden bewaard: {saveError}",
-                warning: true, persist: false);
+                warning: true);
         RefreshProjectChrome();
     }
 
@@ -243,7 +243,7 @@ public partial class MainWindow
         var clearedSources = _nativeSources.ToArray();
         _nativeSources.Clear();
         _selectedModelSlot = null;
-        ApplyNativeSession(clear: true, restoreView: false);
+        ApplyNativeSession(true);
         QueueArtifactCleanup(clearedSources);
         UpdateNativeSaveName();
     }
@@ -260,7 +260,7 @@ public partial class MainWindow
         project.Updated = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         if (!TrySaveSettings(out var saveError))
             SetSessionStatus($"Modelsessie gewijzigd, maar het lokale project kon niet worden bijgewerkt: {saveError}",
-                warning: true, persist: false);
+                warning: true);
         RefreshProjectChrome();
     }
 
@@ -449,7 +449,7 @@ public partial class MainWindow
             // and the failure is traced and shown.
             Trace.WriteLine($"[Recent] lokale lijst kon niet worden bewaard: {saveError}");
             SetSessionStatus($"Model geopend, maar Recent kon niet lokaal worden bewaard: {saveError}",
-                warning: true, persist: false);
+                warning: true);
         }
         RefreshRecentUi();
     }
@@ -527,7 +527,7 @@ public partial class MainWindow
         {
             Trace.WriteLine($"[Recent] herstel kon niet worden bewaard: {saveError}");
             SetSessionStatus($"Recent is hersteld voor deze sessie, maar kon niet lokaal worden bewaard: {saveError}",
-                warning: true, persist: false);
+                warning: true);
         }
     }
 

@@ -445,7 +445,7 @@ public partial class NativeViewer
     ViewportOverlayHost? _overlays;
     byte[]? _pendingBytes;
     bool _pendingCarryMarksAcrossReset;
-    string _pendingName;
+    string _pendingName = "";
     string? _pendingPath;
     IReadOnlyList<RuntimeModelPayload>? _pendingRuntimePayloads;
     bool _pendingRuntimeReset;
