@@ -423,7 +423,7 @@ public partial class MainWindow : Window
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var axis = new TextBlock
             {
-                Text = (signed ? "Δ" : "") + CoordinateAxes[i].Label,
+                Text = (signed ? "Δ" : "") + CoordinateAxes[i].Axis,
                 Foreground = Br(CoordinateAxes[i].Hex), FontWeight = FontWeights.Bold,
                 FontSize = 11,
             };

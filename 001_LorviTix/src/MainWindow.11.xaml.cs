@@ -61,7 +61,7 @@ public partial class MainWindow : Window
                 btnTbSection, btnTbMeasure, btnTbClash, btnTbViews, btnTbStoreys, btnDisplayOptions, btnTbLocation,
                 btnTbBcf, btnTbCheck, btnTbShare
             };
-            var labels = ordered.Select(button => StackLabel(button)).ToArray();
+            var labels = ordered.Select(button => ButtonText(button)).ToArray();
             // Checking labels and button instances separately catches both a renamed label and two
             // buttons that have swapped places.
             var tenButtonsInOrder = ordered.Length == 10
@@ -70,7 +70,7 @@ public partial class MainWindow : Window
                 && ordered.All(button => button.Visibility == Visibility.Visible && button.IsVisible);
             // Button content is assumed to be a StackPanel; any other content throws a cast
             // exception, which the catch block reports as ok=false.
-            var withChevron = ordered.Where(button => ((WinControls.StackPanel)button.Content).Children.OfType<TextBlock>().Any(child => child.Text == "▾")).Select(button => StackLabel(button)).ToArray();
+            var withChevron = ordered.Where(button => ((WinControls.StackPanel)button.Content).Children.OfType<TextBlock>().Any(child => child.Text == "▾")).Select(button => ButtonText(button)).ToArray();
             var expectedContract = new[] { "Doorsnede", "Meten", "Aanzicht", "Verdiepingen", "Weergave", "Locatie", "Controleren" };
             var chevronContract = withChevron.SequenceEqual(expectedContract);
             var icons = ordered.Select(button => ((TextBlock)((WinControls.StackPanel)button.Content).Children[0]).Text).ToArray();
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
                 // expected place.
                 if (ok && ReferenceEquals(button, btnTbMeasure)) CaptureElement(menu!, menuScreenshot);
                 if (menu is not null) menu.IsOpen = false;
-                opened[StackLabel(button)] = ok;
+                opened[ButtonText(button)] = ok;
                 toolbarClicksOpenMenus &= ok;
             }
             // Closing a popup takes effect asynchronously, so this polls up to 80 × 25 ms (2 s)
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
             LoadRecentIfPresent(path);
             log["afterLoad"] = RecentIndexPath;
 
-            var bytes = NativeIfcService.LoadOrConvert(path, log);
+            var bytes = NativeIfcService.LoadOrConvert(path);
             var isXkt = path.EndsWith(".xkt", StringComparison.OrdinalIgnoreCase);
             // An .xkt source is listed under the same name with an .ifc extension, and its bytes
             // are also passed as the cached xkt data.
@@ -370,8 +370,8 @@ public partial class MainWindow : Window
             else if (phase == 0 && tries == 20) OpenDisplayOptionsFromToolbarForTest();
             else if (phase == 0 && tries == 25) StartFileBrowserRenameCommitRegression();
             else if (phase == 0 && tries == 29) StartInteractiveWorkflowInputRegression();
-            else if (phase == 0 && tries == 31) { fileBrowserWidthBeforeDrag = fileBrowserOuterColumn.ActualWidth; StartFileBrowserResizeRegression(); }
-            else if (phase == 0 && tries == 33) { fileBrowserWidthBeforeMaximize = fileBrowserOuterColumn.ActualWidth; StartFileBrowserMaximizeRegression(); }
+            else if (phase == 0 && tries == 31) { fileBrowserWidthBeforeDrag = sidebarColumn.ActualWidth; StartFileBrowserResizeRegression(); }
+            else if (phase == 0 && tries == 33) { fileBrowserWidthBeforeMaximize = sidebarColumn.ActualWidth; StartFileBrowserMaximizeRegression(); }
             else if (phase == 0 && tries == 38) StartFileBrowserMaximizeRestoreRegression();
             else if (phase == 0 && tries == 40) log["retiredPageLoadAssertion"] = "no-WebView2-page";
             // This check is a separate if, not part of the else-if chain, so the 50-tick limit

@@ -256,8 +256,8 @@ public partial class MainWindow : Window
             // check uses the per-source figures.
             var emptyPrivateGrowthMb = emptyMemory.Count > 1 ? (emptyMemory[^1] - emptyMemory[0]) / 1024d / 1024d : 0d;
             var emptyManagedGrowthMb = managedMemory.Count > 1 ? (managedMemory[^1] - managedMemory[0]) / 1024d / 1024d : 0d;
-            var maxPerSourcePrivateTailGrowthMb = ComputePerSourceTailGrowth(privateMemoryBySource);
-            var maxPerSourceManagedTailGrowthMb = ComputePerSourceTailGrowth(managedMemoryBySource);
+            var maxPerSourcePrivateTailGrowthMb = LargestSampleGrowthMegabytes(privateMemoryBySource);
+            var maxPerSourceManagedTailGrowthMb = LargestSampleGrowthMegabytes(managedMemoryBySource);
             // Every cycle must have produced slots never seen before. With 5 cycles of one model
             // each, allSlots must hold 5 distinct values; any reused slot makes the set smaller
             // than allocatedSlotCount.

@@ -45,14 +45,14 @@ public partial class MainWindow : Window
         // Zip stops at the shorter array, so these vector checks compare only the overlapping
         // components.
         if (!expected.Camera.EyeWorld
-                .Zip(actual.Camera.EyeWorld, Approx)
+                .Zip(actual.Camera.EyeWorld, NearlyEqual)
                 .All(equal => equal)
             || !expected.Camera.ReferenceWorld
-                .Zip(actual.Camera.ReferenceWorld, Approx)
+                .Zip(actual.Camera.ReferenceWorld, NearlyEqual)
                 .All(equal => equal)
-            || !Approx(expected.Camera.Yaw, actual.Camera.Yaw)
-            || !Approx(expected.Camera.Pitch, actual.Camera.Pitch)
-            || !Approx(expected.Camera.ReferenceDistance, actual.Camera.ReferenceDistance)
+            || !NearlyEqual(expected.Camera.Yaw, actual.Camera.Yaw)
+            || !NearlyEqual(expected.Camera.Pitch, actual.Camera.Pitch)
+            || !NearlyEqual(expected.Camera.ReferenceDistance, actual.Camera.ReferenceDistance)
             || !string.Equals(
                 expected.Camera.Projection,
                 actual.Camera.Projection,
@@ -60,10 +60,10 @@ public partial class MainWindow : Window
             || expected.Section.Active != actual.Section.Active
             || expected.Section.ActiveFace != actual.Section.ActiveFace
             || !expected.Section.BoxWorld.Zip(actual.Section.BoxWorld,
-                Approx).All(equal => equal)
-            || !SameVector4(expected.Section.PlanePointWorld, actual.Section.PlanePointWorld)
-            || !SameVector4(expected.Section.PlaneNormal, actual.Section.PlaneNormal)
-            || !SameNamedClipPlanes(expected.Section.Planes, actual.Section.Planes))
+                NearlyEqual).All(equal => equal)
+            || !VectorsEqual(expected.Section.PlanePointWorld, actual.Section.PlanePointWorld)
+            || !VectorsEqual(expected.Section.PlaneNormal, actual.Section.PlaneNormal)
+            || !SectionPlanesEqual(expected.Section.Planes, actual.Section.Planes))
         {
             return false;
         }
@@ -90,7 +90,7 @@ public partial class MainWindow : Window
         }
 
         if (!SameMeasurements(expected.Measurements, actual.Measurements,
-                Approx))
+                NearlyEqual))
         {
             return false;
         }
@@ -160,10 +160,10 @@ public partial class MainWindow : Window
         }
 
         var leftIds = left
-            .Select(element => FindEntityId(leftState, element))
+            .Select(element => ViewpointElementKey(leftState, element))
             .ToArray();
         var rightIds = right
-            .Select(element => FindEntityId(rightState, element))
+            .Select(element => ViewpointElementKey(rightState, element))
             .ToArray();
         // A reference whose entity cannot be resolved fails the comparison. Two unresolved
         // references are never treated as equal.

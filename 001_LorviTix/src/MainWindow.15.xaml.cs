@@ -107,20 +107,20 @@ public partial class MainWindow : Window
             log["cutZ"] = Math.Round((double)bestZ);
             native.SetSingleSectionPlaneForTest(new Vector3(center.X, center.Y, bestZ), Vector3.UnitZ);
 
-            (int, int, int, Vector3, int) far = await CaptureCapsAsync(outDir, "caps-overzicht.png");
+            (int, int, int, Vector3, int) far = await ShotAsync(outDir, "caps-overzicht.png");
             log["farCapPixels"] = far.Item1;
             // The far capture reports the point later views orbit around, so all following views
             // look at the same cut region.
             Vector3 target = far.Item4;
 
             native.LookAtForTest(target, 0.7f, -0.6f, 12000f);
-            (int, int, int, Vector3, int) perspOn = await CaptureCapsAsync(outDir, "caps-perspectief-aan.png");
+            (int, int, int, Vector3, int) perspOn = await ShotAsync(outDir, "caps-perspectief-aan.png");
             // Each off capture sits between two on captures so caps end enabled; the second on
             // shot confirms re-enabling restores the fill.
             native.SectionCapsEnabled = false;
-            (int, int, int, Vector3, int) perspOff = await CaptureCapsAsync(outDir, "caps-perspectief-uit.png");
+            (int, int, int, Vector3, int) perspOff = await ShotAsync(outDir, "caps-perspectief-uit.png");
             native.SectionCapsEnabled = true;
-            await CaptureCapsAsync(outDir, "caps-perspectief-aan-2.png");
+            await ShotAsync(outDir, "caps-perspectief-aan-2.png");
 
             JsonArray falseCaps = new JsonArray();
             foreach (string element in native.DescribeFalseCapsForTest(8))
@@ -131,9 +131,9 @@ public partial class MainWindow : Window
 
             native.LookAtForTest(target, -1.5707964f, -1.55f, 15000f);
             native.SetOrthographic(true);
-            (int, int, int, Vector3, int) orthoOn = await CaptureCapsAsync(outDir, "caps-ortho-boven-aan.png");
+            (int, int, int, Vector3, int) orthoOn = await ShotAsync(outDir, "caps-ortho-boven-aan.png");
             native.SectionCapsEnabled = false;
-            (int, int, int, Vector3, int) orthoOff = await CaptureCapsAsync(outDir, "caps-ortho-boven-uit.png");
+            (int, int, int, Vector3, int) orthoOff = await ShotAsync(outDir, "caps-ortho-boven-uit.png");
             native.SectionCapsEnabled = true;
             native.SetOrthographic(false);
 
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
             Vector3 normal = new Vector3(-(float)Math.Cos(yaw), -(float)Math.Sin(yaw), 0f);
             native.SetSingleSectionPlaneForTest(target, normal);
             native.LookAtForTest(target, yaw, -0.25f, 14000f);
-            (int, int, int, Vector3, int) vertical = await CaptureCapsAsync(outDir, "caps-verticaal-aan.png");
+            (int, int, int, Vector3, int) vertical = await ShotAsync(outDir, "caps-verticaal-aan.png");
             log["verticalCapPixels"] = vertical.Item1;
             log["verticalFalseCapPixels"] = vertical.Item5;
 
@@ -152,10 +152,10 @@ public partial class MainWindow : Window
             log["sectionStyleDefaultElementDiagonal"] = defaultIsElementDiagonal;
 
             JsonObject styleLog = new JsonObject();
-            (double, double, double, double) elementNone = await CaptureSectionStyleAsync(outDir, styleLog, "element-geen", "element", "none", null);
-            (double, double, double, double) elementDiagonal = await CaptureSectionStyleAsync(outDir, styleLog, "element-schuin", "element", "diagonal", null);
-            (double, double, double, double) elementCross = await CaptureSectionStyleAsync(outDir, styleLog, "element-kruis", "element", "cross", null);
-            (double, double, double, double) whiteNone = await CaptureSectionStyleAsync(outDir, styleLog, "wit-geen", "color", "none", "#FFFFFF");
+            (double, double, double, double) elementNone = await ShotSectionStyleAsync(outDir, styleLog, "element-geen", "element", "none", null);
+            (double, double, double, double) elementDiagonal = await ShotSectionStyleAsync(outDir, styleLog, "element-schuin", "element", "diagonal", null);
+            (double, double, double, double) elementCross = await ShotSectionStyleAsync(outDir, styleLog, "element-kruis", "element", "cross", null);
+            (double, double, double, double) whiteNone = await ShotSectionStyleAsync(outDir, styleLog, "wit-geen", "color", "none", "#FFFFFF");
 
             UseSectionFillColor("#7A3E9D");
             var customStyle = native.SectionStyle;
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
                 && sectionCustomColorPreview.Visibility == Visibility.Visible;
             log["sectionCustomColorApplied"] = customColorApplied;
 
-            (double, double, double, double) redDiagonal = await CaptureSectionStyleAsync(outDir, styleLog, "rood-schuin", "color", "diagonal", "#C0392B");
+            (double, double, double, double) redDiagonal = await ShotSectionStyleAsync(outDir, styleLog, "rood-schuin", "color", "diagonal", "#C0392B");
             // Choosing a palette colour afterwards must hide the custom colour preview again.
             bool customPreviewHidden = sectionCustomColorPreview.Visibility == Visibility.Collapsed;
             log["sectionCustomPreviewHiddenForPalette"] = customPreviewHidden;
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
             // The wait lets the new camera view render before the hit under the view is searched.
             await Task.Delay(400);
             bool surfaceSection = native.TryFindReviewContextHit(out NativeViewer.ReviewContextHit hit) && native.TryActivateSection(hit);
-            (int, int, int, Vector3, int) surface = await CaptureCapsAsync(outDir, "caps-op-vlak.png");
+            (int, int, int, Vector3, int) surface = await ShotAsync(outDir, "caps-op-vlak.png");
             log["surfaceSection"] = surfaceSection;
             log["surfaceCapPixels"] = surface.Item1;
             log["surfaceFalseCapPixels"] = surface.Item5;

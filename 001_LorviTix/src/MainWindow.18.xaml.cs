@@ -259,7 +259,7 @@ public partial class MainWindow : Window
                 ? "Geen mogelijke clashes in deze fixture."
                 : $"{result.UniqueHitCount:N0} mogelijke clashes in {result.Groups.Count:N0} groepen.";
             // Viewing all results is only offered when the result was not truncated.
-            SetClashStatus(browseStatus, result.Truncated, canViewAll: !result.Truncated);
+            SetClashStatus(browseStatus, result.Truncated);
             await Task.Delay(250);
             UpdateLayout();
             var viewportWidthAfterOpen = native.ActualWidth;

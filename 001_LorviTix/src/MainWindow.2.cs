@@ -61,7 +61,7 @@ public partial class MainWindow
                 // Sources are prepared one at a time in order, so each gets its own index and the
                 // total count.
                 prepared.Add(await PrepareNativeSourceAsync(
-                    paths[sourceIndex], sourceIndex, paths.Length, progress: null,
+                    paths[sourceIndex], sourceIndex, paths.Length, null,
                     CancellationToken.None));
             }
             // The session list is only replaced after every source has been prepared, so a

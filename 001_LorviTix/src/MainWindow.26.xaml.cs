@@ -80,7 +80,7 @@ namespace LorviTix
                     !btnClearBcf.IsEnabled;
                 int originalCount = _bcfIssues.Count;
                 _bcfIssues.AddRange(primary.Issues);
-                SetBcfStatus($"{primary.Issues.Count} onderwerp toegevoegd · BCF {primary.Version}", copyToUser: false);
+                SetBcfStatus($"{primary.Issues.Count} onderwerp toegevoegd · BCF {primary.Version}");
                 RefreshBcfUi(primaryViewpoint.Id);
                 int firstMergedCount = _bcfIssues.Count;
                 var existing = _bcfIssues.Select(candidate => candidate.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -108,29 +108,29 @@ namespace LorviTix
                 StartNativeShell();
                 statusText.Visibility = Visibility.Collapsed;
                 var modelSources = ownedSources;
-                modelSources.Add(await PrepareNativeSourceAsync(matchingGalnetra));
+                modelSources.Add(await PrepareNativeSourceAsync(matchingGalnetra, 0, 1, null, CancellationToken.None));
                 _nativeSources.Clear();
                 _nativeSources.AddRange(ownedSources);
                 ApplyNativeSession(true, false);
                 RuntimeSessionDiagnostics diagnostics = await WaitForRuntimeSessionAsync(
-                    ownedSources.Sum(source => source.Models.Count), requireConfirmation: true);
+                    ownedSources.Sum(source => source.Models.Count), true);
                 double[] workstandCamera = native.CaptureWorkstand().Camera.ReferenceWorld.Select(value => value / 1000.0).ToArray();
                 ReviewViewpoint navigatedViewpoint = fixtureViewpoint with { SelectionGuids = new[] { exceptionGuid } };
                 ReviewViewpoint sectionViewpoint = navigatedViewpoint with
                 {
                     ClippingPlanes = new[] { new ReviewClippingPlane(workstandCamera, new[] { 1.0, 0.0, 0.0 }) }
                 };
-                ReviewViewpointApplyResult applyResult = await native.ApplyReviewViewpointAsync(sectionViewpoint);
+                NativeViewer.ReviewViewpointApplyResult applyResult = await native.ApplyReviewViewpointAsync(sectionViewpoint);
                 bool sectionApplied = applyResult.SectionApplied &&
                     native.CaptureWorkstand().Section is { Active: true, Planes.Count: > 0 };
                 ReviewViewpoint outsideRenderedBounds = navigatedViewpoint with
                 {
                     ClippingPlanes = new[] { new ReviewClippingPlane(new[] { double.MaxValue, 0.0, 0.0 }, new[] { 1.0, 0.0, 0.0 }) }
                 };
-                ReviewViewpointApplyResult outsideResult = await native.ApplyReviewViewpointAsync(outsideRenderedBounds);
+                NativeViewer.ReviewViewpointApplyResult outsideResult = await native.ApplyReviewViewpointAsync(outsideRenderedBounds);
                 bool clippingOverflowRejected = !outsideResult.SectionApplied &&
                     outsideResult.Warnings.Any(warning => warning.Contains("rendererbereik", StringComparison.OrdinalIgnoreCase));
-                ReviewViewpointApplyResult applied = await native.ApplyReviewViewpointAsync(navigatedViewpoint);
+                NativeViewer.ReviewViewpointApplyResult applied = await native.ApplyReviewViewpointAsync(navigatedViewpoint);
                 GalnetraWorkstand cameraState = native.CaptureWorkstand();
                 ReviewCamera applyExpectedCamera = fixtureViewpoint.Camera;
                 bool cameraMatches = applied.CameraApplied && cameraState.Camera?.EyeWorld is { Length: 3 } eyeWorld &&

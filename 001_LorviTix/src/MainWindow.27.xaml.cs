@@ -163,7 +163,7 @@ public partial class MainWindow
                 .Select(note => System.Text.Json.Nodes.JsonValue.Create(note))
                 .ToArray());
             var engineSummary = BuildEngineNote(scene.Models);
-            result["engineNote"] = engineSummary.Note;
+            result["engineNote"] = engineSummary.Label;
             result["engineDetail"] = engineSummary.Detail;
             result["engineOwn"] = scene.Models.Sum(model => model.Engine?.Own ?? 0);
             result["engineFailure"] = scene.Models.Select(model => model.Engine?.Failure)

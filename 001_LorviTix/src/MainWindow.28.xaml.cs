@@ -105,7 +105,7 @@ public partial class MainWindow : Window
                 // CanAcceptNativeModelDrop; it is cleared before the using block disposes it, so
                 // the field never holds a disposed source.
                 _conversionCts = busyCts;
-                ShowNativeModelDropOverlay(dropBatch, loading: true);
+                ShowNativeModelDropOverlay(dropBatch, busy: true);
                 busyDropRejected = !CanAcceptNativeModelDrop(dropBatch);
                 busyOverlayTitle = modelDropTitle.Text;
                 _conversionCts = null;

@@ -147,7 +147,7 @@ public partial class MainWindow
             var selectionExact = false;
             if (firstHit is not null)
             {
-                native.ReplaceSelection(new(firstHit.ModelSlot, firstHit.LocalIndex, firstHit.Guid));
+                native.ReplaceSelection(new NativeViewer.ElementKey(firstHit.ModelSlot, firstHit.LocalIndex, firstHit.Guid));
                 selectionExact = native.SelectionCount == 1 && native.IsElementSelected(new(firstHit.ModelSlot, firstHit.LocalIndex, firstHit.Guid));
             }
             var canceled = false;

@@ -62,14 +62,14 @@ public partial class MainWindow : Window
         _knownPropGroups = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         InitializeComponent();
 
-        native.AttachViewportPanel(shortcutHelpPanel, automaticVisibility: false);
-        native.AttachViewportLayer("neerzetten", modelDropOverlay, fill: true);
-        native.AttachViewportPanel(propPanel, automaticVisibility: true);
-        native.AttachViewportPanel(sunPanel, automaticVisibility: true);
-        native.AttachViewportLayer("balken", updateBanner, fill: false);
-        native.AttachViewportLayer("balken", defaultBanner, fill: false);
-        native.AttachViewportPanel(hiddenNotice, automaticVisibility: false);
-        native.AttachViewportPanel(selectionBar, automaticVisibility: false);
+        native.AttachViewportPanel(shortcutHelpPanel, false);
+        native.AttachViewportLayer("neerzetten", modelDropOverlay, true);
+        native.AttachViewportPanel(propPanel, true);
+        native.AttachViewportPanel(sunPanel, true);
+        native.AttachViewportLayer("balken", updateBanner, false);
+        native.AttachViewportLayer("balken", defaultBanner, false);
+        native.AttachViewportPanel(hiddenNotice, false);
+        native.AttachViewportPanel(selectionBar, false);
         native.HiddenStateChanged += OnNativeHiddenStateChanged;
         native.ViewportPanelsChanged += ScheduleViewportBarsLayout;
         native.SizeChanged += (_, _) => ScheduleViewportBarsLayout();
@@ -158,13 +158,13 @@ public partial class MainWindow : Window
             _pendingTreeFocus = null;
             if (pending is not null)
             {
-                _ = FocusTreeOnSelectionAsync(pending.Value.key, pending.Value.info);
+                _ = FocusTreeOnSelectionAsync(pending.Value.Item1, pending.Value.Item2);
             }
         };
 
         // Viewer events can arrive off the UI thread, so their handlers are marshalled through the
         // Dispatcher before touching controls.
-        native.LoadCompleted += () => Dispatcher.BeginInvoke(aig);
+        native.LoadCompleted += () => Dispatcher.BeginInvoke(OnNativeModelLoaded);
         native.LoadFailed += (msg) => Dispatcher.BeginInvoke(() =>
         {
             if (statusText != null)
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
         {
             // Pending cleanup is included because sources queued for deletion are no longer part
             // of _nativeSources.
-            StopSunPlayback(restoreTime: false);
+            StopSunPlayback(false);
             _sunShadowDebounce.Stop();
             _conversionCts?.Cancel();
             _parameterCheckCts?.Cancel();
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
         // built and applied, and without saving settings.
         if (_sunUiReady && _sunControlsApplied)
         {
-            ApplySunFromControls(saveSettings: false);
+            ApplySunFromControls(false);
         }
     }
 

@@ -80,8 +80,7 @@ public partial class MainWindow
                 1,
                 [.. source.Models.Select(model => model.Slot)],
                 conversionCts.Token,
-                mergeIntoSession: false,
-                progress: update =>
+                conversionProgress: update =>
                 {
                     // Ignore late progress from a superseded operation. Once a newer load replaces
                     // _conversionCts, this row belongs to a status session that is no longer

@@ -479,7 +479,7 @@ public partial class MainWindow : Window
         // applied. Hiding the panel stops playback.
         if (show && !_sunControlsApplied)
         {
-            ApplySunFromControls(commitShadow: true);
+            ApplySunFromControls(true);
         }
         if (!show)
         {
@@ -584,7 +584,7 @@ public partial class MainWindow : Window
         SyncSunNorthControls();
         SyncSunLocationControls();
         _sunUiReady = true;
-        ApplySunFromControls(commitShadow: true);
+        ApplySunFromControls(true);
     }
 
     private static SunPosition CalculateSunPosition(

@@ -296,7 +296,7 @@ public partial class MainWindow : System.Windows.Window
             // count in the category label.
             if (summary is null) continue;
             var label = string.IsNullOrWhiteSpace(summary.Name) ? summary.Type : summary.Name;
-            item.Items.Add(NewTreeItem(new ModelTreeNode("element", node.ModelSlot, new[] { local }, element: summary), label));
+            item.Items.Add(NewTreeItem(new ModelTreeNode("element", node.ModelSlot, new[] { local }, Element: summary), label));
         }
         // Max keeps the remainder at zero or more; with an added target, locals can hold one more
         // than the first 500 taken.
@@ -435,7 +435,7 @@ public partial class MainWindow : System.Windows.Window
         {
             var modelName = ModelNameForSlot(element.ModelSlot);
             var label = $"[{modelName}]  {element.Name}  -  {element.Type}  -  {element.Category}";
-            modelTree.Items.Add(NewTreeItem(new ModelTreeNode("element", element.ModelSlot, new[] { element.LocalIndex }, element: element), label));
+            modelTree.Items.Add(NewTreeItem(new ModelTreeNode("element", element.ModelSlot, new[] { element.LocalIndex }, Element: element), label));
         }
         if (modelTreeHint is not null)
         {

@@ -46,7 +46,7 @@ public partial class MainWindow : Window
                 throw new FileNotFoundException("Geef minimaal één bestaande GALNETRA-bron op.");
             for (int index = 0; index < sources.Length; index++)
             {
-                smokeSources.Add(await PrepareNativeSourceAsync(sources[index], index, sources.Length));
+                smokeSources.Add(await PrepareNativeSourceAsync(sources[index], index, sources.Length, null, CancellationToken.None));
             }
             _nativeSources.Clear();
             _nativeSources.AddRange(smokeSources);
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             await Task.Run(() => GalnetraModelStore.XbimArtifactWriter.SaveSessionAsync(
                 sessionPath, sourcePaths, expected));
             save.Stop();
-            BrivatoScene restoredFile = await Task.Run(() => BimModelLoader.Load(sessionPath));
+            BrivatoScene restoredFile = await Task.Run(() => BrivatoScene.Load(sessionPath));
             GalnetraWorkstand? restoredWorkstand = restoredFile.Workstand;
             bool formatValid = restoredFile.Models.Count == expected.Models.Count
                 && restoredWorkstand is not null && restoredFile.WorkstandWarning is null
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
             _nativeSources.Clear();
             ApplyNativeSession(false, false);
             await WaitForRuntimeSessionAsync(0, true);
-            NativeSessionSource restoreSource = await PrepareNativeSourceAsync(sessionPath, 0, 1);
+            NativeSessionSource restoreSource = await PrepareNativeSourceAsync(sessionPath, 0, 1, null, CancellationToken.None);
             smokeSources.Add(restoreSource);
             _nativeSources.Add(restoreSource);
             ApplyNativeSession(true, false);
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
             // view must then survive, which is checked by comparing captures taken before and
             // after the add.
             GalnetraWorkstand beforeExisting = native.CaptureWorkstand();
-            NativeSessionSource existingSource = await PrepareNativeSourceAsync(sessionPath, 0, 1);
+            NativeSessionSource existingSource = await PrepareNativeSourceAsync(sessionPath, 0, 1, null, CancellationToken.None);
             smokeSources.Add(existingSource);
             _nativeSources.Add(existingSource);
             ApplyNativeSession(false, false);
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
                 true);
             GalnetraWorkstand afterAdd = native.CaptureWorkstand();
             bool existingStatePreserved = WorkstandsEquivalent(
-                beforeExisting, afterAdd, beforeExisting.Models.Count, mutationAllowed: true);
+                beforeExisting, afterAdd, beforeExisting.Models.Count, allowAdditionalModels: true);
             // The extra source is removed again so that the following steps see only the restored
             // models.
             _nativeSources.Remove(existingSource);
@@ -172,14 +172,14 @@ public partial class MainWindow : Window
             // Negatieve artefacttests: corrupte copy naast dezelfde bron-GALNETRA;
             // odd visibility blijft FormatValid maar staat id-mapping niet toe.
             CreateCorruptWorkstandCopy(sessionPath, corruptPath);
-            BrivatoScene corrupt = await Task.Run(() => BimModelLoader.Load(corruptPath));
+            BrivatoScene corrupt = await Task.Run(() => BrivatoScene.Load(corruptPath));
             // A corrupt workstand must drop only the workstand and keep every model loaded, with a
             // warning explaining why.
             bool corruptFailOpen = corrupt.Models.Count == restoredFile.Models.Count
                 && corrupt.Workstand is null
                 && !string.IsNullOrWhiteSpace(corrupt.WorkstandWarning);
             CreateOverlappingVisibilityCopy(sessionPath, overlapPath);
-            BrivatoScene overlapped = await Task.Run(() => BimModelLoader.Load(overlapPath));
+            BrivatoScene overlapped = await Task.Run(() => BrivatoScene.Load(overlapPath));
             // Overlapping visibility still yields a workstand, but it must carry a file-level
             // warning and at least one per-model read warning.
             bool overlapFailOpen = overlapped.Models.Count == restoredFile.Models.Count
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
                 && !string.IsNullOrWhiteSpace(overlapped.WorkstandWarning)
                 && overlapped.Workstand.Models.Any(model => !string.IsNullOrWhiteSpace(model.ReadWarning));
             CreateMissingDigestCopy(sessionPath, missingDigestPath);
-            BrivatoScene missingDigest = await Task.Run(() => BimModelLoader.Load(missingDigestPath));
+            BrivatoScene missingDigest = await Task.Run(() => BrivatoScene.Load(missingDigestPath));
             bool missingDigestFailOpen = missingDigest.Models.Count == restoredFile.Models.Count
                 && missingDigest.Workstand is not null
                 && !string.IsNullOrWhiteSpace(missingDigest.WorkstandWarning)
@@ -196,7 +196,7 @@ public partial class MainWindow : Window
             // valid selection. Negative element counts are treated as 0 in that sum.
             CreateOversizedSelectionCopy(sessionPath, oversizedSelectionPath,
                 restoredFile.Models.Sum(model => Math.Max(0, model.ElementCount)) + 1);
-            BrivatoScene oversized = await Task.Run(() => BimModelLoader.Load(oversizedSelectionPath));
+            BrivatoScene oversized = await Task.Run(() => BrivatoScene.Load(oversizedSelectionPath));
             bool oversizedFailOpen = oversized.Models.Count == restoredFile.Models.Count
                 && oversized.Workstand is null
                 && !string.IsNullOrWhiteSpace(oversized.WorkstandWarning);
@@ -215,7 +215,7 @@ public partial class MainWindow : Window
                 await Task.Run(() => GalnetraModelStore.XbimArtifactWriter.ResaveSessionAsync(
                     cycleInput, cycleOutput, actual));
                 timer.Stop();
-                BrivatoScene loaded = await Task.Run(() => BimModelLoader.Load(cycleOutput));
+                BrivatoScene loaded = await Task.Run(() => BrivatoScene.Load(cycleOutput));
                 // The &= operator keeps cyclesValid false once any cycle fails, while the
                 // remaining cycles still run and record their timings.
                 cyclesValid &= loaded.Models.Count == actual.Models.Count

@@ -621,10 +621,11 @@ namespace LorviTix
                 var item = new MenuItem
                 {
                     Header = label,
+                    Tag = scope,
                     ToolTip = value,
                     Padding = new Thickness(8, 5, 18, 5),
                 };
-                item.Click += delegate { ApplySelectSimilar(scope, label.ToLowerInvariant()); };
+                item.Click += delegate { SelectSimilar(key, scope, label.ToLowerInvariant()); };
                 items.Add(item);
             }
         }

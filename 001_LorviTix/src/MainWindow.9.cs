@@ -106,7 +106,8 @@ namespace LorviTix
         {
             All,
             Filter,
-            Custom
+            Custom,
+            Unknown
         }
     }
 }

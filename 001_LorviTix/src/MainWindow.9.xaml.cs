@@ -96,7 +96,7 @@ public partial class MainWindow : Window
                 .Select(item => item.Tag as string ?? "").ToArray();
         ok = submenu is not null && tags.Length == UserColorPalette.Length + 2
             && tags.Take(UserColorPalette.Length)
-                .SequenceEqual(UserColorPalette.Select(entry => entry.tag))
+                .SequenceEqual(UserColorPalette.Select(entry => entry.Hex))
             && tags[^2] == "reset" && tags[^1] == "clear";
     }
 
@@ -107,7 +107,7 @@ public partial class MainWindow : Window
         // A right-click on an unselected element selects it first, so context actions apply to
         // that element; an already selected one keeps the existing multi-selection.
         if (!this.native.IsElementSelected(key))
-            this.SelectTreeElement(element, scrollTo: false);
+            this.SelectTreeElement(element, false);
     }
 
     private async Task FocusTreeOnSelectionAsync(NativeViewer.ElementKey key, ElementInfo info)
@@ -563,7 +563,7 @@ public partial class MainWindow : Window
                     Environment.GetEnvironmentVariable("BRIVATO_PROBE_Q") ?? "Medium", true, out var q))
                 this.native.SetQuality(q);
             this.native.SetAutoQuality(false);
-            this.native.StartProbe(probe, measureOnly: false);
+            this.native.StartProbe(probe, false);
             this.native.Focus();
             this.native.Wake(true);
         }

@@ -117,7 +117,7 @@ public partial class MainWindow
             displayOptionsPopup.IsOpen = false;
             // System colouring is requested only if the model supports it; category colouring is
             // the fallback.
-            var requestedColorMode = native.SystemTypeColorModeAvailable ? NativeViewer.ColorMode.System : NativeViewer.ColorMode.Category;
+            var requestedColorMode = native.SystemTypeColorModeAvailable ? NativeViewer.ColorMode.SystemType : NativeViewer.ColorMode.Category;
             if (native.SemanticColorModesAvailable)
             {
                 native.SetColorMode(requestedColorMode);

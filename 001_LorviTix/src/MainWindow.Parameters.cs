@@ -49,7 +49,7 @@ public partial class MainWindow
 
             // Waits until the runtime session has loaded as many assets as all native sources
             // together hold.
-            await WaitForRuntimeSessionAsync(_nativeSources.Sum(s => s.Assets.Count), true);
+            await WaitForRuntimeSessionAsync(_nativeSources.Sum(s => s.Models.Count), true);
             var slots = native.GetSemanticModels();
             var sample = FindParameterSample(slots) ?? throw new InvalidDataException("Geen v3-element met een parameter gevonden.");
             var ruleExpectation = new SavedParameterRule

@@ -43,7 +43,7 @@ public partial class MainWindow : Window
             .OfType<FrameworkElement>()
             .Select(child => child as Button ?? (child as Border)?.Child as Button)
             .OfType<Button>()
-            .Select(SelectionBarAction)
+            .Select(DescribeToolbarButton)
             .ToArray();
     }
 
