@@ -15,7 +15,6 @@ using System.Windows.Media;
 using System.Xml.Linq;
 using Xbim.Common;
 using Xbim.Ifc;
-using Xbim.IO.MemoryModel;
 
 namespace LorviTix;
 

@@ -16,14 +16,10 @@ using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
 using OpenTK.Mathematics;
 using Xbim.Common;
-using Xbim.Geometry.Abstractions;
-using Xbim.Geometry.Engine.Interop;
 using Xbim.Ifc;
-using Xbim.Ifc4.PropertyResource;
 using Xbim.Ifc4.Interfaces;
 using Xbim.ModelGeometry.Scene;
 using Xbim.Common.Step21;
-using Xbim.IO.Memory;
 using IfcStore = Xbim.Ifc.IfcStore;
 
 namespace LorviTix;

@@ -22,7 +22,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Xml.Linq;
 using Xbim.Ifc;
-using Xbim.Ifc4.UtilityResource;
 using Xbim.ModelGeometry.Scene;
 using WpfApplication = System.Windows.Application;
 using WpfBinding = System.Windows.Data.Binding;

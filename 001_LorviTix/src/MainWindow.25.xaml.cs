@@ -17,7 +17,6 @@ using Xbim.Common;
 using Xbim.Common.Configuration;
 using Xbim.Common.Geometry;
 using Xbim.Ifc;
-using Xbim.IO.Xml.BsConf;
 using Xbim.ModelGeometry.Scene;
 
 namespace LorviTix;

@@ -6,8 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using Xbim.IO.MemoryModel;
-using Xbim.Ifc4.UtilityResource;
 using Xbim.ModelGeometry.Scene;
 using Xbim.Common;
 using Microsoft.Web.WebView2.Core;

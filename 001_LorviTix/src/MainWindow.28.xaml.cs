@@ -11,14 +11,8 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
 using Xbim.Common;
-using Xbim.Geometry.Abstractions;
-using Xbim.Geometry.Engine.Interop;
 using Xbim.ModelGeometry.Scene;
-using Xbim.IO.Memory;
 using Ifc4Semantic = Xbim.Ifc4.Interfaces;
-using Xbim.Ifc4.Kernel;
-using Xbim.Ifc4.ProductExtension;
-using Xbim.Ifc4.SharedBldgElements;
 
 namespace LorviTix;
 

@@ -23,7 +23,6 @@ using Microsoft.Extensions.Logging;
 using Xbim.Common.Configuration;
 using Xbim.Ifc;
 using Xbim.Ifc4;
-using Xbim.Ifc4.ProductExtension;
 
 namespace LorviTix;
 

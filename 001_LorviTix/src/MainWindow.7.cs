@@ -1,6 +1,5 @@
 using System;
 using System.Buffers.Text;
-using Xbim.Common.Metadata;
 using Xbim.Ifc4.Interfaces;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -31,11 +30,7 @@ using Microsoft.Web.WebView2.Core;
 using Xbim.Common;
 using Xbim.Ifc;
 using Xbim.Ifc4;
-using Xbim.Ifc4.Kernel;
-using Xbim.Ifc4.ProductExtension;
-using Xbim.Ifc4.ProfileResource;
 using Xbim.ModelGeometry.Scene;
-using Xbim.Geometry.Engine.Interop;
 
 namespace LorviTix;
 

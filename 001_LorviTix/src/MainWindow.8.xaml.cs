@@ -602,7 +602,7 @@ namespace LorviTix
         private IReadOnlyList<MenuItem> BuildSelectSimilarItems(NativeViewer.ElementKey key)
         {
             var info = native.GetElementInfo(key);
-            var modelName = _modelPanelModels.FirstOrDefault(m => m.Key == native.GetModelKey(key))?.Name
+            var modelName = _modelPanelModels.FirstOrDefault(m => m.ModelSlot == key.ModelSlot)?.Name
                             ?? "dit model";
             // Scopes with an empty value are skipped, so the submenu may have fewer than three
             // items or none at all.

@@ -11,9 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Xbim.Common;
-using Xbim.Common.Federation;
 using Xbim.Common.Geometry;
-using Xbim.IO.MemoryModel;
 using Xbim.ModelGeometry.Scene;
 
 namespace LorviTix;

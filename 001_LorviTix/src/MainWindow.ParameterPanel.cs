@@ -134,7 +134,7 @@ public partial class MainWindow
         {
             parameterStatus.Text = "Prüfung abgebrochen.";
         }
-        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or InvalidDataException)
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or System.IO.InvalidDataException)
         {
             parameterStatus.Text = "Prüfung fehlgeschlagen: " + ex.Message;
         }
