@@ -63,7 +63,7 @@ public partial class MainWindow
     }
 
     ParameterCheckOperator SelectedParameterOperator() =>
-        Enum.TryParse<ParameterCheckOperator>((parameterOperatorCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString(), out var value)
+        Enum.TryParse<ParameterCheckOperator>((parameterOperatorCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString(), ignoreCase: true, out var value)
             ? value : ParameterCheckOperator.NotEmpty;
 
     ParameterCheckRule CurrentParameterRule() => new(
