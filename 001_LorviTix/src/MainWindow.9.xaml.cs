@@ -376,7 +376,7 @@ public partial class MainWindow : Window
             baseName = "werkstand";
         }
         // Strips a trailing ".galnetra" so the dialog name does not become "name.galnetra.galnetra".
-        if (baseName.EndsWith(".galnetra", StringComparison.OrdinalIgnoreCase)) baseName = baseName[..^4];
+        if (baseName.EndsWith(".galnetra", StringComparison.OrdinalIgnoreCase)) baseName = baseName[..^".galnetra".Length];
 
         var dlg = new Microsoft.Win32.SaveFileDialog
         {

@@ -177,7 +177,7 @@ public partial class MainWindow
             : [.. session.Rows.Select(row => (row.Name, LoadRowStatusText(row, session)))];
     }
 
-    // Finished rows end in their elapsed time; rows still at work end in an ellipsis.
+    // Done rows end in their elapsed time; rows still at work end in an ellipsis.
     static string LoadRowStatusText(LoadStatusRow row, LoadStatusSession session)
     {
         var seconds = row.StartedMs < 0 ? 0 : ((row.FinishedMs < 0 ? session.NowMs : row.FinishedMs) - row.StartedMs) / 1000.0;
@@ -186,8 +186,8 @@ public partial class MainWindow
         {
             LoadRowState.Done => (row.FromCache ? "uit cache · " : "klaar · ") + elapsed,
             LoadRowState.Failed => "mislukt · " + row.Reason,
-            LoadRowState.PreviewOnly => "alleen voorvertoning · " + row.Reason,
-            LoadRowState.Cancelled => "geannuleerd · " + elapsed,
+            LoadRowState.PreviewOnly => PreviewOnlyLabel + " · " + row.Reason,
+            LoadRowState.Cancelled => "geannuleerd",
             LoadRowState.Removed => "verwijderd",
             _ when row.ReadingExact || row.ReadingPreview => "laden…",
             _ when row.ExactJobActive => $"converteren {row.ExactPercent}%…",

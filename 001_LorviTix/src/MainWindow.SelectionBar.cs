@@ -6,13 +6,11 @@ namespace LorviTix;
 // Selection bar and hidden notice over the viewport, and the review menu builders.
 public partial class MainWindow
 {
-    NativeViewer.ElementKey? _selectionBarPrimary;
-
     // "1 element · Wand" / "12 elementen · Wand": the count with the primary element's category.
     void RefreshSelectionBar(NativeViewer.ElementKey? primary, int count)
     {
         if (selectionBar is null || native is null) return;
-        _selectionBarPrimary = primary;
+        _selectionPrimary = primary;
         if (count <= 0)
         {
             selectionBar.Visibility = Visibility.Collapsed;
@@ -41,7 +39,7 @@ public partial class MainWindow
 
     private void SelectionBarSimilar_Click(object sender, RoutedEventArgs e)
     {
-        if (_selectionBarPrimary is not { } key) return;
+        if (_selectionPrimary is not { } key) return;
         var menu = NewReviewMenu(btnBarSimilar, 190);
         foreach (var item in BuildSelectSimilarItems(key)) menu.Items.Add(item);
         OpenToolbarMenu(menu);
