@@ -316,7 +316,7 @@ public partial class MainWindow : Window
 
         if (!string.IsNullOrWhiteSpace(error))
         {
-            SetSessionStatus(error, warning, null, false);
+            SetSessionStatus(error, false, null, warning);
         }
 
         if (statusText is not null)
