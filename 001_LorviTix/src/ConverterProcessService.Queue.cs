@@ -267,6 +267,13 @@ internal sealed partial class ConverterProcessService
                     bool preview = converterNumber <= previewWorkers && previewJobs.TryDequeue(out job);
                     if (!preview && !exactJobs.TryDequeue(out job))
                         break;
+                    // The batch self-test reads these entries for the preview-before-exact order.
+                    LoadTimingLog.Append("schedule", job.Path, 0, new
+                    {
+                        kind = preview ? "voorvertoning" : "exact",
+                        converter = converterNumber,
+                        volgorde = "kleinste-eerst"
+                    });
                     try
                     {
                         if (preview)

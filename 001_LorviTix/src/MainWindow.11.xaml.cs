@@ -298,7 +298,7 @@ public partial class MainWindow : Window
             // The test passes only if the entry has missingReason explicitly set to JSON null and
             // the original file exists; each cached path is checked only when it is not blank.
             log["ok"] = reloaded is not null
-                && (reloaded["missingReason"]?.GetValueKind() == System.Text.Json.JsonValueKind.Null)
+                && reloaded.TryGetPropertyValue("missingReason", out var missingReason) && missingReason is null
                 && File.Exists(JsonString(reloaded, "originalPath"))
                 && (string.IsNullOrWhiteSpace(JsonString(reloaded, "cachedIfcPath")) || File.Exists(JsonString(reloaded, "cachedIfcPath")))
                 && (string.IsNullOrWhiteSpace(JsonString(reloaded, "cachedXktPath")) || File.Exists(JsonString(reloaded, "cachedXktPath")));

@@ -614,8 +614,12 @@ public partial class MainWindow
             }
         }
 
+        // A preview that never ran resolves to null and gives no source (the loop skips null),
+        // instead of loading the whole file a second time under the preview label.
         async Task<NativeSessionSource> ResolvePreviewAsync(int index, string sourcePath) =>
-            await PrepareBatchSourceAsync(index, sourcePath, await previewArtifacts[index].Task, true);
+            await previewArtifacts[index].Task is { } preview
+                ? await PrepareBatchSourceAsync(index, sourcePath, preview, true)
+                : null!;
 
         async Task<NativeSessionSource> ResolveExactAsync(int index, string sourcePath) =>
             await PrepareBatchSourceAsync(

@@ -186,6 +186,7 @@ public partial class MainWindow
         if (parameterResults.SelectedItem is not ParameterResultRow row || native is null) return;
         // A result of an earlier session no longer points at the same elements.
         if (_parameterCheckResult?.SessionGeneration != native.RuntimeGeneration) return;
+        _selectionFromParameterResult = true;
         native.ReplaceSelection(new NativeViewer.ElementKey(row.Hit.ModelSlot, row.Hit.LocalIndex, row.Hit.Guid));
     }
 

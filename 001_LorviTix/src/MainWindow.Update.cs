@@ -102,7 +102,7 @@ internal static class ViewerUpdateCheck
         {
             result = ViewerUpdateSecurity.ParseManifest(await fetchManifest(cancellationToken), currentVersion);
         }
-        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or InvalidDataException or IOException)
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or InvalidDataException or IOException or InvalidOperationException)
         {
             ViewerUpdateSecurity.WriteDiagnostic("update-informatie niet opgehaald: " + ex.Message);
             return null;

@@ -112,6 +112,8 @@ public class ConverterProcessTests
                 Assert.False(artifact.DeleteWhenSessionEnds);
                 var scene = BrivatoScene.Load(artifact.GalnetraPath);
                 Assert.Contains(scene.Models, model => model.ElementCount > 0 && model.InstanceCount > 0);
+                // Only the own-engine conversion carries the engine's report.
+                Assert.Equal(ownEngine, scene.Models[0].Engine is not null);
 
                 var probe = await ConverterProcessService.ProbeCacheAsync(source, ownEngine);
                 Assert.Equal(ConverterProcessService.CacheStatus.Hit, probe.Kind);
@@ -202,7 +204,7 @@ public class ConverterProcessTests
         File.WriteAllText(broken, "ISO-10303-21;\nHEADER;\nthis is no IFC\n");
         var failed = await Assert.ThrowsAsync<ConverterProcessService.ConversionFailedException>(() =>
             converter.LoadOrConvertArtifactAsync(broken, false, new Recorder(), CancellationToken.None));
-        Assert.StartsWith("IFC_", failed.ErrorCode);
+        Assert.Equal("IFC_INVALID_DATA", failed.ErrorCode);
         // The converter's stderr, with its BRIVATO_DIAGNOSTIC line, is kept under the diagnostic id.
         string log = File.ReadAllText(ConverterProcessService.DiagnosticLogPath(failed.DiagnosticId));
         Assert.Contains($"BRIVATO_DIAGNOSTIC {failed.DiagnosticId} {failed.ErrorCode}", log);

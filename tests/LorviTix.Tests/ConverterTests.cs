@@ -49,6 +49,9 @@ public sealed class ConverterTests : IDisposable
 
     static int Triangles(string galnetra) => BrivatoScene.Load(galnetra).Models[0].Idx.Length / 3;
 
+    static List<int> Pct(List<JsonObject> lines, string phase)
+        => lines.Where(line => (string?)line["progress"] == phase).Select(line => (int)line["pct"]!).ToList();
+
     [Fact]
     public void ConvertWritesAModelThatValidates_AndTheOwnEngineCutsTheOpening()
     {
@@ -58,8 +61,20 @@ public sealed class ConverterTests : IDisposable
         Assert.Equal(0, exit);
         var phases = lines.Where(line => line.ContainsKey("progress")).Select(line => (string)line["progress"]!).Distinct().ToList();
         Assert.Equal(new[] { "open", "geometry", "assembly", "write", "validate" }, phases);
+        // Progress lines are {progress, pct, detail}, never go back, and fill open 1-9, geometry to
+        // 78 (9-78 without the own engine), assembly 78-91, write 92 and validate 95-96.
+        var progress = lines.Where(line => line.ContainsKey("progress")).ToList();
+        Assert.All(progress, line => Assert.Equal(new[] { "progress", "pct", "detail" }, line.Select(pair => pair.Key)));
+        var pcts = progress.Select(line => (int)line["pct"]!).ToList();
+        Assert.Equal(pcts.Order(), pcts);
+        Assert.Equal((1, 9, 78, 78, 91, 92, 96), (pcts[0], Pct(lines, "open").Max(), Pct(lines, "geometry").Max(),
+            Pct(lines, "assembly").Min(), Pct(lines, "assembly").Max(), Pct(lines, "write").Single(), pcts[^1]));
+        Assert.InRange(Pct(lines, "geometry").Min(), 10, 38);
         var result = lines[^1];
         Assert.True((bool)result["ok"]!);
+        Assert.Equal(new FileInfo(Path("xbim.galnetra")).Length, (long)result["bytesOut"]!);
+        Assert.Equal(2, (int)result["model0"]!["draws"]!);
+        Assert.Equal(1, (int)result["xbimThreads"]!);
         Assert.Equal(4, (int)result["model0"]!["brivatoVersion"]!);
         Assert.True((bool)result["model0"]!["productDrawContract"]!);
         Assert.Equal(0.001, (double)result["model0"]!["sourceLengthToMetres"]!);
@@ -77,9 +92,12 @@ public sealed class ConverterTests : IDisposable
 
         var own = Run(ifc, Path("own.galnetra"), "--own-engine");
         Assert.Equal(0, own.Exit);
-        Assert.Contains(own.Lines, line => (string?)line["progress"] == "own");
+        Assert.Equal((9, 39), (Pct(own.Lines, "own").Min(), Pct(own.Lines, "own").Max()));
+        Assert.InRange(Pct(own.Lines, "geometry").Min(), 40, 78);
         var engine = own.Lines[^1]["engine"]!;
         Assert.Equal(1, (int)engine["eigen"]!);
+        // The wall box alone has 12 triangles; cut through by the opening it has more.
+        Assert.True((int)engine["driehoeken"]! > 12);
         Assert.Equal(1, (int)engine["draws"]!);
         Assert.Equal(1, (int)engine["zonderXbimInstance"]!);
         Assert.Equal(3, (int)own.Lines[^1]["model0"]!["products"]!);
@@ -95,6 +113,7 @@ public sealed class ConverterTests : IDisposable
         var retry = Run(ifc, Path("retry.galnetra"), "--own-engine-retry", "x");
         Assert.Equal(0, retry.Exit);
         Assert.DoesNotContain(retry.Lines, line => (string?)line["progress"] == "own");
+        Assert.InRange(Pct(retry.Lines, "geometry").Min(), 10, 38);
         Assert.Equal("x", (string)retry.Lines[^1]["engine"]!["mislukt"]!);
         Assert.Equal(0, (int)retry.Lines[^1]["engine"]!["eigen"]!);
     }
@@ -124,8 +143,9 @@ public sealed class ConverterTests : IDisposable
         var damaged = Run(Path("damaged.ifc"), Path("a.galnetra"));
         Assert.Equal(1, damaged.Exit);
         Assert.False((bool)damaged.Lines[^1]["ok"]!);
-        Assert.Contains((string)damaged.Lines[^1]["errorCode"]!, new[] { "IFC_INVALID_DATA", "IFC_CONVERSION_FAILED" });
-        Assert.StartsWith("BRIVATO_DIAGNOSTIC IFC-", damaged.Error);
+        Assert.Equal("IFC_INVALID_DATA", (string)damaged.Lines[^1]["errorCode"]!);
+        Assert.Matches(@"^BRIVATO_DIAGNOSTIC IFC-\S+ IFC_INVALID_DATA\r?\n", damaged.Error);
+        Assert.False(File.Exists(Path("a.galnetra")));
 
         using (var zip = ZipFile.Open(Path("two.ifczip"), ZipArchiveMode.Create))
         {
@@ -145,6 +165,7 @@ public sealed class ConverterTests : IDisposable
         var rejected = Run("--validate", Path("not.galnetra"));
         Assert.Equal(1, rejected.Exit);
         Assert.False((bool)rejected.Lines[0]["ok"]!);
+        Assert.Contains("magic ontbreekt", (string)rejected.Lines[0]["error"]!);
 
         var selftest = Run("--selftest");
         Assert.Equal(0, selftest.Exit);
@@ -159,6 +180,8 @@ public sealed class ConverterTests : IDisposable
         Assert.Equal(TestIfc.Products, (int)summary["producten"]!);
         Assert.Equal(0, (int)summary["verloren"]!);
         Assert.Equal(1, (int)summary["eigen"]!);
+        // The own engine's wall: 5 x 0.2 x 3 m less the 1 x 0.2 x 1.2 m the opening cuts out.
+        Assert.Equal(2.76, (double)summary["hosts"]![0]!["eigenM3"]!, 3);
         // The stand-in gives the extruded wall no xbim shape, so the own engine adds it: not OK.
         Assert.Equal(1, (int)summary["erbij"]!);
         Assert.False((bool)summary["ok"]!);

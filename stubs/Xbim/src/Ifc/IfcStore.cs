@@ -34,7 +34,8 @@ namespace Xbim.Ifc
 
         /// <summary>
         /// Reads the file. Editor credentials and the database size threshold have no meaning for
-        /// this in-memory reader; the access mode is accepted as given.
+        /// this in-memory reader; the access mode is accepted as given. A file that is no readable
+        /// STEP file of a supported schema throws <see cref="InvalidDataException"/>.
         /// </summary>
         public static IfcStore Open(string path, object? editorDetails, double? ifcDatabaseSizeThreshHold,
             ReportProgressDelegate? progDelegate, XbimDBAccess accessMode)
@@ -49,7 +50,7 @@ namespace Xbim.Ifc
             catch (Exception ex) when (ex is FormatException or NotSupportedException)
             {
                 logger?.LogError("Unable to open {Path}: {Message}", path, ex.Message);
-                throw;
+                throw new InvalidDataException($"Unable to open {Path.GetFileName(path)}: {ex.Message}", ex);
             }
             logger?.LogInformation("Opened {Path} ({Schema})", path, model.SchemaVersion);
             return new IfcStore(model);
