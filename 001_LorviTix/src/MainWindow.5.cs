@@ -674,6 +674,7 @@ public partial class MainWindow
                 if (markLoaded && !source.IsPreview)
                 {
                     MarkLoadDone(loadStatus, index);
+                    AddRecent(source.OriginalPath, source.DisplayName);
                 }
             }
         }
