@@ -92,5 +92,7 @@ public class MainWindowLogicTests : IDisposable
         Assert.Null(await ViewerUpdateCheck.FindOfferAsync(_ => Task.FromResult(Manifest("2.4.0")), current));
         Assert.Null(await ViewerUpdateCheck.FindOfferAsync(
             _ => Task.FromException<string>(new HttpRequestException("offline")), current));
+        // A number where a string belongs must not escape the startup check as an exception.
+        Assert.Null(await ViewerUpdateCheck.FindOfferAsync(_ => Task.FromResult("{\"version\":2}"), current));
     }
 }
