@@ -100,7 +100,7 @@ public partial class MainWindow : Window
             GalnetraWorkstand expected = native.CaptureWorkstand();
             string[] sourcePaths = _nativeSources.Select(source => source.Artifact.GalnetraPath).ToArray();
             Stopwatch save = Stopwatch.StartNew();
-            await Task.Run(() => GalnetraModelStore.XbimArtifactWriter.SaveSessionAsync(
+            await Task.Run(() => NativeIfcService.WriteSessionGalnetra(
                 sessionPath, sourcePaths, expected));
             save.Stop();
             BrivatoScene restoredFile = await Task.Run(() => BrivatoScene.Load(sessionPath));
@@ -212,8 +212,8 @@ public partial class MainWindow : Window
             {
                 string cycleOutput = Path.Combine(workDir, $"cycle-{cycle}.galnetra");
                 Stopwatch timer = Stopwatch.StartNew();
-                await Task.Run(() => GalnetraModelStore.XbimArtifactWriter.ResaveSessionAsync(
-                    cycleInput, cycleOutput, actual));
+                await Task.Run(() => NativeIfcService.WriteSessionGalnetra(
+                    cycleOutput, [cycleInput], actual));
                 timer.Stop();
                 BrivatoScene loaded = await Task.Run(() => BrivatoScene.Load(cycleOutput));
                 // The &= operator keeps cyclesValid false once any cycle fails, while the

@@ -66,12 +66,6 @@ internal static class GalnetraModelStore
 {
     internal static class XbimArtifactWriter
     {
-        internal static Task SaveSessionAsync(string sessionPath, string[] sourceGalnetraPaths, GalnetraWorkstand workstand) =>
-            Task.Run(() => NativeIfcService.WriteSessionGalnetra(sessionPath, sourceGalnetraPaths, workstand));
-
-        internal static Task ResaveSessionAsync(string inputPath, string outputPath, GalnetraWorkstand workstand) =>
-            Task.Run(() => NativeIfcService.WriteSessionGalnetra(outputPath, [inputPath], workstand));
-
         // The writer replaces the file only after a complete write; a rewritten file that then
         // fails to load is rolled back to the previous one.
         internal static Task<BrivatoScene> OverwriteSessionFileWithRollbackAsync(string path, GalnetraWorkstand workstand) =>

@@ -316,14 +316,7 @@ namespace LorviTix
             IsKeyboardFocusWithinChanged += (_, __) => { if (!IsKeyboardFocusWithin) StopWalkInput(); };
             // On unload, walk input, the nudge timer, the render pump, the wheel hook and any
             // pending mini-map build are all stopped, and the overlays are hidden.
-            Unloaded += (_, __) => {
-                StopWalkInput();
-                _sectionNudgeHistoryTimer.Stop();
-                _navigationMapBuildCancellation?.Cancel();
-                StopRenderPump();
-                UnhookWheelFallback();
-                _overlays?.SetVisible(false);
-            };
+            Unloaded += (_, __) => ReleaseHostWindow();
             // The diagnostics panel appears only when BRIVATO_DIAG is exactly "1" and the panel
             // exists. Any other value leaves it as declared.
             if (Environment.GetEnvironmentVariable("BRIVATO_DIAG") == "1" && DiagPanel != null) DiagPanel.Visibility = Visibility.Visible;

@@ -48,7 +48,9 @@ public partial class NativeViewer
     }
 
     /// <summary>Releases the viewer from its host window as an unload does; callable from any thread.</summary>
-    public void DetachFromHostWindow() => Dispatcher.Invoke(() =>
+    public void DetachFromHostWindow() => Dispatcher.Invoke(ReleaseHostWindow);
+
+    void ReleaseHostWindow()
     {
         StopWalkInput();
         _sectionNudgeHistoryTimer.Stop();
@@ -56,7 +58,7 @@ public partial class NativeViewer
         StopRenderPump();
         UnhookWheelFallback();
         _overlays?.SetVisible(false);
-    });
+    }
 
     /// <summary>
     /// Grabs the next presented frame through the RequestCapture path and returns its pixels.
