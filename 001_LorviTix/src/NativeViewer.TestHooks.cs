@@ -40,13 +40,6 @@ public partial class NativeViewer
 
     public void SelectElement(ElementKey key) => ReplaceSelection(key);
 
-    /// <summary>The session key of the model the element belongs to ("" when unknown).</summary>
-    public string GetModelKey(ElementKey key)
-    {
-        int index = GpuIndexFromSlot(key.ModelSlot);
-        return index < 0 ? "" : _gpu[index].Src?.SessionModelKey ?? "";
-    }
-
     /// <summary>Releases the viewer from its host window as an unload does; callable from any thread.</summary>
     public void DetachFromHostWindow() => Dispatcher.Invoke(ReleaseHostWindow);
 

@@ -259,10 +259,10 @@ public static partial class NativeIfcService
                 // copy.
                 var m = JsonNode.Parse(mNode.ToJsonString())!;
                 var b = m["blok"] ?? throw new InvalidDataException("Model in .galnetra mist een geometrie-blok ('blok').");
-                // Only these segments are carried over, and in this fixed order. pos, idx and inst
-                // are required; the others are skipped when absent. Any other key in 'blok' keeps
-                // its old offset and its bytes are not copied.
-                foreach (var seg in new[] { "pos", "nrm", "idx", "inst", "emeta", "estr", "eprops", "esystem", "alpha" })
+                // These segments are carried over, the format-4 blocks (plabel, pdraw, ialpha)
+                // included, in this fixed order. pos, idx and inst are required; the others are
+                // skipped when absent.
+                foreach (var seg in new[] { "pos", "nrm", "idx", "inst", "emeta", "estr", "eprops", "esystem", "alpha", "plabel", "pdraw", "ialpha" })
                 {
                     var blk = b[seg];
                     if (blk is null)

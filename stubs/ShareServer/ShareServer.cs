@@ -93,10 +93,10 @@ public sealed partial class LoopbackShareServer : IDisposable
         _loop.Wait(TimeSpan.FromSeconds(5));
     }
 
-    /// <summary>dotnet run --project stubs/ShareServer -- [port]; the port may also come from SHARESERVER_PORT (default 5087).</summary>
+    /// <summary>dotnet run --project stubs/ShareServer -- [port] (default 5087).</summary>
     public static void Main(string[] args)
     {
-        var text = args.Length > 0 ? args[0] : Environment.GetEnvironmentVariable("SHARESERVER_PORT") ?? "5087";
+        var text = args.Length > 0 ? args[0] : "5087";
         using var server = Start(int.Parse(text, System.Globalization.CultureInfo.InvariantCulture));
         Console.WriteLine($"Share stand-in listening on {server.BaseUrl} (Ctrl+C to stop)");
         using var stop = new ManualResetEventSlim();

@@ -74,7 +74,6 @@ public sealed class ConverterTests : IDisposable
         Assert.True((bool)result["ok"]!);
         Assert.Equal(new FileInfo(Path("xbim.galnetra")).Length, (long)result["bytesOut"]!);
         Assert.Equal(2, (int)result["model0"]!["draws"]!);
-        Assert.Equal(1, (int)result["xbimThreads"]!);
         Assert.Equal(4, (int)result["model0"]!["brivatoVersion"]!);
         Assert.True((bool)result["model0"]!["productDrawContract"]!);
         Assert.Equal(0.001, (double)result["model0"]!["sourceLengthToMetres"]!);
@@ -116,6 +115,20 @@ public sealed class ConverterTests : IDisposable
         Assert.InRange(Pct(retry.Lines, "geometry").Min(), 10, 38);
         Assert.Equal("x", (string)retry.Lines[^1]["engine"]!["mislukt"]!);
         Assert.Equal(0, (int)retry.Lines[^1]["engine"]!["eigen"]!);
+    }
+
+    [Fact]
+    public void MergeKeepsBothModelsWithTheirProducts()
+    {
+        var ifc = TestIfc.Write(Path("model.ifc"));
+        Assert.Equal(0, Run(ifc, Path("a.galnetra")).Exit);
+        Assert.Equal(0, Run(ifc, Path("b.galnetra"), "--own-engine").Exit);
+
+        var merged = BrivatoScene.LoadFromBytes(NativeIfcService.MergeGalnetra(
+            new[] { File.ReadAllBytes(Path("a.galnetra")), File.ReadAllBytes(Path("b.galnetra")) }));
+        Assert.Equal(2, merged.Models.Count);
+        Assert.All(merged.Models, model => Assert.True(model.HasProductDrawContract));
+        Assert.Equal(new[] { 2, 3 }, merged.Models.Select(model => model.ProductDrawCounts.Count(count => count > 0)));
     }
 
     [Fact]

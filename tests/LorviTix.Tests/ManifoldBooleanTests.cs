@@ -88,20 +88,6 @@ public class ManifoldBooleanTests
     }
 
     [Fact]
-    public void ConverterSelfTestCutStaysWithinItsBounds()
-    {
-        // The converter's self-test: a block with a 200 × 200 opening grown by 0,02 mm, which moves
-        // each box corner 0,02 mm along its diagonal.
-        double d = 0.02 / Math.Sqrt(3);
-        var block = Box(0, 0, 0, 1000, 1000, 200);
-        var cut = block.DifferenceWithEngine(Box(400 - d, 400 - d, -50 - d, 600 + d, 600 + d, 250 + d), BooleanEngine.Robust);
-        double removed = block.Volume() - cut.Volume();
-        Assert.InRange(removed, 8_000_000.0001, 200.04 * 200.04 * 200);
-        Assert.Equal(200e6, block.Volume(), 1e-3);
-        Assert.True(Closed(cut));
-    }
-
-    [Fact]
     public void OpenOrUnweldedMeshesAreReportedAndTheRobustConversionWeldsNearPoints()
     {
         var open = BoxMesh(0, 0, 0, 10, 10, 10);

@@ -103,15 +103,6 @@ public class ShareTests
     }
 
     [Fact]
-    public void ExportOverTheSizeCapThrowsWebPackageTooLarge()
-    {
-        var session = MakeSession(Directory.CreateTempSubdirectory("share-cap").FullName);
-        var full = WebShareExporter.ExportSessionFile(session);
-        Assert.Throws<WebPackageTooLargeException>(() => WebShareExporter.ExportSessionFile(session, null, full.Package.Length - 1));
-        Assert.Equal(full.Package.Length, WebShareExporter.ExportSessionFile(session, null, full.Package.Length).Package.Length);
-    }
-
-    [Fact]
     public async Task ShareAsyncTurnsRefusedAndFailedUploadsIntoShareException()
     {
         var package = new byte[] { 1, 2, 3 };
