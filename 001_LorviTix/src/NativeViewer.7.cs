@@ -79,7 +79,7 @@ public partial class NativeViewer : UserControl
             ? 0f
             : (float)Math.Clamp((now - _walkLastTick) / (double)Stopwatch.Frequency, 0, 0.05);
         _walkLastTick = now;
-        return MoveWalkCamera(_walkKeys, elapsed, (Keyboard.Modifiers & ModifierKeys.Control) != 0);
+        return MoveWalkCamera(_walkKeys, elapsed, (Keyboard.Modifiers & ModifierKeys.Shift) != 0);
     }
 
     private bool MoveWalkCamera(WalkKeys keys, float elapsedSeconds, bool fast)
