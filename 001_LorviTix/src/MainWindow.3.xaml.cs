@@ -103,6 +103,7 @@ public partial class MainWindow : Window
         ConfigureSunUi();
         ConfigureSectionStyleUi();
         ConfigureBackgroundUi();
+        ConfigureShortcutHelp();
         ownEngineCheck.IsChecked = _settings.UseOwnGeometryEngine;
 
         sidebarColumn.Width = new GridLength(ClampSidebarWidth(_settings.SidebarWidth));

@@ -386,6 +386,45 @@ namespace LorviTix
             return false;
         }
 
+        // Fills the shortcut help: the keys ResolveShortcut handles, and the mouse, walk and
+        // section-grip gestures of the viewer.
+        private void ConfigureShortcutHelp()
+        {
+            static void Fill(TextBlock block, params (string Keys, string Action)[] entries)
+            {
+                foreach (var (keys, action) in entries)
+                {
+                    if (block.Inlines.Count > 0) block.Inlines.Add(new LineBreak());
+                    block.Inlines.Add(new Run(keys) { FontWeight = FontWeights.SemiBold });
+                    block.Inlines.Add(new Run(" — " + action));
+                }
+            }
+            Fill(shortcutNavigationHelp,
+                ("Links slepen", "draaien om het aangeklikte punt"),
+                ("Rechts slepen / Alt + links slepen", "rondkijken"),
+                ("Middelste knop / Shift + links slepen", "verschuiven"),
+                ("Wiel", "zoomen naar de aanwijzer"),
+                ("Klik", "selecteren · Ctrl + klik voegt toe of haalt weg"),
+                ("Rechtsklik", "contextmenu"),
+                ("W A S D", "lopen · Shift = sneller"),
+                ("Home / dubbelklik middelste knop", "alles in beeld"),
+                ("Spatie", "selectie verbergen of terugzetten · Shift + Spatie = alles tonen"),
+                ("I", "isoleren"),
+                ("M", "meten"),
+                ("O", "orthografisch / perspectief"),
+                ("Ctrl + Z / Ctrl + Shift + Z", "ongedaan maken / opnieuw"),
+                ("Ctrl + O / Ctrl + S", "openen / opslaan"),
+                ("F1", "deze hulp · Ctrl + Shift + F1 = diagnose"));
+            Fill(shortcutSectionHelp,
+                ("C", "doorsnede plaatsen of annuleren"),
+                ("Shift + klik op een vlak", "doorsnede op dat vlak"),
+                ("Greep slepen", "doorsnede verschuiven"),
+                ("Dubbelklik greep", "doorsnede omdraaien"),
+                ("1 – 6", "doorsnede selecteren"),
+                ("↑ ↓ / [ ] / Ctrl + wiel", "geselecteerde doorsnede verschuiven"),
+                ("Delete", "geselecteerde doorsnede verwijderen"));
+        }
+
         private void ToggleShortcutHelp_Click(object sender, RoutedEventArgs e)
         {
             SetShortcutHelpVisible(shortcutHelpPanel.Visibility != Visibility.Visible);
