@@ -15,7 +15,13 @@ public partial class MainWindow
     {
         ViewerUpdateSecurity.CleanupOldDownloads();
         var current = typeof(MainWindow).Assembly.GetName().Version ?? new Version(0, 0, 0);
-        var offer = await ViewerUpdateCheck.FindOfferAsync(ViewerUpdateSecurity.FetchManifestAsync, current);
+        var offer = await ViewerUpdateCheck.FindOfferAsync(ViewerUpdateSecurity.FetchManifestAsync, current, reason =>
+        {
+            // A refused newer update is shown with its reason and without a way to install it.
+            updateText.Text = "Ein neueres Update wurde abgelehnt: " + reason;
+            btnUpdateNow.Visibility = Visibility.Collapsed;
+            updateBanner.Visibility = Visibility.Visible;
+        });
         if (offer is null) return;
         _updateOffer = offer;
         updateText.Text = $"BRIVATO Viewer {offer.Version} ist verfügbar.";
@@ -89,12 +95,16 @@ public partial class MainWindow
     static extern void SHChangeNotify(int eventId, uint flags, IntPtr item1, IntPtr item2);
 }
 
-/// <summary>Turns the update manifest into an offer, or into nothing when no safe update is due.</summary>
+/// <summary>
+/// Turns the update manifest into an offer, or into nothing when no safe update is due; a newer
+/// update that is refused passes its reason to refused.
+/// </summary>
 internal static class ViewerUpdateCheck
 {
     internal static async Task<ViewerUpdateOffer?> FindOfferAsync(
         Func<CancellationToken, Task<string>> fetchManifest,
         Version currentVersion,
+        Action<string>? refused = null,
         CancellationToken cancellationToken = default)
     {
         ViewerUpdateManifestResult result;
@@ -108,6 +118,8 @@ internal static class ViewerUpdateCheck
             return null;
         }
         ViewerUpdateSecurity.WriteDiagnostic(result.Diagnostic);
+        if (result.NotifyUser)
+            refused?.Invoke(result.Diagnostic);
         return result.State == ViewerUpdateManifestState.Available ? result.Offer : null;
     }
 }

@@ -94,5 +94,9 @@ public class MainWindowLogicTests : IDisposable
             _ => Task.FromException<string>(new HttpRequestException("offline")), current));
         // A number where a string belongs must not escape the startup check as an exception.
         Assert.Null(await ViewerUpdateCheck.FindOfferAsync(_ => Task.FromResult("{\"version\":2}"), current));
+        // A newer update without a trusted download is refused, and the user is told why.
+        string? refusal = null;
+        Assert.Null(await ViewerUpdateCheck.FindOfferAsync(_ => Task.FromResult("{\"version\":\"2.5.0\"}"), current, reason => refusal = reason));
+        Assert.Equal("nieuwere update heeft geen vertrouwde HTTPS-download-URL", refusal);
     }
 }
