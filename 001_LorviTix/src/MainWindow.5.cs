@@ -377,7 +377,7 @@ public partial class MainWindow
                 MarkLoadJobStarted(loadStatus, index, watchFolder: false);
             }
 
-            TrackLoadProgress(loadStatus, index, update);
+            TrackLoadProgress(loadStatus, index, update, isPreview);
             if (preciseComplete)
             {
                 MarkLoadJobFinished(loadStatus, index, watchFolder: false);

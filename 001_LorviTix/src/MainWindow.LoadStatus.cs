@@ -54,14 +54,14 @@ public partial class MainWindow
         }
     }
 
-    void TrackLoadProgress(LoadStatusSession session, int index, ConverterProcessService.ProgressUpdate update)
+    void TrackLoadProgress(LoadStatusSession session, int index, ConverterProcessService.ProgressUpdate update, bool preview = false)
     {
         var row = session.Rows[index];
         if (row.StartedMs < 0) row.StartedMs = session.NowMs;
         if (update.IsCacheHit) row.FromCache = true;
-        // Progress of a running preview job goes to the preview half; everything else is the
-        // exact model. Percentages only grow.
-        if (row.PreviewJobActive && !row.ExactJobActive)
+        // Progress of a preview goes to the preview half, also while the exact job runs beside it;
+        // everything else is the exact model. Percentages only grow.
+        if (preview)
         {
             row.PreviewPercent = Math.Max(row.PreviewPercent, update.Percent);
             row.PreviewPhase = update.Phase;
