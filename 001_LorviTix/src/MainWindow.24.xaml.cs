@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         /// previewArtifacts is settled before returning, even on failure or cancellation, so
         /// waiters never hang.
         /// </summary>
-        private async Task PrepareNativeSessionLoadsAsync()
+        internal async Task PrepareNativeSessionLoadsAsync()
         {
             Task?[] converters = new Task?[3];
             try

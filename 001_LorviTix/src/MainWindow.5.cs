@@ -398,13 +398,8 @@ public partial class MainWindow
 
         Task StartBatchCatalogAsync()
         {
-            // Created lazily once per batch and reused for the batch-done telemetry. Worker count
-            // is at least 1 and never exceeds the number of probes.
+            // Created lazily once per batch and reused for the batch-done telemetry.
             batchCapacity ??= ParallelismPlanner.ForImport();
-            int primaryWorkers = Math.Min(
-                Math.Max(1, batchCapacity.WorkerLimit),
-                Math.Max(1, probeTasks.Count));
-            int conversionLimit = ConverterProcessService.MatcherLimitForLive(ownEngine);
             List<Task>? batchTasks = null;
             if (ConverterProcessService.MatcherParallelismEnabled)
             {
@@ -457,35 +452,54 @@ public partial class MainWindow
                     }, token, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
                 }));
 
-            // Cache hits drive the queue. Results and failures complete the per-index
-            // TaskCompletionSources that the preview and exact pipelines await.
-            return ConverterProcessService.ExecuteCacheMissQueueAsync(
-                probeTasks.Where(pair =>
-                    pair.Value.IsCompletedSuccessfully &&
-                    pair.Value.Result.Kind == ConverterProcessService.CacheStatus.Hit)
-                    .OrderBy(pair => ConverterProcessService.QueueWeight(sourceLengths[pair.Key])),
-                normalizedPaths,
-                ownEngine,
-                exactShown,
-                coldArtifacts,
-                previewArtifacts,
-                conversionCts,
-                conversionLimit,
-                0,
-                concurrentWorkers: primaryWorkers,
-                liveBoxProducerLimit: 0,
-                progress: (index, update) => ProjectBatchPhase(index, update, false),
-                projectionProgress: (index, update) => ProjectBatchPhase(index, update, true),
-                result: (index, result) => coldArtifacts[index].TrySetResult(result),
-                previewResult: (index, result) => previewArtifacts[index].TrySetResult(result),
-                failure: (index, exception) =>
+            return ServeHitsThenPlanMissesAsync([.. batchTasks ?? []]);
+        }
+
+        // Once the matcher tasks and the probes are done, the cache hits are served in queue order;
+        // the misses then go through the batch planner (NativeSessionLoad), which settles every
+        // completion still open, also on failure or cancellation.
+        async Task ServeHitsThenPlanMissesAsync(Task[] matcherTasks)
+        {
+            try
+            {
+                await Task.WhenAll(matcherTasks.Select(task => task is Task<Task> outer ? outer.Unwrap() : task));
+            }
+            catch (Exception)
+            {
+                // A failed matcher task only loses its opening count.
+            }
+            foreach ((int index, Task<ConverterProcessService.CacheProbe> probe) in probeTasks
+                .OrderBy(pair => ConverterProcessService.QueueWeight(sourceLengths[pair.Key])).ToArray())
+            {
+                try
                 {
-                    // A failure faults both the exact and the preview source, so neither pipeline
-                    // waits forever. TrySet ignores sources that have already completed.
-                    coldArtifacts[index].TrySetException(exception);
-                    previewArtifacts[index].TrySetException(exception);
-                },
-                customMatcherTasks: [.. batchTasks ?? []]);
+                    if ((await probe).IsValid)
+                        coldArtifacts[index].TrySetResult(await LoadIfcArtifactForNativeAsync(
+                            normalizedPaths[index]!, index, paths.Count, ownEngine, token,
+                            update => ProjectBatchPhase(index, update, false), probe.Result));
+                }
+                catch (Exception ex)
+                {
+                    // A failed probe or hit fails its own file; the planner leaves it alone.
+                    coldArtifacts[index].TrySetException(ex);
+                }
+            }
+            await new NativeSessionLoad
+            {
+                request = (this, paths),
+                token = token,
+                loadStatus = loadStatus,
+                batchClock = batchClock,
+                ownEngine = ownEngine,
+                normalizedPaths = normalizedPaths,
+                sourceLengths = sourceLengths,
+                batchWeights = batchWeights,
+                previewPlanned = previewPlanned,
+                probeTasks = probeTasks,
+                coldArtifacts = coldArtifacts,
+                previewArtifacts = previewArtifacts,
+                projectBatchPhase = ProjectBatchPhase,
+            }.PrepareNativeSessionLoadsAsync();
         }
 
         // Records that only a preview is visible for this index, together with the reason. The

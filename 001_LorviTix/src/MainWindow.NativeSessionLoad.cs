@@ -21,18 +21,16 @@ public partial class MainWindow
         internal Dictionary<int, Task<ConverterProcessService.CacheProbe>> probeTasks = [];
         internal Dictionary<int, TaskCompletionSource<ConverterProcessService.GalnetraArtifact>> coldArtifacts = [];
         internal Dictionary<int, TaskCompletionSource<ConverterProcessService.GalnetraArtifact>> previewArtifacts = [];
+        internal Action<int, ConverterProcessService.ProgressUpdate, bool> projectBatchPhase = null!;
 
         private NativeSessionSource? FindNativeSessionSource(string path) =>
             request.window._nativeSources.FirstOrDefault(source =>
                 string.Equals(source.OriginalPath, path, StringComparison.OrdinalIgnoreCase));
 
-        // Feeds converter progress of one job into the load status rows of this batch.
+        // Feeds converter progress of one job into this batch's progress, in the preview or exact
+        // half of its row.
         private Action<ConverterProcessService.ProgressUpdate> ConverterProgressSink(int index, bool preview) =>
-            update =>
-            {
-                request.window.TrackLoadProgress(loadStatus, index, update);
-                request.window.QueueLoadStatusRefresh();
-            };
+            update => projectBatchPhase(index, update, preview);
 
         private void MarkLoadJobStarted(LoadStatusSession session, int index, bool preview) =>
             request.window.MarkLoadJobStarted(session, index, preview);

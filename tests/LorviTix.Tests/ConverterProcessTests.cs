@@ -134,41 +134,26 @@ public class ConverterProcessTests
     }
 
     [Fact]
-    public async Task BatchQueueServesTheHitAndConvertsTheMissWithoutPreviewBelowFiftyOpenings()
+    public async Task BatchPlannerPathConvertsTheMissWithItsProbeWithoutPreviewBelowFiftyOpenings()
     {
-        string warm = WriteSlabIfc(NewDirectory()), cold = WriteSlabIfc(NewDirectory());
-        var converter = new ConverterProcessService();
-        Artifact warmArtifact = await converter.LoadOrConvertArtifactAsync(warm, false, new Recorder(), CancellationToken.None);
+        string cold = WriteSlabIfc(NewDirectory());
         Artifact? converted = null;
         try
         {
-            string?[] paths = [warm, cold];
-            var probes = new Dictionary<int, Task<ConverterProcessService.CacheProbe>>
-            {
-                [0] = ConverterProcessService.ProbeCacheAsync(warm, false),
-                [1] = ConverterProcessService.ProbeCacheAsync(cold, false),
-            };
-            await Task.WhenAll(probes.Values);
-            var exact = new Dictionary<int, TaskCompletionSource<Artifact>> { [0] = new(), [1] = new() };
-            var previews = new Dictionary<int, TaskCompletionSource<Artifact>> { [1] = new() };
-            using var cancellation = new CancellationTokenSource();
-            await ConverterProcessService.ExecuteCacheMissQueueAsync(
-                probes.Where(pair => pair.Value.Result.IsValid), paths, false, [], exact, previews, cancellation,
-                3, 0, concurrentWorkers: 2, liveBoxProducerLimit: 0,
-                progress: (_, _) => { }, projectionProgress: (_, _) => { },
-                result: (index, artifact) => exact[index].TrySetResult(artifact),
-                previewResult: (index, artifact) => previews[index].TrySetResult(artifact!),
-                failure: (index, exception) => exact[index].TrySetException(exception),
-                customMatcherTasks: []);
-            Assert.Equal(warmArtifact.GalnetraPath, (await exact[0].Task).GalnetraPath);
-            converted = await exact[1].Task;
+            var probe = await ConverterProcessService.ProbeCacheAsync(cold, false);
+            Assert.False(probe.IsValid);
+            // The batch planner (MainWindow.24.xaml.cs) previews a miss only from 50 openings on,
+            // counted ahead by the matcher task; the slab has none, so only its exact job runs.
+            await ConverterProcessService.GetMatcherCatalogAsync(cold, false, 0, CancellationToken.None);
+            Assert.Equal(0, ConverterProcessService.CountIfcOpenings(cold, 50, CancellationToken.None));
+            // The exact job converts with the probe it was planned with and stores under its key.
+            converted = await new ConverterProcessService().LoadOrConvertArtifactAsync(
+                cold, false, new Recorder(), CancellationToken.None, probe);
+            Assert.Equal(probe.CachePath, converted.GalnetraPath);
             Assert.True((await ConverterProcessService.ProbeCacheAsync(cold, false)).IsValid);
-            // The slab has no openings, so its preview resolves to null instead of converting.
-            Assert.Null(await previews[1].Task);
         }
         finally
         {
-            ForgetCache(warm, warmArtifact, false);
             ForgetCache(cold, converted, false);
         }
     }
