@@ -296,10 +296,10 @@ public partial class MainWindow : Window
             var openingVerdict = new Dictionary<string, string>(StringComparer.Ordinal);
             foreach (var check in entries.Where(entry => entry.Step == "preview-check"))
             {
-                if (check.Detail("bestanden") is not { ValueKind: JsonValueKind.Array } checkedFiles) continue;
+                if (check.Detail("lookups") is not { ValueKind: JsonValueKind.Array } checkedFiles) continue;
                 foreach (var item in checkedFiles.EnumerateArray())
                 {
-                    if (item.TryGetProperty("file", out var checkedName) && item.TryGetProperty("sparingen", out var openings))
+                    if (item.TryGetProperty("file", out var checkedName) && item.TryGetProperty("openings", out var openings))
                         openingVerdict[checkedName.GetString() ?? ""] = openings.ToString();
                 }
             }
@@ -393,7 +393,7 @@ public partial class MainWindow : Window
             result["expectedPreviewFiles"] = string.Join(", ", expectedPreviewFiles);
             result["expectedDirectExactFiles"] = string.Join(", ", expectedDirectExactFiles);
             result["previewsScheduledFirst"] = previewsScheduledFirst;
-            result["schedule"] = string.Join(" > ", schedule.Select(entry => $"{entry.File}:{ScheduleRole(entry)}@c{entry.Detail("converter")?.GetInt32()}({entry.Detail("volgorde")?.GetString()})"));
+            result["schedule"] = string.Join(" > ", schedule.Select(entry => $"{entry.File}:{ScheduleRole(entry)}@c{entry.Detail("converter")?.GetInt32()}({entry.Detail("mode")?.GetString()})"));
             result["previews"] = previewsArray;
             result["previewFlowOk"] = previewExpectationMet;
             result["directFilesExact"] = directFilesExact;
@@ -491,7 +491,7 @@ public partial class MainWindow : Window
                     failExactName + ": alleen voorvertoning, sparingen ontbreken: ", StringComparison.Ordinal);
                 var failRetryOffered = _retryFailedPaths.Any(path =>
                     string.Equals(Path.GetFileName(path), failExactName, StringComparison.Ordinal));
-                var failLogged = entries.Any(entry => entry.File == failExactName && entry.Step == "exact-failed");
+                var failLogged = entries.Any(entry => entry.File == failExactName && entry.Step == "model-failed");
                 // Saving is expected to throw InvalidOperationException while a source is still
                 // only a preview. Any other exception propagates into the report's error.
                 bool failSaveBlocked;
