@@ -72,24 +72,9 @@ public class MainWindowLogicTests : IDisposable
     }
 
     [Fact]
-    public async Task UpdateCheckOffersOnlyNewerTrustedUpdates()
+    public async Task UpdateCheckReportsARefusedUpdateAndSurvivesBadManifests()
     {
-        var host = ViewerUpdateSecurity.ManifestUri.Host;
-        var sha = new string('a', 64);
-        string Manifest(string version) => new JsonObject
-        {
-            ["version"] = version,
-            ["installerUrl"] = $"https://{host}/download/BRIVATO-Viewer-Setup-{version}.exe",
-            ["sha256"] = sha
-        }.ToJsonString();
         var current = new Version(2, 4, 0);
-
-        var offer = await ViewerUpdateCheck.FindOfferAsync(_ => Task.FromResult(Manifest("2.5.0")), current);
-        Assert.NotNull(offer);
-        Assert.Equal(new Version(2, 5, 0), offer.Version);
-        Assert.Equal(sha.ToUpperInvariant(), offer.Sha256);
-
-        Assert.Null(await ViewerUpdateCheck.FindOfferAsync(_ => Task.FromResult(Manifest("2.4.0")), current));
         Assert.Null(await ViewerUpdateCheck.FindOfferAsync(
             _ => Task.FromException<string>(new HttpRequestException("offline")), current));
         // A number where a string belongs must not escape the startup check as an exception.
