@@ -1,8 +1,9 @@
 namespace LorviTix;
 
 // GLSL sources of the viewer's programs. Attribute locations and uniform names are the ones
-// NativeViewer.3.cs binds. Texture units: 0 instances, 1 element state, 2 shadow map, 3 per-instance
-// visibility, 4 colours, 5 draw opacity, 6 cap crossing, 7 user flags.
+// NativeViewer.3.cs binds. Texture units: 0 instances, 1 element state, 2 shadow map, 3 visibility
+// (with uCull 1: per packed slot, the real instance index), 4 colours, 5 draw opacity, 6 cap
+// crossing, 7 user flags.
 // An instance is four RGBA32F texels: three rows of a 3x4 transform (translation in w) and a fourth
 // texel whose w is the element's local index. Element state bits: 1 present, 2 hidden, 4 selected,
 // 8 isolated.
@@ -30,7 +31,7 @@ public partial class NativeViewer
         vec4 texel(sampler2D t, int w, int i) { return texelFetch(t, ivec2(i % w, i / w), 0); }
         void main() {
             int inst = gl_BaseInstance + gl_InstanceID;
-            if (uCull == 1 && texel(uVisTex, uVisTexW, inst).r < 0.5) { gl_Position = vec4(2.0, 2.0, 2.0, 1.0); return; }
+            if (uCull == 1) inst = int(texel(uVisTex, uVisTexW, inst).r + 0.5);
             vec4 r0 = texel(uInstTex, uInstTexW, inst * 4);
             vec4 r1 = texel(uInstTex, uInstTexW, inst * 4 + 1);
             vec4 r2 = texel(uInstTex, uInstTexW, inst * 4 + 2);
