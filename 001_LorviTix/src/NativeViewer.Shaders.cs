@@ -5,8 +5,8 @@ namespace LorviTix;
 // (with uCull 1: per packed slot, the real instance index), 4 colours, 5 draw opacity, 6 cap
 // crossing, 7 user flags.
 // An instance is four RGBA32F texels: three rows of a 3x4 transform (translation in w) and a fourth
-// texel whose w is the element's local index. Element state bits: 1 present, 2 hidden, 4 selected,
-// 8 isolated.
+// texel holding the model colour in rgb and the element's local index in w. Element state bits:
+// 1 present, 2 hidden, 4 selected, 8 isolated.
 public partial class NativeViewer
 {
     const string VertexSrc = """
@@ -27,6 +27,7 @@ public partial class NativeViewer
         flat out float vId;
         flat out float vOpacity;
         flat out float vInstance;
+        flat out vec3 vColor;
         out float vCap;
         vec4 texel(sampler2D t, int w, int i) { return texelFetch(t, ivec2(i % w, i / w), 0); }
         void main() {
@@ -49,6 +50,7 @@ public partial class NativeViewer
             vId = uIdBase + r3.w;
             vOpacity = uDrawOpacityW > 0 ? texel(uDrawOpacityTex, uDrawOpacityW, inst).r : 1.0;
             vInstance = float(inst);
+            vColor = r3.rgb;
             vCap = aCap;
             gl_PointSize = uPointSize;
             gl_Position = uMVP * vec4(vWorld, 1.0);
@@ -62,6 +64,7 @@ public partial class NativeViewer
         flat in float vId;
         flat in float vOpacity;
         flat in float vInstance;
+        flat in vec3 vColor;
         in float vCap;
         uniform vec3 uEye; uniform vec3 uViewDir; uniform float uOrtho;
         uniform float uPick;
@@ -112,7 +115,7 @@ public partial class NativeViewer
                 oPos = vec4(vWorld, float(packed + 1));
                 return;
             }
-            vec3 base = vec3(0.78, 0.79, 0.80);
+            vec3 base = vColor;
             if (uColorW > 0) { vec4 c = texel(uColorTex, uColorW, id); if (c.a > 0.0) base = c.rgb; }
             float alpha = vOpacity;
             if (uUserFlagsW > 0 && texel(uUserFlags, uUserFlagsW, id).r > 0.5) alpha = min(alpha, uUserTransAlpha);

@@ -118,7 +118,8 @@ public partial class NativeViewer
         GL.ReadPixels(0, 0, w, h, PixelFormat.Rgba, PixelType.Float, pos);
 
         // Same draw as the visible pass, with the sun down and no shadows or semantic colours, so
-        // a model pixel is grey (or selection blue) and a cap pixel is at least 0.45 red.
+        // a model pixel is its model colour at 0.45 (or selection blue) and a cap pixel is at
+        // least 0.45 red.
         GL.BindFramebuffer(FramebufferTarget.Framebuffer, _pickFbo);
         GL.Viewport(0, 0, w, h);
         GL.Enable(EnableCap.DepthTest);
