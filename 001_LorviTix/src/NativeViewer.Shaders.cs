@@ -41,10 +41,10 @@ public partial class NativeViewer
             vWorld = vec3(dot(r0, p), dot(r1, p), dot(r2, p)) + uOffset;
             vec3 n = vec3(0.0);
             if (uAuthoredNormals > 0.5) {
-                vec2 o = aNrm / 127.5 - 1.0;
-                n = vec3(o, 1.0 - abs(o.x) - abs(o.y));
-                if (n.z < 0.0) n.xy = (1.0 - abs(n.yx)) * sign(n.xy);
-                n = normalize(mat3(r0.xyz, r1.xyz, r2.xyz) * n);
+                // xbim-u8x2: longitude around Y, then latitude from +Y, each in 252 steps.
+                vec2 a = aNrm / 252.0 * vec2(6.2831853, 3.1415927);
+                n = vec3(sin(a.y) * sin(a.x), cos(a.y), sin(a.y) * cos(a.x));
+                n = normalize(n * mat3(r0.xyz, r1.xyz, r2.xyz));
             }
             vNormal = n;
             vId = uIdBase + r3.w;
