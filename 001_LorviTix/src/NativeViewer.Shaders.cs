@@ -6,7 +6,7 @@ namespace LorviTix;
 // crossing, 7 user flags.
 // An instance is four RGBA32F texels: three rows of a 3x4 transform (translation in w) and a fourth
 // texel holding the model colour in rgb and the element's local index in w. Element state bits:
-// 1 present, 2 hidden, 4 selected, 8 isolated.
+// 1 draw as glass, 2 hidden, 4 selected, 8 isolated; bits 4-7 the glass opacity level (0-15).
 public partial class NativeViewer
 {
     const string VertexSrc = """
@@ -75,7 +75,7 @@ public partial class NativeViewer
         uniform sampler2D uCrossTex; uniform int uCrossW;
         uniform sampler2D uElState; uniform int uStateW; uniform float uIsolationActive;
         uniform sampler2D uUserFlags; uniform int uUserFlagsW; uniform float uUserTransAlpha;
-        uniform sampler2D uColorTex; uniform int uColorW;
+        uniform sampler2D uColorTex; uniform int uColorW; uniform int uDrawOpacityW;
         uniform float uGlassMode; uniform float uGlassAlpha;
         uniform float uClashFocusA; uniform float uClashFocusB; uniform float uClashXrayB;
         uniform vec3 uSun; uniform float uSunMode; uniform float uSunUp;
@@ -98,7 +98,7 @@ public partial class NativeViewer
                 for (int i = 0; i < 6; i++)
                     if ((uPlaneMask & (1 << i)) != 0 && dot(vWorld - uPlanePoints[i], uPlaneNormals[i]) > 0.0) discard;
             int id = int(vId + 0.5);
-            int state = uStateW > 0 ? int(texel(uElState, uStateW, id).r * 255.0 + 0.5) : 1;
+            int state = uStateW > 0 ? int(texel(uElState, uStateW, id).r * 255.0 + 0.5) : 0;
             if ((state & 2) != 0) discard;
             bool selected = (state & 4) != 0;
             bool dimmed = uIsolationActive > 0.5 && (state & 8) == 0;
@@ -117,7 +117,7 @@ public partial class NativeViewer
             }
             vec3 base = vColor;
             if (uColorW > 0) { vec4 c = texel(uColorTex, uColorW, id); if (c.a > 0.0) base = c.rgb; }
-            float alpha = vOpacity;
+            float alpha = uDrawOpacityW > 0 ? vOpacity : (state & 1) != 0 ? float(state >> 4) / 15.0 : 1.0;
             if (uUserFlagsW > 0 && texel(uUserFlags, uUserFlagsW, id).r > 0.5) alpha = min(alpha, uUserTransAlpha);
             if (uGlassMode > 0.5 && alpha < 0.98) alpha = min(alpha, uGlassAlpha);
             if (float(id) == uClashFocusA) base = mix(base, vec3(0.95, 0.30, 0.20), 0.6);
@@ -159,7 +159,7 @@ public partial class NativeViewer
                 for (int i = 0; i < 6; i++)
                     if ((uPlaneMask & (1 << i)) != 0 && dot(vWorld - uPlanePoints[i], uPlaneNormals[i]) > 0.0) discard;
             int id = int(vId + 0.5);
-            int state = uStateW > 0 ? int(texelFetch(uElState, ivec2(id % uStateW, id / uStateW), 0).r * 255.0 + 0.5) : 1;
+            int state = uStateW > 0 ? int(texelFetch(uElState, ivec2(id % uStateW, id / uStateW), 0).r * 255.0 + 0.5) : 0;
             if ((state & 2) != 0 || (uIsolationActive > 0.5 && (state & 8) == 0)) discard;
             int code = id + 1;
             oColor = vec4(float(code & 255), float((code >> 8) & 255), float((code >> 16) & 255), uSnapKind * 64.0) / 255.0;
