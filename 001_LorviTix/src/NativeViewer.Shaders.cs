@@ -99,14 +99,19 @@ public partial class NativeViewer
                     if ((uPlaneMask & (1 << i)) != 0 && dot(vWorld - uPlanePoints[i], uPlaneNormals[i]) > 0.0) discard;
             int id = int(vId + 0.5);
             int state = uStateW > 0 ? int(texel(uElState, uStateW, id).r * 255.0 + 0.5) : 0;
-            if ((state & 2) != 0) discard;
+            if ((state & 2) != 0 || (uIsolationActive > 0.5 && (state & 8) == 0)) discard;
             bool selected = (state & 4) != 0;
-            bool dimmed = uIsolationActive > 0.5 && (state & 8) == 0;
+            bool glass = uDrawOpacityW > 0 ? vOpacity < 0.98 : (state & 1) != 0;
+            bool userTransparent = uUserFlagsW > 0 && texel(uUserFlags, uUserFlagsW, id).r > 0.5;
+            // Glass mode 1 (main pass) leaves out what the glass (2) and user-transparency (3)
+            // passes draw, and those draw only their own; 0 leaves out only the user-transparent.
+            // The clash x-ray draws element B alone.
+            float own = userTransparent ? 3.0 : glass ? 2.0 : 1.0;
+            if (uClashXrayB > 0.5 ? float(id) != uClashFocusB : uGlassMode > 0.5 ? abs(own - uGlassMode) > 0.5 : own > 2.5) discard;
             vec3 n = length(vNormal) > 0.0 ? normalize(vNormal) : normalize(cross(dFdx(vWorld), dFdy(vWorld)));
             vec3 toEye = uOrtho > 0.5 ? -uViewDir : normalize(uEye - vWorld);
             if (!gl_FrontFacing || dot(n, toEye) < 0.0) n = -n;
             if (uPick > 0.5) {
-                if (dimmed) discard;
                 int code = id + 1;
                 oColor = vec4(float(code & 255), float((code >> 8) & 255), float((code >> 16) & 255), 255.0) / 255.0;
                 vec2 o = n.xy / (abs(n.x) + abs(n.y) + abs(n.z));
@@ -118,8 +123,8 @@ public partial class NativeViewer
             vec3 base = vColor;
             if (uColorW > 0) { vec4 c = texel(uColorTex, uColorW, id); if (c.a > 0.0) base = c.rgb; }
             float alpha = uDrawOpacityW > 0 ? vOpacity : (state & 1) != 0 ? float(state >> 4) / 15.0 : 1.0;
-            if (uUserFlagsW > 0 && texel(uUserFlags, uUserFlagsW, id).r > 0.5) alpha = min(alpha, uUserTransAlpha);
-            if (uGlassMode > 0.5 && alpha < 0.98) alpha = min(alpha, uGlassAlpha);
+            if (userTransparent) alpha = min(alpha, uUserTransAlpha);
+            if (glass) alpha = min(alpha, uGlassAlpha);
             if (float(id) == uClashFocusA) base = mix(base, vec3(0.95, 0.30, 0.20), 0.6);
             if (float(id) == uClashFocusB) { base = mix(base, vec3(0.20, 0.45, 0.95), 0.6); if (uClashXrayB > 0.5) alpha = min(alpha, 0.45); }
             if (uCaps > 0.5 && vCap > 0.5 && uCrossW > 0 && texel(uCrossTex, uCrossW, int(vInstance)).r > 0.5) {
@@ -134,7 +139,6 @@ public partial class NativeViewer
             if (uShadows > 0.5) diffuse *= shadow(vWorld, n);
             vec3 color = base * (0.45 + 0.55 * diffuse) + 0.08 * max(dot(n, toEye), 0.0);
             if (selected) color = mix(color, vec3(0.20, 0.55, 1.0), 0.45);
-            if (dimmed) { color = mix(color, vec3(0.85), 0.6); alpha = min(alpha, 0.15); }
             oColor = vec4(color, alpha);
             oPos = vec4(vWorld, 1.0);
         }
