@@ -51,7 +51,8 @@ public partial class NativeViewer
             vOpacity = uDrawOpacityW > 0 ? texel(uDrawOpacityTex, uDrawOpacityW, inst).r : 1.0;
             vInstance = float(inst);
             vColor = r3.rgb;
-            vCap = aCap;
+            // A mirroring instance turns the winding, so an outward solid shows as inward.
+            vCap = determinant(mat3(r0.xyz, r1.xyz, r2.xyz)) < 0.0 && aCap > 0.5 ? 3.0 - aCap : aCap;
             gl_PointSize = uPointSize;
             gl_Position = uMVP * vec4(vWorld, 1.0);
         }
@@ -127,7 +128,8 @@ public partial class NativeViewer
             if (glass) alpha = min(alpha, uGlassAlpha);
             if (float(id) == uClashFocusA) base = mix(base, vec3(0.95, 0.30, 0.20), 0.6);
             if (float(id) == uClashFocusB) { base = mix(base, vec3(0.20, 0.45, 0.95), 0.6); if (uClashXrayB > 0.5) alpha = min(alpha, 0.45); }
-            if (uCaps > 0.5 && vCap > 0.5 && uCrossW > 0 && texel(uCrossTex, uCrossW, int(vInstance)).r > 0.5) {
+            // Cap topology 1 (outward) shows its inside through back faces, 2 (inward) through front faces.
+            if (uCaps > 0.5 && vCap > 0.5 && (vCap > 1.5) == gl_FrontFacing && uCrossW > 0 && texel(uCrossTex, uCrossW, int(vInstance)).r > 0.5) {
                 base = uCapFill.w > 0.5 ? uCapFill.rgb : base * 0.85;
                 vec2 h = gl_FragCoord.xy / max(uCapHatch.y * 0.1, 4.0);
                 if (uCapHatch.x > 0.5 && fract(h.x + h.y) < 0.12) base *= 0.55;
