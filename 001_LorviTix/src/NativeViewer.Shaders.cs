@@ -80,7 +80,8 @@ public partial class NativeViewer
         uniform float uGlassMode; uniform float uGlassAlpha;
         uniform float uClashFocusA; uniform float uClashFocusB; uniform float uClashXrayB;
         uniform vec3 uSun; uniform float uSunMode; uniform float uSunUp;
-        uniform mat4 uLightVP; uniform sampler2D uShadowMap; uniform float uShadows;
+        // Unit 2 from the link on: a shadow sampler may not share unit 0 with the sampler2Ds.
+        uniform mat4 uLightVP; layout(binding = 2) uniform sampler2DShadow uShadowMap; uniform float uShadows;
         uniform float uShadowTexel; uniform float uNormalBias;
         layout(location = 0) out vec4 oColor;
         layout(location = 1) out vec4 oPos;
@@ -88,10 +89,12 @@ public partial class NativeViewer
         float shadow(vec3 world, vec3 n) {
             vec4 l = uLightVP * vec4(world + n * uNormalBias, 1.0);
             vec3 c = l.xyz / l.w * 0.5 + 0.5;
+            // Four compared samples two texels apart, each filtered over 2x2 texels by the hardware:
+            // 16 comparisons.
             float lit = 0.0;
-            for (int x = -1; x <= 1; x++) for (int y = -1; y <= 1; y++)
-                lit += c.z <= texture(uShadowMap, c.xy + vec2(x, y) * uShadowTexel).r + 0.0005 ? 1.0 : 0.0;
-            return lit / 9.0;
+            for (int x = 0; x < 2; x++) for (int y = 0; y < 2; y++)
+                lit += texture(uShadowMap, vec3(c.xy + (vec2(x, y) * 2.0 - 1.0) * uShadowTexel, c.z - 0.0005));
+            return lit / 4.0;
         }
         void main() {
             if (uClip > 0.5 && (any(lessThan(vWorld, bMin)) || any(greaterThan(vWorld, bMax)))) discard;
@@ -305,14 +308,14 @@ public partial class NativeViewer
     const string GroundShadowFragmentSrc = """
         #version 330 core
         in vec4 vLight;
-        uniform sampler2D uShadowMap; uniform float uShadowTexel; uniform float uWorldBias;
+        uniform sampler2DShadow uShadowMap; uniform float uShadowTexel; uniform float uWorldBias;
         out vec4 oColor;
         void main() {
             vec3 c = vLight.xyz / vLight.w * 0.5 + 0.5;
             if (any(lessThan(c, vec3(0.0))) || any(greaterThan(c, vec3(1.0)))) discard;
             float shade = 0.0;
             for (int x = -1; x <= 1; x++) for (int y = -1; y <= 1; y++)
-                shade += c.z - uWorldBias * 0.001 > texture(uShadowMap, c.xy + vec2(x, y) * uShadowTexel).r ? 1.0 : 0.0;
+                shade += 1.0 - texture(uShadowMap, vec3(c.xy + vec2(x, y) * uShadowTexel, c.z - uWorldBias * 0.001));
             shade /= 9.0;
             if (shade <= 0.0) discard;
             oColor = vec4(0.0, 0.0, 0.0, 0.35 * shade);
