@@ -90,7 +90,7 @@ namespace LorviTix
             GL.Uniform3(_uEdgeViewDir, Forward());
             GL.Uniform1(_uEdgeOrtho, _orthographic ? 1f : 0f);
             GL.Uniform1(_uEdgeAlpha, _edgeAlpha * _edgeFade);
-            // _uEdgeRadius is een float-breedte, geschaald met de supersample-factor.
+            // _uEdgeRadius is een gehele breedte in pixels, geschaald met de supersample-factor.
             GL.Uniform1(_uEdgeRadius, _edgeRadius * Math.Max(1, supersample));
             GL.Disable(EnableCap.DepthTest);
             GL.Enable(EnableCap.Blend);

@@ -217,7 +217,7 @@ public partial class NativeViewer
         #version 330 core
         in vec2 vUv;
         uniform sampler2D uId; uniform sampler2D uPos;
-        uniform float uEdgeAlpha; uniform float uRadius;
+        uniform float uEdgeAlpha; uniform int uRadius;
         uniform vec3 uEye; uniform vec3 uViewDir; uniform float uOrtho;
         out vec4 oColor;
         float depthAt(ivec2 p) {
@@ -229,7 +229,7 @@ public partial class NativeViewer
             ivec2 p = ivec2(gl_FragCoord.xy);
             vec4 id = texelFetch(uId, p, 0);
             float d = depthAt(p);
-            int r = max(1, int(uRadius + 0.5));
+            int r = max(1, uRadius);
             float edge = 0.0;
             for (int i = 0; i < 4; i++) {
                 ivec2 o = ivec2(i == 0 ? r : i == 1 ? -r : 0, i == 2 ? r : i == 3 ? -r : 0);
