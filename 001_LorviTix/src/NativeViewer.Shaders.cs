@@ -194,9 +194,9 @@ public partial class NativeViewer
         uniform vec3 uSel; uniform float uAlphaSel;
         out vec4 oColor;
         void main() {
-            bool active = uActive > 0.5 && abs(vFace - uActive) < 0.5;
+            bool activeFace = uActive > 0.5 && abs(vFace - uActive) < 0.5;
             bool hover = uHover > 0.5 && abs(vFace - uHover) < 0.5;
-            oColor = active ? vec4(uSel, uAlphaSel) : hover ? vec4(mix(uTint, uSel, 0.5), uAlphaSel * 0.7) : vec4(uTint, uAlpha);
+            oColor = activeFace ? vec4(uSel, uAlphaSel) : hover ? vec4(mix(uTint, uSel, 0.5), uAlphaSel * 0.7) : vec4(uTint, uAlpha);
         }
         """;
 
