@@ -318,6 +318,7 @@ public partial class MainWindow
         HashSet<Guid> shownIds = [];
         Dictionary<Guid, int> batchIndexById = [];
         HashSet<int> exactShown = [];
+        Task lastShow = Task.CompletedTask;
         Dictionary<int, string> previewOnly = [];
         Task? coldQueue = null;
         ParallelismCapacity? batchCapacity = null;
@@ -518,7 +519,7 @@ public partial class MainWindow
         }
 
         // Runs at Send priority on the UI thread so the session list and renderer update before
-        // other queued UI work. Callers do not await it.
+        // other queued UI work. The loop goes on without it; the batch's end awaits the last one.
         async Task ShowBatchSourcesAsync()
         {
             ScanningResult latencyScan = null;
@@ -531,6 +532,12 @@ public partial class MainWindow
                     for (int i = 0; i < shownSources.Count; i++)
                     {
                         NativeSessionSource source = shownSources[i];
+                        // Each source enters the session once, on the first show after it arrives.
+                        if (!shownIds.Add(source.Id))
+                        {
+                            continue;
+                        }
+
                         // Match on the original path so a later stage replaces the earlier model
                         // from the same file instead of adding it twice.
                         NativeSessionSource? oldSource = _nativeSources
@@ -539,8 +546,9 @@ public partial class MainWindow
                                 source.OriginalPath,
                                 StringComparison.OrdinalIgnoreCase));
                         // The exact model replacing a preview: the old preview is relabeled as
-                        // pending before it is removed and cleaned up.
-                        bool promoting = !previewOnly.ContainsKey(i) && oldSource?.IsPreview == true;
+                        // pending before the new source takes its place and it is cleaned up.
+                        bool promoting = !previewOnly.ContainsKey(batchIndexById[source.Id]) &&
+                                         oldSource?.IsPreview == true;
                         if (oldSource is not null)
                         {
                             if (promoting)
@@ -548,28 +556,28 @@ public partial class MainWindow
                                 RelabelPreviewModels(oldSource, PreviewPendingLabel);
                             }
 
-                            _nativeSources.Remove(oldSource);
+                            _nativeSources[_nativeSources.IndexOf(oldSource)] = source;
                             QueueArtifactCleanup([oldSource]);
                         }
-
-                        _nativeSources.Add(source);
-                        shownIds.Add(source.Id);
-                        batchIndexById[source.Id] = i;
+                        else
+                        {
+                            _nativeSources.Add(source);
+                        }
                     }
 
                     // The exact sources are bound in batch order only when at least one exact
                     // model exists. When appending, binding also waits until every shown source is
-                    // exact. A single-file replace restores the camera.
+                    // exact. A replace fits the camera on the batch's first bind only.
                     if (previewOnly.Count < shownSources.Count &&
                         (replaceSession ||
-                         _nativeSources.Count(source => !source.IsPreview) == shownSources.Count))
+                         _nativeSources.Where(source => shownIds.Contains(source.Id)).All(source => !source.IsPreview)))
                     {
                         NativeSessionSource[] exact = [.. shownSources
                             .Where(source => !previewOnly.ContainsKey(batchIndexById[source.Id]))
                             .OrderBy(source => batchIndexById[source.Id])];
                         MainWindow.TraceRenderInitCheckpoint($"binding exact batch source(s): {string.Join(", ", exact.Select(s => s.DisplayName))}");
                         SetLoadStage(loadStatus, "verbinden bij volgorde");
-                        ApplyNativeSessionBatch(exact, restoreCamera: replaceSession, false, true);
+                        ApplyNativeSessionBatch(exact, restoreCamera: replaceSession && visibleLogged.Count == 0, false, true);
                         MainWindow.TraceRenderInitCheckpoint($"exact batch source(s) completed: {string.Join(", ", exact.Select(s => s.DisplayName))}");
                     }
 
@@ -617,8 +625,11 @@ public partial class MainWindow
             await parseSlots.WaitAsync(token);
             try
             {
+                // An exact model takes the slots of its file's preview, so it replaces it in place.
                 return await PrepareNativeSourceAsync(
-                    sourcePath, index, paths.Count, null, token, artifact,
+                    sourcePath, index, paths.Count,
+                    isPreview ? null : FindReusablePreview(sourcePath)?.Models.Select(model => model.Slot).ToArray(),
+                    token, artifact,
                     openingPreview: isPreview,
                     conversionProgress: update => ProjectBatchPhase(index, update, isPreview));
             }
@@ -939,6 +950,12 @@ public partial class MainWindow
                         MaybeRecordPreviewPreempted(loadStatus, index);
                         batchPercents[index] = 100;
                         shownSources.Add(source);
+                        batchIndexById[source.Id] = index;
+                        if (!isPreview)
+                        {
+                            exactShown.Add(index);
+                        }
+
                         RecordBatchEvent(
                             "model-loaded",
                             fullPath,
@@ -948,9 +965,19 @@ public partial class MainWindow
                                 preview = isPreview,
                                 bytes = source.Artifact?.Length ?? 0L
                             });
-                        _ = ShowBatchSourcesAsync();
+                        lastShow = ShowBatchSourcesAsync();
                     }
                 }
+            }
+
+            // The end of the batch reads the session, so the last show runs first. A failed show
+            // is logged as session-catch and does not fail the batch.
+            try
+            {
+                await lastShow;
+            }
+            catch (Exception)
+            {
             }
 
             // Sources that were added in this batch whose path no longer appears in the session
