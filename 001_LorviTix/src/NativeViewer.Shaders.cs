@@ -114,7 +114,8 @@ public partial class NativeViewer
             if (uClashXrayB > 0.5 ? float(id) != uClashFocusB : uGlassMode > 0.5 ? abs(own - uGlassMode) > 0.5 : own > 2.5) discard;
             vec3 n = length(vNormal) > 0.0 ? normalize(vNormal) : normalize(cross(dFdx(vWorld), dFdy(vWorld)));
             vec3 toEye = uOrtho > 0.5 ? -uViewDir : normalize(uEye - vWorld);
-            if (!gl_FrontFacing || dot(n, toEye) < 0.0) n = -n;
+            // Oriented by the eye alone: a mirrored instance shows its outer faces as back faces.
+            if (dot(n, toEye) < 0.0) n = -n;
             if (uPick > 0.5) {
                 int code = id + 1;
                 oColor = vec4(float(code & 255), float((code >> 8) & 255), float((code >> 16) & 255), 255.0) / 255.0;
@@ -132,7 +133,8 @@ public partial class NativeViewer
             if (float(id) == uClashFocusA) base = mix(base, vec3(0.95, 0.30, 0.20), 0.6);
             if (float(id) == uClashFocusB) { base = mix(base, vec3(0.20, 0.45, 0.95), 0.6); if (uClashXrayB > 0.5) alpha = min(alpha, 0.45); }
             // Cap topology 1 (outward) shows its inside through back faces, 2 (inward) through front faces.
-            if (uCaps > 0.5 && vCap > 0.5 && (vCap > 1.5) == gl_FrontFacing && uCrossW > 0 && texel(uCrossTex, uCrossW, int(vInstance)).r > 0.5) {
+            // Only DrawModels' passes (modes 0 and 1) bind each model's own crossing texture.
+            if (uCaps > 0.5 && uGlassMode < 1.5 && vCap > 0.5 && (vCap > 1.5) == gl_FrontFacing && uCrossW > 0 && texel(uCrossTex, uCrossW, int(vInstance)).r > 0.5) {
                 base = uCapFill.w > 0.5 ? uCapFill.rgb : base * 0.85;
                 vec2 h = gl_FragCoord.xy / max(uCapHatch.y * 0.1, 4.0);
                 if (uCapHatch.x > 0.5 && fract(h.x + h.y) < 0.12) base *= 0.55;
@@ -299,23 +301,29 @@ public partial class NativeViewer
     const string GroundShadowVertexSrc = """
         #version 330 core
         layout(location = 0) in vec3 aPos;
-        uniform mat4 uMVP; uniform mat4 uLightVP;
+        uniform mat4 uMVP; uniform mat4 uLightVP; uniform float uWorldBias;
         out vec4 vLight;
-        void main() { vLight = uLightVP * vec4(aPos, 1.0); gl_Position = uMVP * vec4(aPos, 1.0); }
+        void main() {
+            vLight = uLightVP * vec4(aPos, 1.0);
+            // The bias is a world distance toward the light; the light's orthographic clip depth
+            // changes by the length of its z row per unit of distance.
+            vLight.z -= uWorldBias * length(vec3(uLightVP[0][2], uLightVP[1][2], uLightVP[2][2])) * vLight.w;
+            gl_Position = uMVP * vec4(aPos, 1.0);
+        }
         """;
 
     // The ground darkens where the sun's depth map sees the model before the ground.
     const string GroundShadowFragmentSrc = """
         #version 330 core
         in vec4 vLight;
-        uniform sampler2DShadow uShadowMap; uniform float uShadowTexel; uniform float uWorldBias;
+        uniform sampler2DShadow uShadowMap; uniform float uShadowTexel;
         out vec4 oColor;
         void main() {
             vec3 c = vLight.xyz / vLight.w * 0.5 + 0.5;
             if (any(lessThan(c, vec3(0.0))) || any(greaterThan(c, vec3(1.0)))) discard;
             float shade = 0.0;
             for (int x = -1; x <= 1; x++) for (int y = -1; y <= 1; y++)
-                shade += 1.0 - texture(uShadowMap, vec3(c.xy + vec2(x, y) * uShadowTexel, c.z - uWorldBias * 0.001));
+                shade += 1.0 - texture(uShadowMap, vec3(c.xy + vec2(x, y) * uShadowTexel, c.z));
             shade /= 9.0;
             if (shade <= 0.0) discard;
             oColor = vec4(0.0, 0.0, 0.0, 0.35 * shade);
