@@ -529,6 +529,17 @@ public partial class MainWindow
                 try
                 {
                     latencyScan = RenderCoordinationTelemetry.BeginScan(_nativeSources.Count);
+                    // A replace takes the previous session's sources of other files out when its
+                    // first model enters. They are queued for cleanup, so a failed load can still
+                    // put them back.
+                    if (replaceSession && shownIds.Count == 0)
+                    {
+                        NativeSessionSource[] leaving = [.. _nativeSources.Where(existing =>
+                            !normalizedPaths.Contains(existing.OriginalPath, StringComparer.OrdinalIgnoreCase))];
+                        _nativeSources.RemoveAll(leaving.Contains);
+                        QueueArtifactCleanup(leaving);
+                    }
+
                     for (int i = 0; i < shownSources.Count; i++)
                     {
                         NativeSessionSource source = shownSources[i];
@@ -562,6 +573,22 @@ public partial class MainWindow
                         else
                         {
                             _nativeSources.Add(source);
+                        }
+
+                        // A replace by one file restores its saved workstand once it is bound.
+                        // Otherwise the skipped workstand is named in the completion note.
+                        if (restoreWorkstand && source.Workstand is not null)
+                        {
+                            _pendingWorkstandRestore = new(source.Id, source.Workstand);
+                        }
+                        else if (restoreWorkstand && !string.IsNullOrWhiteSpace(source.WorkstandWarning))
+                        {
+                            _pendingWorkstandNotice =
+                                "Model geladen; opgeslagen werkstand overgeslagen: " + source.WorkstandWarning;
+                        }
+                        else if (source.Workstand is not null)
+                        {
+                            workstandSkipped.Add(source.DisplayName);
                         }
                     }
 
