@@ -16,6 +16,8 @@ namespace LorviTix;
 internal sealed class GlSurfaceHost : HwndHost
 {
     private const string WindowClassName = "BrivatoGlSurface";
+    private static int _classCounter;
+    private string _className = WindowClassName;
     public Action<string>? InputLog;
 
     /// <summary>
@@ -65,7 +67,13 @@ internal sealed class GlSurfaceHost : HwndHost
     {
         // Stored for the present thread, which must post its callback back to the UI dispatcher.
         _dispatcher = Dispatcher;
+        // A rebuilt window starts with a fresh present thread and monitor state.
+        _stopping = false;
+        _presentThread = null;
+        _monitor = nint.Zero;
         _wndProc = WindowProc;
+        // Each build registers its own class, so its messages reach this build's delegate.
+        _className = WindowClassName + Interlocked.Increment(ref _classCounter);
         // A null name gives the handle of the process's own executable, which is used as the
         // class's instance.
         var module = Native.GetModuleHandle(null);
@@ -75,11 +83,11 @@ internal sealed class GlSurfaceHost : HwndHost
             Style = Native.CsOwnDc | Native.CsDblClks,
             WndProc = Marshal.GetFunctionPointerForDelegate(_wndProc),
             Instance = module,
-            ClassName = WindowClassName
+            ClassName = _className
         };
         Native.RegisterClassEx(ref windowClass);
         _hwnd = Native.CreateWindowEx(
-            0, WindowClassName, "",
+            0, _className, "",
             Native.WsChild | Native.WsVisible | Native.WsClipSiblings | Native.WsClipChildren,
             0, 0, 1, 1, hwndParent.Handle, IntPtr.Zero, module, IntPtr.Zero);
         // The cursor is mapped now, before any WM_SETCURSOR arrives.
@@ -506,6 +514,7 @@ internal sealed class GlSurfaceHost : HwndHost
         }
         Native.DestroyWindow(hwnd.Handle);
         _hwnd = nint.Zero;
+        Native.UnregisterClass(_className, Native.GetModuleHandle(null));
     }
 
     protected override void OnWindowPositionChanged(Rect rcBoundingBox)
@@ -932,6 +941,9 @@ internal sealed class GlSurfaceHost : HwndHost
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern ushort RegisterClassEx(ref WndClassEx windowClass);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        public static extern bool UnregisterClass(string className, nint instance);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern nint CreateWindowEx(uint exStyle, string className, string windowName, uint style,
