@@ -300,7 +300,7 @@ public partial class MainWindow : Window
         {
             // GetDirectoryName returns null for a root path, so the current directory is used
             // then.
-            Directory.CreateDirectory(Path.GetDirectoryName(output) ?? ".");
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output)) ?? ".");
             await File.WriteAllTextAsync(output, log.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             Application.Current.Shutdown();
         }
