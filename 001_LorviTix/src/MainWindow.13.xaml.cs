@@ -399,7 +399,7 @@ public partial class MainWindow : Window
             log["sectionDraggedByInput"] = sectionDraggedByInput;
             log["sectionDragControlled"] = sectionDragControlled;
             log["sectionDragUsableScale"] = sectionDragUsableScale;
-            log["sectionDragRatio"] = Math.Round(sectionDragRatio, 6);
+            log["sectionDragRatio"] = float.IsFinite(sectionDragRatio) ? Math.Round(sectionDragRatio, 6) : -1;
             log["sectionGripUnderCursor"] = sectionGripUnderCursor;
             // -1 is logged when no grip error was measured, since JSON cannot hold infinity.
             log["sectionGripCursorErrorDip"] =
@@ -417,7 +417,7 @@ public partial class MainWindow : Window
             log["sectionDeleteUndone"] = sectionDeleteUndone;
             log["sectionFace"] = sectionGesture.Face;
             log["sectionStartPosition"] = sectionGesture.StartPosition;
-            log["sectionAfterDrag"] = sectionAfterDrag;
+            log["sectionAfterDrag"] = float.IsFinite(sectionAfterDrag) ? (JsonNode)sectionAfterDrag : null;
             log["sectionExpectedEndPosition"] = sectionGesture.ExpectedEndPosition;
             log["sectionTravelSpan"] = sectionGesture.TravelSpan;
             log["sectionActiveAfterDrag"] = sectionActiveAfterDrag;
