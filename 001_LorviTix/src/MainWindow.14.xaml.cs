@@ -529,7 +529,7 @@ public partial class MainWindow : Window
             try { await WaitForRuntimeSessionAsync(0, true); }
             catch { }
             CleanupOwnedArtifacts(prepared);
-            Directory.CreateDirectory(Path.GetDirectoryName(output) ?? ".");
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output)) ?? ".");
             await File.WriteAllTextAsync(output, log.ToJsonString(new JsonSerializerOptions
             {
                 WriteIndented = true
