@@ -232,7 +232,7 @@ public partial class MainWindow
             try { await WaitForRuntimeSessionAsync(0, true); } catch { }
             CleanupOwnedArtifacts(prepared);
             // A bare file name has no directory part, so the current directory is used.
-            Directory.CreateDirectory(Path.GetDirectoryName(output) ?? ".");
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output)) ?? ".");
             await File.WriteAllTextAsync(output, log.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             Application.Current.Shutdown();
         }
