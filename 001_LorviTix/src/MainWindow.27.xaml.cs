@@ -287,7 +287,7 @@ public partial class MainWindow
             && result["workerProcessesLeft"]?.GetValue<int>() == 0 && result["ifcZipTempsLeft"]?.GetValue<int>() == 0;
         // GetDirectoryName returns null only for a root path; "." then makes CreateDirectory a
         // no-op.
-        Directory.CreateDirectory(Path.GetDirectoryName(output) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output)) ?? ".");
         await File.WriteAllTextAsync(output, result.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
         Application.Current.Shutdown();
     }
