@@ -531,10 +531,11 @@ public partial class MainWindow : Window
             _parameterLibraryLoadError = null;
             // Merge appends the newly added rules at the end of Rules, so Count - Added is the
             // index of the first new one. Example: 5 existing rules and 3 added give 8 rules, so
-            // the first new one is at index 5. When Added is 0 the index equals Count and the
-            // lookup throws; the catch below then reports the import as failed even though the
-            // merged library has already been written.
-            string firstAdded = merged.Rules[merged.Rules.Count - merged.Added].Name;
+            // the first new one is at index 5. When Added is 0 there is no new rule to select, so
+            // the current text of the combo is kept.
+            string? firstAdded = merged.Added > 0
+                ? merged.Rules[merged.Rules.Count - merged.Added].Name
+                : null;
             RefreshParameterRuleLibraryUi(firstAdded);
             string renameNote = merged.Renamed == 0
                 ? "" : $" · {merged.Renamed:N0} gelijknamige regel(s) veilig hernoemd";
