@@ -48,6 +48,7 @@ public partial class MainWindow : System.Windows.Window
             visibility.SetValue(System.Windows.Automation.AutomationProperties.NameProperty, model.Name + " tonen of verbergen");
             visibility.Checked += (_, _) => SetLoadedModelVisible(model.ModelSlot, true);
             visibility.Unchecked += (_, _) => SetLoadedModelVisible(model.ModelSlot, false);
+            visibility.Indeterminate += (_, _) => SetLoadedModelVisible(model.ModelSlot, false);
             Grid.SetColumn(visibility, 0); row.Children.Add(visibility);
             var title = new TextBlock { Text = model.Name, Foreground = Br("#202a35"), FontSize = 11, FontWeight = selected ? FontWeights.SemiBold : FontWeights.Normal, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(title, 1); row.Children.Add(title);
