@@ -235,10 +235,10 @@ namespace LorviTix
                     int encoded = Math.Clamp((int)Math.Round(pw[3]) - 1, 0, 16777215);
                     // Normaal uit octaëdercodering (2 x 12 bits) in het alfakanaal.
                     float ox = ((encoded & 0xFFF) / 4094f) * 2f - 1f;
-                    // The second 12-bit field is read by shifting by SurfaceSnapHz; the shift must
+                    // The second 12-bit field is read by shifting by 12 bits; the shift must
                     // match the packing in the shader or the Y component of the normal comes out
                     // wrong.
-                    float oy = (((encoded >> SurfaceSnapHz) & 0xFFF) / 4094f) * 2f - 1f;
+                    float oy = (((encoded >> 12) & 0xFFF) / 4094f) * 2f - 1f;
                     normal = new Vector3(ox, oy, 1f - Math.Abs(ox) - Math.Abs(oy));
                     // Octahedral fold for the lower hemisphere: when z < 0, x and y are reflected
                     // back over the diagonals so the decoded vector points the right way before
