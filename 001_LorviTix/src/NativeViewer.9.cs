@@ -356,9 +356,9 @@ public partial class NativeViewer : UserControl
     {
         using var history = BeginReviewMutation("Alles tonen");
         EnsureVis(); bool changed = false;
-        // Every model is made visible even when no element flag changes. In that case only the
-        // hidden-state check is queued.
-        for (int g = 0; g < _gpu.Count; g++) { GpuModel m = _gpu[g]; _modelVisible[g] = true; m.ModelVisible = true; for (int l = 0; l < m.ElementVisible.Length; l++) if (!m.ElementVisible[l]) { m.ElementVisible[l] = true; int id = (int)m.IdBase + l; if (id >= 0 && id < _stateData.Length) _stateData[id] = (byte)(_stateData[id] & ~14); changed = true; } }
+        // Every model is made visible even when no element flag changes. If neither a model nor
+        // an element flag changes, only the hidden-state check is queued.
+        for (int g = 0; g < _gpu.Count; g++) { GpuModel m = _gpu[g]; if (!_modelVisible[g] || !m.ModelVisible) changed = true; _modelVisible[g] = true; m.ModelVisible = true; for (int l = 0; l < m.ElementVisible.Length; l++) if (!m.ElementVisible[l]) { m.ElementVisible[l] = true; int id = (int)m.IdBase + l; if (id >= 0 && id < _stateData.Length) _stateData[id] = (byte)(_stateData[id] & ~14); changed = true; } }
         QueueHiddenStateCheck();
         if (changed) { _stateDirty = true; _shadowDirty = true; _cullDirty = true; InvalidateSurfaceSnap(); Wake(true); }
     }
