@@ -1067,7 +1067,7 @@ internal static class OwnGeometryEngine
                             var from = Point(trimmed.Trim1);
                             var to = Point(trimmed.Trim2);
                             if (from == null || to == null) { reason = "lijn zonder trim"; return false; }
-                            pts = trimmed.SenseAgreement ? new() { from.Value, to.Value } : new() { to.Value, from.Value };
+                            pts = new() { from.Value, to.Value };
                             return true;
                         }
                         case IIfcCircle basis when basis.Position is IIfcAxis2Placement2D place2:

@@ -104,6 +104,35 @@ public sealed class ConverterTests : IDisposable
         var validatedOwn = Run("--validate", Path("own.galnetra"));
         Assert.Equal(1, (int)validatedOwn.Lines[0]["engines"]![0]!["eigen"]!);
 
+        // The same wall outline as a composite curve whose right and top edges are lines trimmed
+        // against their direction (SenseAgreement false): each runs from Trim1 to Trim2, so the
+        // body is the same.
+        File.WriteAllText(Path("composite.ifc"), File.ReadAllText(ifc).Replace(
+            "#105=IFCRECTANGLEPROFILEDEF(.AREA.,$,#107,5000.,200.);", """
+            #105=IFCARBITRARYCLOSEDPROFILEDEF(.AREA.,$,#130);
+            #130=IFCCOMPOSITECURVE((#131,#132,#133,#134),.F.);
+            #131=IFCCOMPOSITECURVESEGMENT(.CONTINUOUS.,.T.,#135);
+            #132=IFCCOMPOSITECURVESEGMENT(.CONTINUOUS.,.T.,#136);
+            #133=IFCCOMPOSITECURVESEGMENT(.CONTINUOUS.,.T.,#137);
+            #134=IFCCOMPOSITECURVESEGMENT(.CONTINUOUS.,.T.,#138);
+            #135=IFCPOLYLINE((#150,#151));
+            #136=IFCTRIMMEDCURVE(#139,(IFCPARAMETERVALUE(200.)),(IFCPARAMETERVALUE(0.)),.F.,.PARAMETER.);
+            #137=IFCTRIMMEDCURVE(#140,(IFCPARAMETERVALUE(5000.)),(IFCPARAMETERVALUE(0.)),.F.,.PARAMETER.);
+            #138=IFCPOLYLINE((#153,#150));
+            #139=IFCLINE(#152,#141);
+            #140=IFCLINE(#153,#142);
+            #141=IFCVECTOR(#143,1.);
+            #142=IFCVECTOR(#144,1.);
+            #143=IFCDIRECTION((0.,-1.));
+            #144=IFCDIRECTION((1.,0.));
+            #150=IFCCARTESIANPOINT((0.,0.));
+            #151=IFCCARTESIANPOINT((5000.,0.));
+            #152=IFCCARTESIANPOINT((5000.,200.));
+            #153=IFCCARTESIANPOINT((0.,200.));
+            """));
+        Assert.Equal(0, Run(Path("composite.ifc"), Path("composite.galnetra"), "--own-engine").Exit);
+        Assert.Equal(Triangles(Path("own.galnetra")), Triangles(Path("composite.galnetra")));
+
         // Preview wins over the own engine; a retry reports the reason without running it.
         var preview = Run(ifc, Path("preview.galnetra"), "--own-engine", "--preview-without-opening-cuts");
         Assert.Equal(0, preview.Exit);
