@@ -87,7 +87,7 @@ public partial class MainWindow : Window
                     result["visibleBefore"] = v2VisibleBefore;
                     result["hiddenAfterToggle"] = v2HiddenAfterToggle;
                     result["visibleAfterRestore"] = v2VisibleAfterRestore;
-                    Directory.CreateDirectory(Path.GetDirectoryName(outJson) ?? ".");
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outJson)) ?? ".");
                     File.WriteAllText(outJson, result.ToJsonString(new JsonSerializerOptions
                     {
                         WriteIndented = true
@@ -278,7 +278,7 @@ public partial class MainWindow : Window
             {
                 // Write failures are swallowed so that shutdown still happens and the process
                 // never stays open.
-                Directory.CreateDirectory(Path.GetDirectoryName(outJson) ?? ".");
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outJson)) ?? ".");
                 File.WriteAllText(outJson, result.ToJsonString(new JsonSerializerOptions
                 {
                     WriteIndented = true

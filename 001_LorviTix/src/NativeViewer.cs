@@ -245,7 +245,7 @@ public partial class NativeViewer : UserControl
         try
         {
             // A null directory falls back to the current one.
-            Directory.CreateDirectory(Path.GetDirectoryName(output) ?? ".");
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output)) ?? ".");
             // Yielding lets the caller's load path return before the slow checks begin.
             await Task.Yield();
             var baseline = GetColorDiagnostics();
