@@ -6,7 +6,7 @@ namespace LorviTix;
 
 /// <summary>
 /// Batch side of the converter: capacity for parallel converters and the opening check that
-/// decides on previews. The batch planner (MainWindow.24.xaml.cs) runs the conversions.
+/// decides on previews. The batch planner (MainWindow.ConverterScheduling.cs) runs the conversions.
 /// </summary>
 internal sealed partial class ConverterProcessService
 {

@@ -5,7 +5,7 @@ namespace LorviTix;
 public partial class MainWindow
 {
     // State half of one batch load's conversion planner (PrepareNativeSessionLoadsAsync is in
-    // MainWindow.24.xaml.cs). The fields mirror the locals of LoadNativeSourcesAsync.
+    // MainWindow.ConverterScheduling.cs). The fields mirror the locals of LoadNativeSourcesAsync.
     private sealed partial class NativeSessionLoad
     {
         internal (MainWindow window, IReadOnlyList<string> paths) request;

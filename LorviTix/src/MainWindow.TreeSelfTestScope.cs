@@ -5,7 +5,7 @@ namespace LorviTix;
 
 public partial class MainWindow
 {
-    // State half of the timer-driven tree self-test (its OnTimerTick is in MainWindow.22.xaml.cs).
+    // State half of the timer-driven tree self-test (its OnTimerTick is in MainWindow.TreeSelfTestRun.cs).
     private sealed partial class TreeSelfTestState
     {
         internal MainWindow owner = null!;

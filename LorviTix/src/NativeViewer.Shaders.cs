@@ -1,7 +1,7 @@
 namespace LorviTix;
 
 // GLSL sources of the viewer's programs. Attribute locations and uniform names are the ones
-// NativeViewer.3.cs binds. Texture units: 0 instances, 1 element state, 2 shadow map, 3 visibility
+// NativeViewer.GlInit.cs binds. Texture units: 0 instances, 1 element state, 2 shadow map, 3 visibility
 // (with uCull 1: per packed slot, the real instance index), 4 colours, 5 draw opacity, 6 cap
 // crossing, 7 user flags.
 // An instance is four RGBA32F texels: three rows of a 3x4 transform (translation in w) and a fourth

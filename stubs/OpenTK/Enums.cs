@@ -45,7 +45,7 @@ public enum VertexAttribPointerType { UnsignedByte = 0x1401, Float = 0x1406 }
 [Flags] public enum WaitSyncFlags { None = 0 }
 public enum WaitSyncStatus { AlreadySignaled = 0x911A, ConditionSatisfied = 0x911C }
 
-// Named only by using-aliases in the viewer (NativeViewer.2.cs); no value is used.
+// Named only by using-aliases in the viewer (NativeViewer.Construction.cs); no value is used.
 [Flags] public enum MapBufferAccessMask { }
 public enum ProgramProperty { }
 [Flags] public enum SyncBehaviorFlags { }

@@ -142,7 +142,7 @@ public class ConverterProcessTests
         {
             var probe = await ConverterProcessService.ProbeCacheAsync(cold, false);
             Assert.False(probe.IsValid);
-            // The batch planner (MainWindow.24.xaml.cs) previews a miss only from 50 openings on,
+            // The batch planner (MainWindow.ConverterScheduling.cs) previews a miss only from 50 openings on,
             // counted ahead by the matcher task; the slab has none, so only its exact job runs.
             await ConverterProcessService.GetMatcherCatalogAsync(cold, false, 0, CancellationToken.None);
             Assert.Equal(0, ConverterProcessService.CountIfcOpenings(cold, 50, CancellationToken.None));
