@@ -64,9 +64,9 @@ namespace LorviTix
 
                 string corruptPath = Path.Combine(outputDirectory, "corrupt.bcf");
                 await File.WriteAllTextAsync(corruptPath, "dit is bewust geen ZIP-bestand");
-                bool corrupt = false;
+                bool corruptRejected = false;
                 try { await Task.Run(() => BcfArchive.Load(corruptPath)); }
-                catch (InvalidDataException) { corrupt = true; }
+                catch (InvalidDataException) { corruptRejected = true; }
 
                 bool noModelGuard = false;
                 try { await native.ApplyReviewViewpointAsync(fixtureViewpoint); }
@@ -105,8 +105,7 @@ namespace LorviTix
 
                 StartNativeShell();
                 statusText.Visibility = Visibility.Collapsed;
-                var modelSources = ownedSources;
-                modelSources.Add(await PrepareNativeSourceAsync(matchingGalnetra, 0, 1, null, CancellationToken.None));
+                ownedSources.Add(await PrepareNativeSourceAsync(matchingGalnetra, 0, 1, null, CancellationToken.None));
                 _nativeSources.Clear();
                 _nativeSources.AddRange(ownedSources);
                 ApplyNativeSession(true, false);
@@ -187,7 +186,7 @@ namespace LorviTix
                     scale.Issues.Any(candidate => candidate.Viewpoint?.SelectionGuids.Count > 0) &&
                     primaryTimer.Elapsed < TimeSpan.FromSeconds(5) &&
                     scaleTimer.Elapsed < TimeSpan.FromSeconds(5);
-                bool ok = parserGate && vendorImportsUseable && bcf3Accepted && corrupt && noModelGuard &&
+                bool ok = parserGate && vendorImportsUseable && bcf3Accepted && corruptRejected && noModelGuard &&
                     emptyStateReady && duplicateSafe && searchWorks && reviewSurfaceReady &&
                     cameraMatches && guidMappingWorks && visibilityWorks && sectionApplied &&
                     clippingOverflowRejected && productTopicClickWorks && productButtonWorks &&
@@ -205,7 +204,7 @@ namespace LorviTix
                 telemetry["vendorGate"] = vendorImportsUseable;
                 telemetry["vendorTopicCounts"] = vendorImports.Select(import => import.Issues.Count).ToArray();
                 telemetry["bcf3Accepted"] = bcf3Accepted;
-                telemetry["corruptRejected"] = corrupt;
+                telemetry["corruptRejected"] = corruptRejected;
                 telemetry["noModelGuard"] = noModelGuard;
                 telemetry["emptyStateReady"] = emptyStateReady;
                 telemetry["duplicateSafe"] = duplicateSafe;

@@ -560,7 +560,7 @@ public partial class MainWindow : Window
 
         _sunAnimationTimer.Tick += (_, _) => AdvanceSunAnimation();
         // _sunUiReady stays false while the controls are filled in. Setting their values must not
-        // count as user changes until line 547.
+        // count as user changes until _sunUiReady is set below.
         _sunUiReady = false;
         sunDate.Maximum = SunDaysInYear(_sunYear);
         var initialDay = new DateTime(_sunYear, 6, 21).DayOfYear;
@@ -597,18 +597,18 @@ public partial class MainWindow : Window
         // date. The offset lookup then uses the actual local moment, so the answer is correct on
         // daylight-saving transition days.
         var minutes = (int)Math.Round(Math.Clamp(hour, 0, 23.999) * 60);
-        var localNoon = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, DateTimeKind.Unspecified)
+        var localMoment = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, DateTimeKind.Unspecified)
             .AddMinutes(minutes);
-        var timeZoneOffset = DutchTimeZone.GetUtcOffset(localNoon).TotalHours;
+        var timeZoneOffset = DutchTimeZone.GetUtcOffset(localMoment).TotalHours;
         // The local clock hour minus the zone offset gives UTC hours. For example, 14:00 in summer
         // with an offset of 2 gives 12.
         var timeOffset = hour - timeZoneOffset;
         var day = date.DayOfYear;
         const double degreesToRadians = Math.PI / 180;
-        var year = SunDaysInYear(date.Year);
+        var daysInYear = SunDaysInYear(date.Year);
         // Fractional year in radians for the trigonometric series below. The year length comes
         // from the date, so a leap year divides by 366.
-        var gamma = 2 * Math.PI / year * (day - 1 + (timeOffset - 12) / 24);
+        var gamma = 2 * Math.PI / daysInYear * (day - 1 + (timeOffset - 12) / 24);
         var equationOfTime = 229.18 * (
             0.000075 +
             0.001868 * Math.Cos(gamma) -
@@ -662,7 +662,7 @@ public partial class MainWindow : Window
     {
         // Rounds to the nearest 45° sector. For example, 350° becomes floor(8.28) = 8, and 8 % 8 =
         // 0 wraps back to the first point. Azimuth is expected in [0, 360).
-        return SunCompassPoints[(int)Math.Floor((azimuth / 45.0) + 0.5) % 8];
+        return SunCompassPoints[(int)Math.Floor((azimuth / 45.0) + 0.5) % SunCompassPoints.Length];
     }
 
     internal static (double MaximumAltitudeDifference, double MaximumAzimuthDifference)

@@ -579,14 +579,14 @@ public partial class MainWindow : Window
         // 0x000080FF.
         var initial = (int)Math.Round(current.X * 255) | ((int)Math.Round(current.Y * 255) << 8) | ((int)Math.Round(current.Z * 255) << 16);
         // Sixteen custom colours of four bytes each make the 64 bytes the dialog reads and writes.
-        var customColors = Marshal.AllocHGlobal(64);
+        var customColors = Marshal.AllocHGlobal(SectionCustomColors.Length * sizeof(int));
         // The popup is forced to stay open while the modal colour dialog has focus, and its own
         // setting is put back in the finally block.
         var popupStaysOpen = displayOptionsPopup.StaysOpen;
         displayOptionsPopup.StaysOpen = true;
         try
         {
-            Marshal.Copy(SectionCustomColors, 0, customColors, 16);
+            Marshal.Copy(SectionCustomColors, 0, customColors, SectionCustomColors.Length);
             var info = new ChooseColorInfo
             {
                 StructSize = Marshal.SizeOf<ChooseColorInfo>(),
@@ -598,7 +598,7 @@ public partial class MainWindow : Window
             var accepted = ChooseColorNative(ref info);
             // The custom colours are copied back even when the dialog is cancelled, so swatches
             // the user edited survive.
-            Marshal.Copy(customColors, SectionCustomColors, 0, 16);
+            Marshal.Copy(customColors, SectionCustomColors, 0, SectionCustomColors.Length);
             if (!accepted)
             {
                 // Cancelling returns false with extended error 0, and only a non-zero code is

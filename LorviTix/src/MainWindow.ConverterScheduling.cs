@@ -16,8 +16,6 @@ using Microsoft.Web.WebView2.Core;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using Application = System.Windows.Application;
-using BinReader = System.IO.BinaryReader;
-using TextWriter = System.Xml.XmlWriter;
 
 namespace LorviTix;
 
@@ -33,7 +31,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal async Task PrepareNativeSessionLoadsAsync()
         {
-            Task?[] converters = new Task?[3];
+            Task?[] converters = new Task?[ParallelismPlanner.MaxWorkers];
             try
             {
                 List<(int index, string path, ConverterProcessService.CacheProbe probe)> coldSources = new();

@@ -27,9 +27,6 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task RunLmbInputTestAsync(string spec)
     {
-        // These are the left-button down and up flags passed to mouse_event.
-        const uint LeftDown = 0x0002;
-        const uint LeftUp = 0x0004;
         var separator = spec.LastIndexOf('|');
         var source = separator >= 0 ? spec[..separator] : spec;
         var outputDir = separator >= 0 ? spec[(separator + 1)..] : @"C:\temp\lmb-input";
@@ -83,9 +80,9 @@ public partial class MainWindow : Window
                 if (!SetCursorPos((int)Math.Round(screen.X), (int)Math.Round(screen.Y)))
                     throw new Win32Exception(Marshal.GetLastWin32Error(), "Cursor kon niet naar het doorsnedevlak worden verplaatst.");
                 await Task.Delay(100);
-                mouse_event(LeftDown, 0, 0, 0, UIntPtr.Zero);
+                mouse_event(MouseEventLeftDown, 0, 0, 0, UIntPtr.Zero);
                 await Task.Delay(70);
-                mouse_event(LeftUp, 0, 0, 0, UIntPtr.Zero);
+                mouse_event(MouseEventLeftUp, 0, 0, 0, UIntPtr.Zero);
                 await Task.Delay(350);
             }
             var toolbarThenLmbSection = pointFound
@@ -151,9 +148,9 @@ public partial class MainWindow : Window
                     throw new Win32Exception(Marshal.GetLastWin32Error(),
                                              "Cursor kon niet naar de doorsnedegreep worden verplaatst.");
                 await Task.Delay(120);
-                mouse_event(LeftDown, 0, 0, 0, UIntPtr.Zero);
+                mouse_event(MouseEventLeftDown, 0, 0, 0, UIntPtr.Zero);
                 await Task.Delay(70);
-                mouse_event(LeftUp, 0, 0, 0, UIntPtr.Zero);
+                mouse_event(MouseEventLeftUp, 0, 0, 0, UIntPtr.Zero);
                 // The long wait after the selecting click lets the selection state and grip layout
                 // settle before the grip is searched for again.
                 await Task.Delay(1000);
@@ -172,7 +169,7 @@ public partial class MainWindow : Window
                         throw new Win32Exception(Marshal.GetLastWin32Error(),
                                                  "Cursor kon niet naar de doorsnedegreep worden verplaatst.");
                     await Task.Delay(120);
-                    mouse_event(LeftDown, 0, 0, 0, UIntPtr.Zero);
+                    mouse_event(MouseEventLeftDown, 0, 0, 0, UIntPtr.Zero);
                     await Task.Delay(70);
 
                     // Niet rechtstreeks naar de klikcoördinaat springen.
@@ -197,7 +194,7 @@ public partial class MainWindow : Window
                     // how far the grip followed the cursor before release.
                     if (native.TryGetSectionGripViewportPoint(sectionGesture.Face, out var actualGripViewport))
                         sectionGripCursorError = (actualGripViewport - sectionGesture.ViewportEnd).Length;
-                    mouse_event(LeftUp, 0, 0, 0, UIntPtr.Zero);
+                    mouse_event(MouseEventLeftUp, 0, 0, 0, UIntPtr.Zero);
                     await Task.Delay(250);
                 }
 
@@ -225,14 +222,14 @@ public partial class MainWindow : Window
                 native.Wake(true);
                 await Task.Delay(250);
                 UpdateLayout();
-                var raiseWindowDpi = VisualTreeHelper.GetDpi(this);
+                var windowDpi = VisualTreeHelper.GetDpi(this);
                 // Pixel size is DIPs times the DPI scale, and never less than 1. Example: 1500
                 // DIPs at a scale of 1.25 gives 1875 px at 120 DPI.
                 var windowBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(
-                    Math.Max(1, (int)(ActualWidth * raiseWindowDpi.DpiScaleX)),
-                    Math.Max(1, (int)(ActualHeight * raiseWindowDpi.DpiScaleY)),
-                    96.0 * raiseWindowDpi.DpiScaleX,
-                    96.0 * raiseWindowDpi.DpiScaleY,
+                    Math.Max(1, (int)(ActualWidth * windowDpi.DpiScaleX)),
+                    Math.Max(1, (int)(ActualHeight * windowDpi.DpiScaleY)),
+                    96.0 * windowDpi.DpiScaleX,
+                    96.0 * windowDpi.DpiScaleY,
                     System.Windows.Media.PixelFormats.Pbgra32);
                 windowBitmap.Render(this);
                 var windowEncoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
@@ -255,9 +252,9 @@ public partial class MainWindow : Window
                     SetCursorPos((int)Math.Round(sectionCanvasScreen.X),
                                  (int)Math.Round(sectionCanvasScreen.Y));
                     await Task.Delay(120);
-                    mouse_event(LeftDown, 0, 0, 0, UIntPtr.Zero);
+                    mouse_event(MouseEventLeftDown, 0, 0, 0, UIntPtr.Zero);
                     await Task.Delay(70);
-                    mouse_event(LeftUp, 0, 0, 0, UIntPtr.Zero);
+                    mouse_event(MouseEventLeftUp, 0, 0, 0, UIntPtr.Zero);
                     await Task.Delay(1000);
                     // A click on the plane over a model element must select the section face and
                     // not the element behind it, and must leave the properties panel closed.
@@ -271,7 +268,7 @@ public partial class MainWindow : Window
                     // The button is pressed again at the same spot without moving the cursor, then
                     // dragged 40 px down; the plane must move while the camera eye and yaw stay
                     // fixed.
-                    mouse_event(LeftDown, 0, 0, 0, UIntPtr.Zero);
+                    mouse_event(MouseEventLeftDown, 0, 0, 0, UIntPtr.Zero);
                     await Task.Delay(70);
                     for (var step = 1; step <= 6; step++)
                     {
@@ -279,7 +276,7 @@ public partial class MainWindow : Window
                                      (int)Math.Round(sectionCanvasScreen.Y + 40.0 * step / 6.0));
                         await Task.Delay(30);
                     }
-                    mouse_event(LeftUp, 0, 0, 0, UIntPtr.Zero);
+                    mouse_event(MouseEventLeftUp, 0, 0, 0, UIntPtr.Zero);
                     await Task.Delay(250);
                     var cameraAfterPlaneDrag = native.GetCameraInputState();
                     sectionPlaneDraggedFromPlane = native.SectionActive
@@ -305,7 +302,7 @@ public partial class MainWindow : Window
                     await Task.Delay(120);
                     var cameraBeforeSectionOrbit = native.GetCameraInputState();
                     var sectionPositionBeforeOrbit = native.GetSectionFacePosition(sectionGesture.Face);
-                    mouse_event(LeftDown, 0, 0, 0, UIntPtr.Zero);
+                    mouse_event(MouseEventLeftDown, 0, 0, 0, UIntPtr.Zero);
                     await Task.Delay(70);
                     // Checked right after the press, before any move, to see whether a camera
                     // gesture has already started.
@@ -316,7 +313,7 @@ public partial class MainWindow : Window
                                      (int)Math.Round(sectionCanvasScreen.Y + 40.0 * step / 6.0));
                         await Task.Delay(30);
                     }
-                    mouse_event(LeftUp, 0, 0, 0, UIntPtr.Zero);
+                    mouse_event(MouseEventLeftUp, 0, 0, 0, UIntPtr.Zero);
                     await Task.Delay(250);
                     var cameraAfterSectionOrbit = native.GetCameraInputState();
                     // Any change in eye, yaw or pitch above these thresholds counts as an orbit;
@@ -345,9 +342,9 @@ public partial class MainWindow : Window
                     SetCursorPos((int)Math.Round(deleteGesture.ScreenStart.X),
                                  (int)Math.Round(deleteGesture.ScreenStart.Y));
                     await Task.Delay(220);
-                    mouse_event(LeftDown, 0, 0, 0, UIntPtr.Zero);
+                    mouse_event(MouseEventLeftDown, 0, 0, 0, UIntPtr.Zero);
                     await Task.Delay(60);
-                    mouse_event(LeftUp, 0, 0, 0, UIntPtr.Zero);
+                    mouse_event(MouseEventLeftUp, 0, 0, 0, UIntPtr.Zero);
                     await Task.Delay(400);
                     sectionReselectedForDelete =
                         native.IsSectionFaceSelected(deleteGesture.Face);
@@ -436,9 +433,9 @@ public partial class MainWindow : Window
             if (!SetCursorPos((int)Math.Round(screen.X), (int)Math.Round(screen.Y)))
                 throw new Win32Exception(Marshal.GetLastWin32Error(), "Cursor kon niet naar het viewport worden verplaatst.");
             await Task.Delay(100);
-            mouse_event(LeftDown, 0, 0, 0, UIntPtr.Zero);
+            mouse_event(MouseEventLeftDown, 0, 0, 0, UIntPtr.Zero);
             await Task.Delay(70);
-            mouse_event(LeftUp, 0, 0, 0, UIntPtr.Zero);
+            mouse_event(MouseEventLeftUp, 0, 0, 0, UIntPtr.Zero);
             await Task.Delay(700);
             var selectedExpected = native.IsElementSelected(expected);
 

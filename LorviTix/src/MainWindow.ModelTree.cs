@@ -333,7 +333,7 @@ public partial class MainWindow : System.Windows.Window
         _refreshingModelTree = true;
         try
         {
-            foreach (TreeViewItem item in modelTree.Items.OfType<TreeViewItem>())
+            foreach (var item in modelTree.Items.OfType<TreeViewItem>())
                 RefreshModelTreeChecks(item);
         }
         finally
@@ -353,7 +353,7 @@ public partial class MainWindow : System.Windows.Window
             UpdateTreeItemVisibilityState(item, node);
         }
 
-        foreach (TreeViewItem child in item.Items.OfType<TreeViewItem>())
+        foreach (var child in item.Items.OfType<TreeViewItem>())
             RefreshModelTreeChecks(child);
     }
 

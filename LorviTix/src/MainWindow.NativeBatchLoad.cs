@@ -913,11 +913,11 @@ public partial class MainWindow
                     // When the exact model fails and an earlier preview of the file is still
                     // present, that preview remains visible instead of the row being reported as
                     // failed.
-                    NativeSessionSource? unavailablePreview =
+                    NativeSessionSource? fallbackPreview =
                         FindReusablePreview(fullPath);
-                    if (unavailablePreview is not null)
+                    if (fallbackPreview is not null)
                     {
-                        MarkBatchPreviewVisible(index, unavailablePreview, ex.Message.TrimEnd('.'));
+                        MarkBatchPreviewVisible(index, fallbackPreview, ex.Message.TrimEnd('.'));
                     }
                     else
                     {
@@ -941,7 +941,7 @@ public partial class MainWindow
                         {
                             kind = ex.GetType().Name,
                             run = validCount,
-                            fallbackPreview = unavailablePreview is not null
+                            fallbackPreview = fallbackPreview is not null
                         });
                     RefreshBatchStatus();
                     continue;
@@ -1010,11 +1010,11 @@ public partial class MainWindow
             // Sources that were added in this batch whose path no longer appears in the session
             // did not survive binding. Fall back to a preview if one exists, otherwise report the
             // file as failed.
-            NativeSessionSource[] droppedPreviews = [.. shownSources
+            NativeSessionSource[] unboundSources = [.. shownSources
                 .Where(source => _nativeSources.Any(existing => existing.Id == source.Id) &&
                                  !_nativeSources.Any(existing =>
                                      string.Equals(existing.OriginalPath, source.OriginalPath, StringComparison.OrdinalIgnoreCase)))];
-            foreach (NativeSessionSource source in droppedPreviews)
+            foreach (NativeSessionSource source in unboundSources)
             {
                 int liveIndex = batchIndexById[source.Id];
                 NativeSessionSource? replacementSource = FindReusablePreview(source.OriginalPath);

@@ -29,11 +29,11 @@ public partial class MainWindow : Window
         ShowQualityUi(true);
         // Probe context: optioneel eerdere kwaliteit (om verschil te zien)
         // en de auto-hysteresis uitgeschakeld zodat de gemeten stand blijft staan.
-        var q = Environment.GetEnvironmentVariable("BRIVATO_PROBE_Q");
+        var qualityOverride = Environment.GetEnvironmentVariable("BRIVATO_PROBE_Q");
         // Without an override, the probe measures at ExtraLow. An unparsable value leaves the
         // current quality unchanged.
-        if (Enum.TryParse<NativeViewer.Quality>(q ?? "ExtraLow", true, out var qq))
-            native.SetQuality(qq);
+        if (Enum.TryParse<NativeViewer.Quality>(qualityOverride ?? "ExtraLow", true, out var quality))
+            native.SetQuality(quality);
         // Auto quality is off so the quality level being measured cannot switch mid-probe.
         native.SetAutoQuality(false);
         var cullMove = Environment.GetEnvironmentVariable("BRIVATO_PROBE_CULLMOVE") == "1";
@@ -111,21 +111,21 @@ public partial class MainWindow : Window
             // Neem voor firstElement het eerste element mét eigenschappen (methode-eigenaardigheid:
             // geometry zonder semantiek komt voor) — anders JSON-null/leeg in de diagnose, en lijkt
             // een perfect geverrijkte export achteraf toch niet gevuld.
-            ElementInfo? einfo2 = null; int eidx2 = -1;
+            ElementInfo? firstElementInfo = null; int firstElementIndex = -1;
             if (first != null)
                 for (int ei = 0; ei < first.ElementCount; ei++)
                 {
                     var e = first.Element(ei);
-                    if (e != null && e.PropsJson.Length > 0) { einfo2 = e; eidx2 = ei; break; }
+                    if (e != null && e.PropsJson.Length > 0) { firstElementInfo = e; firstElementIndex = ei; break; }
                 }
             // If no element has properties, element 0 is still reported so the diagnostic is never
             // empty while a model exists.
-            if (first != null && einfo2 == null)
+            if (first != null && firstElementInfo == null)
             {
                 // Indexing element 0 assumes the first model has at least one element. Element()
                 // may still return null, which the JSON writes as null.
-                einfo2 = first.Element(0);   // fallback: ook een props-loos element leggen
-                eidx2 = 0;
+                firstElementInfo = first.Element(0);   // fallback: ook een props-loos element leggen
+                firstElementIndex = 0;
             }
 
             var result = new
@@ -150,17 +150,17 @@ public partial class MainWindow : Window
                     storeys = first.Storeys.Length,
                     storeySample = first.Storeys.Take(20).Select(s => $"{s.Name} @ {s.Elevation:0.##}").ToArray(),
                     categorySample = first.Cats.Take(30).ToArray(),
-                    firstElementIndex = eidx2,
-                    firstElement = einfo2 == null ? null : new
+                    firstElementIndex = firstElementIndex,
+                    firstElement = firstElementInfo == null ? null : new
                     {
-                        type = einfo2.Type,
-                        category = einfo2.Category,
-                        storey = einfo2.Storey,
-                        guid = einfo2.Guid,
-                        name = einfo2.Name,
-                        propsJsonLen = einfo2.PropsJson.Length,
-                        propsJsonFirst500 = einfo2.PropsJson.Length > 500
-                            ? einfo2.PropsJson.Substring(0, 500) : einfo2.PropsJson,
+                        type = firstElementInfo.Type,
+                        category = firstElementInfo.Category,
+                        storey = firstElementInfo.Storey,
+                        guid = firstElementInfo.Guid,
+                        name = firstElementInfo.Name,
+                        propsJsonLen = firstElementInfo.PropsJson.Length,
+                        propsJsonFirst500 = firstElementInfo.PropsJson.Length > 500
+                            ? firstElementInfo.PropsJson.Substring(0, 500) : firstElementInfo.PropsJson,
                     },
                 },
             };

@@ -61,7 +61,7 @@ public partial class MainWindow : Window
         /// -1 is the default edge style, outside the range a user choice is likely to use.
         /// </summary>
         public int EdgeStyle { get; set; } = -1;
-        public double SidebarWidth { get; set; } = 300d;
+        public double SidebarWidth { get; set; } = DefaultSidebarWidth;
         public string ViewportBackground { get; set; } = "Light";
         public bool UseOwnGeometryEngine { get; set; } = true;
         public string SectionFill { get; set; } = "element";

@@ -180,7 +180,7 @@ public partial class MainWindow : Window
             var row = new DockPanel { LastChildFill = true, Margin = new Thickness(0, 0, 0, 3) };
             row.Children.Add(new Border
             {
-                Width = ViewportCardInset, Height = ViewportCardInset, CornerRadius = new CornerRadius(2),
+                Width = 10d, Height = 10d, CornerRadius = new CornerRadius(2),
                 Margin = new Thickness(0, 2, 6, 0),
                 Background = LegendBrush(entry.HexColor),
                 ToolTip = entry.HexColor

@@ -272,11 +272,11 @@ public partial class MainWindow : Window
     // Statistiek van de afdichtingspixels binnen het masker: gemiddelde
     // luminantie, aandeel donkere (arcering) pixels, aandeel rode pixels en
     // het aantal pixels.
-    private static (double, double, double, double) CapStyleStats(string png, bool[] mask, int mw, int mh)
+    private static (double, double, double, double) CapStyleStats(string png, bool[] mask, int maskWidth, int maskHeight)
     {
         // A missing mask, zero mask size or absent screenshot yields zeros, which fail every style
         // check downstream rather than throwing.
-        if (mask == null || mw <= 0 || mh <= 0 || !File.Exists(png))
+        if (mask == null || maskWidth <= 0 || maskHeight <= 0 || !File.Exists(png))
         {
             return (0d, 0d, 0d, 0d);
         }
@@ -301,11 +301,11 @@ public partial class MainWindow : Window
         {
             for (int x = 0; x < width; x++)
             {
-                int maskX = x * mw / width;
+                int maskX = x * maskWidth / width;
                 // The mask is stored bottom row first, so the image row is flipped before scaling;
                 // a 1920-wide image with a 480-wide mask maps x = 1000 to maskX = 250.
-                int maskY = (height - 1 - y) * mh / height;
-                if (!mask[maskY * mw + maskX])
+                int maskY = (height - 1 - y) * maskHeight / height;
+                if (!mask[maskY * maskWidth + maskX])
                 {
                     continue;
                 }

@@ -27,8 +27,8 @@ public partial class MainWindow : Window
         native.Visibility = Visibility.Visible;
         try
         {
-            var ext0 = Path.GetExtension(src).ToLowerInvariant();
-            var bytes = ext0 is ".ifc" or ".ifczip"
+            var extension = Path.GetExtension(src).ToLowerInvariant();
+            var bytes = extension is ".ifc" or ".ifczip"
                 ? NativeIfcService.LoadOrConvert(src)
                 : File.ReadAllBytes(src);
             native.OpenBytes(bytes, Path.GetFileNameWithoutExtension(src));
@@ -209,13 +209,13 @@ public partial class MainWindow : Window
             var selectionShowsSourceModel = selectedA && selectedB
                 && string.Equals(selectedModelNameA, firstPayload.DisplayName, StringComparison.Ordinal)
                 && string.Equals(selectedModelNameB, secondPayload.DisplayName, StringComparison.Ordinal);
-            var firstVisibility = first.Models[0].Slot;
-            var secondVisibility = second.Models[0].Slot;
+            var firstSlot = first.Models[0].Slot;
+            var secondSlot = second.Models[0].Slot;
             // Hiding model A must leave B's elements visible, and A is shown again before removal.
-            native.SetModelVisible(firstVisibility, false);
-            var crossModelVisibility = native.ElementsVisibleState(firstVisibility) == false
-                && native.ElementsVisibleState(secondVisibility) == true;
-            native.SetModelVisible(firstVisibility, true);
+            native.SetModelVisible(firstSlot, false);
+            var crossModelVisibility = native.ElementsVisibleState(firstSlot) == false
+                && native.ElementsVisibleState(secondSlot) == true;
+            native.SetModelVisible(firstSlot, true);
 
             _nativeSources.Remove(first);
             ApplyNativeSession(false, false);
@@ -329,13 +329,11 @@ public partial class MainWindow : Window
     {
         // These are Windows virtual-key codes. Keys are released in the reverse order of pressing,
         // so Ctrl and Shift stay down while Z is sent, giving Ctrl+Z or Ctrl+Shift+Z.
-        const byte VK_CONTROL = 0x11, VK_SHIFT = 0x10, VK_Z = 0x5A;
-        const uint KEYEVENTF_KEYUP = 0x0002;
-        keybd_event(VK_CONTROL, 0, 0, 0);
-        if (redo) keybd_event(VK_SHIFT, 0, 0, 0);
-        keybd_event(VK_Z, 0, 0, 0);
-        keybd_event(VK_Z, 0, KEYEVENTF_KEYUP, 0);
-        if (redo) keybd_event(VK_SHIFT, 0, KEYEVENTF_KEYUP, 0);
-        keybd_event(VK_CONTROL, 0, KEYEVENTF_KEYUP, 0);
+        keybd_event(VirtualKeyControl, 0, 0, 0);
+        if (redo) keybd_event(VirtualKeyShift, 0, 0, 0);
+        keybd_event(VirtualKeyZ, 0, 0, 0);
+        keybd_event(VirtualKeyZ, 0, KeyEventKeyUp, 0);
+        if (redo) keybd_event(VirtualKeyShift, 0, KeyEventKeyUp, 0);
+        keybd_event(VirtualKeyControl, 0, KeyEventKeyUp, 0);
     }
 }

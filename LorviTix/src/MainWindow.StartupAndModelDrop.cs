@@ -23,10 +23,10 @@ public partial class MainWindow : Window
     async void OnLoaded(object sender, RoutedEventArgs e)
     {
         // Headless test modes: each environment variable runs one self-test and returns.
-        string? attDir = Environment.GetEnvironmentVariable("BRIVATO_UPDATETEST");
-        if (!string.IsNullOrEmpty(attDir))
+        string? updateTestDir = Environment.GetEnvironmentVariable("BRIVATO_UPDATETEST");
+        if (!string.IsNullOrEmpty(updateTestDir))
         {
-            await RunUpdateSecurityTestAsync(attDir);
+            await RunUpdateSecurityTestAsync(updateTestDir);
             return;
         }
 
@@ -114,10 +114,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        string? gateUMode = Environment.GetEnvironmentVariable("BRIVATO_GATEU");
-        if (!string.IsNullOrEmpty(gateUMode))
+        string? renderCaptureSpec = Environment.GetEnvironmentVariable("BRIVATO_GATEU");
+        if (!string.IsNullOrEmpty(renderCaptureSpec))
         {
-            RunGateU(gateUMode);
+            RunGateU(renderCaptureSpec);
             return;
         }
 
@@ -198,10 +198,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        string? gate5UiRoot = Environment.GetEnvironmentVariable("BRIVATO_GATE5UI");
-        if (!string.IsNullOrEmpty(gate5UiRoot))
+        string? nativeShellCaptureRoot = Environment.GetEnvironmentVariable("BRIVATO_GATE5UI");
+        if (!string.IsNullOrEmpty(nativeShellCaptureRoot))
         {
-            await CaptureNativeShellAsync(gate5UiRoot);
+            await CaptureNativeShellAsync(nativeShellCaptureRoot);
             return;
         }
 
@@ -361,7 +361,7 @@ public partial class MainWindow : Window
                 {
                     if (args.IsSuccess)
                     {
-                        // T1 bridge probe: which front path actually rendered?
+                        // Bridge probe: which front path actually rendered?
                         string probe = await web.CoreWebView2.ExecuteScriptAsync(
                             "JSON.stringify({toolbar:!!document.querySelector('.toolbar'),recentBlok:!!document.getElementById('recentBlok'),openHaak:!!window.openLokaalBestand,titel:document.title})");
                         System.IO.File.WriteAllText(diag, "NAV OK\n" + probe);
@@ -383,12 +383,12 @@ public partial class MainWindow : Window
                 PushRecentToViewer();
                 if (_openPath != null) OpenFileInViewer(_openPath);   // cold-start file-association open
 
-                // T0 recency evidence: after the viewer script has had a beat, count what ACTUALLY rendered.
+                // Recency evidence: after the viewer script has had a beat, count what ACTUALLY rendered.
                 try
                 {
                     await Task.Delay(1500);
-                    string recd = await web.CoreWebView2.ExecuteScriptAsync("document.querySelectorAll('#recentLijst .recent-item').length");
-                    System.IO.File.AppendAllText(diag, "\nRECENT gerenderd: " + recd);
+                    string renderedRecentCount = await web.CoreWebView2.ExecuteScriptAsync("document.querySelectorAll('#recentLijst .recent-item').length");
+                    System.IO.File.AppendAllText(diag, "\nRECENT gerenderd: " + renderedRecentCount);
                 }
                 catch { }
             };
@@ -421,8 +421,7 @@ public partial class MainWindow : Window
                 // Reading MainModule of another process can throw for access or bitness reasons,
                 // or because the process already exited; such processes are skipped rather than
                 // counted.
-                var mainModule = p.MainModule;
-                if (mainModule?.FileName is string path
+                if (p.MainModule?.FileName is string path
                     && string.Equals(System.IO.Path.GetFullPath(path), converterExe, StringComparison.OrdinalIgnoreCase))
                     n++;
             }

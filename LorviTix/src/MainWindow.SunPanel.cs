@@ -303,7 +303,7 @@ public partial class MainWindow : System.Windows.Window
                     "Midden-Nederland. Vaak is dat een vergeten projectlocatie in Revit. Klopt " +
                     "het niet, vul dan zelf de locatie in.",
                     siteValue.Model, siteValue.Lat, siteValue.Lon,
-                    Math.Round(GreatCircleKm(siteValue.Lat, siteValue.Lon, DefaultSunLatitude, DefaultSunLongitude) / ViewportCardInset) * ViewportCardInset)
+                    Math.Round(GreatCircleKm(siteValue.Lat, siteValue.Lon, DefaultSunLatitude, DefaultSunLongitude) / 10d) * 10d)
                 : "IfcSite van " + siteValue.Model;
         }
         else
@@ -607,11 +607,11 @@ public partial class MainWindow : System.Windows.Window
         var models = new List<SemanticModelSummary>(summaries.Count);
         for (var i = 0; i < summaries.Count; i++)
         {
-            var native = string.IsNullOrWhiteSpace(summaries[i].Name) ? $"Model {i + 1}" : summaries[i].Name;
+            var fallbackName = string.IsNullOrWhiteSpace(summaries[i].Name) ? $"Model {i + 1}" : summaries[i].Name;
             // Display names are used only when their count matches the summaries, because they are
             // matched by index.
             var chosen = _displayNames is not null && _displayNames.Count == summaries.Count
-                && !string.IsNullOrWhiteSpace(_displayNames[i]) ? _displayNames[i] : native;
+                && !string.IsNullOrWhiteSpace(_displayNames[i]) ? _displayNames[i] : fallbackName;
             var renamed = summaries[i] with { Name = chosen };
             models.Add(renamed);
         }

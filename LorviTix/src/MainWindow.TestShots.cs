@@ -22,7 +22,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         SelectSectionComboTag(this.sectionHatchCombo, hatch);
         if (swatch is not null)
         {
-            foreach (var swatchButton in ((Panel)this.sectionColorSwatches).Children.OfType<Button>())
+            foreach (var swatchButton in this.sectionColorSwatches.Children.OfType<Button>())
             {
                 // Every swatch whose Tag matches gets a click, not just the first one.
                 if (swatchButton.Tag as string == swatch)

@@ -202,8 +202,7 @@ public partial class MainWindow : Window
                         continue;
                     }
                     var elementInfo = owner.native.GetElementInfo(new NativeViewer.ElementKey(test.model.ModelSlot, index, summary.Guid));
-                    string? propsJson = elementInfo?.PropsJson;
-                    propertyQuery = FirstPropertyQuery(propsJson);
+                    propertyQuery = FirstPropertyQuery(elementInfo?.PropsJson);
                     if (propertyQuery.Length > 0)
                     {
                         break;

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
         string missingDigestPath = Path.Combine(workDir, "missing-digest-workstand.galnetra");
         string oversizedSelectionPath = Path.Combine(workDir, "oversized-selection-workstand.galnetra");
         JsonObject result = new() { ["sources"] = string.Join(';', sources) };
-        List<NativeSessionSource> smokeSources = [];
+        List<NativeSessionSource> testSources = [];
         web.Visibility = Visibility.Collapsed;
         native.Visibility = Visibility.Visible;
         statusText.Visibility = Visibility.Collapsed;
@@ -46,17 +46,17 @@ public partial class MainWindow : Window
                 throw new FileNotFoundException("Geef minimaal één bestaande GALNETRA-bron op.");
             for (int index = 0; index < sources.Length; index++)
             {
-                smokeSources.Add(await PrepareNativeSourceAsync(sources[index], index, sources.Length, null, CancellationToken.None));
+                testSources.Add(await PrepareNativeSourceAsync(sources[index], index, sources.Length, null, CancellationToken.None));
             }
             _nativeSources.Clear();
-            _nativeSources.AddRange(smokeSources);
+            _nativeSources.AddRange(testSources);
             // The first install does not preserve a workstand, so the test starts without any
             // earlier review state.
             ApplyNativeSession(true, false);
             // Tijdens start/werkstandtest mag de achtergrondloop geen vorige
             // Install-opdracht herstarten. Productiepaden blijven onafhankelijk.
             RuntimeSessionDiagnostics runtime = await WaitForRuntimeSessionAsync(
-                smokeSources.Sum(source => source.Models.Count), true);
+                testSources.Sum(source => source.Models.Count), true);
             if (!native.TryFindReviewContextHit(out NativeViewer.ReviewContextHit section))
                 throw new InvalidDataException("Werkstandtest kon geen zichtbaar doorsnedevlak vinden.");
             // At least four elements are required so that the hidden set and the selected set are
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
             ApplyNativeSession(false, false);
             await WaitForRuntimeSessionAsync(0, true);
             NativeSessionSource restoreSource = await PrepareNativeSourceAsync(sessionPath, 0, 1, null, CancellationToken.None);
-            smokeSources.Add(restoreSource);
+            testSources.Add(restoreSource);
             _nativeSources.Add(restoreSource);
             ApplyNativeSession(true, false);
             await WaitForRuntimeSessionAsync(
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
             // after the add.
             GalnetraWorkstand beforeExisting = native.CaptureWorkstand();
             NativeSessionSource existingSource = await PrepareNativeSourceAsync(sessionPath, 0, 1, null, CancellationToken.None);
-            smokeSources.Add(existingSource);
+            testSources.Add(existingSource);
             _nativeSources.Add(existingSource);
             ApplyNativeSession(false, false);
             await WaitForRuntimeSessionAsync(
@@ -293,7 +293,7 @@ public partial class MainWindow : Window
             catch { }
             // The same session file is prepared more than once, so sources are deduplicated by Id
             // before their artifacts are cleaned up.
-            CleanupOwnedArtifacts(smokeSources.DistinctBy(source => source.Id));
+            CleanupOwnedArtifacts(testSources.DistinctBy(source => source.Id));
             string resultPath = Path.Combine(workDir, "workstand.json");
             await File.WriteAllTextAsync(resultPath, result.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             System.Windows.Application.Current.Shutdown();

@@ -256,9 +256,9 @@ public partial class MainWindow : Window
         var payloadOffset = 12 + jsonLength;
         var root = JsonNode.Parse(bytes.AsSpan(12, jsonLength)) as JsonObject ??
                    throw new InvalidDataException("Test-GALNETRA heeft geen objectkop.");
-        var model = root["werkstand"]?["models"] as JsonArray ??
+        var models = root["werkstand"]?["models"] as JsonArray ??
                     throw new InvalidDataException("Test-GALNETRA mist werkstandmodellen.");
-        var visibility = model
+        var visibility = models
             .Select(node => node?["vis"])
             .OfType<JsonObject>()
             .FirstOrDefault(node => node != null) ??
@@ -288,9 +288,9 @@ public partial class MainWindow : Window
         var payloadOffset = 12 + jsonLength;
         var root = JsonNode.Parse(bytes.AsSpan(12, jsonLength)) as JsonObject ??
                    throw new InvalidDataException("Test-GALNETRA heeft geen objectkop.");
-        var model = root["werkstand"]?["models"] as JsonArray ??
+        var models = root["werkstand"]?["models"] as JsonArray ??
                     throw new InvalidDataException("Test-GALNETRA mist werkstandmodellen.");
-        var semanticModel = model
+        var semanticModel = models
             .Select(node => node as JsonObject)
             .FirstOrDefault(node => node?["vis"] != null) ??
             throw new InvalidDataException("Test-GALNETRA mist een semantisch zichtbaarheidsmodel.");
