@@ -223,22 +223,22 @@ public static class BcfArchive
     }
     private static ReviewViewpoint ParseViewpoint(XDocument document)
     {
-        var perspective = Descendants(document, "PerspectiveCamera").FirstOrDefault();
+        var cameraElement = Descendants(document, "PerspectiveCamera").FirstOrDefault();
         var orthogonal = false;
-        if (perspective is null)
+        if (cameraElement is null)
         {
-            perspective = Descendants(document, "OrthogonalCamera").FirstOrDefault();
-            orthogonal = perspective is not null;
+            cameraElement = Descendants(document, "OrthogonalCamera").FirstOrDefault();
+            orthogonal = cameraElement is not null;
         }
         ReviewCamera? camera = null;
-        if (perspective is not null)
+        if (cameraElement is not null)
         {
-            var position = Vector(perspective, "CameraViewPoint");
-            var direction = Vector(perspective, "CameraDirection");
-            var up = Vector(perspective, "CameraUpVector");
+            var position = Vector(cameraElement, "CameraViewPoint");
+            var direction = Vector(cameraElement, "CameraDirection");
+            var up = Vector(cameraElement, "CameraUpVector");
             camera = new ReviewCamera(orthogonal, position, direction, up,
-                Number(ChildText(perspective, "FieldOfView")),
-                Number(ChildText(perspective, "ViewToWorldScale")));
+                Number(ChildText(cameraElement, "FieldOfView")),
+                Number(ChildText(cameraElement, "ViewToWorldScale")));
         }
         var selection = Descendants(document, "Selection")
             .SelectMany(element => element.Descendants().Where(child => IsName(child, "Component")))
@@ -253,13 +253,13 @@ public static class BcfArchive
             var defaultVisibility = Attribute(visibility, "DefaultVisibility");
             var defaultValue = defaultVisibility.Equals("true", StringComparison.OrdinalIgnoreCase)
                                || defaultVisibility == "1";
-            var visible = visibility.Descendants()
+            var exceptionGuids = visibility.Descendants()
                 .Where(element => IsName(element, "Component"))
                 .Select(element => Attribute(element, "IfcGuid"))
                 .Where(value => value.Length > 0)
                 .Distinct(StringComparer.Ordinal)
                 .ToArray();
-            reviewVisibility = new ReviewVisibility(defaultValue, visible);
+            reviewVisibility = new ReviewVisibility(defaultValue, exceptionGuids);
         }
         var clippingPlanes = Descendants(document, "ClippingPlane")
             .Select(element =>

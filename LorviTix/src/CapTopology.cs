@@ -188,13 +188,13 @@ internal static class CapTopology
             return NotEligible;
         }
         List<(int A, int B, int Net)>? defects = null;
-        foreach (var (packed, doubleNet) in edges)
+        foreach (var (edgeKey, useCounts) in edges)
         {
-            long A = packed >> 32;
-            long B = packed & 0xffffffffL;
+            long A = edgeKey >> 32;
+            long B = edgeKey & 0xffffffffL;
             // Net is forward uses minus backward uses, i.e. high*2 - low. Example: 3 uses with 2
             // forward gives 2*2-3 = 1.
-            int net = (int)((doubleNet >> 32) * 2 - (doubleNet & 0xffffffffL));
+            int net = (int)((useCounts >> 32) * 2 - (useCounts & 0xffffffffL));
             if (net != 0)
             {
                 defects ??= new List<(int A, int B, int Net)>();
@@ -249,8 +249,8 @@ internal static class CapTopology
         var sortedList = all.OrderBy(v => points[v].X).ToArray();
         var sortedX = sortedList.Select(v => points[v].X).ToArray();
         var pieces = new Dictionary<long, int>();
-        // This is the square of OnEdgeToleranceMm (0.02² = 0.0004); change both together.
-        const double onEdgeToleranceSq = 0.0004;
+        // This is the square of OnEdgeToleranceMm (0.02² = 0.0004).
+        const double onEdgeToleranceSq = OnEdgeToleranceMm * OnEdgeToleranceMm;
         foreach (var defect in defects)
         {
             var pa = points[defect.A];

@@ -649,7 +649,7 @@ internal sealed class GlSurfaceHost : HwndHost
                 return IntPtr.Zero;
             case Native.WmSetCursor:
                 // Alleen in het clientgebied de cursor van WPF tonen.
-                if (unchecked((int)lParam & 0xFFFF) == 1)
+                if (unchecked((int)lParam & 0xFFFF) == Native.HtClient)
                 {
                     // A WPF override cursor takes precedence over this control's own Cursor.
                     Native.SetCursor(System.Windows.Input.Mouse.OverrideCursor != null

@@ -171,15 +171,15 @@ internal static partial class IfcCacheKeyIndex
                 if (file is not null && file.Version == FileFormatVersion
                                      && string.Equals(file.Salt, salt, StringComparison.Ordinal))
                 {
-                    foreach (var (source, key) in file.Entries)
+                    foreach (var (source, entry) in file.Entries)
                     {
                         // Entries with a blank path, a missing value, an invalid key or a negative
                         // length are dropped one by one, leaving the rest of the file usable.
                         if (!string.IsNullOrWhiteSpace(source)
-                            && key is not null
-                            && NativeIfcService.IsCacheKey(key.Key)
-                            && key.Length >= 0)
-                            entries[source] = key;
+                            && entry is not null
+                            && NativeIfcService.IsCacheKey(entry.Key)
+                            && entry.Length >= 0)
+                            entries[source] = entry;
                     }
                 }
             }

@@ -249,14 +249,14 @@ internal sealed class MeasureOverlayControl : FrameworkElement
             dc.DrawLine(DeltaPen, item.Foot, item.End);
             DrawEndTick(dc, item.End, delta, HistoryPen, 3.5 * item.VisualScale);
         }
-        Vector main2 = item.Foot - item.Start;
+        Vector mainLine = item.Foot - item.Start;
         // Under 10 px there is no room for arrowheads; the pushed opacity must still be popped
         // before returning.
-        if (main2.Length <= 10)
+        if (mainLine.Length <= 10)
         {
             if (secondary) dc.Pop(); return;
         }
-        Vector unit = main2 / main2.Length;
+        Vector unit = mainLine / mainLine.Length;
         DrawArrowHead(dc, item.Start, unit, main, item.VisualScale);
         DrawArrowHead(dc, item.Foot, -unit, main, item.VisualScale);
         if (secondary) dc.Pop();
@@ -278,11 +278,11 @@ internal sealed class MeasureOverlayControl : FrameworkElement
         // Every later return path must pop this opacity when the entry is not primary.
         if (!item.Primary) dc.PushOpacity(0.70);
         Vector normal = StableLabelNormal(main);
-        Point side = item.Start + main * 0.5;
+        Point midpoint = item.Start + main * 0.5;
         double offset = (item.Primary ? 7 : 5.5) * item.VisualScale;
         // Label centre sits half its height plus a gap off the line's midpoint, on the side chosen
         // by StableLabelNormal.
-        Point center = side + normal * (height * 0.5 + offset);
+        Point center = midpoint + normal * (height * 0.5 + offset);
         double angle = ReadableTextAngle(main);
         item.LabelAngle = angle;
         // Collision runs on the axis-aligned bounds of the rotated label, not its exact outline.

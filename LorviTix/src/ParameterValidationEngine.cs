@@ -35,7 +35,7 @@ internal static partial class ParameterValidationEngine
         var eligible = 0;
         var violations = 0;
         var unknown = 0;
-        var enriched = 0;
+        var skippedElements = 0;
         var elementsWithProperties = 0;
         var missingSemanticsModels = new List<string>();
         var hits = new List<ParameterCheckHit>(Math.Min(Math.Max(0, maxHits), 256));
@@ -84,7 +84,7 @@ internal static partial class ParameterValidationEngine
             if (!source.HasSemantics)
             {
                 missingSemanticsModels.Add(model.Name);
-                enriched += Math.Max(0, source.ElementCount);
+                skippedElements += Math.Max(0, source.ElementCount);
                 scanned += Math.Max(0, source.ElementCount);
                 Report();
                 continue;
@@ -166,7 +166,7 @@ internal static partial class ParameterValidationEngine
             unknown,
             elementsWithProperties,
             missingSemanticsModels.Count,
-            enriched,
+            skippedElements,
             missingSemanticsModels.AsReadOnly(),
             hits.AsReadOnly(),
             violations + unknown > hits.Count,
@@ -314,9 +314,9 @@ internal static partial class ParameterValidationEngine
         if (category.Length == 0)
             return true;
         int meta = local * 9;
-        int category0 = meta + 1 < source.EMeta.Length ? source.EMeta[meta + 1] : -1;
-        return category0 >= 0 && category0 < source.Cats.Length
-            && string.Equals(source.Cats[category0], category, StringComparison.OrdinalIgnoreCase);
+        int categoryIndex = meta + 1 < source.EMeta.Length ? source.EMeta[meta + 1] : -1;
+        return categoryIndex >= 0 && categoryIndex < source.Cats.Length
+            && string.Equals(source.Cats[categoryIndex], category, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -116,7 +116,7 @@ public static class ShareSelfTest
             ["technicalNotes"] = new JsonArray(export.TechnicalNotes.Select(note => (JsonNode)JsonValue.Create(note)!).ToArray()),
         };
         checks.Add(new Check("export", export.ModelCount > 0 && export.ElementCount > 0,
-            $"{export.ModelCount} model(len), {export.ElementCount} elementen, {((double)package.Length) / 1_048_576.0:N2} MB"));
+            $"{export.ModelCount} model(len), {export.ElementCount} elementen, {package.Length / 1_048_576.0:N2} MB"));
 
         var web = WebPackage.Parse(package);
         log["web"] = web.Summary;

@@ -328,10 +328,10 @@ public static class WebShareExporter
                         // example, a row (0.6, 0.8, 0) with hx = 1 and hy = 2 gives a radius of
                         // 0.6 + 1.6 = 2.2.
                         var radius = Math.Abs(instances[matrix]) * hx + Math.Abs(instances[matrix + 1]) * hy + Math.Abs(instances[matrix + 2]) * hz;
-                        var boundI = draw * 6 + axis;
-                        var boundX = draw * 6 + 3 + axis;
-                        if (center - radius < bounds[boundI]) bounds[boundI] = center - radius;
-                        if (center + radius > bounds[boundX]) bounds[boundX] = center + radius;
+                        var minSlot = draw * 6 + axis;
+                        var maxSlot = draw * 6 + 3 + axis;
+                        if (center - radius < bounds[minSlot]) bounds[minSlot] = center - radius;
+                        if (center + radius > bounds[maxSlot]) bounds[maxSlot] = center + radius;
                     }
                 }
             }
@@ -425,7 +425,7 @@ public static class WebShareExporter
 
         void AddMaterialLosses()
         {
-            var makeTransparent = 0;
+            var opaqueInBrowser = 0;
             foreach (var plan in _plans.Where(plan => plan.Source == ElementSource.Semantic))
             {
                 var model = plan.Model;
@@ -434,11 +434,11 @@ public static class WebShareExporter
                 {
                     if (plan.NewIndex[product] < 0 || model.Opacity[product] >= 250) continue;
                     var type = model.Element(product)?.Type ?? "";
-                    if (!type.Contains("window", StringComparison.OrdinalIgnoreCase)) makeTransparent++;
+                    if (!type.Contains("window", StringComparison.OrdinalIgnoreCase)) opaqueInBrowser++;
                 }
             }
-            if (makeTransparent > 0)
-                _losses.Add($"{makeTransparent.ToString("N0", Dutch)} doorzichtig(e) element(en), zoals glas in een vliesgevel, worden in de browser dicht getekend. Alleen ramen blijven doorzichtig.");
+            if (opaqueInBrowser > 0)
+                _losses.Add($"{opaqueInBrowser.ToString("N0", Dutch)} doorzichtig(e) element(en), zoals glas in een vliesgevel, worden in de browser dicht getekend. Alleen ramen blijven doorzichtig.");
         }
 
         SceneMapping? MapWorkstand()

@@ -194,7 +194,7 @@ internal sealed class Bsp
     {
         var verts = poly.Verts;
         var types = new int[verts.Length];
-        int polyType = 0;
+        int polyType = Coplanar;
         for (int i = 0; i < verts.Length; i++)
         {
             double t = plane.Distance(verts[i]);

@@ -288,9 +288,9 @@ public sealed class BrivatoScene
                 {
                     // This guard keeps the flag index inside the array sized from GetArrayLength.
                     if (ei >= sm.ElementCount) break;
-                    string df = e.TryGetProperty("type", out var ty)
+                    string typeName = e.TryGetProperty("type", out var ty)
                         && ty.ValueKind == JsonValueKind.String ? ty.GetString() ?? "" : "";
-                    sm.Glass[ei] = df.IndexOf("window", StringComparison.OrdinalIgnoreCase) >= 0;
+                    sm.Glass[ei] = typeName.IndexOf("window", StringComparison.OrdinalIgnoreCase) >= 0;
                     ei++;
                 }
             }
@@ -551,11 +551,11 @@ public sealed class BrivatoScene
         for (int i = 0; i < sm.Pos.Length; i++) sm.Pos[i] *= scale;
         // Only entries 3, 7 and 11 of each full 16-float draw record are scaled. A trailing
         // partial record is left alone.
-        for (int base_ = 0; base_ + 15 < sm.Inst.Length; base_ += 16)
+        for (int record = 0; record + 15 < sm.Inst.Length; record += 16)
         {
-            sm.Inst[base_ + 3] *= scale;
-            sm.Inst[base_ + 7] *= scale;
-            sm.Inst[base_ + 11] *= scale;
+            sm.Inst[record + 3] *= scale;
+            sm.Inst[record + 7] *= scale;
+            sm.Inst[record + 11] *= scale;
         }
         for (int axis = 0; axis < 3; axis++)
         {

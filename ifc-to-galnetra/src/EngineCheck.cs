@@ -28,8 +28,8 @@ static class EngineCheck
         if (!before.SourceEntityLabels.AsSpan().SequenceEqual(after.SourceEntityLabels))
             throw new InvalidDataException("De producttabellen met en zonder engine verschillen.");
 
-        var widthBefore = Measure(before);
-        var widthAfter = Measure(after);
+        var geometryBefore = Measure(before);
+        var geometryAfter = Measure(after);
         var positions = new Dictionary<int, int>();
         // Maps a source label to its product position. Hosts and fallbacks are reported by label
         // and must be turned back into positions.
@@ -57,25 +57,25 @@ static class EngineCheck
 
             // Hosts are supposed to change; everything else has no business changing.
             if (report.Hosts.ContainsKey(before.SourceEntityLabels[entity])) continue;
-            double volumeDelta = Math.Abs(widthBefore[entity].Volume - widthAfter[entity].Volume);
-            double areaDelta = Math.Abs(widthBefore[entity].Area - widthAfter[entity].Area);
-            bool topologySame = widthBefore[entity].Draws == widthAfter[entity].Draws
-                && widthBefore[entity].Triangles == widthAfter[entity].Triangles;
+            double volumeDelta = Math.Abs(geometryBefore[entity].Volume - geometryAfter[entity].Volume);
+            double areaDelta = Math.Abs(geometryBefore[entity].Area - geometryAfter[entity].Area);
+            bool topologySame = geometryBefore[entity].Draws == geometryAfter[entity].Draws
+                && geometryBefore[entity].Triangles == geometryAfter[entity].Triangles;
             // A relative band of 1e-9 plus an absolute 1e-6 keeps products with zero or tiny
             // volume from failing on float noise. For example, a volume of 5e6 allows a delta of
             // 0.005 + 1e-6.
-            bool identical = topologySame && volumeDelta <= 1e-9 * Math.Abs(widthBefore[entity].Volume) + 1e-6
-                && areaDelta <= 1e-9 * widthBefore[entity].Area + 1e-6;
+            bool identical = topologySame && volumeDelta <= 1e-9 * Math.Abs(geometryBefore[entity].Volume) + 1e-6
+                && areaDelta <= 1e-9 * geometryBefore[entity].Area + 1e-6;
             // This band is 1000 times wider than the one above. Deltas inside it, with unchanged
             // draw and triangle counts, are counted as rounding rather than as a change.
             if (!identical && (topologySame
-                && volumeDelta <= 1e-6 * Math.Abs(widthBefore[entity].Volume) + 1e-6
-                && areaDelta <= 1e-6 * widthBefore[entity].Area + 1e-6))
+                && volumeDelta <= 1e-6 * Math.Abs(geometryBefore[entity].Volume) + 1e-6
+                && areaDelta <= 1e-6 * geometryBefore[entity].Area + 1e-6))
             {
                 rounding++;
                 // A zero base volume has no relative delta, so it is left out of the maximum.
-                if (widthBefore[entity].Volume != 0)
-                    maxRelative = Math.Max(maxRelative, volumeDelta / Math.Abs(widthBefore[entity].Volume));
+                if (geometryBefore[entity].Volume != 0)
+                    maxRelative = Math.Max(maxRelative, volumeDelta / Math.Abs(geometryBefore[entity].Volume));
                 continue;
             }
             if (identical) continue;
@@ -83,12 +83,12 @@ static class EngineCheck
             if (changed.Count < 20)
             {
                 var item = Describe(before, entity);
-                item["drawsUit"] = widthBefore[entity].Draws;
-                item["drawsAan"] = widthAfter[entity].Draws;
+                item["drawsUit"] = geometryBefore[entity].Draws;
+                item["drawsAan"] = geometryAfter[entity].Draws;
                 // Volumes are scaled by 1e-9 here and for hosts below, independent of
                 // SourceLengthToMetres.
-                item["m3Uit"] = Round(widthBefore[entity].Volume * 1e-9);
-                item["m3Aan"] = Round(widthAfter[entity].Volume * 1e-9);
+                item["m3Uit"] = Round(geometryBefore[entity].Volume * 1e-9);
+                item["m3Aan"] = Round(geometryAfter[entity].Volume * 1e-9);
                 changed.Add(item);
             }
         }
@@ -99,26 +99,26 @@ static class EngineCheck
         // A float has 24 significand bits, so the step between neighbouring values at magnitude
         // 2^k is 2^(k-23). For example, a span of 20,000,000 gives floor(log2) = 24 and a step of
         // 2. The step only exceeds 1 from a span of 2^25 upward. Spans below 1 count as step 0.
-        double precisionSteps = coordinateSpan < 1 ? 0 : Math.Pow(2, Math.Floor(Math.Log2(coordinateSpan)) - 23);
-        bool rasterTurned = precisionSteps > 1.0;
+        double gridStepMm = coordinateSpan < 1 ? 0 : Math.Pow(2, Math.Floor(Math.Log2(coordinateSpan)) - 23);
+        bool coarseXbimGrid = gridStepMm > 1.0;
         // The placement tolerance never drops below 2 and grows to twice the grid step on a coarse
         // grid.
-        double placementTolerance = Math.Max(2, 2 * precisionSteps);
+        double placementTolerance = Math.Max(2, 2 * gridStepMm);
 
         int wrongPlaced = 0;
         double overallMaxDelta = 0;
         var wrongPlacedExamples = new JsonArray();
-        var fallbackKinds = new SortedDictionary<string, int>(StringComparer.Ordinal);
+        var verdictCounts = new SortedDictionary<string, int>(StringComparer.Ordinal);
         var hosts = new JsonArray();
-        int sameColor = 0, differentColor = 0, emissionChanged = 0;
+        int sameColor = 0, differentColor = 0, volumeMismatchCount = 0;
 
         // Hosts are ordered by label so the report lists them in a stable order.
         foreach (var result in report.Hosts.Values.OrderBy(h => h.Label))
         {
             // The indexer throws if a host label is missing from the products table.
             int entity = positions[result.Label];
-            double ownVolume = widthAfter[entity].Volume * 1e-9;
-            double xbimVolume = widthBefore[entity].Volume * 1e-9;
+            double ownVolume = geometryAfter[entity].Volume * 1e-9;
+            double xbimVolume = geometryBefore[entity].Volume * 1e-9;
             double uncutVolume = result.UncutVolume * volumeToCubicMetres;
             double resultVolume = result.ResultVolume * volumeToCubicMetres;
             double cutArea = result.CutterArea * lengthToMetres * lengthToMetres;
@@ -130,41 +130,41 @@ static class EngineCheck
             bool matches = Math.Abs(ownVolume - xbimVolume) <= xbimTolerance;
             // The open-edge count only matters for the verdict and the report, and only when xBIM
             // drew something.
-            int xbimOpenEdges = widthBefore[entity].Draws > 0 ? OpenEdges(before, widthBefore[entity]) : 0;
+            int xbimOpenEdges = geometryBefore[entity].Draws > 0 ? OpenEdges(before, geometryBefore[entity]) : 0;
 
             // The first matching branch decides the verdict. Their order sets priority, so invalid
             // or uncut xBIM results are named before a plain difference.
-            string judge;
-            if (widthBefore[entity].Draws == 0) judge = "xBIM gaf geen vorm";
-            else if (xbimVolume > uncutVolume * 1.0001) judge = "xBIM groter dan de ongesneden vorm (xBIM ongeldig)";
-            else if (Math.Abs(xbimVolume - uncutVolume) <= 0.0005 * uncutVolume && ownVolume < uncutVolume * 0.999) judge = "xBIM sneed niets";
-            else if (!matches && xbimOpenEdges > 0) judge = "xBIM-net niet gesloten";
-            else if (matches) judge = "gelijk";
-            else judge = "verschilt";
+            string verdict;
+            if (geometryBefore[entity].Draws == 0) verdict = "xBIM gaf geen vorm";
+            else if (xbimVolume > uncutVolume * OwnGeometryEngine.MaxVolumeGrowth) verdict = "xBIM groter dan de ongesneden vorm (xBIM ongeldig)";
+            else if (Math.Abs(xbimVolume - uncutVolume) <= 0.0005 * uncutVolume && ownVolume < uncutVolume * 0.999) verdict = "xBIM sneed niets";
+            else if (!matches && xbimOpenEdges > 0) verdict = "xBIM-net niet gesloten";
+            else if (matches) verdict = "gelijk";
+            else verdict = "verschilt";
             // Verdicts are tallied by name. "verschilt" is read back below for the overall result.
-            fallbackKinds[judge] = fallbackKinds.GetValueOrDefault(judge) + 1;
+            verdictCounts[verdict] = verdictCounts.GetValueOrDefault(verdict) + 1;
 
             // When xBIM drew nothing there are no colours to compare, so the colour counts as
             // equal.
-            bool color = widthBefore[entity].Draws == 0 || widthBefore[entity].Colors.SetEquals(widthAfter[entity].Colors);
+            bool color = geometryBefore[entity].Draws == 0 || geometryBefore[entity].Colors.SetEquals(geometryAfter[entity].Colors);
             if (color) sameColor++; else differentColor++;
             // This is the relative gap between the measured mesh and the volume the engine
             // reported. When the reported volume is zero, the absolute measured volume is used
             // instead.
-            double emission = resultVolume == 0 ? Math.Abs(ownVolume)
+            double volumeMismatch = resultVolume == 0 ? Math.Abs(ownVolume)
                 : Math.Abs(ownVolume - resultVolume) / Math.Abs(resultVolume);
             // Both a relative and an absolute threshold must be exceeded, so tiny volumes do not
             // count as deviations.
-            if (emission > 1e-5 && Math.Abs(ownVolume - resultVolume) > 1e-9) emissionChanged++;
+            if (volumeMismatch > 1e-5 && Math.Abs(ownVolume - resultVolume) > 1e-9) volumeMismatchCount++;
 
             // Placement: the union of our triangles must sit where xBIM put the same
             // product. Box centres and extents are compared because a mirrored or
             // offset copy keeps a matching volume while being wrong.
             double placementError = 0;
-            if (widthBefore[entity].Draws > 0 && widthAfter[entity].Draws > 0)
+            if (geometryBefore[entity].Draws > 0 && geometryAfter[entity].Draws > 0)
             {
-                var mine = widthBefore[entity];
-                var theirs = widthAfter[entity];
+                var mine = geometryBefore[entity];
+                var theirs = geometryAfter[entity];
                 // The error is the worst of the three centre offsets and the three extent
                 // differences.
                 placementError = new[]
@@ -184,7 +184,7 @@ static class EngineCheck
                     {
                         var item = Describe(before, entity);
                         item["afwijkingMm"] = Math.Round(placementError, 2);
-                        item["oordeel"] = judge;
+                        item["oordeel"] = verdict;
                         wrongPlacedExamples.Add(item);
                     }
                 }
@@ -192,7 +192,7 @@ static class EngineCheck
 
             var resultJson = Describe(before, entity);
             resultJson["plaatsingAfwijkingMm"] = Math.Round(placementError, 3);
-            resultJson["oordeel"] = judge;
+            resultJson["oordeel"] = verdict;
             resultJson["sparingen"] = result.Openings;
             resultJson["vormdelen"] = result.Parts.Length;
             resultJson["leegGesneden"] = result.EmptyParts;
@@ -202,11 +202,11 @@ static class EngineCheck
             resultJson["verschilPct"] = xbimVolume == 0 ? null : Math.Round(100 * (ownVolume - xbimVolume) / Math.Abs(xbimVolume), 4);
             resultJson["toleratieM3"] = Round(xbimTolerance);
             resultJson["snijvlakM2"] = Math.Round(cutArea, 4);
-            resultJson["oppervlakVerschilPct"] = widthBefore[entity].Area == 0 ? null : Math.Round(100 * (widthAfter[entity].Area - widthBefore[entity].Area) / widthBefore[entity].Area, 3);
-            resultJson["emissieAfwijking"] = emission;
+            resultJson["oppervlakVerschilPct"] = geometryBefore[entity].Area == 0 ? null : Math.Round(100 * (geometryAfter[entity].Area - geometryBefore[entity].Area) / geometryBefore[entity].Area, 3);
+            resultJson["emissieAfwijking"] = volumeMismatch;
             resultJson["kleurGelijk"] = color;
-            resultJson["driehoekenEigen"] = widthAfter[entity].Triangles;
-            resultJson["driehoekenXbim"] = widthBefore[entity].Triangles;
+            resultJson["driehoekenEigen"] = geometryAfter[entity].Triangles;
+            resultJson["driehoekenXbim"] = geometryBefore[entity].Triangles;
             resultJson["xbimOpenRanden"] = xbimOpenEdges;
             resultJson["ms"] = Math.Round(result.Milliseconds, 1);
             resultJson["hash"] = result.MeshHash;
@@ -225,9 +225,9 @@ static class EngineCheck
             fallbacks.Add(item);
         }
 
-        int diverged = fallbackKinds.GetValueOrDefault("verschilt");
+        int diverged = verdictCounts.GetValueOrDefault("verschilt");
         // The viewer's xBIM is a second implementation on a coarser grid and cannot be the referee.
-        var ok = lostCount == 0 && (diverged == 0 || rasterTurned) && changedCount == 0 && emissionChanged == 0
+        var ok = lostCount == 0 && (diverged == 0 || coarseXbimGrid) && changedCount == 0 && volumeMismatchCount == 0
             && differentColor == 0 && wrongPlaced == 0
             && report.RunFailure == null && report.ExtraXbimParts == 0 && report.PartsWithoutXbimInstance == 0;
 
@@ -242,9 +242,9 @@ static class EngineCheck
             ["andereProductenVeranderd"] = changedCount,
             ["andereRekenruis"] = rounding,
             ["andereRekenruisMaxRelatief"] = maxRelative,
-            ["xbimRasterMm"] = Math.Round(precisionSteps, 3),
-            ["oordeelTegenViewerXbim"] = rasterTurned
-                ? $"alleen informatief: de viewer-xBIM rekent hier op een raster van {precisionSteps:0.###} mm (32-bit wereldcoördinaten); precieze scheidsrechter = probe met adjustWcs"
+            ["xbimRasterMm"] = Math.Round(gridStepMm, 3),
+            ["oordeelTegenViewerXbim"] = coarseXbimGrid
+                ? $"alleen informatief: de viewer-xBIM rekent hier op een raster van {gridStepMm:0.###} mm (32-bit wereldcoördinaten); precieze scheidsrechter = probe met adjustWcs"
                 : "bindend",
             ["andereVeranderdVoorbeelden"] = changed,
             ["plaatsingToleratieMm"] = Math.Round(placementTolerance, 3),
@@ -257,10 +257,10 @@ static class EngineCheck
             ["hostsMetSparingen"] = report.HostsWithOpenings,
             ["eigen"] = report.Hosts.Count,
             ["xbim"] = report.Fallbacks.Count,
-            ["oordelen"] = new JsonObject(fallbackKinds.Select(pair => new KeyValuePair<string, JsonNode?>(pair.Key, pair.Value))),
+            ["oordelen"] = new JsonObject(verdictCounts.Select(pair => new KeyValuePair<string, JsonNode?>(pair.Key, pair.Value))),
             ["kleurGelijk"] = sameColor,
             ["kleurVerschilt"] = differentColor,
-            ["emissieAfwijkend"] = emissionChanged,
+            ["emissieAfwijkend"] = volumeMismatchCount,
             ["uit"] = Stats(baseline, before),
             ["aan"] = Stats(withEngine, after),
             ["engine"] = report.ToHeader(),
@@ -281,15 +281,15 @@ static class EngineCheck
             {
                 // Ids that are not numbers, or not known labels, are skipped silently.
                 if (!int.TryParse(idText, out int label) || !positions.TryGetValue(label, out var entity)) continue;
-                File.WriteAllText(Path.Combine(directory, $"xbim-{label}.obj"), Obj(before, widthBefore[entity]));
-                File.WriteAllText(Path.Combine(directory, $"eigen-{label}.obj"), Obj(after, widthAfter[entity]));
+                File.WriteAllText(Path.Combine(directory, $"xbim-{label}.obj"), Obj(before, geometryBefore[entity]));
+                File.WriteAllText(Path.Combine(directory, $"eigen-{label}.obj"), Obj(after, geometryAfter[entity]));
             }
         }
 
-        string kinds = string.Join(", ", fallbackKinds.Select(pair => $"{pair.Key} {pair.Value}"));
+        string kinds = string.Join(", ", verdictCounts.Select(pair => $"{pair.Key} {pair.Value}"));
         Console.WriteLine(string.Create(CultureInfo.InvariantCulture,
             $"engine-check {Path.GetFileName(ifcPath)}: {(ok ? "OK" : "NIET OK")}; producten {before.ElementCount}, verloren {lostCount}, " +
-            $"andere veranderd {changedCount} (rekenruis {rounding}); eigen {report.Hosts.Count} ({kinds}{(rasterTurned ? $"; oordeel informatief, xBIM-raster {precisionSteps:0.###} mm" : "")}), xBIM {report.Fallbacks.Count}; " +
+            $"andere veranderd {changedCount} (rekenruis {rounding}); eigen {report.Hosts.Count} ({kinds}{(coarseXbimGrid ? $"; oordeel informatief, xBIM-raster {gridStepMm:0.###} mm" : "")}), xBIM {report.Fallbacks.Count}; " +
             $"plaatsing max {overallMaxDelta:0.###} mm (tolerantie {placementTolerance:0.#}, fout {wrongPlaced})" +
             $"{(report.RunFailure != null ? "; ENGINE-RUN MISLUKT: " + report.RunFailure : "")}; " +
             $"kleur gelijk {sameColor}/{sameColor + differentColor}; tijd uit {baseline.Timings.TotalMilliseconds / 1000:F1} s, " +

@@ -101,7 +101,7 @@ public static partial class NativeIfcService
         }
         var storeyEntities = model.Instances.OfType<IIfcProduct>()
             .Where(product => string.Equals(product.ExpressType.Name, "IfcBuildingStorey", StringComparison.Ordinal))
-            .Select(storey => (storey, z: Tp(storey.ObjectPlacement?.ToMatrix3D() ?? XbimMatrix3D.Identity, 0, 0, 0).z * mm))
+            .Select(storey => (storey, z: TransformPoint(storey.ObjectPlacement?.ToMatrix3D() ?? XbimMatrix3D.Identity, 0, 0, 0).z * mm))
             .OrderBy(item => item.z).ThenBy(item => item.storey.EntityLabel)
             .ToList();
         var storeyIndex = storeyEntities.Select((item, index) => (item.storey.EntityLabel, index))
@@ -178,7 +178,7 @@ public static partial class NativeIfcService
                 draws.Add((product, transform, color, opacity));
                 foreach (var v in vertices)
                 {
-                    var (x, y, z) = Tp(transform, v.X, v.Y, v.Z);
+                    var (x, y, z) = TransformPoint(transform, v.X, v.Y, v.Z);
                     min[0] = Math.Min(min[0], x * mm); min[1] = Math.Min(min[1], y * mm); min[2] = Math.Min(min[2], z * mm);
                     max[0] = Math.Max(max[0], x * mm); max[1] = Math.Max(max[1], y * mm); max[2] = Math.Max(max[2], z * mm);
                 }

@@ -301,7 +301,7 @@ public static partial class NativeIfcService
         using var ms = new MemoryStream(12 + headerBytes.Length + cursor);
         using (var w = new BinaryWriter(ms, Encoding.UTF8, leaveOpen: true))
         {
-            // The nine ASCII bytes "BRIVATO1" are written before the length field, but HasMagic
+            // The eight ASCII bytes "BRIVATO1" are written before the length field, but HasMagic
             // and the readers only check the first eight bytes and read the length at offset 8.
             w.Write(Encoding.ASCII.GetBytes("BRIVATO1"));
             // The 32-bit length is written little-endian by BinaryWriter, which matches the reads
@@ -992,7 +992,7 @@ public static partial class NativeIfcService
             // Windows whose draws are all opaque have every draw capped at 71. Non-window products
             // are never changed.
             if (!productIsWindow[productId] || productHasTransparentDraw[productId]) continue;
-            drawOpacity[draw] = (byte)Math.Min(drawOpacity[draw], (byte)71);
+            drawOpacity[draw] = Math.Min(drawOpacity[draw], (byte)71);
             normalized[productId] = true;
             normalizedDraws++;
         }
@@ -1221,7 +1221,7 @@ public static partial class NativeIfcService
     }
 
     public static string? LastNote { get; private set; }
-    private static (double x, double y, double z) Tp(XbimMatrix3D m, double x, double y, double z)
+    private static (double x, double y, double z) TransformPoint(XbimMatrix3D m, double x, double y, double z)
     { var p = m.Transform(new XbimPoint3D(x, y, z)); return (p.X, p.Y, p.Z); }
 
     private static byte[] FloatsToBytes(List<float> f)

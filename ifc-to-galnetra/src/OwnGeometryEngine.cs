@@ -131,8 +131,8 @@ internal static class OwnGeometryEngine
                 (HostResult? result, string? reason, string? detail) outcome;
                 try
                 {
-                    (HostResult? r, string ComputeReason) computed = Compute(item, units);
-                    outcome = (computed.r, computed.ComputeReason, null);
+                    (HostResult? result, string reason) computed = Compute(item, units);
+                    outcome = (computed.result, computed.reason, null);
                 }
                 catch (Exception ex)
                 {
@@ -1326,22 +1326,22 @@ internal static class OwnGeometryEngine
         {
             var outline = face.Loops[face.Outer];
             var (nx, ny, nz) = Newell(outline);
-            double lnn = Math.Sqrt(nx * nx + ny * ny + nz * nz);
+            double normalLength = Math.Sqrt(nx * nx + ny * ny + nz * nz);
             // A zero Newell normal means the outer loop has no area and no plane to project into,
             // so the face is skipped.
-            if (lnn == 0) continue; // A face without area: nothing to describe.
-            nx /= lnn; ny /= lnn; nz /= lnn;
+            if (normalLength == 0) continue; // A face without area: nothing to describe.
+            nx /= normalLength; ny /= normalLength; nz /= normalLength;
             double ux, uy, uz;
             // u is built perpendicular to the face normal as X×n, or as Y×n when n is nearly
             // parallel to X. The 0,9 bound keeps the cross product well away from zero length.
             if (Math.Abs(nx) < 0.9) { ux = 0; uy = -nz; uz = ny; } else { ux = nz; uy = 0; uz = -nx; }
-            double ln = Math.Sqrt(ux * ux + uy * uy + uz * uz);
-            ux /= ln; uy /= ln; uz /= ln;
+            double uLength = Math.Sqrt(ux * ux + uy * uy + uz * uz);
+            ux /= uLength; uy /= uLength; uz /= uLength;
             // v = n×u completes a right-handed frame, so a loop that runs counter-clockwise around
             // n also runs counter-clockwise in (u, v). The positive winding rule depends on this.
             double vx = ny * uz - nz * uy, vy = nz * ux - nx * uz, vz = nx * uy - ny * ux;
             var o = outline[0];
-            int bottom = soup.VertexCount;
+            int firstVertex = soup.VertexCount;
             var loops = new List<XbimPoint3D>();
             var tess = new Tess();
             for (int i = 0; i < face.Loops.Count; i++)
@@ -1370,7 +1370,7 @@ internal static class OwnGeometryEngine
             }
             tess.Tessellate(LibTessDotNet.WindingRule.Positive, ElementType.Polygons, 3, null, Up);
             // Every loop point is added, including those that no triangle uses. The indices in
-            // Data stay valid because they start at bottom.
+            // Data stay valid because they start at firstVertex.
             foreach (var p in loops) soup.Add(p);
             for (int k = 0; k < tess.ElementCount; k++)
             {
@@ -1385,7 +1385,7 @@ internal static class OwnGeometryEngine
                     reason = "vlak met snijpunten in de rand";
                     return false;
                 }
-                soup.Tri.AddRange(new[] { bottom + ia, bottom + ib, bottom + ic });
+                soup.Tri.AddRange(new[] { firstVertex + ia, firstVertex + ib, firstVertex + ic });
             }
         }
         return true;

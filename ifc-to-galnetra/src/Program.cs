@@ -51,7 +51,7 @@ internal class Program
             try
             {
                 var scene = BrivatoScene.Load(inputGalnetra);
-                string liveScene = JsonSerializer.Serialize(new
+                string resultJson = JsonSerializer.Serialize(new
                 {
                     ok = true,
                     modelCount = scene.Models.Count,
@@ -63,8 +63,8 @@ internal class Program
                 {
                     // Re-parses the serialized anonymous object so an optional key can be added
                     // without a second anonymous type.
-                    var gate = System.Text.Json.Nodes.JsonNode.Parse(liveScene)!.AsObject();
-                    gate["engines"] = new System.Text.Json.Nodes.JsonArray(scene.Models.Select(model =>
+                    var root = System.Text.Json.Nodes.JsonNode.Parse(resultJson)!.AsObject();
+                    root["engines"] = new System.Text.Json.Nodes.JsonArray(scene.Models.Select(model =>
                     {
                         var e = model.Engine;
                         // A null entry keeps the "engines" array index-aligned with "models".
@@ -78,9 +78,9 @@ internal class Program
                             ["ms"] = e.Milliseconds,
                         };
                     }).ToArray());
-                    liveScene = gate.ToJsonString();
+                    resultJson = root.ToJsonString();
                 }
-                Console.WriteLine(liveScene);
+                Console.WriteLine(resultJson);
                 return 0;
             }
             catch (Exception ex)
@@ -211,7 +211,7 @@ internal class Program
             EmitProgress("validate", 96, $"{scene.Models.Count} model, {m0.ElementCount} producten, {m0.InstanceCount} draws");
             var (peakWs, peakPm) = CurrentPeakMemory();
 
-            var liveConversion = JsonSerializer.Serialize(new
+            var resultJson = JsonSerializer.Serialize(new
             {
                 ok = true,
                 peakWs, peakPm,
@@ -235,12 +235,12 @@ internal class Program
             if (ownReport is not null)
             {
                 // Extra "engine" in het bestaande JSON-object (zelfde truc als --validate).
-                var mergedRoot = System.Text.Json.Nodes.JsonNode.Parse(liveConversion)!.AsObject();
+                var mergedRoot = System.Text.Json.Nodes.JsonNode.Parse(resultJson)!.AsObject();
                 // Only present when the conversion produced an own-engine report.
                 mergedRoot["engine"] = ownReport.ToHeader();
-                liveConversion = mergedRoot.ToJsonString();
+                resultJson = mergedRoot.ToJsonString();
             }
-            Console.WriteLine(liveConversion);
+            Console.WriteLine(resultJson);
             // Stdout is gepijpt naar de host: zonder flush kan het resultaat-JSON
             // bij de proces-exit verloren gaan.
             Console.Out.Flush();
@@ -334,7 +334,7 @@ internal class Program
             warnings = model.ConversionWarnings,
             translucentDraws = model.DrawOpacity.Count(opacity => opacity < byte.MaxValue),
             displayNotes = model.DisplayNotes,
-            posMax = ProductionReadyMath(model.Pos), maxInstanceDistance,
+            posMax = MaxAbsoluteValue(model.Pos), maxInstanceDistance,
             instancesBeyondOneKilometre = beyondOneKilometre,
             georeferencing = model.Geo,
         };
@@ -344,7 +344,7 @@ internal class Program
     /// Grootste absolute positiewaarde, zodat negatieve waarden ook op hun
     /// magnitude worden gecontroleerd.
     /// </summary>
-    internal static double ProductionReadyMath(float[] values)
+    internal static double MaxAbsoluteValue(float[] values)
     {
         // Starting at 0 makes an empty array return 0.
         double max = 0;

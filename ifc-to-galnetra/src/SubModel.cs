@@ -88,10 +88,10 @@ public sealed class SubModel
       var byStorey=new Dictionary<string,Dictionary<string,List<int>>>(StringComparer.OrdinalIgnoreCase);
       for(int id=0;id<ElementCount;id++){
         // The index at b+2 is the storey slot, the same one Element reads.
-        int b=id*9; int catOffset=b+1<EMeta.Length?EMeta[b+1]:-1; int matOffset=b+2<EMeta.Length?EMeta[b+2]:-1;
+        int b=id*9; int categoryIndex=b+1<EMeta.Length?EMeta[b+1]:-1; int storeyIndex=b+2<EMeta.Length?EMeta[b+2]:-1;
         // Elements whose category index is unknown go under "Ongecategoriseerd". Elements whose
         // storey is unknown or blank go under "Niet toegewezen" on the next line.
-        string storey=matOffset>=0&&matOffset<Storeys.Length?Storeys[matOffset].Name:""; string category=catOffset>=0&&catOffset<Cats.Length?Cats[catOffset]:"Ongecategoriseerd";
+        string storey=storeyIndex>=0&&storeyIndex<Storeys.Length?Storeys[storeyIndex].Name:""; string category=categoryIndex>=0&&categoryIndex<Cats.Length?Cats[categoryIndex]:"Ongecategoriseerd";
         if(string.IsNullOrWhiteSpace(storey))storey="Niet toegewezen";
         if(!byStorey.TryGetValue(storey,out var byCategory))byStorey[storey]=byCategory=new(StringComparer.OrdinalIgnoreCase);
         if(!byCategory.TryGetValue(category,out var ids))byCategory[category]=ids=new();ids.Add(id);

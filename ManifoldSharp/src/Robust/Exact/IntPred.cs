@@ -47,11 +47,11 @@ public static class IntPred
         // Zero entries carry exponent 0 and are skipped so they do not drag the common exponent
         // down. If all entries are zero, the result is 0.
         int amin = 0;
-        bool first = false;
+        bool found = false;
         for (int i = 0; i < ms.Length; i++)
         {
             if (ms[i] == 0) continue;
-            if (!first || es[i] < amin) { amin = es[i]; first = true; }
+            if (!found || es[i] < amin) { amin = es[i]; found = true; }
         }
         return amin;
     }
