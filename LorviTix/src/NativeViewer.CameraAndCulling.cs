@@ -495,23 +495,22 @@ public partial class NativeViewer : UserControl
         {
             var cmd = cmds[ci];
             int b = (int)cmd.BaseInstance, end = b + (int)cmd.InstanceCount;
-            int out_ = 0;
+            int kept = 0;
             for (int k = b; k < end; k++)
             {
                 int off = k * 4;
                 // zero sphere: always draw
-                if (sph[off + 3] <= 0) { vis[b + out_] = k; out_++; continue; }
-                bool vis_ = false;
+                if (sph[off + 3] <= 0) { vis[b + kept] = k; kept++; continue; }
+                bool culled = false;
                 for (int p = 0; p < 6; p++)
                 {
                     float d = planes[p * 4] * sph[off] + planes[p * 4 + 1] * sph[off + 1] + planes[p * 4 + 2] * sph[off + 2] + planes[p * 4 + 3];
                     // A sphere is rejected as soon as it lies wholly outside any one plane
-                    // (distance below minus its radius), so vis_ here means "culled", not
-                    // "visible". Survivors are packed to the front of the command's own range,
-                    // starting at BaseInstance.
-                    if (d < -sph[off + 3]) { vis_ = true; break; }
+                    // (distance below minus its radius). Survivors are packed to the front of
+                    // the command's own range, starting at BaseInstance.
+                    if (d < -sph[off + 3]) { culled = true; break; }
                 }
-                if (!vis_ && detailCull)
+                if (!culled && detailCull)
                 {
                     // Camera-relative detail cut. In perspective projection
                     // the result scales with distance; orthographic
@@ -524,7 +523,7 @@ public partial class NativeViewer : UserControl
                     {
                         // Orthographic scale does not depend on distance, so the projected size is
                         // just r * pixelsPerUnit.
-                        vis_ = pixels < minPixels;
+                        culled = pixels < minPixels;
                     }
                     else
                     {
@@ -535,15 +534,15 @@ public partial class NativeViewer : UserControl
                         // Perspective test: r*ppu/d < minPixels, rearranged as (r*ppu)^2 <
                         // minPixels^2 * d^2. With r = 0.1, ppu = 500 and minPixels = 2, the sphere
                         // is dropped beyond d = 25.
-                        vis_ = pixels * pixels < minPixelsSquared * (dx * dx + dy * dy + dz * dz);
+                        culled = pixels * pixels < minPixelsSquared * (dx * dx + dy * dy + dz * dz);
                     }
                 }
-                if (!vis_) { vis[b + out_] = k; out_++; }
+                if (!culled) { vis[b + kept] = k; kept++; }
             }
             // The command is copied whole so its other fields stay as they are; only InstanceCount
             // shrinks to the number kept.
-            outc[ci] = cmd; outc[ci].InstanceCount = (uint)out_;
-            visTotal += out_;
+            outc[ci] = cmd; outc[ci].InstanceCount = (uint)kept;
+            visTotal += kept;
         }
         return visTotal;
     }

@@ -48,7 +48,6 @@ using PrimitiveType = OpenTK.Graphics.OpenGL4.PrimitiveType;
 using RenderbufferStorage = OpenTK.Graphics.OpenGL4.RenderbufferStorage;
 using ShaderType = OpenTK.Graphics.OpenGL4.ShaderType;
 using SyncCondition = OpenTK.Graphics.OpenGL4.SyncCondition;
-using SyncObject = System.IntPtr;
 using SyncBehaviorFlags = OpenTK.Graphics.OpenGL4.SyncBehaviorFlags;
 using SyncStatus = OpenTK.Graphics.OpenGL4.SyncStatus;
 using TextureMagFilter = OpenTK.Graphics.OpenGL4.TextureMagFilter;
@@ -57,7 +56,6 @@ using TextureParameterName = OpenTK.Graphics.OpenGL4.TextureParameterName;
 using TextureSwizzle = OpenTK.Graphics.OpenGL4.TextureSwizzle;
 using TextureTarget = OpenTK.Graphics.OpenGL4.TextureTarget;
 using TextureWrapMode = OpenTK.Graphics.OpenGL4.TextureWrapMode;
-using TransparentArrayFormat = OpenTK.Graphics.OpenGL4.PixelInternalFormat;
 
 namespace LorviTix
 {
@@ -112,10 +110,10 @@ namespace LorviTix
         /// </summary>
         readonly float[] _resolvedSurfaceDepthReadback = new float[1];
         bool _edges = true; int _edgeUserStyle = -1, _edgeRadius = 1; float _edgeAlpha = 0.34f; bool _ssao = true;
-        // Tier-3 quality: edges+SSAO drop while moving, return after idle
+        // Edges+SSAO drop while moving, return after idle
         bool _qEdges = true, _qSsao = true; double _idleT = 999; float _edgeFade = 1f, _ssaoFade = 1f;
         readonly bool[] _gpuQFullQuality = new bool[6];
-        // Contact shadow (Tier 3): orthographic sun-depth map + PCF softness,
+        // Contact shadow: orthographic sun-depth map + PCF softness,
         // same fade channel as edges/SSAO. Geometry IDs are irrelevant to the
         // shadow pass — silhouettes shade under any hatch/geometry family.
         int _shadowSize = 2048; bool _qShadows = true, _shadowDirty = true;
@@ -209,9 +207,9 @@ namespace LorviTix
         string _shaderLog = "", _renderer = "?";
         internal string LastMeasureCommitTestDetails { get; private set; } = "not-run";
 
-        // S6.17.9: user "show transparent" override (BCF-3 passthrough) — (model, global id) pairs
+        // User "show transparent" override (BCF-3 passthrough) — (model, global id) pairs
         readonly HashSet<(int model, int gid)> _userTransparent = new();
-        // S6.17.10: user "isolate colour" — per-element colour override (persisted, same IDX scope)
+        // User "isolate colour" — per-element colour override (persisted, same IDX scope)
         readonly Dictionary<(int Slot, int Local), (byte R, byte G, byte B)> _userColors = new();
 
         // Section state. Presets and custom slots share one indexable array so
@@ -224,9 +222,9 @@ namespace LorviTix
         /// These three arrays are parallel, with 64 entries each. Tick, X and Y at one index
         /// describe the same input sample, so all three must be written together.
         /// </summary>
-        readonly long[] _gestureInputTicks = new long[64];
-        readonly double[] _gestureInputX = new double[64];
-        readonly double[] _gestureInputY = new double[64];
+        readonly long[] _gestureInputTicks = new long[GestureInputCapacity];
+        readonly double[] _gestureInputX = new double[GestureInputCapacity];
+        readonly double[] _gestureInputY = new double[GestureInputCapacity];
         Vector3 _sectionFillColor = Vector3.One;
         SectionHatch _sectionHatch = SectionHatch.Diagonal;
         readonly List<(long, int, int, byte[])> _frameCaps = new();
@@ -305,7 +303,7 @@ namespace LorviTix
             // Trailing-edge cache refresh, never on the motion stamp: 12 Hz wakes the
             // dispatcher less and keeps the readback off the per-event path, so the
             // input queue stays empty and the render pump's input==stamp idle-stop actually fires.
-            _surfaceSnapTimer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(1000d / 12d) };
+            _surfaceSnapTimer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(1000d / SurfaceSnapHz) };
             _surfaceSnapTimer.Tick += (_, __) => SurfaceSnapTick();
             // Any resize invalidates cached snap samples, because their pixel positions no longer
             // match the surface.
@@ -344,7 +342,7 @@ namespace LorviTix
                 // and hover bound to the value after the loop ends, which is 6.
                 int rowSlot = displaySlot;
                 RotateTransform rotate = new();
-                Canvas plusCanvas = new()
+                Canvas arrowCanvas = new()
                 {
                     Width = 20,
                     Height = 20,
@@ -352,7 +350,7 @@ namespace LorviTix
                     RenderTransform = rotate,
                     IsHitTestVisible = false
                 };
-                WpfPath plus = new()
+                WpfPath arrowPath = new()
                 {
                     Data = interactArrow,
                     Stroke = SectionHandleArrowNormal,
@@ -361,9 +359,9 @@ namespace LorviTix
                     StrokeEndLineCap = PenLineCap.Round,
                     StrokeLineJoin = PenLineJoin.Round
                 };
-                plusCanvas.Children.Add(plus);
-                TextBlock rowDepthCue = CreateSectionDepthCue(NavigationMapMarkerRadius);
-                Border plusButton = new()
+                arrowCanvas.Children.Add(arrowPath);
+                TextBlock rowDepthCue = CreateSectionDepthCue(11);
+                Border glyph = new()
                 {
                     Width = 26,
                     Height = 26,
@@ -375,12 +373,12 @@ namespace LorviTix
                     VerticalAlignment = WpfVerticalAlignment.Center,
                     IsHitTestVisible = false
                 };
-                WpfGrid plusContent = new();
-                plusContent.Children.Add(plusCanvas);
-                plusContent.Children.Add(rowDepthCue);
-                plusButton.Child = plusContent;
+                WpfGrid glyphContent = new();
+                glyphContent.Children.Add(arrowCanvas);
+                glyphContent.Children.Add(rowDepthCue);
+                glyph.Child = glyphContent;
 
-                TextBlock name = new()
+                TextBlock label = new()
                 {
                     Text = "",
                     Foreground = SectionHandleLabelNormal,
@@ -388,7 +386,7 @@ namespace LorviTix
                     FontWeight = FontWeights.SemiBold,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
-                TextBlock cut = new()
+                TextBlock position = new()
                 {
                     Text = "",
                     Foreground = FrozenBrush(255, 113, 131, 145),
@@ -401,8 +399,8 @@ namespace LorviTix
                     Margin = new Thickness(5, 0, 3, 0),
                     VerticalAlignment = WpfVerticalAlignment.Center
                 };
-                text.Children.Add(name);
-                text.Children.Add(cut);
+                text.Children.Add(label);
+                text.Children.Add(position);
 
                 WpfButton flip = new() { Content = "⇅", FontFamily = new FontFamily("Segoe UI Symbol"), ToolTip = "Omdraaien: de andere kant wegknippen (ook: dubbelklik op de greep)" };
                 AutomationProperties.SetName(flip, "Doorsnede omdraaien");
@@ -422,11 +420,11 @@ namespace LorviTix
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                Grid.SetColumn(plusButton, 0);
+                Grid.SetColumn(glyph, 0);
                 Grid.SetColumn(text, 1);
                 Grid.SetColumn(flip, 2);
                 Grid.SetColumn(remove, 3);
-                row.Children.Add(plusButton);
+                row.Children.Add(glyph);
                 row.Children.Add(text);
                 row.Children.Add(flip);
                 row.Children.Add(remove);
@@ -458,7 +456,7 @@ namespace LorviTix
                 // The record is stored at displaySlot, which equals rowSlot, so row lookups and
                 // the closures above index the same entry.
                 _sectionHandleDockRows[displaySlot] = new SectionHandleDockRow(
-                    card, plusButton, plusCanvas, plus, rotate, rowDepthCue, name, cut, flip, remove);
+                    card, glyph, arrowCanvas, arrowPath, rotate, rowDepthCue, label, position, flip, remove);
             }
         }
 

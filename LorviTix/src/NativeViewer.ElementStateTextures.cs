@@ -401,12 +401,11 @@ public partial class NativeViewer : UserControl
     }
     private void RebuildSemanticColorData()
     {
-        // A displayable user colour is represented by the existing colour texture, so it must
-        // keep that resource alive even when the model-system colour mode is off.
-        bool colorWanted = ColorTextureWanted;
         _colorDirty = true;
         _colorTintedElements = 0;
-        if (!colorWanted || _gpu.Count == 0 || _stateW <= 0 || _stateData.Length == 0)
+        // A displayable user colour is represented by the existing colour texture, so it must
+        // keep that resource alive even when the model-system colour mode is off.
+        if (!ColorTextureWanted || _gpu.Count == 0 || _stateW <= 0 || _stateData.Length == 0)
         {
             _colorW = _colorH = 0;
             _colorTextureBytes = 0;

@@ -324,7 +324,7 @@ public partial class NativeViewer : UserControl
                     _shotDone = true;
                 }
                 // Exercise the settle-triggered shadow refresh under load.
-                if (_probeShadowRebuilds && _probeElapsed >= 9.0 && _probeElapsed < MeasureSnapRadiusDip)
+                if (_probeShadowRebuilds && _probeElapsed >= 9.0 && _probeElapsed < 12.0)
                     _shadowDirty = true;
                 Wake();
             }
@@ -350,7 +350,7 @@ public partial class NativeViewer : UserControl
         var settledSs = _settledSupersampleLimited ? 1 : _ss;
         var presentPhase = keepQuality ? InteractionRenderPhase.Settled : settle;
         _edges = ShouldRenderEdges(presentPhase, wantEdges, settledSs);
-        _ssao = (int)presentPhase >= (int)InteractionRenderPhase.Settled && _qSsao;
+        _ssao = presentPhase >= InteractionRenderPhase.Settled && _qSsao;
         // Effects fade in over EffectFadeSec and turn off instantly. For example, with 0.3 s and a
         // 16 ms frame, each frame adds about 0.053.
         var fadeStep = (float)(Math.Min(delta.TotalSeconds, MotionTailSec) / EffectFadeSec);
@@ -435,7 +435,7 @@ public partial class NativeViewer : UserControl
         // geometry for it.
         if (_probe && _probeClose && !_probeCloseApplied && _gpu.Count > 0)
         {
-            _eye = _sceneCenter - Forward() * Math.Max(_radius * 0.55f, ClashZoneMaximumVisualMargin);
+            _eye = _sceneCenter - Forward() * Math.Max(_radius * 0.55f, 2000f);
             _cullDirty = true;
             _probeCloseApplied = true;
         }
@@ -663,8 +663,7 @@ public partial class NativeViewer : UserControl
         // each log line, so each line covers one window.
         if (_fpsAccum >= 0.5)
         {
-            var now = _fpsAccum;
-            _lastFps = _fpsFrames / now;
+            _lastFps = _fpsFrames / _fpsAccum;
             _fpsAccum = 0;
             _fpsFrames = 0;
             var lodText = _effQuality != _userQuality ? $"  ·  auto: {_effQuality}" : "";

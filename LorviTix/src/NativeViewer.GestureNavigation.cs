@@ -67,16 +67,14 @@ public partial class NativeViewer : UserControl
             CommitDeferredSectionShadow();
             return false;
         }
-        // Captured before _drag is cleared, so the click-versus-drag decision below uses the state
-        // the gesture ended with.
-        bool moved2 = _moved;
         int btn = _gBtn;
         // Keeps resampling after release until the smoothed point reaches the final input (see
         // ResampleCameraGesture).
         _cameraGestureSettling = smoothedCameraGesture;
         _drag = false;
-        // A moved drag was navigation, so it must not also act as a click.
-        if (moved2)
+        // A moved drag was navigation, so it must not also act as a click. Clearing _drag above
+        // leaves _moved untouched, so it still holds the state the gesture ended with.
+        if (_moved)
         {
             _idleT = 0;
             return false;
@@ -385,8 +383,8 @@ public partial class NativeViewer : UserControl
         else if (orbitDrag)
         {
             _yaw = _gYaw0 - dx * OrbitRadiansPerDip;
-            // Pitch is clamped between -1.52079630 radians and ElMax.
-            _pitch = Math.Clamp(_gPitch0 - dy * OrbitRadiansPerDip, -1.52079630f, ElMax);
+            // Pitch is clamped between -ElMax and ElMax.
+            _pitch = Math.Clamp(_gPitch0 - dy * OrbitRadiansPerDip, -ElMax, ElMax);
         }
         else
         {
@@ -484,16 +482,15 @@ public partial class NativeViewer : UserControl
             // Gentle step, size-independent.
             float notchScale = Math.Max(
                 0.15f,
-                Math.Min(1f, Math.Abs(delta) / SectionHatchSpacingMm));
+                Math.Min(1f, Math.Abs(delta) / 120f));
             float step = (inward ? 0.22f : ZoomOutStepFraction) * notchScale;
             var toAnchor = anchorPt - basePt;
             // An anchor at the base point gives no direction to zoom along.
             if (toAnchor.Length < 0.0001f) return;
             var fwd = Forward();
             float along = Vector3.Dot(toAnchor, fwd);
-            // Standoff kept in front of the anchor; at least 30 and at most
-            // NavigationMapStoreySwitchHysteresis.
-            float minAlong = Math.Clamp(_radius * 0.006f, 30f, NavigationMapStoreySwitchHysteresis);
+            // Standoff kept in front of the anchor; at least 30 and at most 500.
+            float minAlong = Math.Clamp(_radius * 0.006f, 30f, 500f);
             Vector3 target;
             if (inward)
             {
@@ -568,7 +565,7 @@ public partial class NativeViewer : UserControl
         var sensitivity = Math.Clamp(SectionTravelSpan(face) * 0.0015f, SectionWheelMinStepMm, 200f);
         // One fast wheel event moves at most 3 steps. A tiny delta still moves 1/8 of a step, in
         // the direction of delta.
-        var wheelSteps = Math.Clamp(delta / SectionHatchSpacingMm, -3f, 3f);
+        var wheelSteps = Math.Clamp(delta / 120f, -3f, 3f);
         if (Math.Abs(wheelSteps) < 0.125f)
             wheelSteps = MathF.CopySign(0.125f, delta);
         return sensitivity * wheelSteps;

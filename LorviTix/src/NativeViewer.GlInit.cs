@@ -109,21 +109,21 @@ namespace LorviTix
             // The main program is made current again so that later default uniform writes go to
             // it.
             GL.UseProgram(_program);
-            _boxProg = LinkProgram(BoxVertexSrc, BoxFragmentSrc, out bool okBox);
+            _boxProg = LinkProgram(BoxVertexSrc, BoxFragmentSrc, out _);
             _bMvp = GL.GetUniformLocation(_boxProg, "uMVP"); _bActive = GL.GetUniformLocation(_boxProg, "uActive"); _bHover = GL.GetUniformLocation(_boxProg, "uHover");
             _bTint = GL.GetUniformLocation(_boxProg, "uTint"); _bAlpha = GL.GetUniformLocation(_boxProg, "uAlpha"); _bSel = GL.GetUniformLocation(_boxProg, "uSel"); _bAlphaSel = GL.GetUniformLocation(_boxProg, "uAlphaSel");
             var bo = MakeBoxVao(); _boxVao = bo.Item1; _boxPosVbo = bo.Item2; _boxFaceVbo = bo.Item3;
             var eo = MakeBoxVao(); _boxEdgeVao = eo.Item1; _boxEdgePosVbo = eo.Item2; _boxEdgeFaceVbo = eo.Item3;
-            _edgeProg = LinkProgram(EdgeVertexSrc, EdgeFragmentSrc, out bool okEdge);
+            _edgeProg = LinkProgram(EdgeVertexSrc, EdgeFragmentSrc, out _);
             _uEdgeId = GL.GetUniformLocation(_edgeProg, "uId"); _uEdgeAlpha = GL.GetUniformLocation(_edgeProg, "uEdgeAlpha"); _uEdgeRadius = GL.GetUniformLocation(_edgeProg, "uRadius"); _uEdgePos = GL.GetUniformLocation(_edgeProg, "uPos"); _uEdgeEye = GL.GetUniformLocation(_edgeProg, "uEye"); _uEdgeViewDir = GL.GetUniformLocation(_edgeProg, "uViewDir"); _uEdgeOrtho = GL.GetUniformLocation(_edgeProg, "uOrtho");
             _edgeVao = GL.GenVertexArray();
-            // okBox and okEdge are overwritten by the later links, and none of them feed okMain.
-            _bgProg = LinkProgram(EdgeVertexSrc, BackgroundFragmentSrc, out okBox); _uBgTop = GL.GetUniformLocation(_bgProg, "uTop"); _uBgBottom = GL.GetUniformLocation(_bgProg, "uBottom"); _uBgHeight = GL.GetUniformLocation(_bgProg, "uHeight");
-            _aoProg = LinkProgram(EdgeVertexSrc, SsaoFragmentSrc, out okEdge);
+            // The link results of the overlay programs are discarded; none of them feed okMain.
+            _bgProg = LinkProgram(EdgeVertexSrc, BackgroundFragmentSrc, out _); _uBgTop = GL.GetUniformLocation(_bgProg, "uTop"); _uBgBottom = GL.GetUniformLocation(_bgProg, "uBottom"); _uBgHeight = GL.GetUniformLocation(_bgProg, "uHeight");
+            _aoProg = LinkProgram(EdgeVertexSrc, SsaoFragmentSrc, out _);
             _uAoPos = GL.GetUniformLocation(_aoProg, "uPos"); _uAoEye = GL.GetUniformLocation(_aoProg, "uEye"); _uAoSize = GL.GetUniformLocation(_aoProg, "uSize"); _uAoRadiusPx = GL.GetUniformLocation(_aoProg, "uRadiusPx"); _uAoWorldR = GL.GetUniformLocation(_aoProg, "uWorldR"); _uAoStrength = GL.GetUniformLocation(_aoProg, "uStrength");
-            _postProg = LinkProgram(EdgeVertexSrc, PostFragmentSrc, out okEdge);
+            _postProg = LinkProgram(EdgeVertexSrc, PostFragmentSrc, out _);
             _uPostTex = GL.GetUniformLocation(_postProg, "uTex"); _uPostSize = GL.GetUniformLocation(_postProg, "uSize");
-            _lineProg = LinkProgram(LineVertexSrc, LineFragmentSrc, out okEdge);
+            _lineProg = LinkProgram(LineVertexSrc, LineFragmentSrc, out _);
             _uLineMvp = GL.GetUniformLocation(_lineProg, "uMVP"); _uLineColor = GL.GetUniformLocation(_lineProg, "uColor");
             _lineVao = GL.GenVertexArray(); _lineVbo = GL.GenBuffer();
             GL.BindVertexArray(_lineVao); GL.BindBuffer(BufferTarget.ArrayBuffer, _lineVbo);
@@ -144,13 +144,13 @@ namespace LorviTix
             GL.BindVertexArray(0); GL.BindBuffer(BufferTarget.ArrayBuffer, 0);
             _groundCompassVao = GL.GenVertexArray(); _groundCompassVbo = GL.GenBuffer();
             GL.BindVertexArray(_groundCompassVao); GL.BindBuffer(BufferTarget.ArrayBuffer, _groundCompassVbo);
-            // SurfaceSnapHz is used here as the byte size of the initial buffer.
-            GL.BufferData(BufferTarget.ArrayBuffer, SurfaceSnapHz, IntPtr.Zero, BufferUsageHint.DynamicDraw);
+            // One xyz vertex is a placeholder size; the buffer is refilled with its real data when it is built.
+            GL.BufferData(BufferTarget.ArrayBuffer, 3 * sizeof(float), IntPtr.Zero, BufferUsageHint.DynamicDraw);
             GL.EnableVertexAttribArray(0); GL.VertexAttribPointer(0, 3, VertexAttribPointerType.Float, false, 0, 0);
             GL.BindVertexArray(0); GL.BindBuffer(BufferTarget.ArrayBuffer, 0);
             _clashPreviewVao = GL.GenVertexArray(); _clashPreviewVbo = GL.GenBuffer();
             GL.BindVertexArray(_clashPreviewVao); GL.BindBuffer(BufferTarget.ArrayBuffer, _clashPreviewVbo);
-            GL.BufferData(BufferTarget.ArrayBuffer, SurfaceSnapHz, IntPtr.Zero, BufferUsageHint.DynamicDraw);
+            GL.BufferData(BufferTarget.ArrayBuffer, 3 * sizeof(float), IntPtr.Zero, BufferUsageHint.DynamicDraw);
             GL.EnableVertexAttribArray(0); GL.VertexAttribPointer(0, 3, VertexAttribPointerType.Float, false, 0, 0);
             GL.BindVertexArray(0); GL.BindBuffer(BufferTarget.ArrayBuffer, 0);
             var clashZone = MakeBoxVao(); _clashZoneVao = clashZone.Item1; _clashZonePosVbo = clashZone.Item2; _clashZoneFaceVbo = clashZone.Item3;

@@ -32,10 +32,10 @@ public partial class NativeViewer : UserControl
     private static readonly string[] _paceBuckets = new[] { "<5", "5-9", "9-13", "13-17", "17-25", "25-40", "40-80", ">80" };
     private static readonly string[] _passNames = new[] { "shadow", "main", "glass", "overlay", "resolve", "id", "ssao", "edge", "down" };
     /// <summary>
-    /// Converts milliseconds to timer ticks using the tick frequency in a.tf, truncating toward
+    /// Converts milliseconds to timer ticks using frequency.TicksPerSecond, truncating toward
     /// zero: 16.6 ms at 10,000,000 ticks per second gives 166,000 ticks.
     /// </summary>
-    private static long MsToTicks(double ms, ref na a) => (long)(ms * a.tf / 1000.0);
+    private static long MsToTicks(double ms, ref TimerFrequency frequency) => (long)(ms * frequency.TicksPerSecond / 1000.0);
 
     internal static double CoefficientOfVariation(List<double> steps)
     {

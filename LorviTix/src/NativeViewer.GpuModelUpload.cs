@@ -96,7 +96,7 @@ public partial class NativeViewer : UserControl
             // This is sized like the visibility texture so it can be uploaded as the glass mask in
             // one call. It is at least one texel even when there are no instances.
             var glassData = new float[Math.Max(1, visW * Math.Max(1, visH))];
-            var gcmds2 = (DrawCmd[])gcmds.Clone();
+            var glassCmds = (DrawCmd[])gcmds.Clone();
             var inst = sm.Inst; var glass = sm.Glass; var opacity = sm.DrawOpacity;
             for (int i = 0; i < gcmds.Length; i++)
             {
@@ -123,14 +123,14 @@ public partial class NativeViewer : UserControl
                 }
                 // Only the counts change. FirstIndex and BaseInstance stay those of the full list,
                 // so glass draws read the same index ranges and texture rows.
-                gcmds2[i].InstanceCount = (uint)keep; glassCount += keep;
+                glassCmds[i].InstanceCount = (uint)keep; glassCount += keep;
             }
             // With no glass, no buffer or texture is created, and the handles stay 0.
             if (glassCount > 0)
             {
                 glassIndirect = GL.GenBuffer();
                 GL.BindBuffer(BufferTarget.DrawIndirectBuffer, glassIndirect);
-                GL.BufferData(BufferTarget.DrawIndirectBuffer, gcmds2.Length * 20, gcmds2, BufferUsageHint.StaticDraw);
+                GL.BufferData(BufferTarget.DrawIndirectBuffer, glassCmds.Length * 20, glassCmds, BufferUsageHint.StaticDraw);
                 GL.BindBuffer(BufferTarget.DrawIndirectBuffer, 0);
                 glassVisTex = GL.GenTexture();
                 GL.BindTexture(TextureTarget.Texture2D, glassVisTex);
@@ -216,27 +216,27 @@ public partial class NativeViewer : UserControl
             var watch = Stopwatch.StartNew();
             long allocatedStart = GC.GetAllocatedBytesForCurrentThread();
             double capsMilliseconds = 0, snapMilliseconds = 0;
-            long capsAllocatedMegabytes = 0, snapAllocatedMegabytes = 0;
+            long capsAllocatedBytes = 0, snapAllocatedBytes = 0;
             try { caps = CapTopology.Build(source, cancellation.Token); }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { canceled = true; }
             catch (Exception ex) { capError = ex.Message; }
             capsMilliseconds = watch.Elapsed.TotalMilliseconds;
             // These figures count allocations on the current thread. They hold because both builds
-            // run synchronously inside this one task. The "Megabytes" variables hold bytes until
-            // they are divided for the log.
-            capsAllocatedMegabytes = GC.GetAllocatedBytesForCurrentThread() - allocatedStart;
+            // run synchronously inside this one task. The byte counts are divided into megabytes
+            // only for the log.
+            capsAllocatedBytes = GC.GetAllocatedBytesForCurrentThread() - allocatedStart;
             // If the cap build was canceled, the snap build is skipped.
             try { if (!canceled) data = MeasureSnapTopology.BuildData(source, cancellation.Token); }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { canceled = true; }
             catch (Exception ex) { error = ex.Message; }
             snapMilliseconds = watch.Elapsed.TotalMilliseconds - capsMilliseconds;
-            snapAllocatedMegabytes = GC.GetAllocatedBytesForCurrentThread() - allocatedStart - capsAllocatedMegabytes;
+            snapAllocatedBytes = GC.GetAllocatedBytesForCurrentThread() - allocatedStart - capsAllocatedBytes;
             LoadTimingLog.Append("topology", gpu.Name, watch.Elapsed.TotalMilliseconds, new
             {
                 capsMs = Math.Round(capsMilliseconds, 1),
                 snapMs = Math.Round(snapMilliseconds, 1),
-                capsMb = Math.Round(capsAllocatedMegabytes / 1048576.0, 1),
-                snapMb = Math.Round(snapAllocatedMegabytes / 1048576.0, 1),
+                capsMb = Math.Round(capsAllocatedBytes / 1048576.0, 1),
+                snapMb = Math.Round(snapAllocatedBytes / 1048576.0, 1),
                 meshRanges = source.Meshes.Count,
                 sourceVertices = source.Pos.Length / 3,
                 canceled

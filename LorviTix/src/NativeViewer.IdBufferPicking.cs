@@ -59,7 +59,7 @@ namespace LorviTix
             GL.Uniform1(_uAoPos, 0);
             GL.Uniform3(_uAoEye, _eye);
             GL.Uniform2(_uAoSize, (float)rw, (float)rh);
-            GL.Uniform1(_uAoRadiusPx, SectionWheelMinStepMm * Math.Max(1, supersample));
+            GL.Uniform1(_uAoRadiusPx, 10f * Math.Max(1, supersample));
             GL.Uniform1(_uAoWorldR, Math.Max(0.05f, _radius * 0.04f));
             GL.Uniform1(_uAoStrength, 2.5f * _ssaoFade);
             GL.Disable(EnableCap.DepthTest);

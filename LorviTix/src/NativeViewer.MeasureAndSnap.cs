@@ -110,7 +110,7 @@ public partial class NativeViewer : UserControl
         {
             var deltaX = x1 - x0;
             var deltaY = y1 - y0;
-            if (deltaX * deltaX + deltaY * deltaY >= EffectFadeSec)
+            if (deltaX * deltaX + deltaY * deltaY >= 0.3)
                 return NormalizeSectionHandleAngle(Math.Atan2(deltaY, deltaX) * 180.0 / Math.PI);
         }
         // When the normal barely moves on screen, the sign alone distinguishes arrowheads
@@ -346,7 +346,7 @@ public partial class NativeViewer : UserControl
         switch (_measureSnapKind)
         {
             case MeasureSnapKind.Vertex:
-                SnapMarker.Width = SnapMarker.Height = NavigationMapMarkerRadius;
+                SnapMarker.Width = SnapMarker.Height = 11.0;
                 SnapMarker.CornerRadius = new CornerRadius(1);
                 SnapMarkerRotation.Angle = 0;
                 SnapMarker.Background = MeasureSnapVertexFill;
@@ -604,8 +604,8 @@ public partial class NativeViewer : UserControl
         // Cached answers are only valid for the same cursor neighborhood.
         // They are never extrapolated to a new ray.
         if (!_surfaceSnapResultAvailable
-            || Math.Abs(_surfaceSnapResultCursorDip.X - cursorDip.X) > GestureSmoothingTauMs
-            || Math.Abs(_surfaceSnapResultCursorDip.Y - cursorDip.Y) > GestureSmoothingTauMs)
+            || Math.Abs(_surfaceSnapResultCursorDip.X - cursorDip.X) > 8.0
+            || Math.Abs(_surfaceSnapResultCursorDip.Y - cursorDip.Y) > 8.0)
             return false;
         hit = _surfaceSnapValid; world = _surfaceSnapWorld;
         nearbyClearance = _surfaceSnapNearbyClearance;

@@ -362,7 +362,7 @@ namespace LorviTix
             if (string.IsNullOrWhiteSpace(query) || maxResults <= 0) return Array.Empty<ElementSemanticSummary>();
             // The initial capacity is capped so that a very large maxResults does not allocate a
             // huge list up front.
-            var list = new List<ElementSemanticSummary>(Math.Min(maxResults, GestureInputCapacity));
+            var list = new List<ElementSemanticSummary>(Math.Min(maxResults, 64));
             for (int m = 0; m < _gpu.Count && list.Count < maxResults; m++)
             {
                 var src = _gpu[m].Src;
@@ -393,7 +393,7 @@ namespace LorviTix
             return Task.Run<IReadOnlyList<ElementSemanticSummary>>(() =>
             {
                 if (string.IsNullOrWhiteSpace(query) || maxResults <= 0) return Array.Empty<ElementSemanticSummary>();
-                var list = new List<ElementSemanticSummary>(Math.Min(maxResults, GestureInputCapacity));
+                var list = new List<ElementSemanticSummary>(Math.Min(maxResults, 64));
                 foreach (var (slot, src) in snapshot)
                 {
                     if (src?.HasSemantics != true) continue;

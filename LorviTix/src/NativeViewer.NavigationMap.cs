@@ -116,13 +116,13 @@ public partial class NativeViewer
                 storeyZLevelBySlab[storeyIndex] = NavigationMapQuantile(storeyZLevels[storeyIndex], 0.25f);
                 var hasTrustedWorldElevation = storeyIndex < model.StoreyWorldElevations.Length
                     && float.IsFinite(model.StoreyWorldElevations[storeyIndex]);
-                var slabStoreyElevation = model.Storeys[storeyIndex].Item2;
-                if (!hasTrustedWorldElevation && float.IsFinite(slabStoreyElevation))
+                var storeyElevation = model.Storeys[storeyIndex].ElevationM;
+                if (!hasTrustedWorldElevation && float.IsFinite(storeyElevation))
                 {
                     // Only storeys without an exported world elevation give a sample of the gap
                     // between their measured slab level and their own storey elevation. These
                     // samples are what the fallback below corrects.
-                    slabOffsets.Add(storeyZLevelBySlab[storeyIndex] - slabStoreyElevation);
+                    slabOffsets.Add(storeyZLevelBySlab[storeyIndex] - storeyElevation);
                 }
             }
 
@@ -247,7 +247,7 @@ public partial class NativeViewer
             return values[lowerIndex];
         }
 
-        var weight = (float)(scaledIndex - lowerIndex);
+        var weight = scaledIndex - lowerIndex;
         return values[lowerIndex] + (values[upperIndex] - values[lowerIndex]) * weight;
     }
 
@@ -605,12 +605,12 @@ public partial class NativeViewer
         var rawLeft = layout.Left + normalizedX * layout.Width;
         var rawTop = layout.Top + normalizedY * layout.Height;
         // The marker is clamped inside the footprint by its radius; a footprint no wider than the
-        // grip size puts it at the centre. This is why a camera outside the model still shows on
+        // marker diameter puts it at the centre. This is why a camera outside the model still shows on
         // the map edge.
-        var left = layout.Width <= SectionGripSize
+        var left = layout.Width <= 2 * NavigationMapMarkerRadius
             ? layout.Left + layout.Width * 0.5
             : Math.Clamp(rawLeft, layout.Left + NavigationMapMarkerRadius, layout.Left + layout.Width - NavigationMapMarkerRadius);
-        var top = layout.Height <= SectionGripSize
+        var top = layout.Height <= 2 * NavigationMapMarkerRadius
             ? layout.Top + layout.Height * 0.5
             : Math.Clamp(rawTop, layout.Top + NavigationMapMarkerRadius, layout.Top + layout.Height - NavigationMapMarkerRadius);
         clamped = Math.Abs(left - rawLeft) > 0.01 || Math.Abs(top - rawTop) > 0.01;

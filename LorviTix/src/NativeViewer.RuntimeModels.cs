@@ -370,9 +370,9 @@ namespace LorviTix
 			// The model's scene offset is added after the instance transform, so centres and clash
 			// boxes end up in federation space. This matches the offset applied per model in
 			// RebuildRuntimeState.
-			float sceneOffsetX = (float)sm.Offset[0];
-			float sceneOffsetY = (float)sm.Offset[1];
-			float sceneOffsetZ = (float)sm.Offset[2];
+			float sceneOffsetX = sm.Offset[0];
+			float sceneOffsetY = sm.Offset[1];
+			float sceneOffsetZ = sm.Offset[2];
 
 			foreach (var mr in sm.Meshes)
 			{

@@ -272,12 +272,12 @@ public partial class NativeViewer : UserControl
             // coordinate.
             float t=(_box[f]-o3)/d;                   // _box = x0,x1,y0,y1,z0,z1
             if(t<=.001f)continue;
-            var p=o+rayDir*t;bool inb=true;
+            var p=o+rayDir*t;bool insideBox=true;
             for(int i=0;i<3;i++)if(i!=ax){float v=i==0?p.X:i==1?p.Y:p.Z;
                 // The other two coordinates must fall inside the box, with 0.001 slack so hits on
                 // edges and corners still count.
-                if(v<_box[i*2]-.001f||v>_box[i*2+1]+.001f){inb=false;break;}}
-            if(inb&&t<bestT){bestT=t;best=f;hit=p;}
+                if(v<_box[i*2]-.001f||v>_box[i*2+1]+.001f){insideBox=false;break;}}
+            if(insideBox&&t<bestT){bestT=t;best=f;hit=p;}
         }return best;
     }
     bool ProjectToScreen(Vector3 p,ref Matrix4 vp,out double sx,out double sy){
@@ -320,8 +320,8 @@ public partial class NativeViewer : UserControl
         bool hasView=GLView.ActualWidth>=2&&GLView.ActualHeight>=2;
         var viewProjection=hasView
             ?BuildViewProj((int)GLView.ActualWidth,(int)GLView.ActualHeight):Matrix4.Identity;
-        int gold=_faceDrag?_dragFace:_selectedFace;
-        int greenSlot=EffectiveSectionHover;
+        int activeFace=_faceDrag?_dragFace:_selectedFace;
+        int hoverFace=EffectiveSectionHover;
         for(int face=0;face<6;face++){
             if((mask&(1<<face))==0)continue;                   // row was collapsed above
             var row=_sectionHandleDockRows[face];
@@ -343,7 +343,7 @@ public partial class NativeViewer : UserControl
                 row.Position.Text=SectionPositionText(face);
                 _sectionDockShownPosition[face]=shownPosition;
             }
-            bool isSel=face==gold,isHov=face==greenSlot;
+            bool isSel=face==activeFace,isHov=face==hoverFace;
             row.Root.Background=isSel?SectionHandleRowSelected:isHov?SectionHandleRowHover:Brushes.Transparent;
             row.Root.BorderBrush=isSel?SectionHandleBorderSelected:isHov?SectionHandleBorderActive:Brushes.Transparent;
             row.Glyph.BorderBrush=isSel?SectionHandleBorderSelected:isHov?SectionHandleBorderActive:SectionHandleBorderNormal;
@@ -360,7 +360,7 @@ public partial class NativeViewer : UserControl
             SectionHandleDockHint.Text=hint;
         // Grips follow the current camera.
         RefreshSectionGrips();
-        ApplySectionGripVisuals(gold,greenSlot);
+        ApplySectionGripVisuals(activeFace,hoverFace);
     }
     void RefreshSectionGrips(){
         Array.Clear(_sectionGripVisible);
@@ -403,13 +403,13 @@ public partial class NativeViewer : UserControl
         for(int i=0;i<6;i++){
             if(!_sectionGripVisible[i])continue;
             // 16 px pick radius; the nearest grip wins.
-            if((point-_sectionGripCenters[i]).LengthSquared>256)continue;
+            if((point-_sectionGripCenters[i]).LengthSquared>SectionGripHitRadius*SectionGripHitRadius)continue;
             if(_sectionGripDepth[i]>=nearest)continue;
             nearest=_sectionGripDepth[i];face=i;
         }
         return face>=0;
     }
-    void ApplySectionGripVisuals(int gold,int hover){
+    void ApplySectionGripVisuals(int activeFace,int hover){
         Span<int>draw=stackalloc int[6];int drawCount=0;
         for(int i=0;i<6;i++)if(_sectionGripVisible[i])draw[drawCount++]=i;
         // Insertion sort by descending depth, so farther grips get lower z-indices and nearer ones
@@ -423,10 +423,10 @@ public partial class NativeViewer : UserControl
                 if(view.Root.Visibility!=Visibility.Collapsed)view.Root.Visibility=Visibility.Collapsed;
                 continue;
             }
-            bool sel=i==gold,hov=i==hover;
+            bool sel=i==activeFace,hov=i==hover;
             var center=_sectionGripCenters[i];
-            Canvas.SetLeft(view.Root,center.X-NavigationMapMarkerRadius);
-            Canvas.SetTop(view.Root,center.Y-NavigationMapMarkerRadius);
+            Canvas.SetLeft(view.Root,center.X-SectionGripSize/2);
+            Canvas.SetTop(view.Root,center.Y-SectionGripSize/2);
             int zIndex=sel?21:hov?20:_sectionGripZ[i];
             if(Panel.GetZIndex(view.Root)!=zIndex)Panel.SetZIndex(view.Root,zIndex);
             view.Rotation.Angle=_sectionGripAngle[i];

@@ -29,10 +29,10 @@ public partial class NativeViewer : UserControl
         double height = GLView.ActualHeight;
         var candidates = new List<Point> { new Point(width * 0.5, height * 0.5) };
         // Candidates are tried in list order, so the centre always wins when it picks an element;
-        // the grid only covers fractions from EffectFadeSec up to 0.75 in MotionTailSec steps, and
+        // the grid only covers fractions from 0.3 up to 0.75 in 0.15 steps, and
         // an empty grid leaves just the centre.
-        for (double fy = EffectFadeSec; fy <= 0.75; fy += MotionTailSec)
-            for (double fx = EffectFadeSec; fx <= 0.75; fx += MotionTailSec)
+        for (double fy = 0.3; fy <= 0.75; fy += 0.15)
+            for (double fx = 0.3; fx <= 0.75; fx += 0.15)
                 candidates.Add(new Point(width * fx, height * fy));
 
         foreach (Point candidate in candidates)
@@ -131,9 +131,9 @@ public partial class NativeViewer : UserControl
         for (int pass = 0; pass < 2; pass++)
         {
             Point end = start + direction * (pass == 0 ? travel : -travel);
-            // The end point must stay MeasureSnapRadiusDip inside the viewport on every side.
-            if (end.X < MeasureSnapRadiusDip || end.Y < MeasureSnapRadiusDip ||
-                end.X > width - MeasureSnapRadiusDip || end.Y > height - MeasureSnapRadiusDip) continue;
+            // The end point must stay 12 DIP inside the viewport on every side.
+            if (end.X < 12.0 || end.Y < 12.0 ||
+                end.X > width - 12.0 || end.Y > height - 12.0) continue;
             if (IsUnderSectionDock(end) || !TryClosestAxisParameter(end, origin, normal, out float endParameter)) continue;
 
             // The plane moves by the same world distance as the cursor along the axis; a start
@@ -171,9 +171,9 @@ public partial class NativeViewer : UserControl
         {
             for (int column = 1; column <= 15; column++)
             {
-                // Columns and rows 1 to 15 are divided by SectionGripHitRadius, so this grid fills
-                // the viewport only when that constant is above 15.
-                var candidate = new Point(width * column / SectionGripHitRadius, height * row / SectionGripHitRadius);
+                // Columns and rows 1 to 15 are divided by 16, so this grid covers 1/16 to 15/16 of
+                // the viewport.
+                var candidate = new Point(width * column / 16.0, height * row / 16.0);
                 if (IsNearSectionGrip(candidate) || IsUnderSectionDock(candidate)) continue;
                 // The point must first hit a section plane and then pick an element through the
                 // cut; either miss skips the candidate.

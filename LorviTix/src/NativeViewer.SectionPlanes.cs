@@ -614,10 +614,10 @@ public partial class NativeViewer : UserControl
             int count=ComputeSectionFacePolygon(face,polygon);
             if(count>=3){anchor=PolygonCentroid(polygon[..count]);return true;}
             var sceneCenter=new Vector3((_world[0]+_world[1])*0.5f,(_world[2]+_world[3])*0.5f,(_world[4]+_world[5])*0.5f);
-            var point2=sceneCenter-normal*Vector3.Dot(sceneCenter-point,normal);
+            var projectedCenter=sceneCenter-normal*Vector3.Dot(sceneCenter-point,normal);
             // The projected centre is clamped into the scene bounds so the grip stays inside the
             // model extent.
-            anchor=new Vector3(Math.Clamp(point2.X,_world[0],_world[1]),Math.Clamp(point2.Y,_world[2],_world[3]),Math.Clamp(point2.Z,_world[4],_world[5]));
+            anchor=new Vector3(Math.Clamp(projectedCenter.X,_world[0],_world[1]),Math.Clamp(projectedCenter.Y,_world[2],_world[3]),Math.Clamp(projectedCenter.Z,_world[4],_world[5]));
         }else anchor=point;
         return true;
     }

@@ -1,6 +1,5 @@
 using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Linq; using System.Windows; using System.Windows.Controls; using System.Windows.Input; using System.Windows.Media; using System.Windows.Media.Imaging; using Xbim.Common.Geometry; using Xbim.Ifc; using Xbim.Ifc4.Interfaces;
-using OpenTK.Graphics; using OpenTK.Mathematics; using M = OpenTK.Mathematics;
-using MGL = OpenTK.Graphics.OpenGL4.GL; using GLV = OpenTK.Graphics.OpenGL4.ShaderType; using BT = OpenTK.Graphics.OpenGL4.BufferTarget; using BU = OpenTK.Graphics.OpenGL4.BufferUsageHint; using PT = OpenTK.Graphics.OpenGL4.PrimitiveType; using DT = OpenTK.Graphics.OpenGL4.DrawElementsType;
+using OpenTK.Graphics; using OpenTK.Graphics.OpenGL4; using OpenTK.Mathematics; using M = OpenTK.Mathematics;
 namespace LorviTix;
 public partial class NativeViewer
 {
@@ -31,23 +30,23 @@ public partial class NativeViewer
         width = Math.Min(rw - x, radiusPx * 2 + 1);
         height = Math.Min(rh - y, radiusPx * 2 + 1);
         EnsurePick(rw, rh);
-        MGL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.ReadFramebuffer, _resolveFbo);
-        MGL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.DrawFramebuffer, _pickFbo);
+        GL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.ReadFramebuffer, _resolveFbo);
+        GL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.DrawFramebuffer, _pickFbo);
         // Only depth is copied into the pick target, so the snap topology drawn next is
         // depth-tested against the resolved scene. Edges and corners hidden behind surfaces then
         // never produce candidates.
-        MGL.BlitFramebuffer(x, y, x + width, y + height, x, y, x + width, y + height,
+        GL.BlitFramebuffer(x, y, x + width, y + height, x, y, x + width, y + height,
             OpenTK.Graphics.OpenGL4.ClearBufferMask.DepthBufferBit,
             OpenTK.Graphics.OpenGL4.BlitFramebufferFilter.Nearest);
-        MGL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.Framebuffer, _pickFbo);
-        MGL.Viewport(0, 0, rw, rh);
-        MGL.Enable(OpenTK.Graphics.OpenGL4.EnableCap.ScissorTest);
-        MGL.Scissor(x, y, width, height);
+        GL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.Framebuffer, _pickFbo);
+        GL.Viewport(0, 0, rw, rh);
+        GL.Enable(OpenTK.Graphics.OpenGL4.EnableCap.ScissorTest);
+        GL.Scissor(x, y, width, height);
         // Only attachment 1 inside the scissor is cleared. Zero alpha there reads back as marker
         // 0, which means no topology.
-        MGL.ClearBuffer(OpenTK.Graphics.OpenGL4.ClearBuffer.Color, 1, new[] { 0f, 0f, 0f, 0f });
+        GL.ClearBuffer(OpenTK.Graphics.OpenGL4.ClearBuffer.Color, 1, new[] { 0f, 0f, 0f, 0f });
         DrawMeasureSnapTopology(ref vp, rw);
-        MGL.Disable(OpenTK.Graphics.OpenGL4.EnableCap.ScissorTest);
+        GL.Disable(OpenTK.Graphics.OpenGL4.EnableCap.ScissorTest);
         return true;
     }
     void ProcessSurfaceSnapAfterResolve(ref Matrix4 vp, int rw, int rh)
@@ -71,9 +70,9 @@ public partial class NativeViewer
             bool includeTopology = RenderMeasureSnapTopology(ref vp, rw, rh,
                 out int topologyX, out int topologyY, out int topologyW, out int topologyH,
                 out int topologyCursorX, out int topologyCursorY);
-            MGL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.ReadFramebuffer, _resolveFbo);
-            MGL.ReadBuffer(OpenTK.Graphics.OpenGL4.ReadBufferMode.ColorAttachment0);
-            MGL.BindBuffer(BT.PixelPackBuffer, _surfaceSnapPbos[slot]);
+            GL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.ReadFramebuffer, _resolveFbo);
+            GL.ReadBuffer(OpenTK.Graphics.OpenGL4.ReadBufferMode.ColorAttachment0);
+            GL.BindBuffer(BufferTarget.PixelPackBuffer, _surfaceSnapPbos[slot]);
             // Materialize the fixed nine-way ring once.
             for (int i = 0; i < 9; i++)
             {
@@ -84,22 +83,22 @@ public partial class NativeViewer
                 int py = Math.Clamp(rh - 1 - (int)(y / h * rh), 0, rh - 1);
                 // Each depth float goes to byte i*4 of the bound PBO, so floats 0 to 8 hold the
                 // nine ring depths in offset order.
-                MGL.ReadPixels(px, py, 1, 1, OpenTK.Graphics.OpenGL4.PixelFormat.DepthComponent, OpenTK.Graphics.OpenGL4.PixelType.Float, (IntPtr)(i * 4));
+                GL.ReadPixels(px, py, 1, 1, OpenTK.Graphics.OpenGL4.PixelFormat.DepthComponent, OpenTK.Graphics.OpenGL4.PixelType.Float, (IntPtr)(i * 4));
             }
             if (includeTopology)
             {
-                MGL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.ReadFramebuffer, _pickFbo);
-                MGL.ReadBuffer(OpenTK.Graphics.OpenGL4.ReadBufferMode.ColorAttachment1);
+                GL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.ReadFramebuffer, _pickFbo);
+                GL.ReadBuffer(OpenTK.Graphics.OpenGL4.ReadBufferMode.ColorAttachment1);
                 // Topology texels follow the ring as 4 floats each (xyz world position, alpha
                 // marker), starting at float 9.
-                MGL.ReadPixels(topologyX, topologyY, topologyW, topologyH,
+                GL.ReadPixels(topologyX, topologyY, topologyW, topologyH,
                     OpenTK.Graphics.OpenGL4.PixelFormat.Rgba, OpenTK.Graphics.OpenGL4.PixelType.Float, (IntPtr)(9 * 4));
             }
-            MGL.BindBuffer(BT.PixelPackBuffer, 0);
+            GL.BindBuffer(BufferTarget.PixelPackBuffer, 0);
             // The fence is placed after every read into this PBO, so a signalled fence means the
             // whole readback is ready.
-            _surfaceSnapFences[slot] = MGL.FenceSync(OpenTK.Graphics.OpenGL4.SyncCondition.SyncGpuCommandsComplete, OpenTK.Graphics.OpenGL4.WaitSyncFlags.None);
-            MGL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.ReadFramebuffer, 0);
+            _surfaceSnapFences[slot] = GL.FenceSync(OpenTK.Graphics.OpenGL4.SyncCondition.SyncGpuCommandsComplete, OpenTK.Graphics.OpenGL4.WaitSyncFlags.None);
+            GL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.ReadFramebuffer, 0);
             // These values snapshot what the reads were taken with. The result is decoded frames
             // later, when the live camera and cursor may differ.
             _surfaceSnapVp = vp; _surfaceSnapRw = rw; _surfaceSnapRh = rh;
@@ -128,17 +127,17 @@ public partial class NativeViewer
         }
         // A timeout of 0 only polls, so the render thread never stalls. An unsignalled fence
         // leaves the read in flight for a later frame.
-        var status = MGL.ClientWaitSync(fence, OpenTK.Graphics.OpenGL4.ClientWaitSyncFlags.None, 0);
+        var status = GL.ClientWaitSync(fence, OpenTK.Graphics.OpenGL4.ClientWaitSyncFlags.None, 0);
         if (status != OpenTK.Graphics.OpenGL4.WaitSyncStatus.AlreadySignaled &&
             status != OpenTK.Graphics.OpenGL4.WaitSyncStatus.ConditionSatisfied)
             return;
-        MGL.BindBuffer(BT.PixelPackBuffer, _surfaceSnapPbos[slot]);
+        GL.BindBuffer(BufferTarget.PixelPackBuffer, _surfaceSnapPbos[slot]);
         // This is a count of floats, not bytes. For example, a 13x13 window needs 9 + 13*13*4 =
         // 685 floats, which is 2740 bytes.
-        int pixelsToRead = 9 + (_surfaceSnapInFlightHasTopology ? _surfaceSnapTopologyW * _surfaceSnapTopologyH * 4 : 0);
-        MGL.GetBufferSubData(BT.PixelPackBuffer, IntPtr.Zero, pixelsToRead * 4, _surfaceSnapReadback);
-        MGL.BindBuffer(BT.PixelPackBuffer, 0);
-        MGL.DeleteSync(fence);
+        int floatsToRead = 9 + (_surfaceSnapInFlightHasTopology ? _surfaceSnapTopologyW * _surfaceSnapTopologyH * 4 : 0);
+        GL.GetBufferSubData(BufferTarget.PixelPackBuffer, IntPtr.Zero, floatsToRead * 4, _surfaceSnapReadback);
+        GL.BindBuffer(BufferTarget.PixelPackBuffer, 0);
+        GL.DeleteSync(fence);
         _surfaceSnapFences[slot] = IntPtr.Zero;
         // The write slot advances only after its data has been consumed and its fence deleted.
         _surfaceSnapWriteSlot = (_surfaceSnapWriteSlot + 1) % _surfaceSnapPbos.Length;
@@ -212,11 +211,11 @@ public partial class NativeViewer
                 !ProjectToScreen(candidate, ref _surfaceSnapVp, out double cx, out double cy))
                 continue;
             double dx = cx - _surfaceSnapInFlightCursorDip.X, dy = cy - _surfaceSnapInFlightCursorDip.Y;
-            double d2 = Math.Sqrt(dx * dx + dy * dy);
+            double distanceDip = Math.Sqrt(dx * dx + dy * dy);
             // One extra DIP of slack keeps texel-rounded candidates at the rim of the radius.
-            if (d2 > MeasureSnapRadiusDip + 1.0) continue;
-            if (marker == 3 && d2 < bestVertex) { bestVertex = d2; vertexWorld = candidate; vertexHit = true; }
-            else if (marker == 2 && d2 < bestEdge) { bestEdge = d2; edgeWorld = candidate; edgeHit = true; }
+            if (distanceDip > MeasureSnapRadiusDip + 1.0) continue;
+            if (marker == 3 && distanceDip < bestVertex) { bestVertex = distanceDip; vertexWorld = candidate; vertexHit = true; }
+            else if (marker == 2 && distanceDip < bestEdge) { bestEdge = distanceDip; edgeWorld = candidate; edgeHit = true; }
         }
     }
     void ApplySurfaceSnapResult(bool hit, Vector3 world, MeasureSnapKind kind = MeasureSnapKind.Surface)
@@ -273,10 +272,10 @@ public partial class NativeViewer
     /// The shader objects are deleted after linking, so they are freed with the program. The handle
     /// is returned even on failure, and ok is true only when both compiles and the link succeed.
     /// </summary>
-    int LinkProgram(string vs, string fs, out bool ok) { int v = Compile(GLV.VertexShader, vs, out bool vo), f = Compile(GLV.FragmentShader, fs, out bool fo), p = MGL.CreateProgram(); MGL.AttachShader(p, v); MGL.AttachShader(p, f); MGL.LinkProgram(p); MGL.GetProgram(p, OpenTK.Graphics.OpenGL4.GetProgramParameterName.LinkStatus, out int lo); if (lo != 1) _shaderLog += "LINK: " + MGL.GetProgramInfoLog(p) + "\n"; MGL.DeleteShader(v); MGL.DeleteShader(f); ok = vo && fo && lo == 1; return p; }
+    int LinkProgram(string vs, string fs, out bool ok) { int v = Compile(ShaderType.VertexShader, vs, out bool vo), f = Compile(ShaderType.FragmentShader, fs, out bool fo), p = GL.CreateProgram(); GL.AttachShader(p, v); GL.AttachShader(p, f); GL.LinkProgram(p); GL.GetProgram(p, OpenTK.Graphics.OpenGL4.GetProgramParameterName.LinkStatus, out int lo); if (lo != 1) _shaderLog += "LINK: " + GL.GetProgramInfoLog(p) + "\n"; GL.DeleteShader(v); GL.DeleteShader(f); ok = vo && fo && lo == 1; return p; }
     /// <summary>
     /// Compile errors are appended to the shader log with the stage name. The shader handle is
     /// still returned.
     /// </summary>
-    int Compile(GLV type, string src, out bool ok) { int s = MGL.CreateShader(type); MGL.ShaderSource(s, src); MGL.CompileShader(s); MGL.GetShader(s, OpenTK.Graphics.OpenGL4.ShaderParameter.CompileStatus, out int o); ok = o == 1; if (!ok) _shaderLog += type + ": " + MGL.GetShaderInfoLog(s) + "\n"; return s; }
+    int Compile(ShaderType type, string src, out bool ok) { int s = GL.CreateShader(type); GL.ShaderSource(s, src); GL.CompileShader(s); GL.GetShader(s, OpenTK.Graphics.OpenGL4.ShaderParameter.CompileStatus, out int o); ok = o == 1; if (!ok) _shaderLog += type + ": " + GL.GetShaderInfoLog(s) + "\n"; return s; }
 }

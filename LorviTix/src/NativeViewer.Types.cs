@@ -99,9 +99,9 @@ public partial class NativeViewer
         Grid Root, Ellipse Disc, Canvas ArrowCanvas, Path Shaft, Path Head,
         RotateTransform Rotation, TextBlock DepthCue, ScaleTransform Scale);
 
-    // Timer frequency holder of MsToTicks: tf is the number of timer ticks per second.
-    private struct na
+    // Timer frequency holder of MsToTicks: TicksPerSecond is the number of timer ticks per second.
+    private struct TimerFrequency
     {
-        public long tf;
+        public long TicksPerSecond;
     }
 }

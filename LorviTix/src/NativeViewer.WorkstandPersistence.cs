@@ -703,7 +703,7 @@ namespace LorviTix
             // The set takes precedence; the single reference is used only when the set is absent
             // or empty. A null single reference resolves to nothing without a warning.
             IEnumerable<GalnetraElementReference> source = set is { Count: > 0 }
-                ? set.Cast<GalnetraElementReference>()
+                ? set
                 : new[] { scalarFallback };
             var globalIds = new List<int>();
             foreach (GalnetraElementReference element in source)
