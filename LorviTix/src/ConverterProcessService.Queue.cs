@@ -17,13 +17,13 @@ internal sealed partial class ConverterProcessService
     const long PeakBytesPerSourceByte = 8;
     const long ConverterBaseBytes = 200L * 1024 * 1024;
 
-    internal const string MatcherHandoffTelemetryClient = "converter-queue";
+    internal const string OpeningPrecountTelemetryClient = "converter-queue";
 
-    /// <summary>Opening counts found ahead of the planner by GetMatcherCatalogAsync, per source.</summary>
+    /// <summary>Opening counts found ahead of the planner by PrecountOpeningsAsync, per source.</summary>
     static readonly ConcurrentDictionary<string, int> OpeningCatalog = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Checking openings ahead of the queue only pays off with a core to spare.</summary>
-    internal static bool MatcherParallelismEnabled => Environment.ProcessorCount > 1;
+    internal static bool OpeningPrecountEnabled => Environment.ProcessorCount > 1;
 
     /// <summary>Sort key of the queues: the source size in whole megabytes, so files of about
     /// the same size keep the order they were given in.</summary>
@@ -31,7 +31,7 @@ internal sealed partial class ConverterProcessService
 
     /// <summary>
     /// Counts IfcOpeningElement instances of an .ifc or .ifczip source, stopping at limit, or takes
-    /// the count GetMatcherCatalogAsync found ahead. Returns -1 when the source cannot be read.
+    /// the count PrecountOpeningsAsync found ahead. Returns -1 when the source cannot be read.
     /// </summary>
     internal static int CountIfcOpenings(string path, int limit, CancellationToken cancellationToken)
         => OpeningCatalog.TryRemove(path, out int counted) ? counted : CountOpeningsInFile(path, limit, cancellationToken);
@@ -68,7 +68,7 @@ internal sealed partial class ConverterProcessService
     /// Counts the openings of a cache miss ahead of the batch planner, which reads the count when
     /// it decides on a preview. Under live render pressure the file is left for the planner itself.
     /// </summary>
-    internal static Task GetMatcherCatalogAsync(string path, bool ownEngine, int livePressure,
+    internal static Task PrecountOpeningsAsync(string path, bool ownEngine, int livePressure,
         CancellationToken cancellationToken)
     {
         if (livePressure > 0)

@@ -5,7 +5,7 @@ namespace LorviTix;
 /// <summary>Samples the viewer's memory when a load phase ends, into the load timing log.</summary>
 internal static class FileMemoryTelemetry
 {
-    internal const string PhaseMatcherHandoffCompleted = "matcher-handoff-completed";
+    internal const string PhaseOpeningPrecountCompleted = "matcher-handoff-completed";
 
     /// <summary>With onlyIfSlow, phases shorter than this are not sampled.</summary>
     const double SlowMilliseconds = 1000;

@@ -30,7 +30,7 @@ public partial class MainWindow : Window
     /// cancellation scenario, a failing-exact file name in the environment switches it to the
     /// failure-and-retry scenario, and otherwise it checks a cold load followed by a warm load.
     /// </summary>
-    private async Task SmokeTestAndExitAsync(string spec)
+    private async Task RunBatchConverterTestAsync(string spec)
     {
         var parts = spec.Split('|', StringSplitOptions.TrimEntries);
         // The report path is picked before validation so that even a malformed spec with fewer
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
             }
             result["forceCold"] = forceCold;
             result["evictedCacheEntries"] = evictedCacheEntries;
-            result["workersBefore"] = LiveOwnConverterProcessCount();
+            result["workersBefore"] = LiveConverterProcessCount();
 
             StartNativeShell();
             // The sequence and the key counter are taken before the load starts; every later check
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
             // during the load.
             while (!loadTask.IsCompleted)
             {
-                peakWorkerProcesses = Math.Max(peakWorkerProcesses, LiveOwnConverterProcessCount());
+                peakWorkerProcesses = Math.Max(peakWorkerProcesses, LiveConverterProcessCount());
                 ObserveLoadStatus(coldObservation);
                 // The screenshot is taken only once, at the first moment any row shows a
                 // load-phase text, so the captured popup has per-model progress in it.
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
             // Gives worker processes time to exit before they are counted; without the pause, late
             // shutdowns would show up as leftover workers.
             await Task.Delay(350);
-            var workersLeft = LiveOwnConverterProcessCount();
+            var workersLeft = LiveConverterProcessCount();
             var entries = LoadTimingLog.Since(batchSequence);
             var cancelled = entries.Any(entry => entry.Step == "batch-cancelled");
             var sessionStatusText =
@@ -530,7 +530,7 @@ public partial class MainWindow : Window
                                            _nativeSources.IndexOf(retriedSource) == failedIndex;
                 var retryWithoutSecondPreview = retryEntries.All(entry => entry.Step != "preview");
                 var retryCameraKept = cameraBeforeRetry.Equals(native.GetCameraInputState());
-                var workersAfterRetry = LiveOwnConverterProcessCount();
+                var workersAfterRetry = LiveConverterProcessCount();
                 result["failExact"] = failExactName;
                 result["failPreviewKeptMarked"] = failPreviewKeptMarked;
                 result["failStatusNamesFile"] = failStatusNamesFile;
@@ -571,7 +571,7 @@ public partial class MainWindow : Window
                 var warmObservation = new LoadStatusObservation();
                 while (!warmLoad.IsCompleted)
                 {
-                    peakWorkerProcesses = Math.Max(peakWorkerProcesses, LiveOwnConverterProcessCount());
+                    peakWorkerProcesses = Math.Max(peakWorkerProcesses, LiveConverterProcessCount());
                     ObserveLoadStatus(warmObservation);
                     await Task.Delay(20);
                 }

@@ -10,7 +10,7 @@ namespace LorviTix;
 // Load status of a running load wave: the per-file rows, the status line and the details popup.
 public partial class MainWindow
 {
-    // Pressure mode shared by the matcher catalogs of concurrent batches; read atomically.
+    // Pressure mode shared by the opening precounts of concurrent batches; read atomically.
     static double CatalogPressureModes;
 
     static void TraceRenderInitCheckpoint(string text) => Trace.WriteLine("[RenderInit] " + text);
@@ -19,7 +19,7 @@ public partial class MainWindow
     /// Weighted overall progress of a batch in per mille: every entry counts with its weight,
     /// rejected paths included, so the bar does not jump when a file drops out.
     /// </summary>
-    static decimal ContractedPer1000(string?[] paths, int[] percents, long[] weights)
+    static decimal WeightedProgressPerMille(string?[] paths, int[] percents, long[] weights)
     {
         decimal total = 0m, done = 0m;
         for (int i = 0; i < paths.Length; i++)

@@ -339,10 +339,10 @@ public partial class MainWindow
 
         void RefreshBatchStatus()
         {
-            // ContractedPer1000 yields per mille, which is divided by 10 to give a percent. For
+            // WeightedProgressPerMille yields per mille, which is divided by 10 to give a percent. For
             // example, 873.6 rounds to 874, then 874/10 gives 87.
             int overall = Math.Clamp(
-                (int)Math.Round(ContractedPer1000(
+                (int)Math.Round(WeightedProgressPerMille(
                     normalizedPaths,
                     batchPercents,
                     batchWeights)) / 10,
@@ -402,7 +402,7 @@ public partial class MainWindow
             // Created lazily once per batch and reused for the batch-done telemetry.
             batchCapacity ??= ParallelismPlanner.ForImport();
             List<Task>? batchTasks = null;
-            if (ConverterProcessService.MatcherParallelismEnabled)
+            if (ConverterProcessService.OpeningPrecountEnabled)
             {
                 batchTasks = [];
                 // CompareExchange with equal values is an atomic read of the shared pressure mode.
@@ -418,11 +418,11 @@ public partial class MainWindow
                         probeTasks[i].Result.Kind != ConverterProcessService.CacheStatus.Hit)
                     {
                         Task matcherTask =
-                            ConverterProcessService.GetMatcherCatalogAsync(path, false, livePressure, token);
+                            ConverterProcessService.PrecountOpeningsAsync(path, false, livePressure, token);
                         batchTasks.Add(matcherTask);
                         _ = FileMemoryTelemetry.SampleAsync(
-                            ConverterProcessService.MatcherHandoffTelemetryClient,
-                            FileMemoryTelemetry.PhaseMatcherHandoffCompleted,
+                            ConverterProcessService.OpeningPrecountTelemetryClient,
+                            FileMemoryTelemetry.PhaseOpeningPrecountCompleted,
                             matcherTask,
                             onlyIfSlow: true);
                     }
@@ -446,7 +446,7 @@ public partial class MainWindow
                             completed.Result.Kind != ConverterProcessService.CacheStatus.Hit &&
                             normalizedPaths[candidateIndex] is string path)
                         {
-                            return ConverterProcessService.GetMatcherCatalogAsync(path, ownEngine, 0, token);
+                            return ConverterProcessService.PrecountOpeningsAsync(path, ownEngine, 0, token);
                         }
 
                         return Task.CompletedTask;
@@ -522,7 +522,7 @@ public partial class MainWindow
         // other queued UI work. The loop goes on without it; the batch's end awaits the last one.
         async Task ShowBatchSourcesAsync()
         {
-            ScanningResult latencyScan = null;
+            RenderScan latencyScan = null;
             bool latencyReported = false;
             await Dispatcher.InvokeAsync(() =>
             {

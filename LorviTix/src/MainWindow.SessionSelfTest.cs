@@ -55,7 +55,7 @@ public partial class MainWindow : Window
                 var q = FirstPropertyQuery(tree);
                 var props = q.Length == 0
                     ? ""
-                    : native.QueryGliderProps($"\"{q}\"");
+                    : native.QueryElementProps($"\"{q}\"");
                 // The output is assembled by hand. tree, props and the debug calls are inserted as
                 // raw JSON, and only propsError has its backslashes and quotes escaped. An empty
                 // query yields an empty props value.

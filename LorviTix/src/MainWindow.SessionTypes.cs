@@ -83,7 +83,7 @@ public partial class MainWindow : System.Windows.Window
         => entry.Detail("job")?.GetString() ?? "";
     internal static string PreviewTimingMode(LoadTimingLog.Entry entry)
         => entry.Detail("mode")?.GetString() ?? "";
-    internal static int LiveOwnConverterProcessCount()
+    internal static int LiveConverterProcessCount()
     {
         // Counts running converter processes by process name, so it also counts instances that
         // this window did not start.

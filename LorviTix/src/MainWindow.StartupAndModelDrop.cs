@@ -61,7 +61,7 @@ public partial class MainWindow : Window
         string? batchConvertMode = Environment.GetEnvironmentVariable("BRIVATO_BATCHCONVERTERTEST");
         if (!string.IsNullOrEmpty(batchConvertMode))
         {
-            await SmokeTestAndExitAsync(batchConvertMode);
+            await RunBatchConverterTestAsync(batchConvertMode);
             return;
         }
 
@@ -117,7 +117,7 @@ public partial class MainWindow : Window
         string? renderCaptureSpec = Environment.GetEnvironmentVariable("BRIVATO_GATEU");
         if (!string.IsNullOrEmpty(renderCaptureSpec))
         {
-            RunGateU(renderCaptureSpec);
+            RunRenderCaptureTest(renderCaptureSpec);
             return;
         }
 
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
         string? workstandTestRoot = Environment.GetEnvironmentVariable("BRIVATO_WORKSTANDTEST");
         if (!string.IsNullOrEmpty(workstandTestRoot))
         {
-            await SmokeTestAsync(workstandTestRoot);
+            await RunWorkstandTestAsync(workstandTestRoot);
             return;
         }
 

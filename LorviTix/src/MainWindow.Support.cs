@@ -30,7 +30,7 @@ internal static class ViewerBuild
 }
 
 /// <summary>Swap-chain frames the headless capture still holds; cleared after each grab.</summary>
-internal static class PaintDispatchCtx
+internal static class HeadlessCaptureFrames
 {
     internal static readonly byte[]?[] PendingSwapchain = new byte[]?[2];
 }

@@ -314,7 +314,7 @@ public partial class MainWindow : Window
 
     /// <summary>Headless render run: loads the model into the native viewer, waits for it, captures a frame
     /// to outDir and writes gateu.json.</summary>
-    private void RunGateU(string spec)
+    private void RunRenderCaptureTest(string spec)
     {
         var parts = spec.Split('|');
         var src = parts[0];
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
                     NativeViewerTestHooks.CaptureFrame cap;
                     try { cap = await Task.Run(() => native.CaptureFrameForTest(), grab.Token); }
                     catch (OperationCanceledException) { cap = NativeViewerTestHooks.CaptureFrame.Fail("bounded-grab:10s-timeout"); }
-                    Array.Clear(PaintDispatchCtx.PendingSwapchain);
+                    Array.Clear(HeadlessCaptureFrames.PendingSwapchain);
                     log["ok"] = cap.Ok; log["errorCode"] = cap.ErrorCode; log["errorMessage"] = cap.ErrorMessage;
                     log["outStem"] = Path.Combine(outDir, "gateu");
                     if (cap.Ok && cap.Pixels != null)

@@ -21,7 +21,7 @@ public partial class MainWindow : Window
     /// '|'; without '|' the whole string is the source list and a fixed work folder is used. It
     /// always writes workstand.json and shuts the app down, even on failure.
     /// </summary>
-    private async Task SmokeTestAsync(string spec)
+    private async Task RunWorkstandTestAsync(string spec)
     {
         int split = spec.LastIndexOf('|');
         string paths = split >= 0 ? spec[..split] : spec;

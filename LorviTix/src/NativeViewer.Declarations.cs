@@ -371,7 +371,7 @@ public partial class NativeViewer
     int _tsFrame;
     bool _tsHave;
     int _tsIdx;
-    Vector3 _mA;
+    Vector3 _measurePointA;
     Vector3 _measurePreview;
     MeasureSnapKind _measureSnapKind;
     MeasureSnapMode _measureSnapMode;

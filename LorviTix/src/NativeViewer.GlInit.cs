@@ -240,10 +240,10 @@ namespace LorviTix
                 // 2400 + 64 = 3964 bytes.
                 if (s != null) cpu += (long)s.Pos.Length * 4 + s.Nrm.Length + (long)s.Idx.Length * 4 + (long)s.Inst.Length * 4;
                 instances += g.InstCount;
-                // Seven objects are counted for every GPU model, plus one when Nb is nonzero. Each
+                // Seven objects are counted for every GPU model, plus one when NormalBuffer is nonzero. Each
                 // snap buffer that is present adds two, and the optional textures and buffers add
                 // one each.
-                objects += 7 + (g.Nb != 0 ? 1 : 0);
+                objects += 7 + (g.NormalBuffer != 0 ? 1 : 0);
                 if (g.SnapEdgeEbo != 0) objects += 2;
                 if (g.SnapVertexEbo != 0) objects += 2;
                 if (g.DrawOpacityTex != 0) objects++;

@@ -157,11 +157,11 @@ public partial class NativeViewer : UserControl
         public int Indirect;
         public int Vao;
         public int Ebo;
-        public int Pb;
-        public int Nb;
+        public int PositionBuffer;
+        public int NormalBuffer;
         public int InstTex;
         public int InstTexW;
-        public int Cb;
+        public int CapFlagBuffer;
         public CapTopology.Result? Caps;
         public string? CapError;
         /// <summary>

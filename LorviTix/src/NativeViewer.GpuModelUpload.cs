@@ -144,7 +144,7 @@ public partial class NativeViewer : UserControl
         int visScratchN = Math.Max(1, visW * Math.Max(1, visH));
         var gpu = new GpuModel
         {
-            Vao = vao, Ebo = ebo, Pb = pb, Nb = nb, InstTex = instTex, InstTexW = instTexW,
+            Vao = vao, Ebo = ebo, PositionBuffer = pb, NormalBuffer = nb, InstTex = instTex, InstTexW = instTexW,
             DrawOpacityTex = opacityTex, DrawOpacityTexW = opacityW,
             AuthoredNormals = authoredNormals, NormalBytes = normalBytes,
             Indirect = indirect, DrawCount = gcmds.Length, VertexCount = sm.VertexCount,
@@ -351,7 +351,7 @@ public partial class NativeViewer : UserControl
             return;
         }
         // Cap flags are one byte per vertex. If the count does not match the uploaded vertex
-        // count, or no mesh is eligible, nothing is uploaded and Cb stays unset.
+        // count, or no mesh is eligible, nothing is uploaded and CapFlagBuffer stays unset.
         if (caps.VertexFlags.Length != gpu.VertexCount || caps.EligibleMeshes == 0) return;
         int capsBuffer = GL.GenBuffer();
         GL.BindVertexArray(gpu.Vao);
@@ -361,7 +361,7 @@ public partial class NativeViewer : UserControl
         GL.VertexAttribPointer(2, 1, VertexAttribPointerType.UnsignedByte, false, 1, 0);
         GL.BindVertexArray(0);
         GL.BindBuffer(BufferTarget.ArrayBuffer, 0);
-        gpu.Cb = capsBuffer;
+        gpu.CapFlagBuffer = capsBuffer;
         // This redraws right away so an active section box picks up the new caps.
         if (_boxOn) Wake(true);
     }

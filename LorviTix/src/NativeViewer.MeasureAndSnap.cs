@@ -309,7 +309,7 @@ public partial class NativeViewer : UserControl
                 AddMeasureOverlay(_measurements[i], i, false, i == highlighted, ref vp);
         if (highlightedPreview)
         {
-            var preview = CreateMeasure(_mA, _measurePreview, false);
+            var preview = CreateMeasure(_measurePointA, _measurePreview, false);
             // The tilde marks the preview value as provisional, as opposed to a saved measurement.
             preview.ValueText = "~ " + preview.ValueText;
             AddMeasureOverlay(preview, -1, true, true, ref vp);
@@ -378,8 +378,8 @@ public partial class NativeViewer : UserControl
 
     void UpdateMeasureGeom()
     {
-        var end = _measurePreviewValid ? _measurePreview : _mA;
-        var data = new[] { _mA.X, _mA.Y, _mA.Z, end.X, end.Y, end.Z };
+        var end = _measurePreviewValid ? _measurePreview : _measurePointA;
+        var data = new[] { _measurePointA.X, _measurePointA.Y, _measurePointA.Z, end.X, end.Y, end.Z };
         GL.BindBuffer(GLBuf.ArrayBuffer, _lineVbo);
         // The line buffer always holds two vertices. Without a preview both equal A, which matches
         // DrawMeasure drawing a single point.
@@ -397,7 +397,7 @@ public partial class NativeViewer : UserControl
         {
             // A B that coincides with A is rejected, but A stays picked so the user can click
             // again.
-            if ((p - _mA).Length <= 1e-5f)
+            if ((p - _measurePointA).Length <= 1e-5f)
             {
                 SetMeasureStatus("Punt B valt samen met punt A — kies een ander punt.");
                 return;
@@ -411,7 +411,7 @@ public partial class NativeViewer : UserControl
                 SetMeasureStatus("Maximum van 250 maatvoeringen bereikt; wis maten om verder te gaan.");
                 return;
             }
-            var measure = CreateMeasure(_mA, p, force3D);
+            var measure = CreateMeasure(_measurePointA, p, force3D);
             _measurements.Add(measure);
             _measurePts = 0;
             _measurePreviewValid = false;
@@ -421,7 +421,7 @@ public partial class NativeViewer : UserControl
         }
         else
         {
-            _mA = p;
+            _measurePointA = p;
             _measurePts = 1;
             // The guide line starts at the current surface snap, so it shows before the next
             // cursor move.

@@ -22,9 +22,9 @@ namespace LorviTix
             {
                 var m = _gpu[g];
                 OpenTK.Graphics.OpenGL4.GL.BindVertexArray(m.Vao);
-                // With no colour buffer the VAO has attribute 2 disabled, so a constant 0 is set
+                // With no cap-flag buffer the VAO has attribute 2 disabled, so a constant 0 is set
                 // for it; otherwise the value left by the previous model would leak into this one.
-                if (m.Cb == 0)
+                if (m.CapFlagBuffer == 0)
                     OpenTK.Graphics.OpenGL4.GL.VertexAttrib1(2, 0.0f);
                 GL.ActiveTexture(TextureUnit.Texture0); GL.BindTexture(TextureTarget.Texture2D, m.InstTex); OpenTK.Graphics.OpenGL4.GL.Uniform1(_uInstTexW, m.InstTexW);
                 GL.ActiveTexture(TextureUnit.Texture5); GL.BindTexture(TextureTarget.Texture2D, m.DrawOpacityTex);
@@ -96,7 +96,7 @@ namespace LorviTix
             {
                 var m = _gpu[g];
                 OpenTK.Graphics.OpenGL4.GL.BindVertexArray(m.Vao);
-                if (m.Cb == 0)
+                if (m.CapFlagBuffer == 0)
                     OpenTK.Graphics.OpenGL4.GL.VertexAttrib1(2, 0.0f);
                 GL.ActiveTexture(TextureUnit.Texture0);
                     GL.BindTexture(TextureTarget.Texture2D, m.InstTex);

@@ -268,9 +268,9 @@ namespace LorviTix
 				catch (ObjectDisposedException) { }
 			}
 			// Optional buffers are deleted only when nonzero. Core buffers are always deleted.
-			GL.DeleteVertexArray(g.Vao); GL.DeleteBuffer(g.Ebo); GL.DeleteBuffer(g.Pb);
-			if (g.Nb != 0) GL.DeleteBuffer(g.Nb);
-			if (g.Cb != 0) GL.DeleteBuffer(g.Cb);
+			GL.DeleteVertexArray(g.Vao); GL.DeleteBuffer(g.Ebo); GL.DeleteBuffer(g.PositionBuffer);
+			if (g.NormalBuffer != 0) GL.DeleteBuffer(g.NormalBuffer);
+			if (g.CapFlagBuffer != 0) GL.DeleteBuffer(g.CapFlagBuffer);
 			if (g.CrossTex != 0) GL.DeleteTexture(g.CrossTex);
 			GL.DeleteBuffer(g.Indirect); GL.DeleteBuffer(g.CulledIndirect);
 			GL.DeleteTexture(g.InstTex); GL.DeleteTexture(g.VisTex);

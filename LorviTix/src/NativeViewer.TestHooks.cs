@@ -285,7 +285,7 @@ public partial class NativeViewer
     /// The properties of the first element whose properties contain the query, a JSON string.
     /// Sets LastPropsClass to its IFC class and LastPropsError when nothing is found.
     /// </summary>
-    internal string QueryGliderProps(string query)
+    internal string QueryElementProps(string query)
     {
         LastPropsClass = "";
         LastPropsError = "";

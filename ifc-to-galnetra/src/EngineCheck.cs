@@ -163,18 +163,18 @@ static class EngineCheck
             double placementError = 0;
             if (geometryBefore[entity].Draws > 0 && geometryAfter[entity].Draws > 0)
             {
-                var mine = geometryBefore[entity];
-                var theirs = geometryAfter[entity];
+                var xbim = geometryBefore[entity];
+                var own = geometryAfter[entity];
                 // The error is the worst of the three centre offsets and the three extent
                 // differences.
                 placementError = new[]
                 {
-                    Math.Abs((mine.MinX + mine.MaxX) / 2 - (theirs.MinX + theirs.MaxX) / 2),
-                    Math.Abs((mine.MinY + mine.MaxY) / 2 - (theirs.MinY + theirs.MaxY) / 2),
-                    Math.Abs((mine.MinZ + mine.MaxZ) / 2 - (theirs.MinZ + theirs.MaxZ) / 2),
-                    Math.Abs((mine.MaxX - mine.MinX) - (theirs.MaxX - theirs.MinX)),
-                    Math.Abs((mine.MaxY - mine.MinY) - (theirs.MaxY - theirs.MinY)),
-                    Math.Abs((mine.MaxZ - mine.MinZ) - (theirs.MaxZ - theirs.MinZ)),
+                    Math.Abs((xbim.MinX + xbim.MaxX) / 2 - (own.MinX + own.MaxX) / 2),
+                    Math.Abs((xbim.MinY + xbim.MaxY) / 2 - (own.MinY + own.MaxY) / 2),
+                    Math.Abs((xbim.MinZ + xbim.MaxZ) / 2 - (own.MinZ + own.MaxZ) / 2),
+                    Math.Abs((xbim.MaxX - xbim.MinX) - (own.MaxX - own.MinX)),
+                    Math.Abs((xbim.MaxY - xbim.MinY) - (own.MaxY - own.MinY)),
+                    Math.Abs((xbim.MaxZ - xbim.MinZ) - (own.MaxZ - own.MinZ)),
                 }.Max();
                 overallMaxDelta = Math.Max(overallMaxDelta, placementError);
                 if (placementError > placementTolerance)

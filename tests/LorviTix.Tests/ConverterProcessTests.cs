@@ -144,7 +144,7 @@ public class ConverterProcessTests
             Assert.False(probe.IsValid);
             // The batch planner (MainWindow.ConverterScheduling.cs) previews a miss only from 50 openings on,
             // counted ahead by the matcher task; the slab has none, so only its exact job runs.
-            await ConverterProcessService.GetMatcherCatalogAsync(cold, false, 0, CancellationToken.None);
+            await ConverterProcessService.PrecountOpeningsAsync(cold, false, 0, CancellationToken.None);
             Assert.Equal(0, ConverterProcessService.CountIfcOpenings(cold, 50, CancellationToken.None));
             // The exact job converts with the probe it was planned with and stores under its key.
             converted = await new ConverterProcessService().LoadOrConvertArtifactAsync(
