@@ -69,7 +69,7 @@ public partial class MainWindow : Window
             // Takes the first two distinct local indices from the first model that has semantics.
             // Distinct matters because the same element can appear under several storeys or
             // categories, and the two keys must differ for the pair-selection checks later on.
-            var federated = semanticPrimary?.Storeys
+            var pairIndices = semanticPrimary?.Storeys
                 .SelectMany(storey => storey.Categories)
                 .SelectMany(category => category.LocalIndices)
                 .Distinct()
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
             // A model without semantics, or with fewer than two distinct elements, cannot drive
             // the selection, isolate and similar checks, so the run aborts here. The catch turns
             // this into ok=false.
-            if (semanticPrimary is null || federated.Length < 2)
+            if (semanticPrimary is null || pairIndices.Length < 2)
                 throw new InvalidOperationException("De bedieningstest vereist een v3-model met minimaal twee semantische elementen.");
             // Polls at most 40 × 50 ms, about 2 seconds, for both the loaded-models list and the
             // model tree to fill. It continues after the timeout anyway; empty lists then show up
@@ -143,10 +143,10 @@ public partial class MainWindow : Window
             // Awaiting an empty action at Loaded priority lets the dispatcher finish the re-render
             // triggered by the selection before the row buttons are collected.
             await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Loaded);
-            var remove = loadedModelsList.Children.OfType<Border>()
+            var rowButtons = loadedModelsList.Children.OfType<Border>()
                 .SelectMany(FindVisualButtons)
                 .ToArray();
-            var modelActionLabels = remove.Select(button => button.Content as string ?? "").ToArray();
+            var modelActionLabels = rowButtons.Select(button => button.Content as string ?? "").ToArray();
             // The labels must be exactly "Vervangen" then "Verwijderen", in that order and with no
             // other buttons in any row.
             var modelRowActionsInline = modelActionLabels.SequenceEqual(new[] { "Vervangen", "Verwijderen" });
@@ -255,9 +255,9 @@ public partial class MainWindow : Window
 
             // Both elements are looked up again through the viewer. A null summary means the
             // semantic index and the viewer disagree, and the run aborts.
-            var first = native.GetElementSummary(semanticPrimary.ModelSlot, federated[0])
+            var first = native.GetElementSummary(semanticPrimary.ModelSlot, pairIndices[0])
                 ?? throw new InvalidOperationException("Eerste semantische elementsleutel ontbreekt.");
-            var second = native.GetElementSummary(semanticPrimary.ModelSlot, federated[1])
+            var second = native.GetElementSummary(semanticPrimary.ModelSlot, pairIndices[1])
                 ?? throw new InvalidOperationException("Tweede semantische elementsleutel ontbreekt.");
             var firstKey = new NativeViewer.ElementKey(first.ModelSlot, first.LocalIndex, first.Guid);
             var secondKey = new NativeViewer.ElementKey(second.ModelSlot, second.LocalIndex, second.Guid);
@@ -394,7 +394,7 @@ public partial class MainWindow : Window
 
             // These are fresh, unparented controls. They only supply a focus type to
             // ResolveShortcut, so the routing table is tested without moving real focus.
-            var railRoot = new TreeViewItem();
+            var treeProbe = new TreeViewItem();
             var textProbe = new TextBox();
             var buttonProbe = new Button();
             var sliderProbe = new Slider();
@@ -402,12 +402,12 @@ public partial class MainWindow : Window
             var menuProbe = new MenuItem();
             var routing = new JsonObject
             {
-                ["treeSpace"] = ResolveShortcut(Key.Space, ModifierKeys.None, railRoot).ToString(),
-                ["treeC"] = ResolveShortcut(Key.C, ModifierKeys.None, railRoot).ToString(),
-                ["treeShiftSpace"] = ResolveShortcut(Key.Space, ModifierKeys.Shift, railRoot).ToString(),
-                ["treeCtrlZ"] = ResolveShortcut(Key.Z, ModifierKeys.Control, railRoot).ToString(),
+                ["treeSpace"] = ResolveShortcut(Key.Space, ModifierKeys.None, treeProbe).ToString(),
+                ["treeC"] = ResolveShortcut(Key.C, ModifierKeys.None, treeProbe).ToString(),
+                ["treeShiftSpace"] = ResolveShortcut(Key.Space, ModifierKeys.Shift, treeProbe).ToString(),
+                ["treeCtrlZ"] = ResolveShortcut(Key.Z, ModifierKeys.Control, treeProbe).ToString(),
                 ["treeCtrlShiftZ"] = ResolveShortcut(
-                    Key.Z, ModifierKeys.Control | ModifierKeys.Shift, railRoot).ToString(),
+                    Key.Z, ModifierKeys.Control | ModifierKeys.Shift, treeProbe).ToString(),
                 ["textC"] = ResolveShortcut(Key.C, ModifierKeys.None, textProbe).ToString(),
                 ["textSpace"] = ResolveShortcut(Key.Space, ModifierKeys.None, textProbe).ToString(),
                 ["textHome"] = ResolveShortcut(Key.Home, ModifierKeys.None, textProbe).ToString(),
@@ -609,11 +609,11 @@ public partial class MainWindow : Window
             var similarUnderIsolation = native.SelectSimilar(contextKey, NativeViewer.SimilarScope.SameCategory);
             var similarOnlyHitUnderIsolation = similarUnderIsolation == 1 && native.IsElementSelected(contextKey);
             native.ToggleIsolate();
-            var unhidKept = !native.IsolateActive;
-            var whereUnhidden = native.SelectSimilar(contextKey, NativeViewer.SimilarScope.SameCategory);
+            var isolationLeft = !native.IsolateActive;
+            var similarAfterIsolation = native.SelectSimilar(contextKey, NativeViewer.SimilarScope.SameCategory);
             manifest["similarUnderIsolation"] = similarUnderIsolation;
-            manifest["similarRespectsIsolation"] = similarOnlyHitUnderIsolation && unhidKept
-                && whereUnhidden == similarCategoryCount;
+            manifest["similarRespectsIsolation"] = similarOnlyHitUnderIsolation && isolationLeft
+                && similarAfterIsolation == similarCategoryCount;
 
             UserColorMenuItemsPresent(menuItems, out var menuHasUserColor);
             native.ReplaceSelection(Array.Empty<NativeViewer.ElementKey>());
@@ -678,8 +678,8 @@ public partial class MainWindow : Window
                 && similarSelectsCategory
                 && userColorContract
                 && similarOnlyHitUnderIsolation
-                && unhidKept
-                && whereUnhidden == similarCategoryCount
+                && isolationLeft
+                && similarAfterIsolation == similarCategoryCount
                 && transparencyMenuContract
                 && transparencyContract
                 && commandItems.Length == 7

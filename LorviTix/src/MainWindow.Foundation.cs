@@ -21,12 +21,12 @@ public partial class MainWindow
             // Only the first Border in the session list is read as the banner; a model with no
             // Border leaves background, foreground and message empty, so the check fails instead
             // of throwing.
-            var lastChild = modelSessionList.Children.OfType<System.Windows.Controls.Border>().FirstOrDefault();
-            var row = lastChild?.Child as System.Windows.Controls.StackPanel;
+            var banner = modelSessionList.Children.OfType<System.Windows.Controls.Border>().FirstOrDefault();
+            var row = banner?.Child as System.Windows.Controls.StackPanel;
             var text = row?.Children.OfType<System.Windows.Controls.TextBlock>().FirstOrDefault();
             // Colour.ToString() yields "#AARRGGBB", which is the form the expected values below
             // are compared against, ignoring case.
-            string background = (lastChild?.Background as System.Windows.Media.SolidColorBrush)?.Color.ToString() ?? string.Empty;
+            string background = (banner?.Background as System.Windows.Media.SolidColorBrush)?.Color.ToString() ?? string.Empty;
             string foreground = (text?.Foreground as System.Windows.Media.SolidColorBrush)?.Color.ToString() ?? string.Empty;
             string message = text?.Text ?? string.Empty;
             // Warnings are deduplicated by ordinal string comparison, so the same warning raised
@@ -73,7 +73,7 @@ public partial class MainWindow
         string source = separator < 0 ? spec : spec[..separator];
         string outputDir = separator < 0 ? @"C:\temp\gate5-ui" : spec[(separator + 1)..];
         Directory.CreateDirectory(outputDir);
-        var gate5 = new System.Text.Json.Nodes.JsonObject { ["source"] = source };
+        var report = new System.Text.Json.Nodes.JsonObject { ["source"] = source };
         // This route is the product viewer itself: never use the historical HTML shell as a silent fallback.
         web.Visibility = System.Windows.Visibility.Collapsed;
         native.Visibility = System.Windows.Visibility.Visible;
@@ -168,35 +168,35 @@ public partial class MainWindow
             var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
             encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(foreground));
             using (var output = File.Create(Path.Combine(outputDir, "window.png"))) encoder.Save(output);
-            gate5["ok"] = File.Exists(Path.Combine(outputDir, "viewport.png"))
+            report["ok"] = File.Exists(Path.Combine(outputDir, "viewport.png"))
                 && parameterToolbarVisible && parameterToolbarStateOk && colorUnderDisplayState
                 && colorModeSystemTypeStateOk && selectedColorModeStateOk && viewportOverlayClipContract
                 && unimplementedToolbarButtonsHidden && implementedReviewButtonsVisible;
-            gate5["models"] = native.ModelCount;
-            gate5["orthographic"] = native.Orthographic;
-            gate5["colorMode"] = native.CurrentColorMode.ToString();
-            gate5["colorLegendRows"] = colorLegendList.Children.Count;
-            gate5["semanticColorOptionsEnabled"] = colorModeCategoryItem.IsEnabled && colorModeStoreyItem.IsEnabled;
-            gate5["systemTypeColorAvailable"] = native.SystemTypeColorModeAvailable;
-            gate5["systemTypeColorOptionEnabled"] = colorModeSystemTypeItem.IsEnabled;
-            gate5["systemTypeOptionContract"] = colorModeSystemTypeStateOk;
-            gate5["selectedColorModeContract"] = selectedColorModeStateOk;
-            gate5["viewportOverlayClipContract"] = viewportOverlayClipContract;
-            gate5["coordinateRows"] = coordinatesList.Children.Count;
-            gate5["parameterToolbarVisible"] = parameterToolbarVisible;
-            gate5["parameterToolbarState"] = parameterToolbarStateOk;
-            gate5["colorUnderDisplayState"] = colorUnderDisplayState;
-            gate5["unimplementedToolbarButtonsHidden"] = unimplementedToolbarButtonsHidden;
-            gate5["implementedReviewButtonsVisible"] = implementedReviewButtonsVisible;
+            report["models"] = native.ModelCount;
+            report["orthographic"] = native.Orthographic;
+            report["colorMode"] = native.CurrentColorMode.ToString();
+            report["colorLegendRows"] = colorLegendList.Children.Count;
+            report["semanticColorOptionsEnabled"] = colorModeCategoryItem.IsEnabled && colorModeStoreyItem.IsEnabled;
+            report["systemTypeColorAvailable"] = native.SystemTypeColorModeAvailable;
+            report["systemTypeColorOptionEnabled"] = colorModeSystemTypeItem.IsEnabled;
+            report["systemTypeOptionContract"] = colorModeSystemTypeStateOk;
+            report["selectedColorModeContract"] = selectedColorModeStateOk;
+            report["viewportOverlayClipContract"] = viewportOverlayClipContract;
+            report["coordinateRows"] = coordinatesList.Children.Count;
+            report["parameterToolbarVisible"] = parameterToolbarVisible;
+            report["parameterToolbarState"] = parameterToolbarStateOk;
+            report["colorUnderDisplayState"] = colorUnderDisplayState;
+            report["unimplementedToolbarButtonsHidden"] = unimplementedToolbarButtonsHidden;
+            report["implementedReviewButtonsVisible"] = implementedReviewButtonsVisible;
         }
         catch (Exception ex)
         {
-            gate5["ok"] = false;
-            gate5["error"] = ex.ToString();
+            report["ok"] = false;
+            report["error"] = ex.ToString();
         }
         // Unlike the degraded-geometry test this write is not in finally, but exceptions in the
         // test body are caught above, so it still runs after a failure.
-        await File.WriteAllTextAsync(Path.Combine(outputDir, "gate5.json"), gate5.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+        await File.WriteAllTextAsync(Path.Combine(outputDir, "gate5.json"), report.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
         System.Windows.Application.Current.Shutdown();
     }
 }

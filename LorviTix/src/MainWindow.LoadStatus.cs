@@ -30,19 +30,19 @@ public partial class MainWindow
         return total <= 0m ? 0m : done / total;
     }
 
-    // The watchFolder flag tells the preview job (true) from the exact job (false).
-    void MarkLoadJobStarted(LoadStatusSession session, int index, bool watchFolder)
+    // The preview flag tells the preview job (true) from the exact job (false).
+    void MarkLoadJobStarted(LoadStatusSession session, int index, bool preview)
     {
         var row = session.Rows[index];
-        if (watchFolder) row.PreviewJobActive = true;
+        if (preview) row.PreviewJobActive = true;
         else row.ExactJobActive = true;
         if (row.StartedMs < 0) row.StartedMs = session.NowMs;
     }
 
-    void MarkLoadJobFinished(LoadStatusSession session, int index, bool watchFolder)
+    void MarkLoadJobFinished(LoadStatusSession session, int index, bool preview)
     {
         var row = session.Rows[index];
-        if (watchFolder)
+        if (preview)
         {
             row.PreviewJobActive = false;
             row.PreviewConverted = true;

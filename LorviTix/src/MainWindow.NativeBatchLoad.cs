@@ -100,13 +100,13 @@ public partial class MainWindow
                     // updates do not restart its timing.
                     if (!update.IsCacheHit && !row.ExactJobActive && !row.ExactConverted)
                     {
-                        MarkLoadJobStarted(loadStatus, 0, watchFolder: false);
+                        MarkLoadJobStarted(loadStatus, 0, preview: false);
                     }
 
                     TrackLoadProgress(loadStatus, 0, update);
                     if (preciseComplete)
                     {
-                        MarkLoadJobFinished(loadStatus, 0, watchFolder: false);
+                        MarkLoadJobFinished(loadStatus, 0, preview: false);
                         TrackLoadProgress(
                             loadStatus,
                             0,
@@ -375,13 +375,13 @@ public partial class MainWindow
                 !loadStatus.Rows[index].ExactJobActive &&
                 !loadStatus.Rows[index].ExactConverted)
             {
-                MarkLoadJobStarted(loadStatus, index, watchFolder: false);
+                MarkLoadJobStarted(loadStatus, index, preview: false);
             }
 
             TrackLoadProgress(loadStatus, index, update, isPreview);
             if (preciseComplete)
             {
-                MarkLoadJobFinished(loadStatus, index, watchFolder: false);
+                MarkLoadJobFinished(loadStatus, index, preview: false);
                 TrackLoadProgress(
                     loadStatus,
                     index,

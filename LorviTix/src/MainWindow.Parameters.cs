@@ -50,8 +50,8 @@ public partial class MainWindow
             // Waits until the runtime session has loaded as many assets as all native sources
             // together hold.
             await WaitForRuntimeSessionAsync(_nativeSources.Sum(s => s.Models.Count), true);
-            var slots = native.GetSemanticModels();
-            var sample = FindParameterSample(slots) ?? throw new InvalidDataException("Geen v3-element met een parameter gevonden.");
+            var models = native.GetSemanticModels();
+            var sample = FindParameterSample(models) ?? throw new InvalidDataException("Geen v3-element met een parameter gevonden.");
             var ruleExpectation = new SavedParameterRule
             {
                 Name = "Testregel buitenzijde",

@@ -43,7 +43,7 @@ public partial class MainWindow
 
     bool ViewportSettled() => HiddenNoticeCollapsed() && native.GetHiddenState() is { HiddenElements: 0, HiddenModels: 0, IsolationActive: false };
 
-    // ----- gate-U GUI steps (MainWindow.ToolbarSelfTest.cs): each drives one piece of the shell -----
+    // ----- render-capture GUI steps (MainWindow.ToolbarSelfTest.cs): each drives one piece of the shell -----
 
     void OpenDisplayOptionsFromToolbarForTest()
     {

@@ -59,14 +59,14 @@ public partial class MainWindow
         {
             Text = project.Name,
             FontWeight = FontWeights.SemiBold,
-            FontSize = ViewportPanelGap,
+            FontSize = 12,
             Foreground = (Brush)FindResource("ink"),
             TextTrimming = TextTrimming.CharacterEllipsis
         });
         nameStack.Children.Add(new TextBlock
         {
             Text = project.Context,
-            FontSize = ViewportCardInset,
+            FontSize = 10,
             Margin = new Thickness(0, 2, 0, 0),
             Foreground = (Brush)FindResource("inkSoft"),
             TextTrimming = TextTrimming.CharacterEllipsis
@@ -325,7 +325,7 @@ public partial class MainWindow
                 Tag = item.Id,
                 Content = stack,
                 Style = (Style)FindResource("ProjectRowBtn"),
-                Padding = new Thickness(ViewportCardInset, 8, ViewportCardInset, 8),
+                Padding = new Thickness(10, 8, 10, 8),
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
                 ToolTip = item.Path
             };

@@ -12,10 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using SD = System.Drawing;
-using SWC = System.Windows.Controls;
-using SWI = System.Windows.Input;
-using SWM = System.Windows.Media;
 
 namespace LorviTix;
 

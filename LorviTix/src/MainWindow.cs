@@ -792,10 +792,10 @@ namespace LorviTix
             {
                 ResetClashFocusUi();
                 btnShowAllClashes.Visibility = Visibility.Visible;
-                int local = native.ShowClashResults(_clashResult);
+                int involved = native.ShowClashResults(_clashResult);
                 if (modeHint != null)
                 {
-                    modeHint.Text = ClashOverviewHint(local);
+                    modeHint.Text = ClashOverviewHint(involved);
                 }
             }
 

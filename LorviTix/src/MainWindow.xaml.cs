@@ -23,9 +23,6 @@ using Xbim.Common;
 using Xbim.Common.Geometry;
 using Xbim.Ifc;
 using Xbim.ModelGeometry.Scene;
-using DrawingColor = System.Drawing.Color;
-using DIPoint = System.Windows.Point;
-using Pen = System.Windows.Media.Pen;
 using Brushes = System.Windows.Media.Brushes;
 
 namespace LorviTix;
@@ -114,7 +111,7 @@ public partial class MainWindow : Window
     private void PlaceHiddenNotice(List<Rect> others)
     {
         var size = CardSize(hiddenNotice);
-        var zone = new Rect(14, 14, size.Width, size.Height);
+        var zone = new Rect(HiddenNoticeLeft, HiddenNoticeTop, size.Width, size.Height);
 
         // Bij overlap met een ander paneel schuift de melding omlaag tot onder dat paneel,
         // tot er een vrije zone is.
@@ -142,19 +139,19 @@ public partial class MainWindow : Window
 
     private void PlaceSelectionBar(List<Rect> others, double width, double height)
     {
-        var fullSize = CardSize(selectionBar);
+        var measuredSize = CardSize(selectionBar);
         var labelsWidth = SelectionBarLabelsWidth();
         // CardSize measures the bar in the mode it is in now. The other mode's size comes from
         // adding or removing the label width. For example, a compact bar 180 wide with labels 120
         // wide gives a full size of 300.
-        var fullVolume = _selectionBarCompact
-            ? new Size(fullSize.Width + labelsWidth, fullSize.Height)
-            : fullSize;
+        var fullSize = _selectionBarCompact
+            ? new Size(measuredSize.Width + labelsWidth, measuredSize.Height)
+            : measuredSize;
         // With full size 300 and labels 120, the compact estimate is 180. It is clamped at 0 so it
         // never goes negative when the label measure is larger than the card.
         var compactSize = _selectionBarCompact
-            ? fullSize
-            : new Size(Math.Max(0, fullSize.Width - labelsWidth), fullSize.Height);
+            ? measuredSize
+            : new Size(Math.Max(0, measuredSize.Width - labelsWidth), measuredSize.Height);
 
         // Eerst 22 px onder de viewport-rand proberen; alleen als daar een ander paneel
         // staat in het verticale bereik van de balk, wordt de bodemafstand vergroot.
@@ -180,7 +177,7 @@ public partial class MainWindow : Window
         // Candidates are tried in order of preference: full bar at the default distance, then
         // compact at the default distance, then compact raised above the left-side panels. The
         // first one that fits wins.
-        var candidates = new[] { (fullVolume, false, SelectionBarBottom), (compactSize, true, SelectionBarBottom), (compactSize, true, bottomOffset) };
+        var candidates = new[] { (fullSize, false, SelectionBarBottom), (compactSize, true, SelectionBarBottom), (compactSize, true, bottomOffset) };
         // This is the fallback when no candidate fits. The bar goes compact at the raised offset,
         // centred with no side margins, even if it overlaps.
         var placement = (compact: true, bottomOffset: bottomOffset, left: 0.0, right: 0.0);
@@ -212,18 +209,18 @@ public partial class MainWindow : Window
             // The measured bar size belongs to the current mode. When a candidate uses the other
             // mode, 6 px of slack is added to its width, because switching modes changes the
             // button padding and the label visibility, so the derived width is only an estimate.
-            var left = (width - (candidate.Item1.Width + (candidate.Item2 == _selectionBarCompact ? 0 : 6)))
+            var left = (width - (candidate.Item1.Width + (candidate.Item2 == _selectionBarCompact ? 0 : SelectionBarModeHysteresis)))
                 / 2;
             // First preference is the bar centred in the full width, as long as that centre
             // position stays clear of both limits. Side margins then stay 0.
-            if (left >= leftLimit && left + candidate.Item1.Width + (candidate.Item2 == _selectionBarCompact ? 0 : 6) <= width - rightLimit)
+            if (left >= leftLimit && left + candidate.Item1.Width + (candidate.Item2 == _selectionBarCompact ? 0 : SelectionBarModeHysteresis) <= width - rightLimit)
             {
                 placement = (candidate.Item2, candidate.Item3, 0, 0);
                 break;
             }
             // If centring collides but the width fits between the limits, the margins are set to
             // the limits, so the bar is centred in the remaining space.
-            if (candidate.Item1.Width + (candidate.Item2 == _selectionBarCompact ? 0 : 6) <= width - leftLimit - rightLimit)
+            if (candidate.Item1.Width + (candidate.Item2 == _selectionBarCompact ? 0 : SelectionBarModeHysteresis) <= width - leftLimit - rightLimit)
             {
                 placement = (candidate.Item2, candidate.Item3, leftLimit, rightLimit);
                 break;
@@ -245,7 +242,7 @@ public partial class MainWindow : Window
         // offsets and the bounds of the other panels.
         _selectionBarLayoutTrace = string.Create(
             CultureInfo.InvariantCulture,
-            $"viewport {width:0}x{height:0}; vol {fullVolume.Width:0}x{fullVolume.Height:0}; compact {compactSize.Width:0}; " +
+            $"viewport {width:0}x{height:0}; vol {fullSize.Width:0}x{fullSize.Height:0}; compact {compactSize.Width:0}; " +
             $"gekozen {(placement.compact ? "compact" : "vol")} onder {placement.bottomOffset:0} links {placement.left:0} rechts {placement.right:0}; " +
             $"panelen {string.Join(" ", others.Select(other => $"[{other.X:0},{other.Y:0} {other.Width:0}x{other.Height:0}]"))}");
     }
@@ -287,7 +284,7 @@ public partial class MainWindow : Window
         _selectionBarCompact = compact;
         // Compact buttons use 6 px side padding, full buttons 8. This early return keeps the loop
         // from running when nothing changes.
-        var horizontalPadding = compact ? 6.0 : 8.0;
+        var horizontalPadding = compact ? SelectionBarCompactButtonPadding : SelectionBarButtonPadding;
         foreach (var button in selectionBarContent.Children.OfType<Button>())
         {
             button.Padding = new Thickness(horizontalPadding, 0, horizontalPadding, 0);

@@ -508,8 +508,7 @@ namespace LorviTix
                     Stroke = SectionHandleBorderActive,
                     StrokeThickness = 1.6
                 };
-                // The grip cue uses a fixed 15 pt size, while dock rows size theirs from
-                // NavigationMapMarkerRadius.
+                // The grip cue uses a fixed 15 pt size, while dock rows use 11 pt.
                 TextBlock depthCue = CreateSectionDepthCue(15);
                 ScaleTransform hoverScale = new(1, 1);
                 // Outer container owns both layout and animated hover scale; its

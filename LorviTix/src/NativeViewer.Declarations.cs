@@ -7,8 +7,7 @@ using OpenTK.Mathematics;
 
 namespace LorviTix;
 
-// The fields and constants the NativeViewer parts share. Constants whose names were reused for
-// unrelated literals keep the value their uses fix (see the comments at the use sites).
+// The fields and constants the NativeViewer parts share.
 public partial class NativeViewer
 {
     const string AnchoredOverlayLayer = "verankerd";

@@ -66,11 +66,11 @@ public partial class NativeViewer
                 // diagnostic mode deliberately waits for its result.
                 long queryWaitStarted = _probe ? Stopwatch.GetTimestamp() : 0;
                 GL.GetQueryObject(_gpuQ[1 - q],
-                    GetQueryObjectParam.QueryResult, out long quer);
+                    GetQueryObjectParam.QueryResult, out long elapsedNs);
                 RecordProbeQueryWait(queryWaitStarted);
                 // The quality flag stored for the other slot goes with the sample read from it.
                 // Slot q's flag is overwritten only after this read.
-                RecordGpuSample(quer / 1e6, q == 0 ? _blockingQueryFullQuality1 : _blockingQueryFullQuality0);
+                RecordGpuSample(elapsedNs / 1e6, q == 0 ? _blockingQueryFullQuality1 : _blockingQueryFullQuality0);
             }
 
             if (q == 0) _blockingQueryFullQuality0 = fullQuality;
@@ -317,7 +317,7 @@ public partial class NativeViewer
         catch (Exception ex) { System.Diagnostics.Trace.WriteLine("[NativeViewer] inputlog niet te openen: " + ex.Message); }
     }
     #endregion
-    #region Host-driven viewport panels (OverlayPanel design system Phase 0+1)
+    #region Host-driven viewport panels (OverlayPanel design system)
 
     // Keep scheduled rendering active while input, walking, or an edge/SSAO
     // fade is still settling.

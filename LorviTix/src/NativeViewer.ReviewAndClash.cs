@@ -464,9 +464,9 @@ public partial class NativeViewer
         // intern in millimeters.
         ClashCheckOptions engineOptions = options with
         {
-            MinimumOverlapMetres = options.MinimumOverlapMetres * SectionBoxMaxMarginMm,
+            MinimumOverlapMetres = options.MinimumOverlapMetres * 1000f,
             GroupDistanceMetres = options.GroupDistanceMetres > 0f
-                ? options.GroupDistanceMetres * SectionBoxMaxMarginMm
+                ? options.GroupDistanceMetres * 1000f
                 : options.GroupDistanceMetres,
         };
 
@@ -479,7 +479,7 @@ public partial class NativeViewer
                 {
                     Hits = group.Hits.Select(hit => hit with
                     {
-                        PenetrationMetres = hit.PenetrationMetres / SectionBoxMaxMarginMm,
+                        PenetrationMetres = hit.PenetrationMetres / 1000f,
                     }).ToList(),
                 }).ToList();
                 return result with { Options = options, Groups = publicGroups };
@@ -516,12 +516,12 @@ public partial class NativeViewer
         _clashFocusGlobalA = _clashFocusGlobalB = -1;
         _clashPreviewFocused = false;
 
-        const int LineDoublesPerFrame = 12 * 2 * 3;
+        const int LineFloatsPerFrame = 12 * 2 * 3;
         // Overview frames are capped at MaxClashOverviewFrames, while the total keeps the real hit
         // count so the UI can report how many were left out. Each frame is 12 edges of 2 points
         // with 3 floats each.
         int frameCount = Math.Min(result.UniqueHitCount, MaxClashOverviewFrames);
-        var lines = new List<float>(frameCount * LineDoublesPerFrame);
+        var lines = new List<float>(frameCount * LineFloatsPerFrame);
         _clashOverviewFramesShown = AddClashOverviewFrames(result, lines);
         _clashOverviewFramesTotal = result.UniqueHitCount;
         _clashPreviewVertices = lines.ToArray();

@@ -330,13 +330,13 @@ public partial class NativeViewer : UserControl
                 screenshot = Path.ChangeExtension(output, ".systemtype.png");
             }
             // The selection and screenshot steps run only when some non-material mode was built.
-            // The wait is bounded by MaxClashOverviewFrames polls of 20 ms each.
+            // The wait is bounded by 250 polls of 20 ms each.
             if (semantic || systemTypeAvailable)
             {
                 ProbeSelect(0);
                 selectionPreserved = SelectionCount == 1;
                 RequestCapture(screenshot);
-                for (var attempt = 0; attempt < NativeViewer.MaxClashOverviewFrames && !File.Exists(screenshot); attempt++)
+                for (var attempt = 0; attempt < 250 && !File.Exists(screenshot); attempt++)
                     await Task.Delay(20);
             }
             // This is captured before the reset, so the saved state must report the last mode
