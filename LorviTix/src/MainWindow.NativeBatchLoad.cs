@@ -1007,13 +1007,12 @@ public partial class MainWindow
             {
             }
 
-            // Sources that were added in this batch whose path no longer appears in the session
-            // did not survive binding. Fall back to a preview if one exists, otherwise report the
-            // file as failed.
+            // Sources that were added in this batch and are no longer in the session did not
+            // survive binding, unless the user removed them. Fall back to a preview if one exists,
+            // otherwise report the file as failed when no source of its path is left.
             NativeSessionSource[] unboundSources = [.. shownSources
-                .Where(source => _nativeSources.Any(existing => existing.Id == source.Id) &&
-                                 !_nativeSources.Any(existing =>
-                                     string.Equals(existing.OriginalPath, source.OriginalPath, StringComparison.OrdinalIgnoreCase)))];
+                .Where(source => !_nativeSources.Any(existing => existing.Id == source.Id) &&
+                                 !_removedDuringLoad.Contains(source.OriginalPath))];
             foreach (NativeSessionSource source in unboundSources)
             {
                 int liveIndex = batchIndexById[source.Id];

@@ -231,8 +231,8 @@ public partial class MainWindow : System.Windows.Window
         int ElementCount);
 
     /// <summary>
-    /// Collects one storey's entries across models while the filter groups are built. At most one
-    /// storey summary is kept per model slot.
+    /// Collects one storey's entries across models while the filter groups are built. One storey
+    /// summary is kept per model slot; storeys of one model that share a name are joined in it.
     /// </summary>
     private sealed class StoreyFilterAccumulator
     {

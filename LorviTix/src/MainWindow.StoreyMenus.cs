@@ -702,7 +702,11 @@ public partial class MainWindow
                     accumulators.Add(name, accumulator);
                 }
 
-                accumulator.StoreysByModel[model.ModelSlot] = storey;
+                // Two storeys of one model can fall into one name; their categories are joined.
+                accumulator.StoreysByModel[model.ModelSlot] =
+                    accumulator.StoreysByModel.TryGetValue(model.ModelSlot, out var earlier)
+                        ? earlier with { Categories = [.. earlier.Categories, .. storey.Categories] }
+                        : storey;
             }
         }
 
